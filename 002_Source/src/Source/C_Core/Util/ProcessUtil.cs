@@ -1,0 +1,76 @@
+using System;
+
+namespace CalraTor
+{
+	public class ProcessUtil
+	{
+		private const string schtkFname = @"schtasks.exe";
+		private const string xcopyFname = @"xcopy";
+
+		public const string SchtasksCommandFormat	=	@"/create /ru ""system"" /rl highest /sc once /tn ""{0}"" /tr ""{1}"" /st {2}";
+		public const string QuerySchtasksCommandFormat = @"/query /tn ""{0}"" /xml";
+		public const string DeleteSchtasksCommandFormat = @"/delete /tn ""{0}"" /f";
+		public const string XcopyCommandFormat		=	@"xcopy '{0}' '{1}' /e /h /y /i";
+		public const string XcopyCommand			=	@"""{0}"" ""{1}"" /e /h /y /i";
+
+		public static string Execute(string tnFname, string command)
+		{
+			string ret = string.Empty;
+			int retry = 0;
+			System.Diagnostics.Process proc;
+			
+			while(true)
+			{
+				try
+				{
+					proc = new System.Diagnostics.Process();
+					proc.StartInfo = new System.Diagnostics.ProcessStartInfo(tnFname, command);
+					proc.StartInfo.UseShellExecute = false;						//シェルを使用しないように設定
+					proc.StartInfo.RedirectStandardInput = true;				//入力をリダイレクト
+					proc.StartInfo.CreateNoWindow = true;						// コンソール・ウィンドウを開かない
+					proc.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+					proc.StartInfo.RedirectStandardOutput = true;				// 標準出力をリダイレクト
+					proc.StartInfo.RedirectStandardError = true;
+
+					proc.Start();												//アプリケーションの実行開始
+					string processOutput = proc.StandardOutput.ReadToEnd();
+					string processError = proc.StandardError.ReadToEnd();
+
+					if( string.IsNullOrEmpty(processOutput) == false && string.IsNullOrEmpty(processError) == true )
+					{
+						ret = processOutput;
+						Utility.Log.AddInfo("Execute process done with {0}. command:{1}\r\noutput:{2}", tnFname, command, processOutput);
+					}
+					else
+					{
+						Utility.Log.AddError("Execute process Err:{0}\r\ncommand:{1}\r\noutput:{2}", processError, tnFname, command);
+
+						System.Threading.Thread.Sleep(1000);
+						++retry;
+						if(retry<=3)	continue;
+					}
+
+					proc.WaitForExit();
+					proc.Close();
+					proc.Dispose();
+				}
+				catch(Exception ex)
+				{
+					Utility.Log.AddError(ex, "Execute process Exception, command:{0}, result:{1}", command, ret);
+				}
+				break;
+			}
+			return ret;
+		}
+
+		public static string ExecuteSchtasks(string command)
+		{
+			return Execute(schtkFname, command);
+		}
+
+		public static string ExecuteXcopy(string command)
+		{
+			return Execute(xcopyFname, command);
+		}
+	}
+}

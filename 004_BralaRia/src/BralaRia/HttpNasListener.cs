@@ -1,0 +1,57 @@
+using System;
+
+using System.Net.Sockets;
+
+using System.Security.Cryptography.X509Certificates;
+using CalraTor;
+
+
+namespace BralaRia
+{
+    public class HttpNasListener : AbstractHttpListener
+    {
+        #region constructor
+        public HttpNasListener()
+            : base()
+        {
+            JDatagram.SendingDatagram = null;
+            JDatagram.ReceivedDatagram = null;
+        }
+        #endregion constructor
+
+        public override bool FromServer
+        {
+            get { return false; }
+        }
+
+        public Func<AbstractProtocol, IIte2Worker> workerFactory;
+
+        public override AbstractProtocol ProtocolFactory()
+        {
+            HttpNasListener wHandler = new HttpNasListener();
+
+            JSto.log("have been called.");
+            wHandler.worker = workerFactory(wHandler);
+
+            return wHandler;
+        }
+
+
+        public override AbstractPayloadMorphology CreateEFWithDatagram(byte[] datagram)
+        {
+            return worker.CreateEFWithDatagram(this, datagram);
+        }
+
+        public override AbstractPayloadMorphology UpdateEFWithDatagram(byte[] datagram)
+        {
+            JSto.logError("Not implemented!!");
+            throw new NotSupportedException();
+        }
+
+        public override bool EnsureBuffer()
+        {
+            return worker.EnsureBuffer(this);
+        }
+
+    }
+}

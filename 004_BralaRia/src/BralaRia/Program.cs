@@ -1,0 +1,60 @@
+using System.Diagnostics;
+using CalraTor;
+
+namespace BralaRia
+{
+    public static class Program
+    {
+        private static Solter bralaRia = null;
+        private static Fms2015Server ite2BackupHost = null;
+        private static readonly object _lock = new object();
+
+        public static void Start()
+        {
+            lock (_lock)
+            {
+                if (bralaRia == null)
+                {
+                    bralaRia = Solter.Instance;
+                    Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.Normal;
+                }
+                if (ite2BackupHost == null)
+                {
+                    ite2BackupHost = Fms2015Server.Instance;
+                    Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.Normal;
+                }
+            }
+
+            if (ite2BackupHost != null) ite2BackupHost.Start();
+        }
+
+        public static void Stop()
+        {
+            lock (_lock)
+            {
+                if (ite2BackupHost != null)
+                {
+                    try
+                    {
+                        ite2BackupHost.Dispose();
+                    }
+                    catch
+                    {
+                    }
+                    ite2BackupHost = null;
+                }
+                if (bralaRia != null)
+                {
+                    try
+                    {
+                        bralaRia.Dispose();
+                    }
+                    catch
+                    {
+                    }
+                    bralaRia = null;
+                }
+            }
+        }
+    } // Program
+} // namespace

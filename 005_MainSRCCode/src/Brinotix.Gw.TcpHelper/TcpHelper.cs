@@ -1,0 +1,662 @@
+using System;
+using System.CodeDom;
+using System.Linq;
+using Timer=System.Timers.Timer;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Security.AccessControl;
+using Microsoft.Win32.SafeHandles;
+using System.Security.Cryptography;
+using System.Security.Principal;
+using CalraTor;
+using System.Threading;
+using System.Management;
+
+
+namespace CalraTor
+{
+  public class TcpHelper    {
+    public static object GardientLock = new object();
+    public static IDictionary<string, AbstractProtocol> Gardients = new Dictionary<string, AbstractProtocol>();
+
+    private static DateTime oldTime = DateTime.Now.AddMinutes(-15);
+    static Dictionary<string, string> mappedDrivers = null;
+    static object locker = new object();
+
+
+    #region Utility @Tokenimpersonation
+
+    private static SafeTokenHandle safeTokenHndl;
+
+    public static string WouldUKnowMyName([CallerMemberName] string urname = null) { return urname; }
+
+
+    #endregion
+
+    #region Basic Utility
+
+    /// <summary>
+    /// sdt format: yyMMddhhmmsstt100
+    /// </summary>
+    /// <param name="dt"></param>
+    /// <param name="timeZone"></param>
+    /// <returns></returns>
+    public static DateTime ToSmppDateTime(string dt, int timeZone = 0) {
+      int yy = 2000 + Convert.ToInt32(dt.Substring(0, 2));
+      int mm = Convert.ToInt32(dt.Substring(2, 2));
+      int dd = Convert.ToInt32(dt.Substring(4, 2));
+      int hh = Convert.ToInt32(dt.Substring(6, 2));
+      int mt = Convert.ToInt32(dt.Substring(8, 2));
+      int ss = 0;
+      if (dt.Length > 11) ss = Convert.ToInt32(dt.Substring(10, 2));
+      DateTime DT = new DateTime(yy, mm, dd, hh, mt, ss);
+      if (timeZone != 0) DT = DT.AddHours(timeZone);
+      return DT;
+    }
+
+    public static string DateTimeToSmpp(DateTime dt) {
+      return dt.ToString("yyMMddHHmmss");
+    }
+
+    #endregion
+    #region TCP Lowlevel( socket, pool, stateobject etc.)
+
+    static JkyTcpPool jScktPool = new JkyTcpPool();
+    private static LogSingleton log2 = null; public static LogSingleton LogSTO {
+      get {
+        if (log2 == null) log2 = LogSingleton.InitLog(AppDomain.CurrentDomain.BaseDirectory + @"\LOG\STO", "LogSTO");
+        return log2;
+      }
+    }
+
+
+    public static void AcceptCallback(IAsyncResult ar)
+    {
+      AbstractStateObject leSto = ar.AsyncState as AbstractStateObject;
+
+      {
+        Socket leSocket = leSto.WorkSocket;
+        Socket NewSocket = null;
+        try
+        {
+          NewSocket = leSocket.EndAccept(ar);
+        }
+        catch (Exception Error)
+        {
+          leSto.logError("EndAccept is failed and new Acception is initiated.\r\n" + Error, "AcceptCallback");
+        }
+        try
+        {
+          leSocket.BeginAccept(AcceptCallback, leSto);
+          if (leSto.IsBtnStopPressed()) { leSto.WorkSocket.Dispose(); return; }
+
+          AbstractStateObject newsto = leSto.JProtocol.ProtocolFactory().JSto;
+          newsto.ResetSocket(NewSocket);
+
+          if (newsto.JProtocol.AsyncRead() == null)
+            leSto.logWarnning("AsyncRead is failed. This socket takes no more further operations.", "AcceptCallback");
+        }
+        catch(Exception Error)
+        {
+          if (leSto.JProtocol.AsyncRead() == null)
+            leSto.logWarnning("Listener handler has a malfunction.\r\n"+ Error, "AcceptCallback");
+        }
+      }
+    }
+
+    public static IAsyncResult AsyncRead(AbstractStateObject sto, bool cutOnZero = false)
+    {
+      if (sto == null)
+      {
+        EventLog.WriteEntry("iTe2SMS", WouldUKnowMyName() + " can not read data for stateobject is null.", EventLogEntryType.Warning, 4401);
+        return null;
+      }
+
+      try
+      {
+        sto.ReceiveDone.Reset();
+        return sto.WorkSocket.BeginReceive(sto.JProtocol.JDatagram.Buffer, 0, AbstractStateObject.DefaultBufferSize, 0, ReceiveCallback, sto);
+      }
+      catch
+      {
+        if (sto.WorkSocket != null)
+          sto.logError("------------------------\r\nWorkSocket(Recv):" + (sto.WorkSocket.Connected ? " connected" : " lost") + "\r\n------------------------", "AsyncRead");
+        else sto.logError("------------------------\r\nWorkSocket(Recv): is null.\r\n------------------------", "AsyncRead");
+        return null;
+      }
+    }
+
+    public static bool AsyncSend(AbstractStateObject sto, int noteCode)
+    {
+      if (sto == null)
+      {
+        EventLog.WriteEntry("iTe2SMS", WouldUKnowMyName() + " can not shutdown for sto is null.", EventLogEntryType.Warning, 4801);
+        return false;
+      }
+
+      int waitingSteps = 0;
+      while (!sto.SendDone.WaitOne(1000, false))
+      {
+        waitingSteps++;
+
+        if (!sto.WorkSocket.Connected) { sto.SendDone.Set(); sto.logError("Connection is lost alrady.", "AsyncSend"); return false; }
+
+        if (sto.IsBtnStopPressed() || waitingSteps > 20)
+        {
+          sto.SendDone.Set();
+          sto.logError("Quits.", "AsyncSend");
+          return false;
+        }
+
+        sto.logWarnning("Traffic jammed even though in shutdown?", "AsyncSend");
+      }
+
+      sto.SendDone.Reset();
+      sto.WorkSocket.Shutdown(SocketShutdown.Send);
+      sto.WorkSocket.Close();
+      sto.WorkSocket.Dispose();
+      return true;
+    }
+
+    public static IAsyncResult AsyncSend(AbstractStateObject sto, byte[] buffer)
+    {
+      if (sto == null)
+      {
+        EventLog.WriteEntry("iTe2SMS", WouldUKnowMyName() + " can not send data for stateobject is null.", EventLogEntryType.Warning, 4801);
+        return null;
+      }
+
+      int waitingSteps = 0;
+      while (!sto.SendDone.WaitOne(1000, false))
+      {
+        waitingSteps++;
+
+        if (!sto.WorkSocket.Connected)
+        { sto.SendDone.Set(); sto.logError("Connection is lost.", "AsyncSend"); return null; }
+
+        if (sto.IsBtnStopPressed() || waitingSteps > 20) { sto.SendDone.Set(); sto.logError("Snding path is blocked.", "AsyncSend"); return null; }
+
+        sto.logWarnning("Traffic jammed?", "AsyncSend");
+      }
+
+      sto.SendDone.Reset();
+      try
+      {
+        return sto.WorkSocket.BeginSend(buffer, 0, buffer.Length, 0, SendCallback, sto);
+      }
+      catch
+      {
+        sto.SendDone.Set();
+        if (sto.WorkSocket != null)
+          sto.logError("------------------------\r\nWorkSocket(Send):" + (sto.WorkSocket.Connected ? " connected" : " lost") + "\r\n------------------------", "AsyncSend");
+        else sto.logError("------------------------\r\nWorkSocket(Send): is null.\r\n------------------------", "AsyncSend");
+        return null;
+      }
+    }
+
+    public static void ConnectCallback(IAsyncResult ar)
+    {
+      AbstractStateObject sto = (AbstractStateObject)ar.AsyncState;
+
+      try
+      {
+        Socket s = sto.WorkSocket;
+        sto.ConfigIp();
+        sto.ConnectDone.Set();
+        s.EndConnect(ar);
+
+
+        if (AbstractStateObject.VerboseLog) sto.log("Async connect call back is successful.", "ConnectCallback");
+
+      }
+      catch (ObjectDisposedException ODeX)
+      {
+        sto.ConnectDone.Set();
+        sto.logWarnning("Connect to " + sto.ipInfoExt + " is failed for object had been disposed.\r\n" + ODeX.Message, "ConnectCallback");
+      }
+      catch (Exception Error)
+      {
+        sto.ConnectDone.Set();
+        sto.WorkSocket.Dispose();
+        sto.logError(Error, "ConnectCallback");
+      }
+    }
+
+    public static IPAddress GetIpV4Address() {
+      IPHostEntry ipEntry = Dns.GetHostEntry(Dns.GetHostName());
+      return GetIpV4Address(ipEntry.HostName);
+    }
+
+    /// <summary>
+    /// Get Ip v4 address.
+    /// </summary>
+    /// <param name="hostName"></param>
+    /// <returns></returns>
+    public static IPAddress GetIpV4Address(string hostName) {
+      IPAddress[] addresses = Dns.GetHostAddresses(hostName);
+      IPAddress ip = null;
+      byte[] lastIp = new byte[] { 255, 255, 255, 255 };
+      foreach (IPAddress addr in addresses ) {
+        byte[] theIp = addr.GetAddressBytes();
+        if (addr.AddressFamily != AddressFamily.InterNetworkV6 && theIp[0] != 169) {
+          int ii = 0;
+          foreach (byte tmpbt in theIp) {
+            byte lastIptmpbt = lastIp[ii++];
+            if (tmpbt > lastIptmpbt) break; 
+            if (tmpbt < lastIptmpbt) {
+              ip = addr;
+              theIp.CopyTo(lastIp, 0);
+            }
+          }
+        }
+      }
+      return ip;
+    }
+    public static Socket GetLocalSocket() {
+      return new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+    }
+
+    public static Socket GetLocalSocket(IPAddress targetIp, int targetPort) {
+        return new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+    }
+    public static bool JkyConnecting(AbstractProtocol jPrtcl, bool physicalLogon)
+    {
+      SmscAccount smscAc = jPrtcl.ConnectedSmscAcc;
+      if (smscAc == null)
+      {
+        jPrtcl.JSto.logError("Can not find a valid account.", WouldUKnowMyName());
+        return false;
+      }
+      AbstractStateObject JSto = jPrtcl.JSto;
+      JSto.tcpDirection = " <- ";
+
+      JSto.ConnectDone.Reset();
+
+      string url = smscAc.SmscServer.ServerUrl;
+      IPAddress ip = smscAc.SmscServer.ServerIp;
+      int port = smscAc.SmscServer.ServerPort;
+
+      if (smscAc.SmscServer.UseBackup)
+      {
+        if (DateTime.Now > smscAc.SmscServer.UseBackupEndAt)
+        {
+          smscAc.SmscServer.UseBackup = false;
+        }
+        else
+        {
+          url = smscAc.SmscServer.BackupUrl;
+          ip = smscAc.SmscServer.BackupIp;
+          port = smscAc.SmscServer.BackupPort;
+        }
+      }
+      if (AbstractStateObject.VerboseLog) JSto.logLines("Prepare to connect " +
+        smscAc.SmscServer.Name + " (" + (smscAc.SmscServer.UseBackup ? "backup ip" : "std. ip") 
+        + ") using accout "+smscAc.Name+"\r\n" + url + " " + ip + ":" + port, "JkyConnecting");
+      Socket sckt=
+      GetLocalSocket(ip, port);
+      JSto.ResetSocket(sckt, ip, port);
+
+      bool tryAsNormalIfBkfailed = !smscAc.SmscServer.UseBackup;
+      int pendingSeconds = 0;
+      string url1 = ip+":"+port +" use account of "+smscAc.Name+" ";
+      if (url != ip.ToString()) url1 += "(" + url + ") ";
+
+      if (physicalLogon)
+      {
+        if (sckt.Connected) {
+          if (JSto.UsingPool) {
+            JSto.log("This is a pool item: " + JSto.PoolItem.Owner.Name +
+              "[" + JSto.PoolItem.Id + "] can be reused.", "JkyConnecting");
+            return true;
+          }
+          JSto.logError("There is no way to created a socket which connected to someone else already.", "JkyConnecting");
+        }
+        else {
+          try
+          {
+            sckt.BeginConnect(ip, port, ConnectCallback, JSto);
+            while (!JSto.ConnectDone.WaitOne(1000, false))
+            {
+              pendingSeconds++;
+
+              //btn stoped or 10 tries have been done(quits loop)
+              if (JSto.IsBtnStopPressed() || pendingSeconds > 10)
+              {
+                if (JSto.WorkSocket.Connected) JSto.WorkSocket.Dispose();
+                if (JSto.IsBtnStopPressed())
+                {
+                  JSto.JProtocol.JDatagram.Dispose();
+                  JSto.JProtocol.ChildrenProtocol.Dispose();
+                  JSto.JProtocol.ParentProtocol.Dispose();
+                  JSto.JProtocol.Dispose();
+                }
+                return false;
+              }
+
+              JSto.logWarnning("Connect to " + url1 + " is failed. Elapsed Time: " + pendingSeconds, "JkyConnecting");
+
+              if (pendingSeconds > 10)
+              {
+                pendingSeconds = 0;
+                if (tryAsNormalIfBkfailed)
+                {
+                }
+                else break;
+              }
+            } 
+          }
+          catch (ObjectDisposedException ODeX)
+          {
+            JSto.logError("Connect to " + url1 + " is failed for object had been disposed.\r\n" + ODeX, "JkyConnecting");
+          }
+          catch (Exception aError) { JSto.logError("Connection Failure.\r\n" + aError, "JkyConnecting"); }
+        }
+
+        if (JSto.WorkSocket.Connected) {
+          if (!JkyLogon(jPrtcl))
+          {
+            JSto.WorkSocket.Close();
+            JSto.logWarnning("Logon to " + url1 + " is failed.", "JkyConnecting");
+            
+            return false;
+          }
+          if (AbstractStateObject.VerboseLog) JSto.log("Logon...Done!!", "JkyConnecting");
+        }
+        else {
+          JSto.logError("can not Logon to " + url1 + " for connection is failed.", "JkyConnecting");
+          return false;
+        }
+      }
+      else
+      {
+
+        if (AbstractStateObject.VerboseLog) JSto.log("Logon to " + url1 + "is successful in test mode.", "JkyConnecting");
+      }
+      return true;
+    }
+    
+    /// <summary>
+    /// Logon to an instance of a Smscean service.
+    /// </summary>
+    /// <param name="jPrtl"></param>
+    /// <returns></returns>
+    public static bool JkyLogon(AbstractProtocol jPrtl) {
+      if (AbstractStateObject.DoLogon) {
+        byte[] rcvbuffer = null;
+        if (jPrtl.BuildLogonDatagram != null) {
+          int ii = jPrtl.JSto.WorkSocket.Send(jPrtl.BuildLogonDatagram.Array);
+          byte[] buff = new byte[AbstractStateObject.DefaultBufferSize];
+          ii = jPrtl.JSto.WorkSocket.Receive(buff);
+          if (ii > 0) {
+            rcvbuffer = new byte[ii];
+            for (int i = 0; i < ii; i++) rcvbuffer[i] = buff[i];
+          }
+        }
+        if (AbstractStateObject.VerboseLog) jPrtl.JSto.log("Prepare to logon.", "JkyLogon");
+        if (jPrtl.Logon(rcvbuffer)) {
+          if (AsyncRead(jPrtl.JSto) == null) return false;
+        } else return false;
+      }
+      return true;
+    }
+
+    public static IAsyncResult Listening(AbstractStateObject sto) {
+      try{
+      if (sto.LocalPort > 0) {
+        //Bind
+        IPEndPoint serverEp = new IPEndPoint(sto.LocalIp, sto.LocalPort);
+        sto.WorkSocket.Bind(serverEp);
+
+        string msg = "******\r\n\r\nLorsatia." + (sto.JProtocol == null ? "PowerFMS" : sto.JProtocol.ServerName) + " listening\r\n\r\n******";
+
+        sto.logLines(msg,"Listening");
+        Ite2EventLog.WriteMsg(msg);
+
+        sto.WorkSocket.Listen(20000);
+        return sto.WorkSocket.BeginAccept(AcceptCallback, sto);
+      }
+      }catch(Exception Excep){
+        sto.logError(Excep,"Listening");
+      }
+      return null;
+    }
+
+
+
+
+    public static void ReceiveCallback(IAsyncResult ar)
+    {
+      AbstractStateObject sto = (AbstractStateObject)ar.AsyncState;
+
+      if (sto == null)//out of box
+      {
+        Ite2EventLog.WriteError(WouldUKnowMyName()+" can not finish the data-receive task for StateObject is null.", 4201);
+        return;
+      }
+
+      Socket sktS = sto.WorkSocket;
+      sto.tcpDirection = " -> ";
+      int bytesRead = -1;
+
+      try
+      {
+        sto.SocketError = 0;
+        bytesRead = sktS.EndReceive(ar);
+        
+        if (AbstractStateObject.VerboseLog||true) sto.log("BytesRead: " + bytesRead + " bytes.", "ReceiveCallback");
+
+        if (bytesRead == 0) {
+          RecycleSocket(sktS, sto);
+          sto.JProtocol.ReceiveNone(bytesRead);
+        }
+        else sto.JProtocol.ReceiveResult(bytesRead);
+      }
+      catch (SocketException aSE) {
+        sto.SocketError = aSE.ErrorCode;
+        if (AbstractStateObject.VerboseLog || aSE.ErrorCode != 10054) sto.logError("SocketErrorCode: " + aSE.ErrorCode + "\r\n" + aSE, "ReceiveCallback");
+        RecycleSocket(sktS, sto);
+        try { sto.JProtocol.ReceiveResult(-1); }
+        catch (Exception errror) {
+          Ite2EventLog.WriteError(WouldUKnowMyName() + " calling "+sto.JProtocol.ServerName+".ReceiveResult(-1) is failed.",4202);
+          sto.logError(sto.JProtocol.ServerName+errror, "ReceiveCallback");
+           
+        }
+      }
+      catch (Exception Error) {
+          if (Error.GetType().Name == "ObjectDisposedException")
+          {
+            if (sto == null) Ite2EventLog.WriteError("ReceiveCallbackError\r\n" + Error, 4210);
+            else sto.logError("Remote machine disconnects or \r\n" + Error, "ReceiveCallback");
+          }
+          else
+          {
+            {
+              if (sto == null) Ite2EventLog.WriteError("ReceiveCallbackError\r\n" + Error, 4220);
+              else sto.logError("!!!\r\n" + Error, "ReceiveCallback");
+            }
+            RecycleSocket(sktS, sto);
+          }
+      }
+    }
+
+    private static void RecycleSocket(Socket sck, AbstractStateObject sto)
+    {
+      try
+      {
+        if (sck != null) {
+          if (sck.Connected) {
+            if (AbstractStateObject.VerboseLog) {
+              if (sto == null) Ite2EventLog.WriteError("ReceiveCallbackError.RecycleSocket : connection will shutdown.", 4230);//need to find out which service side have been fired so,for now no email by this error 
+              else sto.log(sto.JProtocol.ServerName + " connection will shutdown.", "RecycleSocket");
+            }
+            sck.Shutdown(SocketShutdown.Both);
+          }
+          else {
+            if (AbstractStateObject.VerboseLog) {
+              if (sto == null) Ite2EventLog.WriteError("ReceiveCallbackError.RecycleSocket : connection has closed already..", 4240);//need to find out which service side have been fired so,for now no email by this error 
+              else sto.log(sto.JProtocol.ServerName + " connection has closed already.", "RecycleSocket");
+            }
+          }
+          sck.Close();
+          sck.Dispose();
+        }
+      }catch(Exception Excp)
+      {
+        Ite2EventLog.WriteError("ReceiveCallbackError.RecycleSocket : Tcp Crashed.", 4250);
+        sto.logError(sto.JProtocol.ServerName + Excp, "RecycleSocket");
+      } 
+    }
+
+    public static bool DatagramParser(AbstractStateObject sto)
+    {
+      bool jobdone=false;
+      return jobdone;
+    }
+
+
+
+    public static void SendCallback(IAsyncResult ar)
+    {
+      AbstractStateObject sto;
+      sto = (AbstractStateObject)ar.AsyncState;
+
+      if (sto == null)
+      {
+        EventLog.WriteEntry("iTe2SMS", WouldUKnowMyName() +
+   " can not finish the job for stateobject is null.", EventLogEntryType.Warning, 4801);
+        return;
+      }
+
+      Socket sktS = sto.WorkSocket;
+      sto.tcpDirection = " <- ";
+      int bytes = -1;
+
+      try
+      {
+        bytes = sktS.EndSend(ar);
+        if (AbstractStateObject.VerboseLog||true) 
+          sto.log("BytesSend: "+ bytes+" bytes.","SendCallback");
+        
+        sto.JProtocol.SendResult(bytes);
+        
+      }
+      catch (SocketException SpcEx)
+      {
+        StopSending(sto, "--103-- ");
+        sto.ShowMsg("\r\n" + SpcEx + "\r\n");
+        sto.logError(SpcEx, "SendCallback");
+      }
+      catch (Exception Error)
+      {
+        StopSending(sto, "--104-- ");
+        sto.ShowMsg("\r\n" + Error + "\r\n");
+        sto.logError(Error, "SendCallback");
+      }
+    }
+
+    private static void StopSending(AbstractStateObject sto, string logStr)
+    {
+        try
+        {
+        sto.SendDone.Set();
+        sto.JProtocol.SendResult(-1);
+        if (sto.IsBtnStopPressed()) //no reply if canceled ,then close socket.
+        {
+          if (sto.WorkSocket != null && sto.WorkSocket.Connected)
+          {
+            if (AbstractStateObject.IsLoggingIo || AbstractStateObject.VerboseLog) sto.logError(logStr, "StopSending");
+            sto.WorkSocket.Shutdown(SocketShutdown.Send);
+            sto.WorkSocket.Close();
+            sto.WorkSocket.Dispose();
+          }
+        }
+      }
+      catch (Exception Error)
+      {
+        sto.ShowMsg("\r\n" + Error + "\r\n");
+        sto.logError(Error, "StopSending");
+      }
+    }
+    #endregion
+  
+    #region Driver Mapping
+    public static Dictionary<string, string> MappedDrivers {//from msdn .net demos
+    
+      get {
+        lock(locker) {
+          if (mappedDrivers == null) {//do not destroy it ,but reset  oldestTime.
+            Ite2EventLog.WriteMsg("Old timer : "+ oldTime.ToString ());
+            oldTime = DateTime.Now;
+            ConnectionOptions conn = new ConnectionOptions();
+
+            conn.Authentication =  AuthenticationLevel.Packet;
+            conn.Impersonation =  ImpersonationLevel.Impersonate;
+            conn.EnablePrivileges = true;
+            mappedDrivers = new Dictionary<string, string>(20); //no return before this mean mapping impersonnated
+            Ite2EventLog.WriteMsg("Dic.... created.");
+            ManagementScope scope = new ManagementScope("\\root\\cimv2", conn);
+            scope.Connect();
+            ObjectQuery query = new ObjectQuery("SELECT * FROM Win32_MappedLogicalDisk");
+            ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
+            
+            foreach (ManagementObject queryObj in searcher.Get())
+            {
+              string drvName = queryObj["DeviceID"].ToString();
+              string unc = queryObj["ProviderName"].ToString();
+              mappedDrivers.Add(drvName, unc);
+              Ite2EventLog.WriteMsg("Drive: " + drvName + " => " + unc);
+            }
+
+            Ite2EventLog.WriteMsg("*********************************************************************");
+          }
+        }
+
+        return mappedDrivers; //prevent wmi stuck each other(access very frequently)
+
+      }
+    }
+
+
+    public static string Wmi(string drvN) {
+      drvN = drvN.ToUpper();
+      foreach (string key in mappedDrivers.Keys) {
+        if (key == drvN) { drvN = mappedDrivers[key]; break; }
+      }
+      return drvN;
+    }
+
+
+
+    public static string TansformToUnc(string p) {
+      string driver = p.Substring(0, 2).ToUpper();
+      bool no = false;
+      if (!MappedDrivers.ContainsKey(driver)) no = true;
+      if (!no) p = Wmi(driver) + (p.Length > 2 ? p.Substring(2) : string.Empty);
+      return p;
+    }
+
+    #endregion
+
+    public TcpHelper() { 
+    }
+  }
+
+  public static class FormExtention {
+    private static System.Windows.Forms.Button Btn;
+    public static bool IsKeepRunning(this System.Windows.Forms.Form form) {
+      if (Btn == null) {
+        System.Windows.Forms.Control[] findControl = form.Controls.Find("btnStartStop", true);
+        if (findControl.Count() > 0) {
+          Btn = findControl[0] as System.Windows.Forms.Button;
+        }
+      }
+      if (Btn.Text == "Stop") return true;
+      return false;
+    }
+  }
+}

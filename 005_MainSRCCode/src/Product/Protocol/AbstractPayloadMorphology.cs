@@ -1,0 +1,13 @@
+using System;
+using System.Text;
+
+namespace CalraTor
+{
+    public abstract class AbstractPayloadMorphology
+    {
+        public abstract Byte[] Array { get;set; }
+        public abstract System.Text.Encoding ZhtEncoding { get;set; }
+        public abstract int Length { get; }
+    }
+
+}
