@@ -58,8 +58,8 @@ namespace CalraTor {
     /// <returns></returns>
     public Task<StorageFile> CopyAsync(StorageFolder fld, string filename,NameCollisionOption op= NameCollisionOption.ReplaceExisting) {
       Task<StorageFile> task = Task.Run(() => {
-        System.IO.File.Copy(filer.FullName, fld.Path + @"\" + filename, true);
-        return new StorageFile(fld.Path + @"\" + filename);
+        System.IO.File.Copy(filer.FullName, System.IO.Path.Combine(fld.Path, filename), true);
+        return new StorageFile(System.IO.Path.Combine(fld.Path, filename));
       });
       return task;
     }

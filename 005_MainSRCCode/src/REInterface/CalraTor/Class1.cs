@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Text;
 using System.Reflection;
+using TalvitiaItem = CalraTor.JkyItem;
 
 namespace CalraTor
 {
