@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 using CalraTor;
 using Newtonsoft.Json;
 using System.Text.RegularExpressions;
-using Log2 = CalraTor.Utility.Log2;
+using static CalraTor.Utility;
 
 namespace ExecNXCopy
 {
@@ -75,7 +75,7 @@ namespace ExecNXCopy
         IStorageItem srcJobFolder;
         private bool noNewShiftTableBuilt=true;
         const string HostNameDelimiterStr = "\\\\";
-        const char DirectoryDelimiterStr = '\\';
+        static readonly char DirectoryDelimiterStr = Path.DirectorySeparatorChar;
         public const string historyPrefix = "hist_";
 
         public FileCopyJob()
@@ -256,7 +256,7 @@ namespace ExecNXCopy
 
                     //new file/folder
                     string destFileParent = Path.GetDirectoryName(destFile).Substring(tgtFolderRootHostJobDriver.Path.Length+1);
-                    destFileParent = historyPrefix + getHistoryRootName(0)+"\\" + tgtFolderRootHostJobDriver.Name+"\\" + destFileParent;
+                    destFileParent = Path.Combine(historyPrefix + getHistoryRootName(0), tgtFolderRootHostJobDriver.Name, destFileParent);
                     IStorageItem destStore = await tgtFolderRootHostJob.TryGetItemAsync(destFileParent);
                     
                     if (destStore == null)
@@ -362,7 +362,7 @@ namespace ExecNXCopy
             {
                 try
                 {
-                    string[] kStr = this.SrcFullPath.Split('\\');
+                    string[] kStr = this.SrcFullPath.Split(DirectoryDelimiterStr);
                     string tmpFullPath = string.Empty;
                     string pathDeli = string.Empty;
                     if (kStr.Length > 2)
@@ -370,7 +370,7 @@ namespace ExecNXCopy
                         for (int i = 0; i < kStr.Length - 1; i++)
                         {
                             tmpFullPath = tmpFullPath + pathDeli + kStr[i];
-                            pathDeli = "\\";
+                            pathDeli = DirectoryDelimiterStr.ToString();
                         }
                         StorageFolder sec = await StorageFolder.GetFolderFromPathAsync(tmpFullPath);
                         string th = pathOnHost.Substring(tmpFullPath.Length + 1);
@@ -378,7 +378,7 @@ namespace ExecNXCopy
                     }
                     else
                     {
-                        tmpFullPath = kStr[0] + "\\";
+                        tmpFullPath = kStr[0] + DirectoryDelimiterStr;
                         StorageFolder sec = await StorageFolder.GetFolderFromPathAsync(tmpFullPath);
                         string th = pathOnHost.Substring(tmpFullPath.Length);
                         hostFolder = await sec.CreateFolderAsync(th);
@@ -409,7 +409,7 @@ namespace ExecNXCopy
         internal async Task Delete(StorageFile fi, string srcNoRoot)
         {
             int len = fi.Name.Length;
-            string s = srcDriverRoot + srcNoRoot + "\\";
+            string s = srcDriverRoot + srcNoRoot + DirectoryDelimiterStr;
             StorageFile file = await StorageFile.GetFileFromPathAsync(s + fi.Name.Substring(0, len - 4));
             await file.DeleteAsync();
         }
@@ -1100,7 +1100,7 @@ namespace ExecNXCopy
 
         private async Task restoreThisFolder(StorageFolder tgtFolder, string srcDriver, int basicLen, bool r)
         {
-            srcDriverRoot = this.SrcFullPath.Split('\\')[0]+"\\";
+            srcDriverRoot = this.SrcFullPath.Split(DirectoryDelimiterStr)[0] + DirectoryDelimiterStr;
             string thisRoot = tgtFolder.Path;
 
             StorageFolder srcFolder =await AssertSrcFolder(thisRoot);
@@ -1110,7 +1110,7 @@ namespace ExecNXCopy
             {
                 string srcDir;
                 
-                srcDir = srcFolder.Path + "\\" + fi.Name;
+                srcDir = Path.Combine(srcFolder.Path, fi.Name);
 
 
                 if(fi.Name.EndsWith(".update")&r)
@@ -1215,7 +1215,7 @@ namespace ExecNXCopy
                 var parent = await prvTgtFolderRootHostJobDriver.GetParentAsync();
                 for (int i = 0; i < NumberOfCopies; i++)
                 {
-                    string lstr = parent.Path + @"\hist_" + getHistoryRootName(i);
+                    string lstr = Path.Combine(parent.Path, historyPrefix + getHistoryRootName(i));
                     try
                     {
                         var fld = await StorageFolder.GetFolderFromPathAsync(lstr);
@@ -1349,7 +1349,7 @@ namespace ExecNXCopy
         {
             string aheader = string.Empty;
 
-            aheader = tgt + "\\" + Dns.GetHostName() + "\\" + prj + "\\DRV_" + src[0].ToString();
+            aheader = Path.Combine(tgt, Dns.GetHostName(), prj, "DRV_" + src[0].ToString());
             return aheader;
 
         }
@@ -1364,7 +1364,7 @@ namespace ExecNXCopy
             /// set a static parameter in this function used to ensure backing up related set of files.
             /// 
             var src = file.Substring(tgtFolderRootHostJobDriver.Path.Length + 1);
-            var driverName = this.tgtFolderRootHostJobDriver.Path.Substring(this.tgtFolderRootHostJob.Path.Length + 1, 5);
+            var driverName = this.tgtFolderRootHostJobDriver.Name;
             
             lock (_singletonLock)
             {
@@ -1376,8 +1376,8 @@ namespace ExecNXCopy
                     if (loopCnt > -1) histDecadeName = historyPrefix + getHistoryRootName(loopCnt);
                     if (loopCnt == NumberOfCopies)
                     {
-                        var tvar = StorageFolder.GetFolderFromPathAsync(tgtFolderRootHostJob.Path + @"\" +
-                            histDecadeName);
+                        var tvar = StorageFolder.GetFolderFromPathAsync(Path.Combine(tgtFolderRootHostJob.Path,
+                            histDecadeName));
                         tvar.Wait();
                         StorageFolder tttt = tvar.Result;
                         var dfld = tttt.DeleteAsync();
@@ -1392,13 +1392,13 @@ namespace ExecNXCopy
                         {
                             for (int i = loopCnt; i > 0; i--)
                             {
-                                string old = (i > 0 ? tgtFolderRootHostJob.Path + @"\" + historyPrefix + getHistoryRootName(i - 1) + @"\" + driverName + @"\" :
-                                    tgtFolderRootHostJobDriver.Path + "\\") + src;
+                                string old = (i > 0 ? Path.Combine(tgtFolderRootHostJob.Path, historyPrefix + getHistoryRootName(i - 1), driverName) :
+                                    tgtFolderRootHostJobDriver.Path) + DirectoryDelimiterStr + src;
 
                                 string sdir = Path.GetDirectoryName(old).Substring(0,
                                     tgtFolderRootHostJob.Path.Length + (i > 0 ? historySize + historyPrefix.Length : this.tgtFolderRootHostJobDriver.Name.Length) + 1);
-                                string dest = tgtFolderRootHostJob.Path + @"\" + historyPrefix + getHistoryRootName(i) + @"\"
-                                                + driverName + @"\" + src;
+                                string dest = Path.Combine(tgtFolderRootHostJob.Path, historyPrefix + getHistoryRootName(i),
+                                                driverName, src);
                                 string tdir = Path.GetDirectoryName(dest)
                                     .Substring(tgtFolderRootHostJob.Path.Length + 1,
                                         historyPrefix.Length + historySize);
@@ -1406,11 +1406,11 @@ namespace ExecNXCopy
                                 var tkoldfld = StorageFolder.GetFolderFromPathAsync(sdir);
                                 tkoldfld.Wait();
                                 StorageFolder oldFld = tkoldfld.Result;
-                                var tskRen = oldFld.RenameAsync(tgtFolderRootHostJob.Path + @"\" + tdir);
+                                var tskRen = oldFld.RenameAsync(Path.Combine(tgtFolderRootHostJob.Path, tdir));
                                 tskRen.Wait();
                             }
 
-                            string newName = historyPrefix + getHistoryRootName(0) + "\\" + tgtFolderRootHostJobDriver.Name + "\\" + Path.GetDirectoryName(src);
+                            string newName = Path.Combine(historyPrefix + getHistoryRootName(0), tgtFolderRootHostJobDriver.Name, Path.GetDirectoryName(src));
                             var tskccc=tgtFolderRootHostJob.CreateFolderAsync(newName);
                             tskccc.Wait();
                             StorageFolder tmpResult = tskccc.Result;
@@ -1427,12 +1427,12 @@ namespace ExecNXCopy
 
                 string deleteFolderName = getParentName(orgFileName);
                 deleteFolderName = deleteFolderName.Substring(0, deleteFolderName.Length - 1);
-                string deleteFilePathName = driverName + "\\" + deleteFolderName;
-                IStorageItem getItem = await tgtFolderRootHostJob.TryGetItemAsync(hist0Name + @"\" + deleteFilePathName);
+                string deleteFilePathName = Path.Combine(driverName, deleteFolderName);
+                IStorageItem getItem = await tgtFolderRootHostJob.TryGetItemAsync(Path.Combine(hist0Name, deleteFilePathName));
                 StorageFolder deleteFromFolder;
                 if (getItem == null)
                 {
-                    StorageFolder tsknnn = await tgtFolderRootHostJob.CreateFolderAsync(hist0Name + @"\" + deleteFolderName);
+                    StorageFolder tsknnn = await tgtFolderRootHostJob.CreateFolderAsync(Path.Combine(hist0Name, deleteFilePathName));
                     deleteFromFolder = tsknnn;
                 }
                 else deleteFromFolder = getItem as StorageFolder;
@@ -1451,7 +1451,7 @@ namespace ExecNXCopy
                 string fileParent = getParentName(file);
                 fileParent = fileParent.Substring(0, fileParent.Length - 1);
                 string orgFolderName = fileParent.Substring(tgtFolderRootHostJobDriver.Path.Length+1);
-                string hist0Name = historyPrefix + getHistoryRootName(0) + @"\"+driverName+ @"\" + orgFolderName;
+                string hist0Name = Path.Combine(historyPrefix + getHistoryRootName(0), driverName, orgFolderName);
 
                 IStorageItem tsknnn = await tgtFolderRootHostJob.TryGetItemAsync(hist0Name);
                 if (tsknnn == null)
@@ -1463,7 +1463,7 @@ namespace ExecNXCopy
                 IStorageItem oldItem = await tgtFolderRootHostJobDriver.TryGetItemAsync(file.Substring(tgtFolderRootHostJobDriver.Path.Length + 1));
                 if (oldItem != null)
                 {
-                    string dest = tgtFolderRootHostJob.Path + @"\" + hist0Name;
+                    string dest = Path.Combine(tgtFolderRootHostJob.Path, hist0Name);
                     StorageFile oldFile = (StorageFile)oldItem;
                     await oldFile.CopyAsync((StorageFolder)tsknnn, orgFileName + ext);
                 }
