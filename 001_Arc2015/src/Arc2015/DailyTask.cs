@@ -7,11 +7,10 @@ using System.Linq;
 using System.Threading.Tasks;
 using ArcLib;
 using CalraTor;
-using CalraTor.Utility;
+using static CalraTor.Utility;
 using Microsoft.VisualBasic;
 using Newtonsoft.Json;
 using Microsoft.Win32;
-using Microsoft.VisualBasic.CompilerServices;
 
 namespace Arc2015
 {
@@ -89,7 +88,7 @@ namespace Arc2015
                 int delCount = TodoJobRecord.RemoveTodo(o =>
                     ((o.RunAt.HasValue && o.RunAt.Value.Date != today)
                     || (o.ScheduleMode == ScheduleMode.Now && o.StartDate.Date != today)
-                    || (o.ScheduleMode == ScheduleMode.RunAuto && (o.StartDate > currentChkTime || currentChkTime > o.EndDate))));
+                    || (o.ScheduleMode == ScheduleMode.Auto && (o.StartDate > currentChkTime || currentChkTime > o.EndDate))));
                 if (delCount > 0)
                 {
                     Log.AddInfo("Remove past Todolist data! Remove count:{0}", delCount);
@@ -273,7 +272,7 @@ namespace Arc2015
             if (schExpryTime < currentChkTime)
             {
                 //自動排程工作過期刪除.
-                if (schxItem.ScheduleMode == ScheduleMode.RunAuto
+                if (schxItem.ScheduleMode == ScheduleMode.Auto
                     && Autolist.Count(o => o == cfgPath) > 0)
                 {
                     Autolist.Remove(cfgPath);
@@ -286,7 +285,7 @@ namespace Arc2015
                 return true;
             }
 
-            if (schxItem.ScheduleMode == ScheduleMode.RunAuto)
+            if (schxItem.ScheduleMode == ScheduleMode.Auto)
             {
                 if (Autolist.Count(o => o == cfgPath) == 0)
                 {
@@ -298,7 +297,7 @@ namespace Arc2015
             if (IsTodayTask(schxItem))
             {
                 //自動排程執行
-                if (schxItem.ScheduleMode == ScheduleMode.RunAuto)
+                if (schxItem.ScheduleMode == ScheduleMode.Auto)
                 {
                     RunNowFunctor.BeginInvoke(schxItem, null, null);
                     return true;
@@ -331,7 +330,7 @@ namespace Arc2015
                     : schxItem.RunAt;
 
                 if (schxItem.StartDate <= currTime && currTime <= schxItem.EndDate
-                    && ((runAt.HasValue && currTime <= runAt) || schxItem.ScheduleMode == ScheduleMode.RunAuto))
+                    && ((runAt.HasValue && currTime <= runAt) || schxItem.ScheduleMode == ScheduleMode.Auto))
                 {
                     //Today is between time work.
                     if (schxItem.TodayIsBetween)
@@ -351,7 +350,7 @@ namespace Arc2015
                         return false;
                     }
 
-                    if (schxItem.ScheduleMode == ScheduleMode.RunAuto)
+                    if (schxItem.ScheduleMode == ScheduleMode.Auto)
                     {
                         return true;
                     }
@@ -360,11 +359,11 @@ namespace Arc2015
                     List<string> monDaysList;
                     switch (schxItem.ScheduleMode)
                     {
-                        case ScheduleMode.RunByDays:
+                        case ScheduleMode.Day:
                             if (currTime.Subtract(schxItem.StartDate).Days % schxItem.SchInterval == 0)
                                 isRun = true;
                             break;
-                        case ScheduleMode.RunByWeek:
+                        case ScheduleMode.Week:
                             //每次間若為0.則為週間不同天數執行，由DaysOfWeek字串判別。
                             weekDiff = DateAndTime.DateDiff(DateInterval.WeekOfYear, new DateTime(schxItem.StartDate.Year, 1, 1),
                                 schxItem.StartDate, FirstDayOfWeek.Sunday, FirstWeekOfYear.Jan1);//first day on Sunday
@@ -378,7 +377,7 @@ namespace Arc2015
                                     isRun = true;
                             }
                             break;
-                        case ScheduleMode.RunByMonth:
+                        case ScheduleMode.Month:
                             //By month only current day. 2011/5/29
                             monDaysList = schxItem.SchParam.SplitByLength(2).ToList();
                             if (monDaysList.Contains(currTime.ToString("dd")))
@@ -441,9 +440,9 @@ namespace Arc2015
                     var pastRunAt = todoItem.RunAt;
                     if (isModified || !schxItem.RunAt.HasValue)
                     {
-                        if (schxItem.ScheduleMode != ScheduleMode.RunAuto)
+                        if (schxItem.ScheduleMode != ScheduleMode.Auto)
                             Log.AddInfo("RunAt is modified. Todolist past runAt:{0}, latest dataItem:\r\n{1}", pastRunAt, schxItem.ToString());
-                        if (!schxItem.RunAt.HasValue && schxItem.ScheduleMode != ScheduleMode.RunAuto)
+                        if (!schxItem.RunAt.HasValue && schxItem.ScheduleMode != ScheduleMode.Auto)
                         {
                             Log.AddInfo("Todolist has been canceled. Id:{0}", schxItem.Id);
                             return false;
