@@ -28,7 +28,7 @@ namespace BralaRia.Config
                         try
                         {
                             string currentPath = Directory.GetCurrentDirectory();
-                            FileStream destXmlFs = File.Open(currentPath + "\\" + Solter.XMLCONFIGFILENAME,
+                            FileStream destXmlFs = File.Open(Path.Combine(currentPath, Solter.XMLCONFIGFILENAME),
                                  FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
                             XmlSerializer objBinDeserializer = new XmlSerializer(typeof(FileIOConfig));
                             FileIOConfig ss = (FileIOConfig)objBinDeserializer.Deserialize(destXmlFs);

@@ -39,7 +39,7 @@ namespace BralaRia
                 var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 AbstractStateObject.ListenIpMpush = listenIp;
                 AbstractProtocol dr;
-                dr = new HttpNasListener();
+                dr = new HttpNasListener() { workerFactory = NasListenerWorker.GetProtocolWorker };
 
                 AbstractStateObject dr_sto = dr.JSto;
                 dr_sto.ConfigListeningSocket(listener, listenIp, lport);
@@ -47,7 +47,7 @@ namespace BralaRia
                 dr_job.Start();
                 
                 dr_sto.log(dr_sto.ipInfoExt, "Allocate");
-                return null;
+                return dr;
             }
         }
 

@@ -61,7 +61,7 @@ namespace Fms2015.Config
             }
         }
 
-        private Config()
+        public Config()
         {
         }
 
