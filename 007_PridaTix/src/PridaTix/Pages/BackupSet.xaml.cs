@@ -75,7 +75,7 @@ namespace PridaTix
                 }
                 txtTaskName.Text = HttpUtility.HtmlDecode(Item.TaskName);
                 cbSchMode.IsEnabled = false;
-                if (Item.ScheduleMode == ScheduleMode.Execute)
+                if (Item.ScheduleMode == ScheduleMode.Now)
                 {
                     cbSchMode.SelectedIndex = 0;
                     txtTaskName.IsEnabled = false;
@@ -106,7 +106,7 @@ namespace PridaTix
                             List<string> monthdays = Item.SchParam.SplitByLength(2).ToList();
                             txtMonthParam.Text = string.Join(",", monthdays);
                             break;
-                        case ScheduleMode.WeekDay:
+                        case ScheduleMode.Week:
                             tabSchMode.SelectedIndex = 1;
                             List<int> days = Item.SchParam.ToCharArray().Select(p => int.Parse(p.ToString())).ToList();
                             foreach (SelectionItem<Week> wk in pvWeeklist)
@@ -163,8 +163,8 @@ namespace PridaTix
             try
             {
                 KeepSchModeSet();
-                PnlSchMode.Visibility = (mode == ScheduleMode.Execute) ? Visibility.Collapsed : Visibility.Visible;
-                btnSaveJob.Content = mode == ScheduleMode.Execute ? "立即執行" : "設定完成";
+                PnlSchMode.Visibility = (mode == ScheduleMode.Now) ? Visibility.Collapsed : Visibility.Visible;
+                btnSaveJob.Content = mode == ScheduleMode.Now ? "立即執行" : "設定完成";
             }
             catch (Exception ex)
             {
@@ -183,7 +183,7 @@ namespace PridaTix
             {
                 if (cbSchMode.SelectedIndex == 0)
                 {
-                    mode = ScheduleMode.Execute;
+                    mode = ScheduleMode.Now;
                 }
                 else
                 {
@@ -193,10 +193,10 @@ namespace PridaTix
                             mode = ScheduleMode.Month;
                             break;
                         case 1:
-                            mode = ScheduleMode.WeekDay;
+                            mode = ScheduleMode.Week;
                             break;
                         case 2:
-                            mode = ScheduleMode.Interval;
+                            mode = ScheduleMode.Day;
                             break;
                     }
                 }
@@ -243,7 +243,7 @@ namespace PridaTix
                     }
 
                     //立即執行模式，可編輯原設定並執行或同設定後直接執行
-                    bool bSaveSucc = (!IsModified || IsModified && mode != ScheduleMode.Execute) ? SchxXmlTask() : JobLists.SchxClnt.RunExecNow(Id);
+                    bool bSaveSucc = (!IsModified || IsModified && mode != ScheduleMode.Now) ? SchxXmlTask() : JobLists.SchxClnt.RunExecNow(Id);
                     if (bSaveSucc)
                     {
                         BackupAccessInfo bInfo = new BackupAccessInfo
@@ -255,7 +255,7 @@ namespace PridaTix
                         };
                         bool bRet = AppUtil.SaveBackupAccessInfo(bInfo);
 
-                        if (bRet) MessageBox.Show($"{(mode == ScheduleMode.Execute ? "備份任務已儲存並完成備份!" : "備份任務已儲存!")}請至任務列表查看!");
+                        if (bRet) MessageBox.Show($"{(mode == ScheduleMode.Now ? "備份任務已儲存並完成備份!" : "備份任務已儲存!")}請至任務列表查看!");
                         else MessageBox.Show("任務儲存失敗!");
                         Frame f = ((MainWindow)Application.Current.MainWindow).FramePG;
                         f.NavigationService.Navigate(new Uri("/Pages/BackupList.xaml", UriKind.Relative));
@@ -319,7 +319,7 @@ namespace PridaTix
                 }
                 schxData.TaskItem.TargetList = TargetList;
                 schxData.TaskItem.ScheduleMode = mode;
-                if (mode == ScheduleMode.Execute)
+                if (mode == ScheduleMode.Now)
                 {
                     bRet = client.RunExecNow(schxData);
                     if (bRet) AppUtil.Log.LogLines($"Add task success! Id:{schxData.TaskItem.Id}");
@@ -337,7 +337,7 @@ namespace PridaTix
                         List<string> monthdays = txtMonthParam.Text.Trim().Split(',').Select(o => o.PadLeft(2, '0')).ToList();
                         param = string.Join("", monthdays);
                     }
-                    else if (mode == ScheduleMode.WeekDay) param = GetCheckedWeek();
+                    else if (mode == ScheduleMode.Week) param = GetCheckedWeek();
                     schxData.TaskItem.SchParam = param;
 
                     string tid = string.Empty;
@@ -566,7 +566,7 @@ namespace PridaTix
             string rmsg = string.Empty;
             try
             {
-                if (IsModified && mode == ScheduleMode.Execute) return rmsg;
+                if (IsModified && mode == ScheduleMode.Now) return rmsg;
 
                 string taskName = txtTaskName.Text.Trim();
                 if (string.IsNullOrEmpty(taskName)) return "請選輸入備份任務名稱!";
@@ -622,11 +622,11 @@ namespace PridaTix
                         if (string.IsNullOrEmpty(txtMonthParam.Text)) rmsg = "每月日期不可為空!";
                         break;
 
-                    case ScheduleMode.WeekDay:
+                    case ScheduleMode.Week:
                         if (string.IsNullOrEmpty(GetCheckedWeek())) rmsg = "請至少勾選一天!";
                         break;
 
-                    case ScheduleMode.Interval:
+                    case ScheduleMode.Day:
                         break;
                 }
             }

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace PridaTix
+{
+    public partial class App : Application
+    {
+    }
+}
