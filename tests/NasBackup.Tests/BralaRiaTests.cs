@@ -19,8 +19,29 @@ namespace NasBackup.Tests
         {
             File.WriteAllText(solterFile, "<?xml version=\"1.0\"?><FileIOConfig><WatchedPaths><Path PathName=\"/data/docs\" IsFile=\"false\" Recursive=\"true\" /></WatchedPaths>"
                 + "<TargetPath>/nas/backup</TargetPath><UserName>u</UserName><NumberofCopies>3</NumberofCopies><Period>day</Period></FileIOConfig>");
+        }
+
+        /// <summary>
+        /// ResponsePacket.Array as a client builds it. It calls System.Web's HttpUtility, which under Mono puts the
+        /// web configuration in place of this domain's: it is built in a domain of its own.
+        /// </summary>
+        static byte[] SubmitRequest(string targetNo)
+        {
+            var domain = AppDomain.CreateDomain("client", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.SetData("targetNo", targetNo);
+                domain.DoCallBack(BuildSubmitRequest);
+                return (byte[])domain.GetData("request");
+            }
+            finally { AppDomain.Unload(domain); }
+        }
+
+        static void BuildSubmitRequest()
+        {
             ResponsePacket.WebApiIp = "127.0.0.1";
             ResponsePacket.WebApiPort = 18002;
+            AppDomain.CurrentDomain.SetData("request", new ResponsePacket { targetNo = (string)AppDomain.CurrentDomain.GetData("targetNo") }.Array);
         }
 
         static string Post(byte[] request)
@@ -45,17 +66,18 @@ namespace NasBackup.Tests
             Program.Start();
             try
             {
-                string first = Post(new ResponsePacket { targetNo = "0912345678" }.Array);
+                string first = Post(SubmitRequest("0912345678"));
                 Assert.StartsWith("HTTP/1.1 200 OK\r\n", first);
                 Assert.Contains("Transfer-Encoding: chunked", first);
                 Assert.Contains("<ResultCode>00000</ResultCode>", first);
                 Assert.Equal("", Post(Encoding.ASCII.GetBytes("POST / HTTP/1.1\r\nContent-Length: 3\r\n\r\nabc")));
-                string second = Post(new ResponsePacket { targetNo = "0912345678" }.Array);
+                string second = Post(SubmitRequest("0912345678"));
                 string id = "<MessageId>(.+)</MessageId>";
                 Assert.NotEqual(Regex.Match(first, id).Groups[1].Value, Regex.Match(second, id).Groups[1].Value);
             }
             finally { Program.Stop(); }
             Assert.ThrowsAny<SocketException>(() => new TcpClient("127.0.0.1", 18002));
+            AbstractStateObject.StopService = false;
         }
 
         [Fact]
@@ -82,15 +104,21 @@ namespace NasBackup.Tests
         [Fact]
         public void Fms2015SectionLoadsSavesAndIsCreatedWhenAbsent()
         {
+            Fms2015Section();
+            Assert.Equal("TeleProviders.xml", System.Configuration.ConfigurationManager.AppSettings["TeleProviders"]);
+        }
+
+        static void Fms2015Section()
+        {
             var section = Fms2015.Config.Config.Instance;
             Assert.Equal(1, section.Stratus);
             Assert.Equal("SolterBackup.xml", section.Ite2XmlSetting.Path);
             section.Stratus = 2;
             section.Save();
             string configFile = typeof(Fms2015.Config.Config).Assembly.Location + ".config";
-            Assert.Contains("stratus=\"2\"", File.ReadAllText(configFile));
-
             string kept = File.ReadAllText(configFile);
+            Assert.Contains("stratus=\"2\"", kept);
+
             File.Delete(configFile);
             typeof(Fms2015.Config.Config).GetField("_instancex", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             try
@@ -98,13 +126,13 @@ namespace NasBackup.Tests
                 Assert.NotNull(Fms2015.Config.Config.Instance);
                 Assert.Contains("FMS2015", File.ReadAllText(configFile));
             }
-            finally { File.WriteAllText(configFile, kept); }
+            finally { File.WriteAllText(configFile, kept.Replace("stratus=\"2\"", "stratus=\"1\"")); }
         }
 
         [Fact]
         public void PacketsWorkerAndCellNumbers()
         {
-            var request = new RequestPacket { Array = new ResponsePacket { targetNo = "0911222333" }.Array };
+            var request = new RequestPacket { Array = SubmitRequest("0911222333") };
             Assert.StartsWith("POST /mpushapi/smssubmit HTTP/1.1\r\n", request.Head);
             Assert.EndsWith("\r\n\r\n", request.Head);
             Assert.StartsWith("xml=<?xml", request.Body);
@@ -114,7 +142,7 @@ namespace NasBackup.Tests
             var listener = new HttpNasListener();
             var worker = (NasListenerWorker)NasListenerWorker.GetProtocolWorker(listener);
             Assert.Same(worker, NasListenerWorker.GetProtocolWorker(listener));
-            worker.CreateEFWithDatagram(listener, new ResponsePacket { targetNo = "0911222333" }.Array);
+            worker.CreateEFWithDatagram(listener, SubmitRequest("0911222333"));
             var sc = worker.BuildTargetSendToSmsc(listener, 1, 2);
             Assert.Equal(10, sc.LifeCountdown);
             Assert.Equal(2, sc.DRCtrlFlag);
