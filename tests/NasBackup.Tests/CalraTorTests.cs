@@ -13,12 +13,7 @@ namespace NasBackup.Tests
 {
     public class CalraTorTests
     {
-        static string NewDir()
-        {
-            string d = Path.Combine(Path.GetTempPath(), "nasbackup-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(d);
-            return d;
-        }
+        static string NewDir() { return NXCopyTests.NewDir(); }
 
         [Fact]
         public void ScheduleModelRoundTripsAsJsonAndXml()
