@@ -42,11 +42,6 @@ namespace SqlServerStandIn
             }) { IsBackground = true }.Start();
         }
 
-        public void Stop()
-        {
-            listener.Stop();
-        }
-
         private void Serve(TcpClient client)
         {
             using (client)
@@ -230,7 +225,7 @@ namespace SqlServerStandIn
             byte type = m[at++];
             switch (type)
             {
-                case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x2B: case 0x29: case 0x2A:
+                case 0x26: case 0x6F: case 0x2B:
                     {
                         at++;
                         int len = m[at++];
@@ -238,23 +233,19 @@ namespace SqlServerStandIn
                         byte[] data = new byte[len];
                         Array.Copy(m, at, data, 0, len);
                         at += len;
-                        if (type == 0x26) return len == 1 ? data[0] : len == 2 ? BitConverter.ToInt16(data, 0) : len == 4 ? BitConverter.ToInt32(data, 0) : (object)BitConverter.ToInt64(data, 0);
-                        if (type == 0x68) return data[0] != 0;
-                        if (type == 0x6D) return len == 4 ? BitConverter.ToSingle(data, 0) : (object)BitConverter.ToDouble(data, 0);
+                        if (type == 0x26) return len == 2 ? BitConverter.ToInt16(data, 0) : (object)BitConverter.ToInt32(data, 0);
                         if (type == 0x6F && len == 8)
                             return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(data, 0)).AddMilliseconds(BitConverter.ToUInt32(data, 4) * 10 / 3.0);
                         return data;
                     }
-                case 0xE7: case 0xA7: case 0xA5: case 0xAD: case 0xEF: case 0xAF:
+                case 0xE7: case 0xA5:
                     {
                         int max = BitConverter.ToUInt16(m, at);
                         at += 2;
-                        bool unicode = type == 0xE7 || type == 0xEF;
-                        if (type != 0xA5 && type != 0xAD) at += 5;
+                        if (type == 0xE7) at += 5;
                         byte[] data = max == 0xFFFF ? ReadPlp(m, ref at) : ReadShort(m, ref at);
-                        if (data == null) return null;
-                        if (type == 0xA5 || type == 0xAD) return data;
-                        return unicode ? Encoding.Unicode.GetString(data) : Encoding.ASCII.GetString(data);
+                        if (data == null || type == 0xA5) return data;
+                        return Encoding.Unicode.GetString(data);
                     }
                 default:
                     throw new NotSupportedException("TDS type 0x" + type.ToString("X2"));

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Net;
 
 namespace CalraTor
@@ -77,7 +76,6 @@ namespace CalraTor
     public class JkyTcpPool
     {
         public string Name { get; set; }
-        public List<ScktPoolItem> Items = new List<ScktPoolItem>();
     }
 
     public class ScktPoolItem
