@@ -179,6 +179,8 @@ namespace NasBackup.Tests
             Assert.Equal(-1, d.FindIndexOf(Encoding.ASCII.GetBytes("XYZ"), 12));
             byte[] head = Encoding.ASCII.GetBytes("HEAD\r\n\r");
             d.ConcatPayload(head, 0, head.Length);
+            Encoding.ASCII.GetBytes("\nbody").CopyTo(d.Buffer, 0);
+            Assert.Equal(0, d.IndexOfDelimiter(Encoding.ASCII.GetBytes("\r\n\r\n"), 5));
             Assert.True(d.RollUp(4));
             Assert.Equal("\r\n\r", Encoding.ASCII.GetString(d.Payload));
         }
@@ -198,7 +200,27 @@ namespace NasBackup.Tests
             Assert.Equal(7u, (uint)back.Seq);
 
             var flex = new FlexPdu();
-            Assert.Equal(new byte[] { 2, (byte)'a', (byte)'c', (byte)'c', 0, 3, 4 }, flex.Array);
+            Assert.Equal(new byte[] { 2, (byte)'a', (byte)'c', (byte)'c', 0, 3, 4, 0x0A, 0x0B, 0x0C, 0x0D }, flex.Array);
+        }
+
+        [Fact]
+        public void VariableCstringKeepsItsValueBeforeTheNextField()
+        {
+            byte[] bytes = new NotePdu { Text = new cstring("hello world", 4, 16) }.Array;
+            Assert.Equal(13, bytes.Length);
+            var back = new NotePdu { Tail = 0 };
+            back.Array = bytes;
+            Assert.Equal("hello world", back.Text.CoreValue);
+            Assert.Equal(9, back.Tail);
+        }
+
+        [Fact]
+        public void FlexStringDecodesReversedNumbers()
+        {
+            var back = new FlexPdu { Command = (ushort)0, Seq = (uint)0 };
+            back.Array = new FlexPdu().Array;
+            Assert.Equal((ushort)0x0304, (ushort)back.Command);
+            Assert.Equal(0x0A0B0C0Du, (uint)back.Seq);
         }
 
         [Fact]

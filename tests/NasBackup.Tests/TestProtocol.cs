@@ -68,5 +68,12 @@ namespace NasBackup.Tests
         public byte Version = 2;
         public cstring Account = new cstring("acc", 4, 4);
         public ushortReverse Command = (ushort)0x0304;
+        public uint32Reverse Seq = (uint)0x0A0B0C0D;
+    }
+
+    public class NotePdu : AbstractPayloadAsObject
+    {
+        public cstring Text = new cstring("", 4, 16);
+        public byte Tail = 9;
     }
 }

@@ -88,7 +88,7 @@ namespace CalraTor
             if (Payload != null)
             {
                 stickingOutLen = payload.Length;
-                lookAt = stickingOutLen - dimitLen;
+                lookAt = stickingOutLen - dimitLen + 1;
                 if (lookAt < 0 || buffLen==0) lookAt = 0;
                 for (int i = lookAt; i < stickingOutLen && match < dimitLen - 1; i++, match++)
                     stickingOut[i - lookAt] = payload[i];

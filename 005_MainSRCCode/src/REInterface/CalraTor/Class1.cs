@@ -326,36 +326,36 @@ namespace CalraTor
                         case "int32Reverse":
                             uint32Reverse intrev = (uint32Reverse)fi.GetValue(this);
                             byte[] intr = new byte[4];
-                            intr[0] = value[kk+3];
-                            intr[1] = value[kk + 2];
-                            intr[2] = value[kk + 1];
-                            intr[3] = value[kk ];
+                            intr[0] = value[kk];
+                            intr[1] = value[kk + 1];
+                            intr[2] = value[kk + 2];
+                            intr[3] = value[kk + 3];
                             intrev.Array = intr;
                             kk += 4;
                             break;
                         case "uint32Reverse":
                             uint32Reverse uintrev = (uint32Reverse)fi.GetValue(this);
                             byte[] uintr = new byte[4];
-                            uintr[0] = value[kk + 3];
-                            uintr[1] = value[kk + 2];
-                            uintr[2] = value[kk + 1];
-                            uintr[3] = value[kk];
+                            uintr[0] = value[kk];
+                            uintr[1] = value[kk + 1];
+                            uintr[2] = value[kk + 2];
+                            uintr[3] = value[kk + 3];
                             uintrev.Array = uintr;
                             kk += 4;
                             break;
                         case "ushortReverse":
                             ushortReverse ushortrev = (ushortReverse)fi.GetValue(this);
                             byte[] ushortr = new byte[2];
-                            ushortr[0] = value[kk + 1];
-                            ushortr[1] = value[kk];
+                            ushortr[0] = value[kk];
+                            ushortr[1] = value[kk + 1];
                             ushortrev.Array = ushortr;
                             kk += 2;
                             break;
                         case "shortReverse":
                             ushortReverse shortrev = (ushortReverse)fi.GetValue(this);
                             byte[] shortr = new byte[2];
-                            shortr[0] = value[kk + 1];
-                            shortr[1] = value[kk];
+                            shortr[0] = value[kk];
+                            shortr[1] = value[kk + 1];
                             shortrev.Array = shortr;
                             kk += 2;
                             break;

@@ -107,7 +107,7 @@ namespace CalraTor
                     {
                         z = y;
                         if (this.MinLength > 0 && z + 1 < this.MinLength) this.expandArrayToSize(this.MinLength);
-                        else this.expandArrayToSize(this.MaxLength);
+                        else this.expandArrayToSize(this.ZeroPading ? Math.Min(z + 2, this.MaxLength) : this.MaxLength);
                     }
                 }
             }
@@ -267,7 +267,7 @@ namespace CalraTor
                     else if (this.MinLength > 0)
                     {
                         if (this.array.Length < this.MinLength) this.expandArrayToSize(this.MinLength);
-                        else this.expandArrayToSize(this.MaxLength);
+                        else if (!this.ZeroPading) this.expandArrayToSize(this.MaxLength);
                     }
                 }
             }
@@ -301,7 +301,7 @@ namespace CalraTor
             if (this.array != null)
                 this.array.CopyTo(tmp2, 0);
             this.array = tmp2;
-            this.expandArrayToSize(this.MinLength);
+            if (this.MinLength == this.MaxLength || this.array.Length < this.MinLength) this.expandArrayToSize(this.MinLength);
         }
 
 
@@ -316,7 +316,7 @@ namespace CalraTor
                 usingascii = false;
 
             }
-            this.expandArrayToSize(this.MinLength);
+            if (this.MinLength == this.MaxLength || this.array.Length < this.MinLength) this.expandArrayToSize(this.MinLength);
         }
         #endregion
         public override string ToString()
