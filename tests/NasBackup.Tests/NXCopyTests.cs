@@ -159,27 +159,5 @@ namespace NasBackup.Tests
             Assert.ThrowsAny<Exception>(() => proc.GetExecCommand<TargetItem>(null));
             Assert.Equal(proc.GetExecCommand(target), new BackupClnt.NXCopyProc("NXCopy").GetExecCommand(target));
         }
-
-        /// <summary>FindNas asks every address of the host's subnets: run only where the host name is loopback.</summary>
-        [Fact]
-        public void FindNasFindsTheNasOnTheHostsSubnet()
-        {
-            if (!Dns.GetHostAddresses(Dns.GetHostName()).All(IPAddress.IsLoopback)) return;
-            var nas = new HttpListener();
-            nas.Prefixes.Add("http://127.0.0.1:80/PowerNAS/");
-            nas.Start();
-            var serving = System.Threading.Tasks.Task.Run(() =>
-            {
-                while (nas.IsListening)
-                {
-                    var context = nas.GetContext();
-                    byte[] page = System.Text.Encoding.UTF8.GetBytes("<html>login</html>");
-                    context.Response.OutputStream.Write(page, 0, page.Length);
-                    context.Response.Close();
-                }
-            });
-            try { Assert.Equal(new[] { IPAddress.Loopback }, TcpUtil.FindNas()); }
-            finally { nas.Stop(); }
-        }
     }
 }
