@@ -99,6 +99,10 @@ namespace NasBackup.Tests
             Assert.Equal("WORKGROUP", created.DomainName);
             Assert.Equal(1, created.NumberOfCopies);
             Assert.True(File.Exists(solterFile));
+            string written = File.ReadAllText(solterFile);
+            typeof(Ite2XmlConfig).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            Assert.Equal("WORKGROUP", Ite2XmlConfig.Instance.DomainName);
+            Assert.Equal(written, File.ReadAllText(solterFile));
         }
 
         [Fact]

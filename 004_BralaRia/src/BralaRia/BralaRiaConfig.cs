@@ -31,7 +31,7 @@ namespace BralaRia.Config
                             FileStream destXmlFs = File.Open(Path.Combine(currentPath, Solter.XMLCONFIGFILENAME),
                                  FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
                             XmlSerializer objBinDeserializer = new XmlSerializer(typeof(FileIOConfig));
-                            FileIOConfig ss = (FileIOConfig)objBinDeserializer.Deserialize(destXmlFs);
+                            FileIOConfig ss; try { ss = (FileIOConfig)objBinDeserializer.Deserialize(destXmlFs); } finally { destXmlFs.Close(); }
                             destXmlFs.Close();
 
                             var tempStuff = new Ite2XmlConfig()
@@ -55,7 +55,7 @@ namespace BralaRia.Config
                             foreach (var watcher in ss.WatchedPaths)
                             {
                                 var temp = watcher.PathName;
-                                watcher.PathName = TcpHelper.TansformToUnc(watcher.PathName);
+                                if (!string.IsNullOrEmpty(watcher.PathName)) watcher.PathName = TcpHelper.TansformToUnc(watcher.PathName);
                             }
 
                             ss.WatchedPaths.CopyTo(tempStuff.WatchedPaths, 0);
@@ -81,7 +81,7 @@ namespace BralaRia.Config
                             _instance.Period = "any";
                             _instance.MegaCheckMode = Convert.ToBoolean( ( ConfigurationManager.AppSettings[ "MegaCheckMode" ] ?? "false" ).ToLower( ) );
 
-                            var serializer = new XmlSerializer(_instance.GetType());
+                            var serializer = new XmlSerializer(_instance.GetType(), new XmlRootAttribute("FileIOConfig"));
 
                             var destXmlFs = File.Create(Solter.XMLCONFIGFILENAME);
                             Ite2EventLog.WriteMsg("IOStram Created.");
