@@ -18,6 +18,7 @@ namespace NasBackup.Tests
         static ArcTests()
         {
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+            if (Directory.Exists("resources")) Directory.Delete("resources", true);   // no task left by an earlier run
             SchxConfig.IsMoveExpired = true;
             new SchxTaskMain(new NXCopyProc("NXCopy")).Start();
         }
