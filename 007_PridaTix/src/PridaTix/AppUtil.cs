@@ -39,8 +39,9 @@ namespace PridaTix
     /// <summary>The task list that BackupList shows: the tasks of the scheduler's client.</summary>
     public class JobLists : System.Collections.Generic.List<TaskItem>
     {
-        public static readonly SchxClient SchxClnt = new SchxClient(AppUtil.NXCopyProc);
+        /// <summary>The client of the list last built: it reads the task folder anew each time.</summary>
+        public static SchxClient SchxClnt { get; private set; }
 
-        public JobLists() : base(SchxClnt.ListAll()) { }
+        public JobLists() : base((SchxClnt = new SchxClient(AppUtil.NXCopyProc)).ListAll()) { }
     }
 }

@@ -46,6 +46,7 @@ namespace PridaTix
                     //編輯計畫請求
                     IsModified = true;
                     Id = Guid.Parse(Application.Current.Properties["Id"].ToString());
+                    Application.Current.Properties.Remove("Id");
                     FillData();
                 }
                 else
