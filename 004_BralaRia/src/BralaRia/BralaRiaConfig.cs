@@ -32,7 +32,6 @@ namespace BralaRia.Config
                                  FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
                             XmlSerializer objBinDeserializer = new XmlSerializer(typeof(FileIOConfig));
                             FileIOConfig ss; try { ss = (FileIOConfig)objBinDeserializer.Deserialize(destXmlFs); } finally { destXmlFs.Close(); }
-                            destXmlFs.Close();
 
                             var tempStuff = new Ite2XmlConfig()
                             {
