@@ -200,7 +200,7 @@ namespace NasBackup.Tests
             Assert.Equal(7u, (uint)back.Seq);
 
             var flex = new FlexPdu();
-            Assert.Equal(new byte[] { 2, (byte)'a', (byte)'c', (byte)'c', 0, 3, 4, 0x0A, 0x0B, 0x0C, 0x0D }, flex.Array);
+            Assert.Equal(Encoding.ASCII.GetBytes("\u0002acc\0\u0003\u0004\n\u000b\u000c\rabc\0hello world\0\t"), flex.Array);
         }
 
         [Fact]
@@ -217,10 +217,13 @@ namespace NasBackup.Tests
         [Fact]
         public void FlexStringDecodesReversedNumbers()
         {
-            var back = new FlexPdu { Command = (ushort)0, Seq = (uint)0 };
+            var back = new FlexPdu { Command = (ushort)0, Seq = (uint)0, Name = "", Var = new cstring("", 4, 16), After = 0 };
             back.Array = new FlexPdu().Array;
             Assert.Equal((ushort)0x0304, (ushort)back.Command);
             Assert.Equal(0x0A0B0C0Du, (uint)back.Seq);
+            Assert.Equal("abc", back.Name.CoreValue);
+            Assert.Equal("hello world", back.Var.CoreValue);
+            Assert.Equal(9, back.After);
         }
 
         [Fact]

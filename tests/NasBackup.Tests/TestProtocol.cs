@@ -69,6 +69,9 @@ namespace NasBackup.Tests
         public cstring Account = new cstring("acc", 4, 4);
         public ushortReverse Command = (ushort)0x0304;
         public uint32Reverse Seq = (uint)0x0A0B0C0D;
+        public cstring Name = "abc";
+        public cstring Var = new cstring("hello world", 4, 16);
+        public byte After = 9;
     }
 
     public class NotePdu : AbstractPayloadAsObject

@@ -265,6 +265,7 @@ namespace CalraTor
                                     // 若無 NULL(0)，則照著 MaxLength 長度截出來使用
                                     int lll = ll - kk;
                                     if (lll > ji.MaxLength) lll = ji.MaxLength;
+                                    for (int i = 0; i < lll; i++) if (value[i + kk] == 0) { lll = i + 1; break; }    // 遇到 NULL(0) 就到此為止
                                     lb = new byte[lll];
                                     for (int i = 0; i < lll; i++) lb[i] = value[i + kk];
                                     kk += lll;

@@ -275,6 +275,7 @@ namespace CalraTor
 
         private void expandArrayToSize(int mLength)
         {
+            if (this.MaxLength == 0) return;    // a free cstring keeps the bytes it was given
             if (this.array.Length < mLength)
             {
                 byte[] tmp2 = new byte[mLength];
