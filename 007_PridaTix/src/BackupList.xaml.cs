@@ -97,6 +97,7 @@ namespace PridaTix {
                   ok = false;
               } // for
             } // data != null
+            if (!ok) throw new Exception("Restore failed.");
 
             SchxUtil.Log.LogLines(string.Format("Execute {0} task success! Id:{1}", AppUtil.NXCopyProc.ExecFname, taskItem.Id));
             MessageBox.Show("還原已完成!", "訊息");

@@ -225,7 +225,7 @@ namespace SqlServerStandIn
             byte type = m[at++];
             switch (type)
             {
-                case 0x26: case 0x6F: case 0x2B:
+                case 0x26: case 0x6F: case 0x2B: case 0x29:
                     {
                         at++;
                         int len = m[at++];

@@ -135,6 +135,7 @@ namespace NasBackup.Tests
                 { Schedule(ScheduleMode.Day, "23:59", t => { t.SchInterval = 2; t.StartDate = today.AddDays(-2); }), true },
                 { Schedule(ScheduleMode.Day, "23:59", t => { t.SchInterval = 2; t.StartDate = today.AddDays(-1); }), false },
                 { Schedule(ScheduleMode.Week, "23:59", t => t.SchParam = "0123456".Substring((int)today.DayOfWeek, 1)), true },
+                { Schedule(ScheduleMode.Week, "23:59", t => { t.SchInterval = 0; t.SchParam = "0123456".Substring((int)today.DayOfWeek, 1); }), true },
                 { Schedule(ScheduleMode.Month, "23:59", t => t.SchParam = "00" + today.ToString("dd")), true },
                 { Schedule(ScheduleMode.Month, "23:59", t => t.SchParam = otherDay), false },
                 { Schedule(ScheduleMode.Day, "23:59", t => t.ExcludeHolidays = true), !weekend },

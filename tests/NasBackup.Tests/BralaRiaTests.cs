@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
@@ -71,6 +72,8 @@ namespace NasBackup.Tests
                 Assert.Contains("Transfer-Encoding: chunked", first);
                 Assert.Contains("<ResultCode>00000</ResultCode>", first);
                 Assert.Equal("", Post(Encoding.ASCII.GetBytes("POST / HTTP/1.1\r\nContent-Length: 3\r\n\r\nabc")));
+                var allocator = MainTaskAsync.Init(null);
+                Assert.Same(allocator.Allocate(IPAddress.Loopback, 18002, AbstractHttpListener.MYTPID), allocator.Allocate(IPAddress.Loopback, 18002, AbstractHttpListener.MYTPID));
                 string second = Post(SubmitRequest("0912345678"));
                 string id = "<MessageId>(.+)</MessageId>";
                 Assert.NotEqual(Regex.Match(first, id).Groups[1].Value, Regex.Match(second, id).Groups[1].Value);

@@ -46,6 +46,11 @@ namespace NasBackup.Tests
             var force = new ArcLib.Model2.SchxForce();
             force.TaskItem.Add(new ArcLib.Model2.TaskItem { TaskName = "f" });
             Assert.Equal("f", JsonConvert.DeserializeObject<ArcLib.Model2.SchxForce>(JsonConvert.SerializeObject(force)).TaskItem.Single().TaskName);
+
+            string shown = new TargetItem { UserName = "u", Password = "nas-secret", LocalPwd = "pc-secret" }.ToString()
+                + new ArcLib.Model2.TargetItem { Password = "nas-secret", LocalPwd = "pc-secret" }.ToString();
+            Assert.Contains("UserName:u", shown);
+            Assert.DoesNotContain("secret", shown);
         }
 
         [Fact]
@@ -104,6 +109,12 @@ namespace NasBackup.Tests
             Assert.Equal("data", FileIO.ReadTextAsync(Path.Combine(sub.Path, "g.txt")).Result);
             Assert.Equal("g.txt", sub.GetFilesAsync().Result.Single().Name);
             Assert.Equal("a", folder.GetFoldersAsync().Result.Single().Name);
+            Assert.True(file.TryGetItemAsync(sub.Path).Result.IsOfType(StorageItemTypes.Folder));
+            Assert.IsType<StorageFile>(file.TryGetItemAsync(file.Path).Result);
+            Assert.Null(file.TryGetItemAsync(Path.Combine(dir, "none")).Result);
+            File.WriteAllText(Path.Combine(sub.Path, "g.txt"), "kept");
+            Assert.ThrowsAny<Exception>(() => file.CopyAsync(sub, "g.txt", NameCollisionOption.FailIfExists).Wait());
+            Assert.Equal("kept", File.ReadAllText(Path.Combine(sub.Path, "g.txt")));
             Assert.Equal(dir, sub.GetParentAsync().Result.GetParentAsync().Result.Path);
             sub.RenameAsync("c").Wait();
             Assert.True(Directory.Exists(Path.Combine(dir, "a", "c")));
@@ -201,11 +212,49 @@ namespace NasBackup.Tests
 
             var flex = new FlexPdu();
             Assert.Equal(Encoding.ASCII.GetBytes("\u0002acc\0\u0003\u0004\n\u000b\u000c\rabc\0hello world\0\t"), flex.Array);
+            Assert.Equal("772", flex.Command.ToString());
+
+            var text = new TextPdu();
+            Assert.Equal(new byte[] { 0x2D, 0x4E, 0x87, 0x65, 9 }, text.Array);
+            Assert.Equal(5, text.Length);
+            var textFlex = new TextFlexPdu();
+            byte[] flexBytes = textFlex.Array;
+            Assert.Equal(flexBytes.Length, textFlex.Length);
+            var flexBack = new TextFlexPdu { Tail = 0, Text = "" };
+            flexBack.Array = flexBytes;
+            Assert.Equal("\u4E2D\u6587", flexBack.Text);
+            Assert.Equal(9, flexBack.Tail);
+        }
+
+        [Fact]
+        public void HttpPayloadKeepsBlankLinesInItsBody()
+        {
+            var pdu = new HttpPdu();
+            pdu.Array = Encoding.UTF8.GetBytes("POST / HTTP/1.1\r\n\r\nfirst\r\n\r\nsecond");
+            Assert.Equal("POST / HTTP/1.1", pdu.Head);
+            Assert.Equal("first\r\n\r\nsecond", pdu.Body);
+        }
+
+        [Fact]
+        public void FmsTargetsTrimToTheFirst()
+        {
+            var p = new TestProtocol();
+            Assert.Equal(0, p.RemoveAllTargetsButFirst(null));
+            Assert.Equal(0, p.RemoveAllTargetsButFirst("0912", "acc", "SMSC1"));
+            foreach (string dest in new[] { "0911", "0912", "0912", "0913" })
+                p.AddTarget(new SendToSmscSet { DestAddress = dest, SMAccount = "acc", SmscId = "SMSC1" });
+            Assert.Equal(2, p.RemoveAllTargetsButFirst("0912", "acc", "SMSC1"));
+            Assert.Equal(1, p.RemoveAllTargetsButFirst(null));
+            Assert.Equal("0911", p.LockedTarget.DestAddress);
         }
 
         [Fact]
         public void VariableCstringKeepsItsValueBeforeTheNextField()
         {
+            Assert.Equal(8, new cstring(4, 8, false) { CoreValue = "abcde" }.Array.Length);
+            var wide = new cstring("\u4E2D\u6587\u5B57", 4, 6);
+            Assert.Equal("\u4E2D\u6587", wide.CoreValue);
+            Assert.InRange(wide.Array.Length, 4, 6);
             byte[] bytes = new NotePdu { Text = new cstring("hello world", 4, 16) }.Array;
             Assert.Equal(13, bytes.Length);
             var back = new NotePdu { Tail = 0 };

@@ -19,6 +19,12 @@ namespace NasBackup.Tests
         public DateTime AcceptAt { get; set; }
     }
 
+    public class WaitLog
+    {
+        public int Id { get; set; }
+        public TimeSpan Waited { get; set; }
+    }
+
     /// <summary>Runs against the SQL Server stand-in on 127.0.0.1:14330, as the config's MpushDaemonContext names it.</summary>
     public class MpushDaemonTests
     {
@@ -50,6 +56,23 @@ namespace NasBackup.Tests
             string line = Received("Insert into SmsLog");
             Assert.Contains("Insert into SmsLog (SmscMsgId, DestAddress, Note, MsgStatus, Retries, AcceptAt) values (@SmscMsgId, @DestAddress, @Note, @MsgStatus, @Retries, @AcceptAt)", line);
             Assert.Contains("@SmscMsgId=Failed, @DestAddress=0912345678, @Note=NULL, @MsgStatus=1, @Retries=2, @AcceptAt=2026-01-02 03:04:05.000", line);
+
+            new MpushDaemonAsyncSq<WaitLog>().BeginAsyncWriteToDb(sto, new WaitLog { Waited = TimeSpan.FromSeconds(1) });
+            Assert.Contains("Insert into WaitLog (Waited) values (@Waited) | @Waited=0x", Received("Insert into WaitLog"));
+        }
+
+        [Fact]
+        public void UnreachableDatabaseFreesItsSlot()
+        {
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int closedPort = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            foreach (var cmd in daemon.SqlCmdPool)
+                cmd.Connection.ConnectionString = cmd.Connection.ConnectionString.Replace("14330", closedPort.ToString());
+            daemon.BeginAsyncWriteToDb(sto, new SmsLog { DestAddress = "0900000000" });
+            Thread.Sleep(500);
+            Assert.True(daemon.AsyncDbDone.All(done => done.Wait(10000)));
         }
 
         [Fact]

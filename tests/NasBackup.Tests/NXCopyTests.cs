@@ -122,6 +122,22 @@ namespace NasBackup.Tests
             Assert.Equal("a1", File.ReadAllText(Path.Combine(src, "a.txt")));
             Assert.Equal("b1", File.ReadAllText(Path.Combine(src, "sub", "b.txt")));
             Assert.False(File.Exists(Path.Combine(src, "sub", "junk.txt")));
+
+            Assert.ThrowsAny<Exception>(() => fc.RestoreFromNas(Path.Combine(nas, "none"), false).Wait());
+            data.TaskItem.TargetList[0].To = Path.Combine(nas, "none");
+            Assert.ThrowsAny<Exception>(() => FileCopyJob.RebuildBackupProject(data, data.TaskItem.TargetList[0].Id).Result);
+        }
+
+        [Fact]
+        public void PathJobBacksUpASourceAndDriveRootsHaveNoFolder()
+        {
+            string dir = NewDir(), src = Path.Combine(dir, "src"), nas = Path.Combine(dir, "nas");
+            Directory.CreateDirectory(src);
+            Directory.CreateDirectory(nas);
+            File.WriteAllText(Path.Combine(src, "a.txt"), "a1");
+            new FileCopyJob().FileCopyJobStarts(src, nas, true, 0).Wait();
+            Assert.Contains(Directory.GetFiles(nas, "a.txt", SearchOption.AllDirectories), f => File.ReadAllText(f) == "a1");
+            Assert.Equal("", new FileCopyJob().getSrcFolderNoRoot(Path.GetPathRoot(src)));
         }
 
         [Fact]
@@ -135,6 +151,13 @@ namespace NasBackup.Tests
             Assert.True(param.recursive);
             oldFileCopy.Copy(param);
             Assert.Contains(Directory.GetFiles(nas, "b.txt", SearchOption.AllDirectories), f => File.ReadAllText(f) == "b1");
+
+            Touch(Path.Combine(src, "sub", "b.txt"), "b2", 5);
+            oldFileCopy.Copy(param);
+            Assert.Contains(Directory.GetFiles(nas, "b.txt", SearchOption.AllDirectories), f => File.ReadAllText(f) == "b2");
+            File.Delete(Path.Combine(src, "sub", "b.txt"));
+            oldFileCopy.Copy(param);
+            Assert.Empty(Directory.GetFiles(nas, "b.txt", SearchOption.AllDirectories));
         }
 
         [Fact]

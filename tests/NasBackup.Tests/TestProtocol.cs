@@ -79,4 +79,26 @@ namespace NasBackup.Tests
         public cstring Text = new cstring("", 4, 16);
         public byte Tail = 9;
     }
+
+    public class TextPdu : AbstractPayloadAsObject
+    {
+        public byte[] Blob;
+        public string Text = "\u4E2D\u6587";
+        public byte Tail = 9;
+    }
+
+    public class TextFlexPdu : AbstactFlexString
+    {
+        public byte Tail = 9;
+        public string Text = "\u4E2D\u6587";
+        public byte[] Blob;
+    }
+
+    public class HttpPdu : AbstractPayloadAsPrimeType
+    {
+        public string Head;
+        public string Body;
+        public HttpPdu() : base(false) { }
+        public override string[] NameListInOrder { get { return new[] { "Head", "Body" }; } }
+    }
 }

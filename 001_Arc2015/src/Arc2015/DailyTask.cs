@@ -147,6 +147,7 @@ namespace Arc2015
         {
             try
             {
+                SystemEvents.TimeChanged -= SystemEvents_TimeChanged;
                 SystemEvents.TimeChanged += SystemEvents_TimeChanged;
                 if (!IsExecLoop && now.Date != today.Date)
                 {
@@ -369,7 +370,7 @@ namespace Arc2015
                                 schxItem.StartDate, FirstDayOfWeek.Sunday, FirstWeekOfYear.Jan1);//first day on Sunday
                             daysDiff = DateAndTime.DateDiff(DateInterval.WeekOfYear, new DateTime(schxItem.StartDate.Year, 1, 1),
                                 currTime, FirstDayOfWeek.Sunday, FirstWeekOfYear.Jan1);
-                            if ((daysDiff - weekDiff) % schxItem.SchInterval == 0)
+                            if (schxItem.SchInterval == 0 || (daysDiff - weekDiff) % schxItem.SchInterval == 0)
                             {
                                 //day of week format （0=Sun，1=Mon，.... 6=Sat）
                                 var daysOfWeeks = schxItem.SchParam.ToCharArray().Select(p => (DayOfWeek)int.Parse(p.ToString())).ToList();

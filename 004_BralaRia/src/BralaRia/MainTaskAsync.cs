@@ -33,7 +33,7 @@ namespace BralaRia
         public AbstractProtocol Allocate(IPAddress listenIp, int lport, string smscName)
         {
             SMSCServer svr = TeleProvider.SmscList[smscName];
-            if(DRServerList.Count(p=>p.ServerName == smscName) > 0) return DRServerList[smscName];
+            if(DRServerList.Count(p=>p.ServerName == smscName) > 0) return DRServerList.First(p=>p.ServerName == smscName);
             else
             {
                 var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
@@ -46,6 +46,7 @@ namespace BralaRia
                 var dr_job = new Task<bool>(TwmDrListening, dr_sto);
                 dr_job.Start();
                 
+                DRServerList.Add(dr);
                 dr_sto.log(dr_sto.ipInfoExt, "Allocate");
                 return dr;
             }

@@ -79,7 +79,7 @@ namespace CalraTor
                         }
                     }
                 }
-                sc = targets[0];
+                if (targets.Count > 0) sc = targets[0];
             }
             return count;
         }
@@ -102,7 +102,7 @@ namespace CalraTor
                         }
                     }
                 }
-                sc = targets[0];
+                if (targets.Count > 0) sc = targets[0];
             }
             return count;
         }

@@ -149,6 +149,7 @@ namespace ExecNXCopy
 
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -334,7 +335,7 @@ namespace ExecNXCopy
             catch (Exception)
             {
                 StorageFolder sec = await StorageFolder.GetFolderFromPathAsync(SrcFullPath);
-                hostFolder = await sec.CreateFolderAsync(hostFile.Substring(SrcFullPath.Length));
+                hostFolder = await sec.CreateFolderAsync(hostDir.Substring(SrcFullPath.Length).TrimStart(DirectoryDelimiterStr));
             }
             return hostFolder;
         }
@@ -460,6 +461,7 @@ namespace ExecNXCopy
             }
             catch (Exception err)
             {
+                throw;
             }
         }
 
@@ -479,6 +481,7 @@ namespace ExecNXCopy
                 await backupDirectory(srcPath, recursive,firstJob,loopCnt);
             }
             catch(Exception err) {
+                throw;
             }
         }
 
@@ -665,7 +668,7 @@ namespace ExecNXCopy
             int len = 0;
             if (!string.IsNullOrEmpty(pathRoot)) len = pathRoot.Length;
             string path=directoryStr.Substring(len);
-            if(path[0]==DirectoryDelimiterStr)
+            if(path.Length > 0 && path[0]==DirectoryDelimiterStr)
             {
                 len++;
                 path = path.Substring(1);
@@ -1031,6 +1034,7 @@ namespace ExecNXCopy
         {
             tgtPath = targetPath;
             srcPath = sourcePath;
+            srcDriverRoot = Path.GetPathRoot(srcPath);
             recursive = recur;
             try
             {
@@ -1084,7 +1088,7 @@ namespace ExecNXCopy
             }
             catch (Exception)
             {
-
+                throw;
             }
 
             return null;

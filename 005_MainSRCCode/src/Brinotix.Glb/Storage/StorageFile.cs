@@ -25,8 +25,8 @@ namespace CalraTor {
 
     public Task<IStorageItem> TryGetItemAsync(string path) {
       FileInfo F0 = new FileInfo(path);
-      if (F0.Exists == false) return null;
-      Task<IStorageItem> task = Task.Run(() => { return (IStorageItem )new StorageFolder (F0.FullName); });
+      if (F0.Exists == false) return Task.FromResult(Directory.Exists(path) ? (IStorageItem)new StorageFolder(path) : null);
+      Task<IStorageItem> task = Task.Run(() => { return (IStorageItem )new StorageFile (F0.FullName); });
       return task;
     }
     public Task DeleteAsync() {
@@ -58,7 +58,7 @@ namespace CalraTor {
     /// <returns></returns>
     public Task<StorageFile> CopyAsync(StorageFolder fld, string filename,NameCollisionOption op= NameCollisionOption.ReplaceExisting) {
       Task<StorageFile> task = Task.Run(() => {
-        System.IO.File.Copy(filer.FullName, System.IO.Path.Combine(fld.Path, filename), true);
+        System.IO.File.Copy(filer.FullName, System.IO.Path.Combine(fld.Path, filename), op == NameCollisionOption.ReplaceExisting);
         return new StorageFile(System.IO.Path.Combine(fld.Path, filename));
       });
       return task;

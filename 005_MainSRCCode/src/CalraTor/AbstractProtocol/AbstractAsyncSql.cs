@@ -84,7 +84,7 @@ namespace CalraTor
             if (typeName == "String") return SqlDbType.NVarChar;
             else if (typeName == "Int32") return SqlDbType.Int;
             else if (typeName == "DateTime") return SqlDbType.DateTime;
-            else if (typeName == "TimeSpan") return SqlDbType.DateTimeOffset;
+            else if (typeName == "TimeSpan") return SqlDbType.Time;
             else if (typeName == "Int16") return SqlDbType.SmallInt;
             else return SqlDbType.VarBinary;
         }

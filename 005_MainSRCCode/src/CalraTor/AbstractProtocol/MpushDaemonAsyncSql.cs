@@ -36,7 +36,7 @@ namespace CalraTor
         {
             int spinCount = 0;
             int activeHandle = WaitHandle.WaitTimeout;
-            lock (sto.DbLocker)
+            lock (DbWaitHandles)
             {
                 while ((activeHandle = WaitHandle.WaitAny(DbWaitHandles, 10000, false)) == WaitHandle.WaitTimeout)
                 {
@@ -48,11 +48,11 @@ namespace CalraTor
                     }
                     sto.logWarnning("waiting free DB WaitHandler...", "BeginAsyncWriteToDb");
                 }
+                AsyncDbDone[activeHandle].Reset();  // initial its status is blocking. 
             }
 
             try
             {
-                AsyncDbDone[activeHandle].Reset();  // initial its status is blocking. 
                 WriteToDb.BeginInvoke(obj, (int)activeHandle, EndAsyncWriteToDb, sto);
             }
             catch (Exception de)
@@ -73,20 +73,23 @@ namespace CalraTor
         {
             int spinCount = 0;
             int activeHandle = WaitHandle.WaitTimeout;
-            while ((activeHandle = WaitHandle.WaitAny(DbWaitHandles, 10000, false)) == WaitHandle.WaitTimeout)
+            lock (DbWaitHandles)
             {
-                spinCount++;
-                if (spinCount > 12)
+                while ((activeHandle = WaitHandle.WaitAny(DbWaitHandles, 10000, false)) == WaitHandle.WaitTimeout)
                 {
-                    LoggingDbError(obj, new Exception("Db Operation time out, count: " + spinCount));
-                    return;
+                    spinCount++;
+                    if (spinCount > 12)
+                    {
+                        LoggingDbError(obj, new Exception("Db Operation time out, count: " + spinCount));
+                        return;
+                    }
+                    sto.log("Waiting free WaitHandler...", "BeginAsyncUpdateToDb");
                 }
-                sto.log("Waiting free WaitHandler...", "BeginAsyncUpdateToDb");
+                AsyncDbDone[activeHandle].Reset();
             }
 
             try
             {
-                AsyncDbDone[activeHandle].Reset();
                 UpdateToDb.BeginInvoke(obj, (int)activeHandle, valueFlds, keyFlds, EndAsyncUpdateToDb, sto);
             }
             catch (Exception de)
@@ -162,7 +165,9 @@ namespace CalraTor
         public int ExecWriteToDb(T obj, int activeIndex)
         {
             SqlCommand insertCmd = SqlCmdPool[activeIndex];
-            if (!ConnectionIsOk(insertCmd))
+            bool isOk = false;
+            try { isOk = ConnectionIsOk(insertCmd); } catch (Exception de) { Ite2EventLog.WriteError(TcpHelper.WouldUKnowMyName("ExecWriteToDb") + "\r\n" + de, 4001); }
+            if (!isOk)
             {
                 LoggingDbError(obj, new Exception("WriteToDb connection failed, activeIndex: " + activeIndex));
                 return activeIndex;
@@ -248,7 +253,9 @@ namespace CalraTor
             SqlCommand updCmd = sqlCmdPool[activeIndex];
             string cmdText = updCmd.CommandText;
             if (!cmdText.StartsWith("Update")) BuildUpdateCmd(obj, updCmd, fldNames, keyFldName);
-            if (!ConnectionIsOk(updCmd))
+            bool isOk = false;
+            try { isOk = ConnectionIsOk(updCmd); } catch (Exception de) { Ite2EventLog.WriteError(TcpHelper.WouldUKnowMyName("ExecUpdateToDb") + "\r\n" + de, 4001); }
+            if (!isOk)
             {
                 LoggingDbError(obj, new Exception("Update db connection failed, activeIndex: " + activeIndex));
                 return activeIndex;

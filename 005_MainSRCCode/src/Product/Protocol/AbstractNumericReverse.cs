@@ -145,7 +145,7 @@ namespace CalraTor
 
         public override string ToString()
         {
-            return BitConverter.ToInt32(dataArray, 0).ToString();
+            return arrayLen == 2 ? BitConverter.ToUInt16(dataArray, 0).ToString() : BitConverter.ToInt32(dataArray, 0).ToString();
         }
     }
 }

@@ -151,6 +151,8 @@ namespace CalraTor
                             SouceAry = new byte[MaxLengthAry.Length];
                             MaxLengthAry.CopyTo(SouceAry, 0);
                         }
+                        else
+                            continue;
                     }
                     else if (fldtype == "String")
                     {
@@ -570,7 +572,9 @@ namespace CalraTor
                     }
                     else if (fldtype == "String")
                     {
-                        idx += thisProperty.GetValue(this).ToString().Length;
+                        string SourceStr = thisProperty.GetValue(this).ToString();
+                        int count = System.Text.Encoding.UTF8.GetByteCount(SourceStr);
+                        idx += count == SourceStr.Length ? count : (ZhtEncoding ?? System.Text.Encoding.GetEncoding("ucs-2")).GetByteCount(SourceStr);
                     }
                     else if (fldtype == "cstring")
                     {

@@ -334,7 +334,7 @@ namespace CalraTor
 
                 string strTemp = string.Empty;
                 for (int idx = 1; idx < html.Length; idx++)
-                    strTemp += html[idx];
+                    strTemp += (idx > 1 ? "\r\n\r\n" : string.Empty) + html[idx];
                 thisProperty2.SetValue(this, strTemp);
             }
         }

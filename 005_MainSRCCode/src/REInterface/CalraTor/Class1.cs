@@ -91,10 +91,11 @@ namespace CalraTor
                                 b = new byte[fb.Length];
                                 fb.CopyTo(b, 0);
                             }
+                            else continue;
                             break;
                         case "String":                          //    String 的情況
                             string fs = (fi.GetValue(this))as string;
-                            b = Encoding.UTF8.GetBytes(fs);     // String 型態採用 UTF8 進行編碼變成 Bytes (使用 GetString(bytes) 取用)
+                            b = (TmpEncoding ?? Encoding.GetEncoding(950)).GetBytes(fs);     // String 型態採用 TmpEncoding (預設 950) 進行編碼變成 Bytes，與 set 解碼相同
                             break;
                         case "cstring":                         //    cstring 的情況
                             cstring cs = (cstring)fi.GetValue(this);
@@ -435,7 +436,7 @@ namespace CalraTor
                             if (fb != null) r = r + fb.Length;
                             break;
                         case "String":
-                            r = r + fi.GetValue(this).ToString().Length;
+                            r = r + (TmpEncoding ?? Encoding.GetEncoding(950)).GetByteCount(fi.GetValue(this).ToString());
                             break;
                         case "cstring":
                         case "xstring":

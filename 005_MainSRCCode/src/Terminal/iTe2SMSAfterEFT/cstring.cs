@@ -19,7 +19,7 @@ namespace CalraTor
         public cstring(string value, int len) : base(len) { this.CoreValue = value; }
         public cstring(int len) : base(len) { }
         public cstring(int minP, int maxP) : base(minP, maxP) { }
-        public cstring(int minP, int maxP, bool zpad) : base(minP, maxP, zpad) { }
+        public cstring(int minP, int maxP, bool zpad) : base(minP, maxP, zpad) { this.zpad = zpad; }
         public static implicit operator cstring(string s) { return new cstring(s); }
 
         /// <summary>Accessing the  zeroPading .</summary>
@@ -243,7 +243,7 @@ namespace CalraTor
             {
                 int valueLength = value.Length;
                 int x = this.ZeroPading ? 1 : 0;
-                if (valueLength > this.MaxLength)
+                if (valueLength > (usingAscii ? this.MaxLength : (this.MaxLength - x) / 2))
                 {
                     if (usingAscii)
                     {

@@ -224,7 +224,7 @@ namespace NXCopy
         public static bool CheckApproved(int BatchNo)
         {
             object o = null;
-            return o.ToString() == "1";
+            return o != null && o.ToString() == "1";
         }
 
         public static bool UpdateDb(int BatchNo)
@@ -468,7 +468,7 @@ to '{1}'
             {
                 if (File.GetLastWriteTimeUtc(srcfile) <= File.GetLastWriteTimeUtc(destfile)) return true;
 
-                bool ret = true;
+                bool ret = false;
                 return ret;
             }
 
@@ -618,7 +618,9 @@ to '{1}'
             if (singleFile)
                 return;
 
-            if (destFile != string.Empty)
+            // a folder whose files are all gone still has its backup folder: the one a file in it would be copied to
+            if (destFile == string.Empty) destFile = Path.Combine(this.jobTargetDir, GetFileName(Path.Combine(directory, "-")));
+            if (Directory.Exists(Path.GetDirectoryName(destFile)))
             {
                 string[] destFiles;
                 try

@@ -312,7 +312,7 @@ namespace CalraTor
 
 			foreach( System.Reflection.PropertyInfo property in this.GetType().GetProperties() )
 			{
-				strret += string.Format("{0}{1}:{2}", br, property.Name, property.GetValue(this));
+				strret += string.Format("{0}{1}:{2}", br, property.Name, property.Name == "Password" || property.Name == "LocalPwd" ? "****" : property.GetValue(this));
 				br = "\r\n";
 			}
 

@@ -305,7 +305,7 @@ namespace ArcLib.Model2
 
 			foreach(System.Reflection.PropertyInfo property in this.GetType().GetProperties())
 			{
-				strret += string.Format("{0}{1}:{2}", br, property.Name, property.GetValue(this));
+				strret += string.Format("{0}{1}:{2}", br, property.Name, property.Name == "Password" || property.Name == "LocalPwd" ? "****" : property.GetValue(this));
 				br = "\r\n";
 			}
 
