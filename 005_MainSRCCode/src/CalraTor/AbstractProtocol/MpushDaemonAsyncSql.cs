@@ -165,9 +165,7 @@ namespace CalraTor
         public int ExecWriteToDb(T obj, int activeIndex)
         {
             SqlCommand insertCmd = SqlCmdPool[activeIndex];
-            bool isOk = false;
-            try { isOk = ConnectionIsOk(insertCmd); } catch (Exception de) { Ite2EventLog.WriteError(TcpHelper.WouldUKnowMyName("ExecWriteToDb") + "\r\n" + de, 4001); }
-            if (!isOk)
+            if (!ConnectionIsOk(insertCmd))
             {
                 LoggingDbError(obj, new Exception("WriteToDb connection failed, activeIndex: " + activeIndex));
                 return activeIndex;
@@ -225,24 +223,32 @@ namespace CalraTor
         private bool ConnectionIsOk(SqlCommand insertCmd)
         {
             int retry = 0;
-            while (true)
+            try
             {
-                if (insertCmd.Connection.State == ConnectionState.Closed) insertCmd.Connection.Open();
-                if (insertCmd.Connection.State == ConnectionState.Open) break;
-                if (insertCmd.Connection.State == ConnectionState.Closed) insertCmd.Connection.Open();
-                if (retry > 120) return false;
-                retry++;
-                if (insertCmd.Connection.State == ConnectionState.Connecting)
+                while (true)
                 {
-                    Thread.Sleep(1000);
-                    Ite2EventLog.WriteWarnning(TcpHelper.WouldUKnowMyName("ConnectionIsOk") + " ExecWriteToDb<" + typeof(T).Name + ">(T obj, int activeIndex) db connection jammed.", 4001);
+                    if (insertCmd.Connection.State == ConnectionState.Closed) insertCmd.Connection.Open();
+                    if (insertCmd.Connection.State == ConnectionState.Open) break;
+                    if (insertCmd.Connection.State == ConnectionState.Closed) insertCmd.Connection.Open();
+                    if (retry > 120) return false;
+                    retry++;
+                    if (insertCmd.Connection.State == ConnectionState.Connecting)
+                    {
+                        Thread.Sleep(1000);
+                        Ite2EventLog.WriteWarnning(TcpHelper.WouldUKnowMyName("ConnectionIsOk") + " ExecWriteToDb<" + typeof(T).Name + ">(T obj, int activeIndex) db connection jammed.", 4001);
+                    }
+                    else if (insertCmd.Connection.State == ConnectionState.Open) break;
+                    else
+                    {
+                        Thread.Sleep(1000);
+                        Ite2EventLog.WriteError(TcpHelper.WouldUKnowMyName("ConnectionIsOk") + " ExecWriteToDb<" + typeof(T).Name + ">(T obj, int activeIndex) db connection state: " + insertCmd.Connection.State, 4001);
+                    }
                 }
-                else if (insertCmd.Connection.State == ConnectionState.Open) break;
-                else
-                {
-                    Thread.Sleep(1000);
-                    Ite2EventLog.WriteError(TcpHelper.WouldUKnowMyName("ConnectionIsOk") + " ExecWriteToDb<" + typeof(T).Name + ">(T obj, int activeIndex) db connection state: " + insertCmd.Connection.State, 4001);
-                }
+            }
+            catch (Exception de)
+            {
+                Ite2EventLog.WriteError(TcpHelper.WouldUKnowMyName("ConnectionIsOk") + "\r\n" + de, 4001);
+                return false;
             }
             return true;
         }
@@ -253,9 +259,7 @@ namespace CalraTor
             SqlCommand updCmd = sqlCmdPool[activeIndex];
             string cmdText = updCmd.CommandText;
             if (!cmdText.StartsWith("Update")) BuildUpdateCmd(obj, updCmd, fldNames, keyFldName);
-            bool isOk = false;
-            try { isOk = ConnectionIsOk(updCmd); } catch (Exception de) { Ite2EventLog.WriteError(TcpHelper.WouldUKnowMyName("ExecUpdateToDb") + "\r\n" + de, 4001); }
-            if (!isOk)
+            if (!ConnectionIsOk(updCmd))
             {
                 LoggingDbError(obj, new Exception("Update db connection failed, activeIndex: " + activeIndex));
                 return activeIndex;
