@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using ArcLib;
 using CalraTor;
 using static CalraTor.Utility;
 using Microsoft.VisualBasic;
@@ -29,10 +27,10 @@ namespace Arc2015
 
         private List<string> checkedJobs = new List<string>(10000);
         private List<string> exeChkJobs = new List<string>(10000);
-        private static readonly string verboseLgStr = ConfigurationManager.AppSettings["IsVerboseLog"];
-        public static bool IsVerboseLog = GetIsVerboseLg();
-        private static readonly string _toArcDays = ConfigurationManager.AppSettings["ToArcOverDays"];
-        private static int ToArcOverDays = getToArcDays();
+        private static readonly string verboseLogStr = ConfigurationManager.AppSettings["IsVerboseLog"];
+        public static bool IsVerboseLog = GetIsVerboseLog();
+        private static readonly string toArcOverDaysStr = ConfigurationManager.AppSettings["ToArcOverDays"];
+        private static int ToArcOverDays = GetToArcOverDays();
         private static Func<TaskItem, bool> RunNowFunctor;
         private DateTime currentChkTime;
         #endregion
@@ -45,17 +43,17 @@ namespace Arc2015
             return r || IsExecLoopStr == "1";
         }
 
-        private static bool GetIsVerboseLg()
+        private static bool GetIsVerboseLog()
         {
             bool r = false;
-            bool.TryParse(verboseLgStr, out r);
-            return r || verboseLgStr == "1";
+            bool.TryParse(verboseLogStr, out r);
+            return r || verboseLogStr == "1";
         }
 
-        private static int getToArcDays()
+        private static int GetToArcOverDays()
         {
             int result;
-            int.TryParse(string.IsNullOrEmpty(_toArcDays) ? "1" : _toArcDays, out result);
+            int.TryParse(string.IsNullOrEmpty(toArcOverDaysStr) ? "1" : toArcOverDaysStr, out result);
             return result >= 0 ? result : 1;
         }
 
@@ -164,12 +162,12 @@ namespace Arc2015
 				//delete the task by Trigger.json
                 DeleteSchxTask();
 				//Stat to check the task.
-                var discfgs = Directory.GetFiles(SchxConfig.SchdDir, "*.json");
-                if (IsExecLoop) exeChkJobs = discfgs.ToList();
+                var schdCfgs = Directory.GetFiles(SchxConfig.SchdDir, "*.json");
+                if (IsExecLoop) exeChkJobs = schdCfgs.ToList();
                 else
                 {
-                    exeChkJobs = discfgs.Where(o => !checkedJobs.Contains(o)).ToList();
-                    exeChkJobs.AddRange(Autolist.Select(o => o));
+                    exeChkJobs = schdCfgs.Where(o => !checkedJobs.Contains(o)).ToList();
+                    exeChkJobs.AddRange(Autolist);
                 }
 						
                 foreach (var cfgPath in exeChkJobs)
@@ -191,7 +189,7 @@ namespace Arc2015
                     }
                 }
                 exeChkJobs = null;
-                if (!IsExecLoop) checkedJobs = discfgs.ToList();
+                if (!IsExecLoop) checkedJobs = schdCfgs.ToList();
             }
             catch (Exception e)
             {
@@ -205,7 +203,7 @@ namespace Arc2015
             SchxData schxData = null;
             lock (TodoJobRecord.Locker)
             {
-                string dataStr = System.IO.File.ReadAllText(cfgPath);
+                string dataStr = File.ReadAllText(cfgPath);
                 schxData = JsonConvert.DeserializeObject<SchxData>(dataStr);
             }
             return schxData;
@@ -262,15 +260,15 @@ namespace Arc2015
                 return true;
             }
 
-            DateTime schExpryTime = GetSchxExpiryTime(schxItem);
-            if (IsExecLoop && currentChkTime <= schExpryTime)
+            DateTime schxExpiryTime = GetSchxExpiryTime(schxItem);
+            if (IsExecLoop && currentChkTime <= schxExpiryTime)
             {
                 RunNowFunctor.BeginInvoke(schxItem, null, null);
                 return true;
             }
 
             var cfgPath = Path.Combine(SchxConfig.SchdDir, id + ".json");
-            if (schExpryTime < currentChkTime)
+            if (schxExpiryTime < currentChkTime)
             {
                 //自動排程工作過期刪除.
                 if (schxItem.ScheduleMode == ScheduleMode.Auto
@@ -281,7 +279,7 @@ namespace Arc2015
                 }
 
                 //過期一個天數之後的工作，會由SchdTask驅動檔Log 是否已執行或未執行成功則移到 ArchiveDir目錄.
-                if(schExpryTime.AddDays(ToArcOverDays) < currentChkTime)
+                if(schxExpiryTime.AddDays(ToArcOverDays) < currentChkTime)
                     (new Task<bool>(() => MoveExpired(id))).Start();
                 return true;
             }
@@ -433,7 +431,7 @@ namespace Arc2015
                         bool bDel = DeleteAwaitTask(todoItem);
                         if (!bDel)
                         {
-                            LogRecord.AddError("<Record Id=\"{0}\" Name=\"{1}\" Description=\"{2}\" At=\"{3}\"></Record>",
+                            LogRecord.AddError(XmlLogFormat,
                                 schxItem.Id, schxItem.TaskName, "更新工作排程失敗", DateTime.Now);
                             return false;
                         }
@@ -452,8 +450,8 @@ namespace Arc2015
                         Log.AddInfo("Rejoin todolist! Todolist is modified success.Id:{0}", schxItem.Id);
                     }
 
-                    var vTaskItem = GetTodoBySchxId(schxItem.Id);
-                    if (!vTaskItem.IsJoined)
+                    var todoTaskItem = GetTodoBySchxId(schxItem.Id);
+                    if (!todoTaskItem.IsJoined)
                     {
                         isTodo = true;
                         Log.AddInfo("Rejoin wait execute ArchiveExec task!\r\n{0}",
@@ -487,12 +485,12 @@ namespace Arc2015
                 if (schxItem.TargetList.Count > 0)
 				{
 					var jsonFilePath = Path.Combine(SchxConfig.SchdDir, id + ".json");
-                    string command = string.Format("\"{0}\"", jsonFilePath);//cmdArgs 轉為全文字
+                    string command = string.Format(ExecProcBase.BasicCmdFormat, jsonFilePath);//cmdArgs 轉為全文字
                     var val = ProcessUtil.Execute(SchxTaskMain.ExecProc.ExecFname, command);
                     if (string.IsNullOrEmpty(val))
                     {
                         Log.AddError("RunNow Err! Id:{0}, Command:{1}", id, command);
-                        LogRecord.AddError("<Record Id=\"{0}\" Name=\"{1}\" Description=\"{2}\" At=\"{3}\"></Record>", id, schxItem.TaskName, "立即工作執行失敗", DateTime.Now);
+                        LogRecord.AddError(XmlLogFormat, id, schxItem.TaskName, "立即工作執行失敗", DateTime.Now);
                     }
                     else
                     {
@@ -500,14 +498,14 @@ namespace Arc2015
                         {
                             lock (TodoJobRecord.Locker)
                             {
-                                if (System.IO.File.Exists(jsonFilePath))
+                                if (File.Exists(jsonFilePath))
                                 {
                                     var schData = GetSchxDataByFile(jsonFilePath);
                                     schData.TaskItem.IsJoined = true;//執行成功後。cfg.IsJoined=true，重啟後，該工作就不再執行。
                                     //Convert data to json str.
                                     string jsonStr = JsonConvert.SerializeObject(schData, Formatting.Indented);
                                     //save to json file
-                                    System.IO.File.WriteAllText(jsonFilePath, jsonStr);
+                                    File.WriteAllText(jsonFilePath, jsonStr);
                                 }
                                 else
                                     Log.AddInfo("RunNow ScheduleMode=Now, file does not exist! Id:" + id);
@@ -517,7 +515,7 @@ namespace Arc2015
                         }
                         else
                             Log.AddInfo("RunNow success! Id:" + id);
-                        LogRecord.AddInfo("<Record Id=\"{0}\" Name=\"{1}\" Description=\"{2}\" At=\"{3}\"></Record>", id, schxItem.TaskName, "立即工作已完成", DateTime.Now);
+                        LogRecord.AddInfo(XmlLogFormat, id, schxItem.TaskName, "立即工作已完成", DateTime.Now);
                         isSuc = true;
                     }
                 }
@@ -525,7 +523,7 @@ namespace Arc2015
             catch (Exception ex)
             {
                 Log.AddError(ex, "RunNow Exception, Id:{0}", schxItem.Id);
-                LogRecord.AddError("<Record Id=\"{0}\" Name=\"{1}\" Description=\"{2}\" At=\"{3}\"></Record>", schxItem.Id, schxItem.TaskName, "立即工作執行失敗", DateTime.Now);
+                LogRecord.AddError(XmlLogFormat, schxItem.Id, schxItem.TaskName, "立即工作執行失敗", DateTime.Now);
             }
             return isSuc;
         }
@@ -545,13 +543,13 @@ namespace Arc2015
                 if (schxItem.TargetList.Count > 0)
                 {
                     var jsonFilePath = Path.Combine(SchxConfig.SchdDir, id + ".json");
-                    string command = string.Format("\"{0}\"", jsonFilePath);//cmdArgs 轉為全文字
+                    string command = string.Format(ExecProcBase.BasicCmdFormat, jsonFilePath);//cmdArgs 轉為全文字
                     string respond = TaskArc.AddTask(SchxTaskMain.ExecProc.ExecFname, command, schxItem.RunAt.Value, id, schxItem.TaskName);
                     if (string.IsNullOrEmpty(respond))
                     {
                         Log.AddError("JoinAwaitTask Err! Id:{0}, command:{1}, runAt:{2}",
                             id, command, schxItem.StrRunAt);
-                        LogRecord.AddError("<Record Id=\"{0}\" Name=\"{1}\" Description=\"{2}\" At=\"{3}\"></Record>",
+                        LogRecord.AddError(XmlLogFormat,
                             id, schxItem.TaskName, "工作加入排程失敗", DateTime.Now);
                         //mark in todolist
                         DeleteAwaitTask(schxItem);
@@ -568,7 +566,7 @@ namespace Arc2015
             catch (Exception ex)
             {
                 Log.AddError(ex, "JoinSchedule Exception");
-                LogRecord.AddError("<Record Id=\"{0}\" Name=\"{1}\" Description=\"{2}\" At=\"{3}\"></Record>",
+                LogRecord.AddError(XmlLogFormat,
                     schxItem.Id, schxItem.TaskName, "工作加入排程失敗", DateTime.Now);
             }
             return isSuc;
@@ -581,7 +579,7 @@ namespace Arc2015
         /// <returns></returns>
         private static bool DeleteAwaitTask(TaskItem schxItem)
         {
-            bool isDeled = false;
+            bool isDeleted = false;
             try
             {
                 //delete from todolist.
@@ -597,8 +595,8 @@ namespace Arc2015
                         return true;
                     }
                     //delete from TaskArcList
-                    isDeled = TaskArc.DeleteTask(todoData.Id, true);
-                    if (isDeled)
+                    isDeleted = TaskArc.DeleteTask(todoData.Id, true);
+                    if (isDeleted)
                     {
                         //delete from Todolist
                         TodoJobRecord.RemoveTodo(t => t.Id == schxItem.Id);
@@ -617,7 +615,7 @@ namespace Arc2015
             {
                 Log.AddError(ex, "DeleteAwaitTask Exception");
             }
-            return isDeled;
+            return isDeleted;
         }
         #endregion
         #region DelSchd
@@ -629,8 +627,8 @@ namespace Arc2015
         {
             try
             {
-                var trigrs = Directory.GetFiles(SchxConfig.TrigrDir, "*.json");
-                foreach (var cfgPath in trigrs)
+                var trigrCfgs = Directory.GetFiles(SchxConfig.TrigrDir, "*.json");
+                foreach (var cfgPath in trigrCfgs)
                 {
                     try
                     {
@@ -659,8 +657,8 @@ namespace Arc2015
         {
             bool isSuc = false;
             var json = File.ReadAllText(cfgPath);
-            TriggerTask tgrData = JsonConvert.DeserializeObject<TriggerTask>(json);
-            if (tgrData != null)
+            TriggerTask trigrData = JsonConvert.DeserializeObject<TriggerTask>(json);
+            if (trigrData != null)
             {
                 string fname = Path.GetFileName(cfgPath);
                 string schdCfgPath = Path.Combine(SchxConfig.SchdDir, fname);
@@ -690,14 +688,14 @@ namespace Arc2015
  
                         //Delete trigger .json 設定檔
                         FileUtil.DeleteFile(cfgPath);
-                        LogRecord.AddInfo("<Record Id=\"{0}\" Name=\"{1}\" Description=\"{2}\" At=\"{3}\"></Record>", schxItem.Id, schxItem.TaskName, "刪除工作已完成", DateTime.Now);
+                        LogRecord.AddInfo(XmlLogFormat, schxItem.Id, schxItem.TaskName, "刪除工作已完成", DateTime.Now);
                         //刪除deletedlist .db, db中val.ToString()問題在於binary型態之string，必須build為x86之程式方可用此方式轉成sitring
                         ArcJobRecord.ClearDeletedRecord(schxItem.Id);
                         return true;
                     }
                     else
                     {
-                        LogRecord.AddError("<Record Id=\"{0}\" Name=\"{1}\" Description=\"{2}\" At=\"{3}\"></Record>", schxItem.Id, schxItem.TaskName, "刪除工作失敗", DateTime.Now);
+                        LogRecord.AddError(XmlLogFormat, schxItem.Id, schxItem.TaskName, "刪除工作失敗", DateTime.Now);
                     }
                 }
             }

@@ -1,4 +1,3 @@
-using ArcLib;
 using CalraTor;
 using System;
 using System.Threading;
@@ -30,7 +29,7 @@ namespace Arc2015
 
         public static ExecProcBase ExecProc { get { return _execProc; } }
 
-        public SchxTaskMain(CalraTor.ExecProcBase execProc)
+        public SchxTaskMain(ExecProcBase execProc)
         {
             _execProc = execProc;
             SchxConfig.Init(execProc.ExecFname, execProc.GetExeWorkDir());

@@ -7,13 +7,13 @@ namespace Arc2015
     {
         public override void ExecuteCommand(int command)
         {
-            switch (command)
+            switch ((ServiceCommand)command)
             {
-                case 128:
+                case ServiceCommand.CheckWorker:
                     SchxTaskMain.DailyTask.RunCheck(DateTime.Now);
                     break;
 
-                case 129:
+                case ServiceCommand.DeleteWorker:
                     SchxTaskMain.DailyTask.DeleteSchxTask();
                     break;
                 default:

@@ -1,4 +1,4 @@
-using ArcLib;
+using CalraTor;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,15 +20,15 @@ namespace Arc2015
         /// <summary>
         /// 終極任務列表
         /// </summary>
-        static List<archiveJob<String>> startup = new List<archiveJob<string>>(TaskRoom);
+        static List<archiveJob<String>> taskArcList = new List<archiveJob<string>>(TaskRoom);
 
         /// <summary>
         /// task list of archive jobs
         /// </summary>
         public static List<archiveJob<String>> TaskArcList
         {
-            get { return startup; }
-            private set { startup = value; }
+            get { return taskArcList; }
+            private set { taskArcList = value; }
         }
 
         /// <summary>
@@ -39,7 +39,7 @@ namespace Arc2015
             String seqid = String.Empty;
             try
             {
-                CalraTor.Utility.Log.AddInfo("AddTask init. Id:{0}, RunAt:{1}, Command:{2}, ExecFname:{3}", prntId, runAt, command, execFname);
+                Utility.Log.AddInfo("AddTask init. Id:{0}, RunAt:{1}, Command:{2}, ExecFname:{3}", prntId, runAt, command, execFname);
                 var newArcJob = new archiveJob<String>(execFname, command, runAt, prntId, taskname);
                 lock (Locker)
                 {
@@ -50,7 +50,7 @@ namespace Arc2015
             }
             catch (Exception ex)
             {
-                CalraTor.Utility.Log.AddError(ex, "AddTask Exception");
+                Utility.Log.AddError(ex, "AddTask Exception");
             }
             return seqid;
         }
@@ -71,9 +71,9 @@ namespace Arc2015
                     if (job != null)
                     {
                         job.CancellationTokenSrc.Cancel();
-                        CalraTor.Utility.Log.AddInfo("取消待辦工作Task cancellation requested. Id:{0}, RunAt:{1}, Command:{2}, SeqId:{3}", id, job.RunAt, job.ProcCommand, job.SeqId);
+                        Utility.Log.AddInfo("取消待辦工作Task cancellation requested. Id:{0}, RunAt:{1}, Command:{2}, SeqId:{3}", id, job.RunAt, job.ProcCommand, job.SeqId);
                         TaskArcList.Remove(job);
-                        CalraTor.Utility.Log.AddInfo("已刪除待辦工作! Id:" + id);
+                        Utility.Log.AddInfo("已刪除待辦工作! Id:" + id);
 
                         //寫入已刪除record
                         if (IsRecord) ArcJobRecord.AddDeletedRecord(id, job.RunAt);
@@ -83,7 +83,7 @@ namespace Arc2015
             }
             catch (Exception ex)
             {
-                CalraTor.Utility.Log.AddError(ex, "DeleteTask Exception");
+                Utility.Log.AddError(ex, "DeleteTask Exception");
             }
             return ok;
         }

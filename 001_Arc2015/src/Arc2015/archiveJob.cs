@@ -16,8 +16,8 @@ namespace Arc2015
         DateTime pvRunAt;
         T pvExecFname;
         T pvCommand;
-        int prvSeqId;
-        Task<string> myProc;
+        int seqId;
+        Task<string> workItem;
         List<archiveJob<T>> parent;
         CancellationTokenSource tokenSrc;
 
@@ -32,13 +32,13 @@ namespace Arc2015
         public archiveJob(T execFname, T jsonPath)
         {
             string jsonFileContent = File.ReadAllText((jsonPath as string));
-            SchxData childData = JsonConvert.DeserializeObject<SchxData>(jsonFileContent);
-            TaskItem ejbTaskItem = childData.TaskItem;
+            SchxData schxData = JsonConvert.DeserializeObject<SchxData>(jsonFileContent);
+            TaskItem taskItem = schxData.TaskItem;
             pvExecFname = execFname;
             pvCommand = jsonPath;
-            pvRunAt = ejbTaskItem.RunAt.Value;
-            pvId = ejbTaskItem.Id;
-            pvName = ejbTaskItem.TaskName;
+            pvRunAt = taskItem.RunAt.Value;
+            pvId = taskItem.Id;
+            pvName = taskItem.TaskName;
         }
 
         public Guid Id
@@ -98,24 +98,24 @@ namespace Arc2015
             string result = ProcessUtil.Execute(this.ExecFname as string, this.pvCommand as string);
             if (string.IsNullOrEmpty(result)) {
                 Utility.Log.AddError("執行工作失敗!"+ logMsg);
-                Utility.LogRecord.AddError("<Record Id=\"{0}\" Name=\"{1}\" Description=\"{2}\" At=\"{3}\"></Record>", Id, Name, "工作執行失敗", DateTime.Now);
+                Utility.LogRecord.AddError(Utility.XmlLogFormat, Id, Name, "工作執行失敗", DateTime.Now);
             }
             else
             {
                 Utility.Log.AddInfo("已執行工作!" + logMsg);
-                Utility.LogRecord.AddInfo("<Record Id=\"{0}\" Name=\"{1}\" Description=\"{2}\" At=\"{3}\"></Record>", Id, Name, "工作已完成", DateTime.Now);
+                Utility.LogRecord.AddInfo(Utility.XmlLogFormat, Id, Name, "工作已完成", DateTime.Now);
             }
-            return string.IsNullOrEmpty(result) ? false : true;
+            return !string.IsNullOrEmpty(result);
         }
 
         public int SeqId
         {
             get
-            { return this.prvSeqId; }
+            { return this.seqId; }
         }
         public Task<string> WorkItem
         {
-            get { return myProc; }
+            get { return workItem; }
         }
         /// <summary>
         /// Task token
@@ -141,19 +141,18 @@ namespace Arc2015
                 }
                 prnt.Add(this);
                 this.parent = prnt;
-                this.prvSeqId = prnt.Count - 1;
-                Utility.Log.AddInfo("Enroll add task Id:{0}, RunAt:{1}, command:{2}, SeqId:{3}", this.Id, this.pvRunAt, this.pvCommand, this.prvSeqId);
+                this.seqId = prnt.Count - 1;
+                Utility.Log.AddInfo("Enroll add task Id:{0}, RunAt:{1}, command:{2}, SeqId:{3}", this.Id, this.pvRunAt, this.pvCommand, this.seqId);
 
                 //有token後才能設定派工，派工內如果取消再拿token做終止派工
                 this.tokenSrc = new CancellationTokenSource();
                 this.tokenSrc.Token.Register(() => archiveJob<T>.ExecTaskCanceled(this));
-                CancellationTokenSource tokenSrc = this.tokenSrc;
 
                 Func<object, string> newAction = ArchiveExec;
-                Task<string> newTask = Task.Factory.StartNew<string>(newAction, this, tokenSrc.Token, TaskCreationOptions.LongRunning | TaskCreationOptions.AttachedToParent , TaskScheduler.Default);
-                this.myProc = newTask;  
+                Task<string> newTask = Task.Factory.StartNew<string>(newAction, this, this.tokenSrc.Token, TaskCreationOptions.LongRunning | TaskCreationOptions.AttachedToParent , TaskScheduler.Default);
+                this.workItem = newTask;  
                 if(TaskArc.TaskArcList.Count(o=>o.Id==this.Id) ==TodoJobRecord.Todolist.Single(o=>o.Id==this.Id).TargetList.Count)
-                Utility.LogRecord.AddInfo("<Record Id=\"{0}\" Name=\"{1}\" Description=\"{2}\" At=\"{3}\"></Record>", Id, Name, "工作加入排程", DateTime.Now);
+                Utility.LogRecord.AddInfo(Utility.XmlLogFormat, Id, Name, "工作加入排程", DateTime.Now);
                 isComplete = true;
             }
             catch (Exception ex)
@@ -168,7 +167,7 @@ namespace Arc2015
             try
             {
                 archiveJob<string> thisTask = (archiveJob<string>)job;
-                DateTime execAt = Convert.ToDateTime(thisTask.RunAt);
+                DateTime execAt = thisTask.RunAt;
                 int waitSeconds = (int)(execAt - DateTime.Now).TotalSeconds;
                 if (waitSeconds < -59) Utility.Log.AddWarn("ArchiveExec wait seconds error:{0}, Id:{1}, Command:{2}, SeqId:{3}", waitSeconds,thisTask.Id, thisTask.ProcCommand, thisTask.SeqId);
                 else
@@ -184,7 +183,7 @@ namespace Arc2015
             catch (Exception ex)
             {
                 Utility.Log.AddError(ex, "archiveJob ArchiveExec Exception");
-                Utility.LogRecord.AddError("<Record Id=\"{0}\" Name=\"{1}\" Description=\"{2}\" At=\"{3}\"></Record>", Id, Name, "工作執行失敗", DateTime.Now);
+                Utility.LogRecord.AddError(Utility.XmlLogFormat, Id, Name, "工作執行失敗", DateTime.Now);
             }
             return procStatus;
         }   //ArchiveExec
