@@ -1,14 +1,6 @@
 using System;
-
-
 using System.IO;
-using System.Xml.XPath;
-
-using System.Net.NetworkInformation;
-using System.Diagnostics;
 using System.Configuration;
-
-using Microsoft.Win32; 
 
 
 namespace CalraTor
@@ -23,7 +15,7 @@ namespace CalraTor
 		private static string argsSrcDir = ConfigurationManager.AppSettings["BaseXmlDir"];
 		public static bool    IsMoveExpired=false;
 		
-		#region Singleon SchxSetting For IIS, Win
+		#region Singleton SchxSetting For IIS, Win
 		/// <summary>
 		/// Schx SingleTon For IIS, Win
 		/// </summary>
@@ -56,10 +48,10 @@ namespace CalraTor
 		{
 			try
 			{
-				var bSrc = !string.IsNullOrEmpty(baseDir)? baseDir: Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"resources");
-				BaseSrcDir  = Path.Combine(bSrc,ExecFname);//创建程序.exe对应源数据目录
+				var srcDir = !string.IsNullOrEmpty(baseDir)? baseDir: Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"resources");
+				BaseSrcDir  = Path.Combine(srcDir,ExecFname);//创建程序.exe对应源数据目录
 				SchdDir     = Path.Combine(BaseSrcDir,"schd");
-				TrigrDir    = Path.Combine(bSrc,@"srvcmd\"+ExecFname);
+				TrigrDir    = Path.Combine(srcDir,@"srvcmd\"+ExecFname);
 				ArchiveDir  = Path.Combine(BaseSrcDir,"archive");
 				
 				if(!Directory.Exists(SchdDir)) Directory.CreateDirectory(SchdDir);

@@ -1,9 +1,3 @@
-using System.Xml.XPath;
-using System.Xml.Serialization;
-
-
-using CalraTor;
-
 namespace ArcLib.Model2
 {
 	public enum ScheduleMode

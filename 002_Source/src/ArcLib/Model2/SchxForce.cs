@@ -15,7 +15,7 @@ namespace ArcLib.Model2
 		/// タスクリスト
 		/// </summary>
 		[XmlArrayItem("Task")]
-		public List<ArcLib.Model2.TaskItem> TaskItem
+		public List<TaskItem> TaskItem
 		{
 			get { return taskItems; }
 			set { taskItems = value; }
@@ -35,7 +35,7 @@ namespace ArcLib.Model2
 		private string taskname = string.Empty;
 		private int interval = 0;
 		private bool pvExcludeHolidays = false;
-		private List<ArcLib.Model2.TargetItem> targetList = new List<TargetItem>(5);
+		private List<TargetItem> targetList = new List<TargetItem>(5);
 
 		public TaskItem( )
 		{
@@ -107,7 +107,7 @@ namespace ArcLib.Model2
 		[XmlAttribute("BackupAt")]
 		public string StrRunAt
 		{
-			get { return ((DateTime?)RunAt).HasValue == true ? RunAt.Value.ToString("HH:mm") : null; }
+			get { return RunAt.HasValue ? RunAt.Value.ToString("HH:mm") : null; }
 			set
 			{
 				if(string.IsNullOrEmpty(value) == true)		RunAt = null;

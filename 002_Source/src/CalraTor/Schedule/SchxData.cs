@@ -111,7 +111,7 @@ namespace CalraTor
 		[XmlAttribute("BackupAt")]
 		public string StrRunAt
 		{
-			get { return ((DateTime?)RunAt).HasValue == true ? RunAt.Value.ToString("HH:mm") : null; }
+			get { return RunAt.HasValue ? RunAt.Value.ToString("HH:mm") : null; }
 			set
 			{
 				if( string.IsNullOrEmpty(value) == true )		RunAt = null;

@@ -63,14 +63,14 @@ namespace CalraTor
                     if (!Directory.Exists(folderD))
                         Directory.CreateDirectory(folderD);
 
-                    if (!(File.Exists(sourcePath) && (overwrite == true || !File.Exists(destPath))))
+                    if (!(File.Exists(sourcePath) && (overwrite || !File.Exists(destPath))))
                     {
                         Utility.Log.AddError("MoveFile Err! sourcePath:{0} is no exists, or destPath:{1} is exists, overwrite:{2}", sourcePath, destPath, overwrite);
                         return false;
                     }
 
 
-                    if (overwrite == true && File.Exists(destPath))
+                    if (overwrite && File.Exists(destPath))
                     {
                         File.Delete(destPath);
                         Utility.Log.AddInfo("MoveFile destPath:{0} is exists, delete file success!", destPath);
@@ -88,7 +88,7 @@ namespace CalraTor
                     Utility.Log.AddError(ex, "FileUtil MoveFile Exception, sourcePath:{0}, destPath:{1}, overwrite:{2}", sourcePath, destPath, overwrite);
                     if (retry > 3)
                         break;
-                    System.Threading.Thread.Sleep(100);
+                    Thread.Sleep(100);
                     continue;
                 }
                 break;

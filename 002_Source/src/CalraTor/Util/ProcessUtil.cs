@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.Threading;
 
 namespace CalraTor
 {
@@ -17,18 +19,18 @@ namespace CalraTor
 		{
 			string ret = string.Empty;
 			int retry = 0;
-			System.Diagnostics.Process proc;
+			Process proc;
 			
 			while(true)
 			{
 				try
 				{
-					proc = new System.Diagnostics.Process();
-					proc.StartInfo = new System.Diagnostics.ProcessStartInfo(tnFname, command);
+					proc = new Process();
+					proc.StartInfo = new ProcessStartInfo(tnFname, command);
 					proc.StartInfo.UseShellExecute = false;						//シェルを使用しないように設定
 					proc.StartInfo.RedirectStandardInput = true;				//入力をリダイレクト
 					proc.StartInfo.CreateNoWindow = true;						// コンソール・ウィンドウを開かない
-					proc.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
+					proc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 					proc.StartInfo.RedirectStandardOutput = true;				// 標準出力をリダイレクト
 					proc.StartInfo.RedirectStandardError = true;
 
@@ -45,7 +47,7 @@ namespace CalraTor
 					{
 						Utility.Log.AddError("Execute process Err:{0}\r\ncommand:{1}\r\noutput:{2}", processError, tnFname, command);
 
-						System.Threading.Thread.Sleep(1000);
+						Thread.Sleep(1000);
 						++retry;
 						if(retry<=3)	continue;
 					}

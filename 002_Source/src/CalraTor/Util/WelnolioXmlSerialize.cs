@@ -11,14 +11,14 @@ namespace CalraTor
 	{
 		public static void SerializeToXml(string fileName, object obj)
 		{
-			System.IO.Stream stream = null;
+			Stream stream = null;
 			StreamWriter sw = null;
 
 			try
 			{
 				XmlSerializer xser = new XmlSerializer(obj.GetType());
-				stream = new FileStream(fileName, FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
-				sw = new System.IO.StreamWriter(stream, System.Text.Encoding.UTF8);
+				stream = new FileStream(fileName, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
+				sw = new StreamWriter(stream, Encoding.UTF8);
 
 				XmlSerializerNamespaces namespaces = new XmlSerializerNamespaces();
 				namespaces.Add(string.Empty, string.Empty);
@@ -103,9 +103,9 @@ namespace CalraTor
 				XmlWriterSettings xs = new XmlWriterSettings();
 				xs.OmitXmlDeclaration = false;				// Xml宣言を省略する場合はtrue
 				
-				using( System.IO.MemoryStream stream1 = new System.IO.MemoryStream() )
+				using( MemoryStream stream1 = new MemoryStream() )
 				{
-					System.IO.StreamWriter sr = new System.IO.StreamWriter(stream1);
+					StreamWriter sr = new StreamWriter(stream1);
 
 					sw = XmlWriter.Create(sr, xs);
 
@@ -130,15 +130,15 @@ namespace CalraTor
 
 		public static T DeserializeFromXml<T>(string FileName)
 		{
-			System.IO.Stream stream = null;
-			System.IO.StreamReader sr = null;
+			Stream stream = null;
+			StreamReader sr = null;
 
 			try
 			{
 				XmlSerializer xser = new XmlSerializer(typeof(T));
-				stream = new FileStream(FileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite);
-				sr = new System.IO.StreamReader(stream, System.Text.Encoding.UTF8);
-				object obj = (T)xser.Deserialize(sr);
+				stream = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+				sr = new StreamReader(stream, Encoding.UTF8);
+				object obj = xser.Deserialize(sr);
 				return (T)obj;
 			}
 			catch(Exception ex)
@@ -156,7 +156,7 @@ namespace CalraTor
 		{
 			try
 			{
-				using( System.IO.MemoryStream stream = new System.IO.MemoryStream(Encoding.UTF8.GetBytes(xmlString)) )
+				using( MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(xmlString)) )
 				{
 					XmlSerializer xser = new XmlSerializer(typeof(T));
 					object obj = xser.Deserialize(stream);
