@@ -1,8 +1,6 @@
 using CalraTor;
 using System;
 using System.Configuration;
-using System.Diagnostics;
-using System.ServiceProcess;
 
 namespace BackupClnt
 { 
@@ -22,7 +20,7 @@ namespace BackupClnt
 
         public override string GetExecCommand<T>(T execData)
         {
-            string applInfo = string.Empty;
+            string execCommand = string.Empty;
             try
             {
                 if (execData == null) throw new ArgumentNullException("execData Type: " + typeof(T).Name);
@@ -37,19 +35,19 @@ namespace BackupClnt
                 pPassword = SecureStr.ToInsecureString(SecureStr.DecryptString(pPassword));
 
                 if (string.IsNullOrEmpty(pUserName) || string.IsNullOrEmpty(pPassword))
-                    applInfo = string.Format(execCmdFormat, pFrom, pTo, pRecursive);
+                    execCommand = string.Format(execCmdFormat, pFrom, pTo, pRecursive);
                 else
-                    applInfo = string.Format(execLoginCmdFormat, pFrom, pTo, pRecursive, pUserName, pPassword);
+                    execCommand = string.Format(execLoginCmdFormat, pFrom, pTo, pRecursive, pUserName, pPassword);
             }
             catch (Exception ex)
             {
                 throw new Exception(
                    string.Format("NXCopyProc Exception:{0}\r\nSource:{1}\r\nStackTrace:{2}\r\nCommad:{3}",
-                   ex.ToString(), ex.Source, ex.StackTrace, applInfo
+                   ex.ToString(), ex.Source, ex.StackTrace, execCommand
                 ));
             }
 
-            return applInfo;
+            return execCommand;
         } 
     }
 

@@ -50,14 +50,14 @@ namespace BackupClnt
         private ExecProcBase _execProc;
         public ExecProcBase ExecProc { get { return _execProc; } }
 
-        public SchxClient(ExecProcBase ExecProc)
+        public SchxClient(ExecProcBase execProc)
         {
             try
             {
-                _execProc = ExecProc;
-                SchxConfig.Init(ExecProc.ExecFname, ExecProc.ExeWorkDir);
+                _execProc = execProc;
+                SchxConfig.Init(execProc.ExecFname, execProc.ExeWorkDir);
 
-                SrvControllerUtil.Init(ExecProc.ServiceName);
+                SrvControllerUtil.Init(execProc.ServiceName);
 
                 if (_schxXmlClnt == null) _schxXmlClnt = new SchxXmlForClnt("");
                 TaskList = GetListAll();
@@ -66,7 +66,7 @@ namespace BackupClnt
             {
                 throw new Exception(
                     string.Format("{0} SchxClient Exception:{1}\r\nSource:{2}\r\nStackTrace:{3}",
-                        ExecProc.ExecFname, ex.ToString(), ex.Source, ex.StackTrace
+                        execProc.ExecFname, ex.ToString(), ex.Source, ex.StackTrace
                 ));
             }
         }
@@ -82,8 +82,8 @@ namespace BackupClnt
                     {
                         if (File.Exists(cfgPath))
                         {
-                            string josn = File.ReadAllText(cfgPath);
-                            var tk = JsonConvert.DeserializeObject<SchxData>(josn);
+                            string json = File.ReadAllText(cfgPath);
+                            var tk = JsonConvert.DeserializeObject<SchxData>(json);
                             if (tk != null) TaskList.Add(tk);
                         }
                         else
@@ -107,16 +107,16 @@ namespace BackupClnt
 
         public List<TaskItem> ListAll()
         {
-            List<TaskItem> tkm = new List<TaskItem>();
+            List<TaskItem> taskItems = new List<TaskItem>();
             try
             {
-                tkm = TaskList.Select(o => o.TaskItem).ToList();
+                taskItems = TaskList.Select(o => o.TaskItem).ToList();
             }
             catch (Exception ex)
             {
                 Log.AddError(ex, "{0} ListAll Exception", ExecProc.ExecFname);
             }
-            return tkm;
+            return taskItems;
         }
 
         public SchxData ListTask(Guid id)
@@ -128,8 +128,8 @@ namespace BackupClnt
                 string cfgPath = Path.Combine(SchxConfig.SchdDir, id + ".json");
                 if (File.Exists(cfgPath))
                 {
-                    string josn = File.ReadAllText(cfgPath);
-                    tk = JsonConvert.DeserializeObject<SchxData>(josn);
+                    string json = File.ReadAllText(cfgPath);
+                    tk = JsonConvert.DeserializeObject<SchxData>(json);
                 }
                 else
                 {
@@ -154,11 +154,11 @@ namespace BackupClnt
                 if (tk != null)
                 {
                     string cfgPath = Path.Combine(SchxConfig.SchdDir, id + ".json");
-                    string object_param = string.Format(@"""{0}""", cfgPath);
-                    var result = ExeProcess(ExecProc.ExecFname, object_param);
+                    string command = string.Format(ExecProcBase.BasicCmdFormat, cfgPath);
+                    var result = ExeProcess(ExecProc.ExecFname, command);
 
                     if (string.IsNullOrEmpty(result))
-                        Log.AddError("{0} RunExecNow Err! Id:{1}\r\nCommand:{2}", ExecProc.ExecFname, tk.TaskItem.Id, object_param);
+                        Log.AddError("{0} RunExecNow Err! Id:{1}\r\nCommand:{2}", ExecProc.ExecFname, tk.TaskItem.Id, command);
                     else
                     {
                         Log.AddInfo("{0} RunExecNow success. Id:{1}, Name:{2}", ExecProc.ExecFname, tk.TaskItem.Id, tk.TaskItem.TaskName);
@@ -279,12 +279,12 @@ namespace BackupClnt
         public string Update(SchxData schtk)
         {
             var id = string.Empty;
-            var befor_id = schtk.TaskItem.Id;
+            var beforeId = schtk.TaskItem.Id;
             try
             {
-                if (befor_id == default(Guid)) return id;
+                if (beforeId == default(Guid)) return id;
 
-                var isDelSucc = Remove(befor_id);
+                var isDelSucc = Remove(beforeId);
                 if (isDelSucc)
                 {
                     schtk.TaskItem.Id = Guid.NewGuid();
@@ -294,7 +294,7 @@ namespace BackupClnt
             }
             catch (Exception ex)
             {
-                Log.AddError(ex, "{0} Update Exception, before Id:{1}, New Id:{2}", ExecProc.ExecFname, befor_id, id);
+                Log.AddError(ex, "{0} Update Exception, before Id:{1}, New Id:{2}", ExecProc.ExecFname, beforeId, id);
             }
             Log.Stop(false);    
             return id;
@@ -343,17 +343,17 @@ namespace BackupClnt
                     p.Start();
 
                     StreamReader reader = p.StandardOutput;
-                    var sresult = reader.ReadToEnd();
-                    var serror = p.StandardError.ReadToEnd();
+                    var output = reader.ReadToEnd();
+                    var error = p.StandardError.ReadToEnd();
 
-                    if (!string.IsNullOrEmpty(sresult) && string.IsNullOrEmpty(serror))
+                    if (!string.IsNullOrEmpty(output) && string.IsNullOrEmpty(error))
                     {
-                        ret = sresult;
-                        Log.AddInfo("Execute process done with {0}. command:{1}\r\noutput:{2}", tnFname, command, sresult);
+                        ret = output;
+                        Log.AddInfo("Execute process done with {0}. command:{1}\r\noutput:{2}", tnFname, command, output);
                     }
                     else //只要newxcopy沒收到參數，或參數有誤
                     {
-                        Log.AddError("Execute process Err:{0}\r\ncommand:{1}\r\noutput:{2}", serror, tnFname, command);
+                        Log.AddError("Execute process Err:{0}\r\ncommand:{1}\r\noutput:{2}", error, tnFname, command);
                         Thread.Sleep(1000);
                         count++;
                         if (count > 3)
@@ -401,7 +401,7 @@ namespace BackupClnt
 
         public static SchxClient SchxClnt { get; private set; }
 
-        public SchxTimerClient(ExecProcBase ExecProc) { SchxClnt = new SchxClient(ExecProc); }
+        public SchxTimerClient(ExecProcBase execProc) { SchxClnt = new SchxClient(execProc); }
 
         #region Executed program
         public string RunNow(string cfgPath)

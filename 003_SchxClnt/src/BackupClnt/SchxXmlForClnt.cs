@@ -3,8 +3,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.ServiceProcess;
+using System.Text;
 using System.Threading;
 
 namespace BackupClnt
@@ -26,10 +25,10 @@ namespace BackupClnt
         private int pvInterval;
         private string pvParam = string.Empty;
 
-        private Guid xmlFname;
-        public SchxXmlForClnt(string jn)
+        private Guid tempFileId;
+        public SchxXmlForClnt(string jobName)
         {
-            pvJobName = jn;
+            pvJobName = jobName;
         }
 
         #region property
@@ -46,15 +45,15 @@ namespace BackupClnt
         #endregion
         #region method
 
-        public bool FromPathAdd(string pmpath)
+        public bool FromPathAdd(string path)
         {
-            if (pvFromPath.Contains(pmpath)) return false;
-            pvFromPath.Add(pmpath);
+            if (pvFromPath.Contains(path)) return false;
+            pvFromPath.Add(path);
             return true;
         }
-        public bool ToPathAdd(string pmpath)
+        public bool ToPathAdd(string path)
         {
-            pvToPath = pmpath;
+            pvToPath = path;
             return true;
         }
 
@@ -70,12 +69,12 @@ namespace BackupClnt
             return true;
         }
 
-        private string jsonTempPath { get { return GetTempPath(xmlFname); } }
+        private string jsonTempPath { get { return GetTempPath(tempFileId); } }
 
         private string GetTempPath(Guid id)
         {
             var result = Path.Combine(SchxConfig.BaseSrcDir, id + ".json");
-            xmlFname = id;
+            tempFileId = id;
             return result;
         }
 
@@ -84,12 +83,12 @@ namespace BackupClnt
             if (id == default(Guid)) return Guid.NewGuid();
             else
             {
-                bool exist = false;
-                while (!exist)
+                bool isNew = false;
+                while (!isNew)
                 {
-                    string schd_path = Path.Combine(SchxConfig.SchdDir, id + ".json");
-                    if (File.Exists(schd_path)) id = Guid.NewGuid();
-                    else exist = true;//若此ID原本的schd是存在的先排除掉
+                    string schdPath = Path.Combine(SchxConfig.SchdDir, id + ".json");
+                    if (File.Exists(schdPath)) id = Guid.NewGuid();
+                    else isNew = true;//若此ID原本的schd是存在的先排除掉
                 }
                 return id;
             }
@@ -109,14 +108,14 @@ namespace BackupClnt
                 tk.TaskItem.SchInterval = 0;
                 tk.TaskItem.SchParam = null;
 
-                string josn = JsonConvert.SerializeObject(tk, Newtonsoft.Json.Formatting.Indented);
-                File.WriteAllText(GetTempPath(tk.TaskItem.Id), josn);
+                string json = JsonConvert.SerializeObject(tk, Formatting.Indented);
+                File.WriteAllText(GetTempPath(tk.TaskItem.Id), json);
 
                 var fileName = Path.GetFileName(jsonTempPath);
                 if (File.Exists(jsonTempPath))
                 {
-                    var schd_path = Path.Combine(SchxConfig.SchdDir, fileName);
-                    var fileMoved = MoveFile(jsonTempPath, schd_path, true);
+                    var schdPath = Path.Combine(SchxConfig.SchdDir, fileName);
+                    var fileMoved = MoveFile(jsonTempPath, schdPath, true);
                     if (fileMoved)
                     {
                         var isPass = SrvControllerUtil.Check();
@@ -146,21 +145,21 @@ namespace BackupClnt
                 foreach (var item in tk.TaskItem.TargetList)
                     item.Id = Guid.NewGuid();//防止用console建立時，config固定的target_id以及timetorun_id，會讓FIFO程式中部分正在執行的id被清除掉導致執行錯誤
 
-                string josn = JsonConvert.SerializeObject(tk, Newtonsoft.Json.Formatting.Indented);
-                File.WriteAllText(GetTempPath(tk.TaskItem.Id), josn);
+                string json = JsonConvert.SerializeObject(tk, Formatting.Indented);
+                File.WriteAllText(GetTempPath(tk.TaskItem.Id), json);
 
                 if (File.Exists(jsonTempPath))
                 {
-                    var jsondata = File.ReadAllText(jsonTempPath);
-                    var tk1 = JsonConvert.DeserializeObject<SchxData>(jsondata);
-                    if (tk1 != null)
+                    var savedJson = File.ReadAllText(jsonTempPath);
+                    var savedTk = JsonConvert.DeserializeObject<SchxData>(savedJson);
+                    if (savedTk != null)
                     {
-                        var schd_path = Path.Combine(SchxConfig.SchdDir, Path.GetFileName(jsonTempPath));
-                        var fileMoved = MoveFile(jsonTempPath, schd_path, false);
+                        var schdPath = Path.Combine(SchxConfig.SchdDir, Path.GetFileName(jsonTempPath));
+                        var fileMoved = MoveFile(jsonTempPath, schdPath, false);
                         if (fileMoved)
                         {
                             var isPass = SrvControllerUtil.Check();
-                            if (isPass) id = tk1.TaskItem.Id.ToString();
+                            if (isPass) id = savedTk.TaskItem.Id.ToString();
                         }
                     }
                 }
@@ -186,10 +185,10 @@ namespace BackupClnt
                 var cfgfile = Path.Combine(SchxConfig.SchdDir, id + ".json");
                 if (File.Exists(cfgfile))
                 {
-                    string josn = JsonConvert.SerializeObject(tk, Newtonsoft.Json.Formatting.Indented);
+                    string json = JsonConvert.SerializeObject(tk, Formatting.Indented);
                     lock (clntLocker)
                     {
-                        File.WriteAllText(cfgfile, josn);
+                        File.WriteAllText(cfgfile, json);
                     }
 
                     isSuccess = SrvControllerUtil.Check();
@@ -213,10 +212,10 @@ namespace BackupClnt
                 var tk = new TriggerTask();
                 tk.TaskItem.Id = id;
 
-                string josn = JsonConvert.SerializeObject(tk, Newtonsoft.Json.Formatting.Indented);
+                string json = JsonConvert.SerializeObject(tk, Formatting.Indented);
                 lock (clntLocker)
                 {
-                    File.WriteAllText(GetTempPath(id), josn);
+                    File.WriteAllText(GetTempPath(id), json);
                 }
 
                 if (File.Exists(jsonTempPath))
@@ -241,14 +240,14 @@ namespace BackupClnt
             string body = string.Empty;
             try
             {
-                System.Text.StringBuilder sbmanager = new System.Text.StringBuilder();
+                StringBuilder xmlBuilder = new StringBuilder();
                 string[] paths = Directory.GetFiles(SchxConfig.SchdDir, "*.xml");
                 foreach (var cfgPath in paths)
                 {
                     var tk = WelnolioXmlSerialize.DeserializeFromXml<SchxData>(cfgPath);
-                    sbmanager.Append(WelnolioXmlSerialize.SerializeToStringOmitDeclaration(tk));
+                    xmlBuilder.Append(WelnolioXmlSerialize.SerializeToStringOmitDeclaration(tk));
                 }
-                if (sbmanager.Length > 0) body = "<?xml version=\"1.0\" encoding=\"utf-8\" ?>" + sbmanager.ToString();
+                if (xmlBuilder.Length > 0) body = "<?xml version=\"1.0\" encoding=\"utf-8\" ?>" + xmlBuilder.ToString();
             }
             catch (Exception ex)
             {

@@ -1,11 +1,13 @@
 using System;
+using System.ServiceProcess;
+using CalraTor;
 
 namespace BackupClnt
 {
     public class SrvControllerUtil
     {
-        private static System.ServiceProcess.ServiceController _controller;
-        public static System.ServiceProcess.ServiceController SrvController
+        private static ServiceController _controller;
+        public static ServiceController SrvController
         {
             get { 
                 return _controller; 
@@ -17,7 +19,7 @@ namespace BackupClnt
             SrvControllerUtil srvControllerUtil = new SrvControllerUtil();
             try 
             {
-                _controller = new System.ServiceProcess.ServiceController(serviceName);
+                _controller = new ServiceController(serviceName);
             }
             catch (Exception ex)
             {
@@ -29,15 +31,15 @@ namespace BackupClnt
 
         public static bool Check()
         {
-            bool functionReturnValue = false;
+            bool isSuccess = false;
             try
             {
                 if (! SchxClient.IsInvokeEXE)
-                    _controller.ExecuteCommand(128);
+                    _controller.ExecuteCommand((int)SrvCustomCommandBase.ServiceCommand.CheckWorker);
                     
-                functionReturnValue = true;
+                isSuccess = true;
             }
-            catch (System.InvalidOperationException ive)
+            catch (InvalidOperationException ive)
             {
                 SchxClient.Log.AddError("SrvControllerUtil Check Exception:{0}\r\nSource:{1}\r\nStackTrace:{2}"
                     + "... will go on as this could be a simulation.", ive.ToString(), ive.Source, ive.StackTrace);
@@ -46,19 +48,19 @@ namespace BackupClnt
             {
                 SchxClient.Log.AddError(ex, "SrvControllerUtil Check Exception");
             }
-            return functionReturnValue;
+            return isSuccess;
         }
 
         public static bool Delete()
         {
-            bool functionReturnValue = false;
+            bool isSuccess = false;
             try
             {
                 if (!SchxClient.IsInvokeEXE)
-                    _controller.ExecuteCommand(129);
-                functionReturnValue = true;
+                    _controller.ExecuteCommand((int)SrvCustomCommandBase.ServiceCommand.DeleteWorker);
+                isSuccess = true;
             }
-            catch (System.InvalidOperationException ive)
+            catch (InvalidOperationException ive)
             {
                 SchxClient.Log.AddError("SrvControllerUtil Delete Exception:{0}\r\nSource:{1}\r\nStackTrace:{2}"
                     + ", this might be a simulation", ive.ToString(), ive.Source, ive.StackTrace);
@@ -67,7 +69,7 @@ namespace BackupClnt
             {
                 SchxClient.Log.AddError(ex, "SrvControllerUtil Delete Exception");
             }
-            return functionReturnValue;
+            return isSuccess;
         }
     }
 }
