@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-
-
+using System.Net.Sockets;
 using CalraTor;
 
 namespace BralaRia
@@ -124,7 +122,7 @@ namespace BralaRia
                 {
                     if (pendingJobs > 0) pendingJobs--;
                 }
-                if (JSto.SocketError == 0 || JSto.SocketError == 10054)
+                if (JSto.SocketError == 0 || JSto.SocketError == (int)SocketError.ConnectionReset)
                 {
                     if (HttpState == EnumHttpState.hsFirstReadedDone ||
                         HttpState == EnumHttpState.hsSecondReadedDone ||
@@ -232,37 +230,37 @@ namespace BralaRia
 
     public static class GsmBuildData
     {
-        public static bool CellNoNormalize(String dst_adr)
+        public static bool CellNoNormalize(String dstAddress)
         {
             bool valid = true;
 
-            if (dst_adr.StartsWith("09"))
+            if (dstAddress.StartsWith("09"))
             {
-                for (int i = 2; i < dst_adr.Length; i++)
+                for (int i = 2; i < dstAddress.Length; i++)
                 {
-                    if (dst_adr[i] > '9' || dst_adr[i] < '0')
+                    if (dstAddress[i] > '9' || dstAddress[i] < '0')
                     {
                         valid = false;
                         break;
                     }
                 }
             }
-            else if (dst_adr[0] == '+')
+            else if (dstAddress[0] == '+')
             {
-                for (int i = 1; i < dst_adr.Length; i++)
+                for (int i = 1; i < dstAddress.Length; i++)
                 {
-                    if (dst_adr[i] > '9' || dst_adr[i] < '0')
+                    if (dstAddress[i] > '9' || dstAddress[i] < '0')
                     {
                         valid = false;
                         break;
                     }
                 }
             }
-            else if (dst_adr.StartsWith("8869"))
+            else if (dstAddress.StartsWith("8869"))
             {
-                for (int i = 4; i < dst_adr.Length; i++)
+                for (int i = 4; i < dstAddress.Length; i++)
                 {
-                    if (dst_adr[i] > '9' || dst_adr[i] < '0')
+                    if (dstAddress[i] > '9' || dstAddress[i] < '0')
                     {
                         valid = false;
                         break;
@@ -274,38 +272,38 @@ namespace BralaRia
             return valid;
         }
 
-        public static SendToSmscSet BuildSendToSmscData(AbstractProtocol JProtocol,
+        public static SendToSmscSet BuildSendToSmscData(AbstractProtocol jProtocol,
                                                          Dictionary<string, string> accDic)
         {
-            SendToSmscSet DriverReply = new SendToSmscSet();
+            SendToSmscSet driverReply = new SendToSmscSet();
             if (accDic == null)
             {
-                JProtocol.JEFTransformer.WriteIte2MsgIdToModel(DriverReply);
-                DriverReply.AParty = "N/A";
-                DriverReply.SrcAddress = "N/A";
-                DriverReply.DrUrl = "N/A";
-                DriverReply.ServerTag = "N/A";
-                DriverReply.SendOutTime = DateTime.Now;
-                DriverReply.SMAccount = "N/A";
-                DriverReply.SmscId = "N/A";
-                DriverReply.DrCode = 0;
-                DriverReply.LifeCountdown = 10;
+                jProtocol.JEFTransformer.WriteIte2MsgIdToModel(driverReply);
+                driverReply.AParty = "N/A";
+                driverReply.SrcAddress = "N/A";
+                driverReply.DrUrl = "N/A";
+                driverReply.ServerTag = "N/A";
+                driverReply.SendOutTime = DateTime.Now;
+                driverReply.SMAccount = "N/A";
+                driverReply.SmscId = "N/A";
+                driverReply.DrCode = 0;
+                driverReply.LifeCountdown = 10;
             }
             else
             {
-                JProtocol.JEFTransformer.WriteIte2MsgIdToModel(DriverReply);
-                DriverReply.AParty = accDic["AParty"];
-                DriverReply.SrcAddress = accDic["SrcAddress"];
-                DriverReply.DrUrl = accDic["DrUrl"];
-                if (DriverReply.AParty != "Failed")
-                    DriverReply.ServerTag = TeleProvider.SmscList[accDic["TpName"]].ServerUrl;
-                DriverReply.SendOutTime = DateTime.Now;
-                DriverReply.SMAccount = accDic["Account"];
-                DriverReply.SmscId = accDic["TpName"];
-                DriverReply.DrCode = 0;
-                DriverReply.LifeCountdown = 10;
+                jProtocol.JEFTransformer.WriteIte2MsgIdToModel(driverReply);
+                driverReply.AParty = accDic["AParty"];
+                driverReply.SrcAddress = accDic["SrcAddress"];
+                driverReply.DrUrl = accDic["DrUrl"];
+                if (driverReply.AParty != "Failed")
+                    driverReply.ServerTag = TeleProvider.SmscList[accDic["TpName"]].ServerUrl;
+                driverReply.SendOutTime = DateTime.Now;
+                driverReply.SMAccount = accDic["Account"];
+                driverReply.SmscId = accDic["TpName"];
+                driverReply.DrCode = 0;
+                driverReply.LifeCountdown = 10;
             }
-            return DriverReply;
+            return driverReply;
         }
 
         public static Dictionary<String, String> AccDicForCellNoError()

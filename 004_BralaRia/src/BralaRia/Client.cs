@@ -1,10 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.Text;
-
-using System.Xml.Serialization;
 using System.Reflection;
-
 using CalraTor;
 
 namespace BralaRia
@@ -17,7 +13,7 @@ namespace BralaRia
             {
                 if (String.IsNullOrEmpty(Head))
                     return null;
-                else if (String.IsNullOrEmpty(bdy))
+                else if (String.IsNullOrEmpty(body))
                     return Encoding.UTF8.GetBytes(Head);
                 else
                     return Encoding.UTF8.GetBytes(Head + Body);
@@ -26,13 +22,13 @@ namespace BralaRia
             {
                 String valStr = Encoding.UTF8.GetString(value);
 
-                var headAndbody = valStr.Split(new[] { "\r\n\r\n" }, 2,
+                var headAndBody = valStr.Split(new[] { "\r\n\r\n" }, 2,
                                                 StringSplitOptions.RemoveEmptyEntries);
-                bdy = String.Empty;
-                if (headAndbody.Length > 1)
-                    bdy = headAndbody[1];
+                body = String.Empty;
+                if (headAndBody.Length > 1)
+                    body = headAndBody[1];
 
-                hd = headAndbody[0] + "\r\n\r\n";
+                head = headAndBody[0] + "\r\n\r\n";
             }
         }
 
@@ -42,17 +38,17 @@ namespace BralaRia
         }
 
 
-        private string hd = string.Empty;
-        private string bdy = string.Empty;
+        private string head = string.Empty;
+        private string body = string.Empty;
         public string Head
         {
-            get { return hd;}
-            set { hd = value; }
+            get { return head;}
+            set { head = value; }
         }
         public string Body
         {
-            get { return bdy; }
-            set { bdy = value; }
+            get { return body; }
+            set { body = value; }
         }
 
         public override Encoding ZhtEncoding
@@ -151,10 +147,7 @@ namespace BralaRia
         {
             get
             {
-                int numBytesInMsg = Encoding.UTF8.GetByteCount(message);
-                byte[] bytes_Message = new byte[numBytesInMsg];
-                Encoding.UTF8.GetBytes(message).CopyTo(bytes_Message, 0);
-                string b64Message = Convert.ToBase64String(bytes_Message);
+                string b64Message = Convert.ToBase64String(Encoding.UTF8.GetBytes(message));
 
                 return System.Web.HttpUtility.UrlEncode(b64Message);
             }
@@ -176,18 +169,18 @@ namespace BralaRia
                 
                 string fullPkt = head + body;
 
-                return Encoding.UTF8.GetBytes(fullPkt); ;
+                return Encoding.UTF8.GetBytes(fullPkt);
             }
             set
             {
                 String valStr = Encoding.UTF8.GetString(value);
 
-                var headAndbody = valStr.Split(new[] { "\r\n\r\n" },
+                var headAndBody = valStr.Split(new[] { "\r\n\r\n" },
                                                 StringSplitOptions.RemoveEmptyEntries);
                 body = string.Empty;
-                if (headAndbody.Length > 1)
+                if (headAndBody.Length > 1)
                 {
-                    body = headAndbody[1];
+                    body = headAndBody[1];
 
                     var keyvalArr = body.Split(new char[] { '&' });
 
@@ -196,15 +189,15 @@ namespace BralaRia
                         var kvPair = keyval.Split(new char[] { '=' });
                         if (kvPair.Length > 1)
                         {
-                            var varName = this.GetType().GetField(kvPair[0]);
+                            var field = this.GetType().GetField(kvPair[0]);
                             if (String.IsNullOrEmpty(kvPair[1]))
-                                varName.SetValue(this, null);
+                                field.SetValue(this, null);
                             else
-                                varName.SetValue(this, kvPair[1]);
+                                field.SetValue(this, kvPair[1]);
                         }
                     }
                 }
-                head = headAndbody[0] + "\r\n\r\n";
+                head = headAndBody[0] + "\r\n\r\n";
             }
         }
         public override int Length

@@ -59,7 +59,7 @@ namespace BralaRia
         [NonSerialized]
         private SourceItem[] items;
         [NonSerialized]
-        private string pName;
+        private string pathName;
 
         #region Properties
 
@@ -79,9 +79,9 @@ namespace BralaRia
         {
             set
             {
-                pName = value;
+                pathName = value;
             }
-            get { return pName; }
+            get { return pathName; }
         }
 
         [XmlAttribute("IsFile")]

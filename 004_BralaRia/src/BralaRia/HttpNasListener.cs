@@ -1,10 +1,5 @@
 using System;
-
-using System.Net.Sockets;
-
-using System.Security.Cryptography.X509Certificates;
 using CalraTor;
-
 
 namespace BralaRia
 {
@@ -28,12 +23,12 @@ namespace BralaRia
 
         public override AbstractProtocol ProtocolFactory()
         {
-            HttpNasListener wHandler = new HttpNasListener();
+            HttpNasListener handler = new HttpNasListener();
 
             JSto.log("have been called.");
-            wHandler.worker = workerFactory(wHandler);
+            handler.worker = workerFactory(handler);
 
-            return wHandler;
+            return handler;
         }
 
 

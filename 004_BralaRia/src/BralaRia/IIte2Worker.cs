@@ -1,8 +1,4 @@
 using CalraTor;
-using System.Security.Cryptography;
-using System.Runtime.CompilerServices;
-using System.Net.Sockets;
-using BralaRia.Config;
 
 namespace BralaRia
 {

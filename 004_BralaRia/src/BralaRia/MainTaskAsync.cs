@@ -30,7 +30,7 @@ namespace BralaRia
             return tpController;
         }
 
-        public AbstractProtocol Allocate(IPAddress listenIp, int lport, string smscName)
+        public AbstractProtocol Allocate(IPAddress listenIp, int listenPort, string smscName)
         {
             SMSCServer svr = TeleProvider.SmscList[smscName];
             if(DRServerList.Count(p=>p.ServerName == smscName) > 0) return DRServerList.First(p=>p.ServerName == smscName);
@@ -38,28 +38,27 @@ namespace BralaRia
             {
                 var listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 AbstractStateObject.ListenIpMpush = listenIp;
-                AbstractProtocol dr;
-                dr = new HttpNasListener() { workerFactory = NasListenerWorker.GetProtocolWorker };
+                AbstractProtocol dr = new HttpNasListener() { workerFactory = NasListenerWorker.GetProtocolWorker };
 
-                AbstractStateObject dr_sto = dr.JSto;
-                dr_sto.ConfigListeningSocket(listener, listenIp, lport);
-                var dr_job = new Task<bool>(TwmDrListening, dr_sto);
-                dr_job.Start();
+                AbstractStateObject drSto = dr.JSto;
+                drSto.ConfigListeningSocket(listener, listenIp, listenPort);
+                var drJob = new Task<bool>(TwmDrListening, drSto);
+                drJob.Start();
                 
                 DRServerList.Add(dr);
-                dr_sto.log(dr_sto.ipInfoExt, "Allocate");
+                drSto.log(drSto.ipInfoExt, "Allocate");
                 return dr;
             }
         }
 
         public static bool TwmDrListening(object stoObj)
         {
-            AbstractStateObject ssto = (AbstractStateObject)stoObj;
-            if (TcpHelper.Listening(ssto) == null)
+            AbstractStateObject sto = (AbstractStateObject)stoObj;
+            if (TcpHelper.Listening(sto) == null)
             {
-                ssto.log("Listening is failed.", "TwmDrListening");
-                if (ssto.WorkSocket != null) ssto.WorkSocket.Dispose();
-                ssto.logger.Stop(false);
+                sto.log("Listening is failed.", "TwmDrListening");
+                if (sto.WorkSocket != null) sto.WorkSocket.Dispose();
+                sto.logger.Stop(false);
                 return false;
             }
 

@@ -12,18 +12,18 @@ namespace BralaRia
 
         public static IIte2Worker GetProtocolWorker(AbstractProtocol obj)
         {
-            IIte2Worker aWorker;
+            IIte2Worker worker;
             HttpNasListener listener = (HttpNasListener)obj;
-            if (listener.worker != null) aWorker = listener.worker;
+            if (listener.worker != null) worker = listener.worker;
             else
             {
-                aWorker = new NasListenerWorker();
-                listener.worker = aWorker;
+                worker = new NasListenerWorker();
+                listener.worker = worker;
             }
 
             obj.JDatagram.ReceivedDatagram = new RequestPacket();
             obj.JDatagram.SendingDatagram = new ResponsePacket();
-            return aWorker;
+            return worker;
         }
 
         public object TagObject
@@ -69,18 +69,18 @@ namespace BralaRia
 
             string body = pkt.Body.Trim();
             string[] pair = body.Split(new string[] { "=" }, 2, StringSplitOptions.RemoveEmptyEntries);
-            string loading = pair[1];
+            string xmlText = pair[1];
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.XmlResolver = null;
-            xmlDoc.LoadXml(loading);
+            xmlDoc.LoadXml(xmlText);
             XmlNode smsReqNode = xmlDoc.FirstChild.NextSibling;                        
             string smsBody = smsReqNode.SelectSingleNode("SmsBody").InnerText;            
-            smsBody = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(System.Net.WebUtility.UrlDecode(smsBody)));
+            smsBody = Encoding.UTF8.GetString(Convert.FromBase64String(System.Net.WebUtility.UrlDecode(smsBody)));
             
-            XmlNode ServedPktIdNode = smsReqNode.SelectSingleNode("ServedPktId");            
-            if (ServedPktIdNode != null)
+            XmlNode servedPktIdNode = smsReqNode.SelectSingleNode("ServedPktId");            
+            if (servedPktIdNode != null)
             {
-                jptl.JSto.log(isLog ? pkt.ToString() : "pkt size: " + pkt.ToString().Length + " ServerdPktId: " + ServedPktIdNode.InnerText, "CreateEFWithDatagram");
+                jptl.JSto.log(isLog ? pkt.ToString() : "pkt size: " + pkt.ToString().Length + " ServerdPktId: " + servedPktIdNode.InnerText, "CreateEFWithDatagram");
             }
             else
             {
@@ -122,7 +122,7 @@ namespace BralaRia
                 "<MessageId>" + sc.ite2MsgId + "</MessageId>" + 
                 "</SubmitRes>";
 
-            int sizeInBytes = System.Text.Encoding.UTF8.GetByteCount(resString);
+            int sizeInBytes = Encoding.UTF8.GetByteCount(resString);
 
             var res = "HTTP/1.1 200 OK\r\n" +
                 "Content-Type: text/html;charset=ISO-8859-1\r\n" +
@@ -137,10 +137,8 @@ namespace BralaRia
 
             bool isLog = AbstractStateObject.VerboseLog;
             me.JSto.logLines(isLog ? res : "Chunked Length: " + res.Length, "ResponseToClient");
-            byte[] senddata = Encoding.UTF8.GetBytes(res);
-            bool ret = (me.AsyncSend(senddata) != null) ? false : true;
-
-            return !ret;
+            byte[] sendData = Encoding.UTF8.GetBytes(res);
+            return me.AsyncSend(sendData) != null;
         }
 
         private string ToChunkLength(int v)
@@ -154,7 +152,7 @@ namespace BralaRia
             return ret;
         }
 
-        public bool RequestFromClient(AbstractProtocol me, AbstractProtocol orginator)
+        public bool RequestFromClient(AbstractProtocol me, AbstractProtocol originator)
         {
             me.JSto.logError("Not implemented.", "RequestFromClient");
             throw new NotImplementedException();

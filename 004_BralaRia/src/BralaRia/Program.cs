@@ -5,7 +5,7 @@ namespace BralaRia
 {
     public static class Program
     {
-        private static Solter bralaRia = null;
+        private static Solter solter = null;
         private static Fms2015Server ite2BackupHost = null;
         private static readonly object _lock = new object();
 
@@ -13,9 +13,9 @@ namespace BralaRia
         {
             lock (_lock)
             {
-                if (bralaRia == null)
+                if (solter == null)
                 {
-                    bralaRia = Solter.Instance;
+                    solter = Solter.Instance;
                     Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.Normal;
                 }
                 if (ite2BackupHost == null)
@@ -43,16 +43,16 @@ namespace BralaRia
                     }
                     ite2BackupHost = null;
                 }
-                if (bralaRia != null)
+                if (solter != null)
                 {
                     try
                     {
-                        bralaRia.Dispose();
+                        solter.Dispose();
                     }
                     catch
                     {
                     }
-                    bralaRia = null;
+                    solter = null;
                 }
             }
         }

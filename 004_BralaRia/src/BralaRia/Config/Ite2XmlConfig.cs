@@ -30,36 +30,35 @@ namespace BralaRia.Config
                             string currentPath = Directory.GetCurrentDirectory();
                             FileStream destXmlFs = File.Open(Path.Combine(currentPath, Solter.XMLCONFIGFILENAME),
                                  FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
-                            XmlSerializer objBinDeserializer = new XmlSerializer(typeof(FileIOConfig));
-                            FileIOConfig ss; try { ss = (FileIOConfig)objBinDeserializer.Deserialize(destXmlFs); } finally { destXmlFs.Close(); }
+                            XmlSerializer deserializer = new XmlSerializer(typeof(FileIOConfig));
+                            FileIOConfig savedConfig; try { savedConfig = (FileIOConfig)deserializer.Deserialize(destXmlFs); } finally { destXmlFs.Close(); }
 
-                            var tempStuff = new Ite2XmlConfig()
+                            var config = new Ite2XmlConfig()
                             {
-                                UserName = ss.UserName,
-                                Password = ss.Password,
-                                TargetUnc = ss.TargetUnc,
-                                TargetPath = ss.TargetPath,
-                                DomainName = ss.DomainName,
-                                Period = ss.Period,
+                                UserName = savedConfig.UserName,
+                                Password = savedConfig.Password,
+                                TargetUnc = savedConfig.TargetUnc,
+                                TargetPath = savedConfig.TargetPath,
+                                DomainName = savedConfig.DomainName,
+                                Period = savedConfig.Period,
                                 MegaCheckMode = false,
-                                NumberOfCopies = ss.NumberOfCopies,
-                                WatchedPaths = new WatchedPath[ss.WatchedPaths.Length]
+                                NumberOfCopies = savedConfig.NumberOfCopies,
+                                WatchedPaths = new WatchedPath[savedConfig.WatchedPaths.Length]
                             };
 
-                            if (!string.IsNullOrEmpty(tempStuff.TargetPath))
+                            if (!string.IsNullOrEmpty(config.TargetPath))
                             {
-                                tempStuff.TargetUnc = TcpHelper.TansformToUnc(tempStuff.TargetPath);
+                                config.TargetUnc = TcpHelper.TansformToUnc(config.TargetPath);
                             }
 
-                            foreach (var watcher in ss.WatchedPaths)
+                            foreach (var watcher in savedConfig.WatchedPaths)
                             {
-                                var temp = watcher.PathName;
                                 if (!string.IsNullOrEmpty(watcher.PathName)) watcher.PathName = TcpHelper.TansformToUnc(watcher.PathName);
                             }
 
-                            ss.WatchedPaths.CopyTo(tempStuff.WatchedPaths, 0);
+                            savedConfig.WatchedPaths.CopyTo(config.WatchedPaths, 0);
 
-                            _instance = tempStuff;
+                            _instance = config;
                             _instance._configuration = new XmlDocument();
                             destXmlFs = File.Open(Solter.XMLCONFIGFILENAME, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite);
                             _instance._configuration.Load(destXmlFs);

@@ -1,7 +1,5 @@
 using System;
 using System.Configuration;
-using System.Xml.Serialization;
-using System.Xml.Schema;
 using System.Security;
 using System.IO;
 using CalraTor;
@@ -11,52 +9,52 @@ namespace Fms2015.Config
     public class Config : ConfigurationSection
     {
         private static readonly object _lock = new object();
-        private static CalraTor.LogSingleton _log;
+        private static LogSingleton _log;
         private const string EXENAME = "FMS2015";
-        private static Config _instancex = null;
+        private static Config _instance = null;
         private Configuration _configuration;
 
         public static Config Instance
         {
             get
             {
-                if (_instancex == null)
+                if (_instance == null)
                 {
                     lock (_lock)
                     {
-                        if (_instancex == null)
+                        if (_instance == null)
                         {
                             string assemblyLocation =
                                 typeof(Config).Assembly.Location;
 
                             Directory.SetCurrentDirectory(ConfigurationManager.AppSettings["FmsWorkPath"] ?? AppDomain.CurrentDomain.BaseDirectory);
                             string logpath = ConfigurationManager.AppSettings["LogFileBasePath"] ?? "FmsService";
-                            _log = CalraTor.LogSingleton.InitLog(
+                            _log = LogSingleton.InitLog(
                                     (ConfigurationManager.AppSettings["LogFileBasePath"] ?? "log") + "\\" + (string.IsNullOrEmpty(logpath) ? "FmsService" : logpath), "Instance");
                             _log.Log("Assembly.Location: " + assemblyLocation + ", AppDomain.CurrentDomain.BaseDirectory: " + Directory.GetCurrentDirectory());
                             Ite2EventLog.WriteWarnning("Assembly.Location: " + assemblyLocation + ", AppDomain.CurrentDomain.BaseDirectory: " + Directory.GetCurrentDirectory());
                             var config = ConfigurationManager.OpenExeConfiguration(assemblyLocation);
                             try
                             {
-                                _instancex = (Config)config.Sections[EXENAME];
-                                _instancex._configuration = config;
+                                _instance = (Config)config.Sections[EXENAME];
+                                _instance._configuration = config;
 
                                 Ite2EventLog.WriteWarnning("cofiguration done!");
 
                             }
                             catch
                             {
-                                _instancex = new Config();
-                                config.Sections.Add(EXENAME, _instancex);
+                                _instance = new Config();
+                                config.Sections.Add(EXENAME, _instance);
                                
                                 config.Save(ConfigurationSaveMode.Full);
-                                _instancex._configuration = config;
+                                _instance._configuration = config;
                                 Ite2EventLog.WriteWarnning("configuartion created");
                             }
                         }
                     }
                 }
-                return _instancex;
+                return _instance;
                 
             }
         }
