@@ -127,7 +127,7 @@ namespace NasBackup.Tests
             Assert.Contains("stratus=\"2\"", kept);
 
             File.Delete(configFile);
-            typeof(Fms2015.Config.Config).GetField("_instancex", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            typeof(Fms2015.Config.Config).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             try
             {
                 Assert.NotNull(Fms2015.Config.Config.Instance);
