@@ -63,7 +63,7 @@ namespace NasBackup.Tests
             Assert.Contains("[INFO] hello 42", text);
             Assert.Contains("boom", File.ReadAllText(Utility.LogRecord.FileName));
             Assert.Same(Utility.Log, LogSingleton.InitLog(AppDomain.CurrentDomain.BaseDirectory + "\\Log\\Schx", "Log"));
-            Ite2EventLog.WriteWarnning("event log reached", 7);
+            Ite2EventLog.WriteWarning("event log reached", 7);
         }
 
         [Fact]
@@ -342,7 +342,7 @@ namespace NasBackup.Tests
             Assert.False(form.IsKeepRunning());
             AbstractStateObject.btnStop = null;
             sto.ShowMsg("no console: nothing happens");
-            Assert.Equal("/data/x", TcpHelper.TansformToUnc("/data/x"));
+            Assert.Equal("/data/x", TcpHelper.TransformToUnc("/data/x"));
         }
     }
 }

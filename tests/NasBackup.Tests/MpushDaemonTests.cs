@@ -29,7 +29,7 @@ namespace NasBackup.Tests
     public class MpushDaemonTests
     {
         static readonly StringWriter received = new StringWriter();
-        readonly MpushDaemonAsyncSq<SmsLog> daemon = new MpushDaemonAsyncSq<SmsLog>();
+        readonly MpushDaemonAsyncSql<SmsLog> daemon = new MpushDaemonAsyncSql<SmsLog>();
         readonly AbstractStateObject sto = new TestProtocol().JSto;
 
         static MpushDaemonTests()
@@ -57,7 +57,7 @@ namespace NasBackup.Tests
             Assert.Contains("Insert into SmsLog (SmscMsgId, DestAddress, Note, MsgStatus, Retries, AcceptAt) values (@SmscMsgId, @DestAddress, @Note, @MsgStatus, @Retries, @AcceptAt)", line);
             Assert.Contains("@SmscMsgId=Failed, @DestAddress=0912345678, @Note=NULL, @MsgStatus=1, @Retries=2, @AcceptAt=2026-01-02 03:04:05.000", line);
 
-            new MpushDaemonAsyncSq<WaitLog>().BeginAsyncWriteToDb(sto, new WaitLog { Waited = TimeSpan.FromSeconds(1) });
+            new MpushDaemonAsyncSql<WaitLog>().BeginAsyncWriteToDb(sto, new WaitLog { Waited = TimeSpan.FromSeconds(1) });
             Assert.Contains("Insert into WaitLog (Waited) values (@Waited) | @Waited=0x", Received("Insert into WaitLog"));
         }
 

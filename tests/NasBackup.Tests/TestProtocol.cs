@@ -63,7 +63,7 @@ namespace NasBackup.Tests
         public uint32Reverse Seq = (uint)7;
     }
 
-    public class FlexPdu : AbstactFlexString
+    public class FlexPdu : AbstractFlexString
     {
         public byte Version = 2;
         public cstring Account = new cstring("acc", 4, 4);
@@ -87,7 +87,7 @@ namespace NasBackup.Tests
         public byte Tail = 9;
     }
 
-    public class TextFlexPdu : AbstactFlexString
+    public class TextFlexPdu : AbstractFlexString
     {
         public byte Tail = 9;
         public string Text = "\u4E2D\u6587";

@@ -87,7 +87,7 @@ namespace BralaRia
             if (needToWork)
             {
                 if (AbstractStateObject.VerboseLog)
-                    JSto.logWarnning("!!Pending work canceled!!");
+                    JSto.logWarning("!!Pending work canceled!!");
                 HttpState = EnumHttpState.hsPacketCompleted;
                 this.PacketCompleted();
             }

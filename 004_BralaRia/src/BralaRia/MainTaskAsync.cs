@@ -13,7 +13,7 @@ namespace BralaRia
     public class MainTaskAsync
     {
         public static LogSingleton log;
-        public delegate void ShowOnCosole(string msg);
+        public delegate void ShowOnConsole(string msg);
         public static CancellationTokenSource stateCancelObj = new CancellationTokenSource();
         private static Ite2List<AbstractProtocol> DRServerList = new Ite2List<AbstractProtocol>();
         private static MainTaskAsync tpController = null;

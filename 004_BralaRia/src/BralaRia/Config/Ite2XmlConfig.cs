@@ -24,7 +24,7 @@ namespace BralaRia.Config
                 {
                     if (_instance == null)
                     {
-                        Solter._log.LogWarnning("create log singleton instance");
+                        Solter._log.LogWarning("create log singleton instance");
                         try
                         {
                             string currentPath = Directory.GetCurrentDirectory();
@@ -48,12 +48,12 @@ namespace BralaRia.Config
 
                             if (!string.IsNullOrEmpty(config.TargetPath))
                             {
-                                config.TargetUnc = TcpHelper.TansformToUnc(config.TargetPath);
+                                config.TargetUnc = TcpHelper.TransformToUnc(config.TargetPath);
                             }
 
                             foreach (var watcher in savedConfig.WatchedPaths)
                             {
-                                if (!string.IsNullOrEmpty(watcher.PathName)) watcher.PathName = TcpHelper.TansformToUnc(watcher.PathName);
+                                if (!string.IsNullOrEmpty(watcher.PathName)) watcher.PathName = TcpHelper.TransformToUnc(watcher.PathName);
                             }
 
                             savedConfig.WatchedPaths.CopyTo(config.WatchedPaths, 0);

@@ -32,14 +32,14 @@ namespace Fms2015.Config
                             _log = LogSingleton.InitLog(
                                     (ConfigurationManager.AppSettings["LogFileBasePath"] ?? "log") + "\\" + (string.IsNullOrEmpty(logpath) ? "FmsService" : logpath), "Instance");
                             _log.Log("Assembly.Location: " + assemblyLocation + ", AppDomain.CurrentDomain.BaseDirectory: " + Directory.GetCurrentDirectory());
-                            Ite2EventLog.WriteWarnning("Assembly.Location: " + assemblyLocation + ", AppDomain.CurrentDomain.BaseDirectory: " + Directory.GetCurrentDirectory());
+                            Ite2EventLog.WriteWarning("Assembly.Location: " + assemblyLocation + ", AppDomain.CurrentDomain.BaseDirectory: " + Directory.GetCurrentDirectory());
                             var config = ConfigurationManager.OpenExeConfiguration(assemblyLocation);
                             try
                             {
                                 _instance = (Config)config.Sections[EXENAME];
                                 _instance._configuration = config;
 
-                                Ite2EventLog.WriteWarnning("cofiguration done!");
+                                Ite2EventLog.WriteWarning("cofiguration done!");
 
                             }
                             catch
@@ -49,7 +49,7 @@ namespace Fms2015.Config
                                
                                 config.Save(ConfigurationSaveMode.Full);
                                 _instance._configuration = config;
-                                Ite2EventLog.WriteWarnning("configuartion created");
+                                Ite2EventLog.WriteWarning("configuartion created");
                             }
                         }
                     }

@@ -10,9 +10,9 @@ using System.IO;
 
 namespace CalraTor
 {
-    public class MpushDaemonAsyncSq<T> : AbstractAsyncSql<T>
+    public class MpushDaemonAsyncSql<T> : AbstractAsyncSql<T>
     {
-        static MpushDaemonAsyncSq()
+        static MpushDaemonAsyncSql()
         {
             Directory.SetCurrentDirectory(ConfigurationManager.AppSettings["FmsWorkPath"] ?? AppDomain.CurrentDomain.BaseDirectory);
             dbLog = LogSingleton.InitLog((ConfigurationManager.AppSettings["DbErrorLogFileBasePath"] ?? "DbErrorLog") + "\\dbError", ".cctor");
@@ -23,7 +23,7 @@ namespace CalraTor
         public Func<T, int, int> WriteToDb;
         public Func<T, int, string[], string[], int> UpdateToDb;
 
-        public MpushDaemonAsyncSq()
+        public MpushDaemonAsyncSql()
             : base()
         {
             WriteToDb = ExecWriteToDb;
@@ -46,7 +46,7 @@ namespace CalraTor
                         LoggingDbError(obj, new Exception("Db Operation time out, count: " + spinCount));
                         return;
                     }
-                    sto.logWarnning("waiting free DB WaitHandler...", "BeginAsyncWriteToDb");
+                    sto.logWarning("waiting free DB WaitHandler...", "BeginAsyncWriteToDb");
                 }
                 AsyncDbDone[activeHandle].Reset();  // initial its status is blocking. 
             }
@@ -157,7 +157,7 @@ namespace CalraTor
                 }
             }
             constructor += "</" + trgType.Name + ">";
-            Ite2EventLog.WriteError(TcpHelper.WouldUKnowMyName("LoggingDbError") + constructor + "\r\n" + err, 4001);
+            Ite2EventLog.WriteError(TcpHelper.GetCallerName("LoggingDbError") + constructor + "\r\n" + err, 4001);
 
             dbLog.LogErrLines(constructor);
         }
@@ -215,7 +215,7 @@ namespace CalraTor
             catch (Exception de)
             {
                 LoggingDbError(obj, de);
-                Ite2EventLog.WriteError(TcpHelper.WouldUKnowMyName("ExecWriteToDb") + "\r\n" + de, 4001);
+                Ite2EventLog.WriteError(TcpHelper.GetCallerName("ExecWriteToDb") + "\r\n" + de, 4001);
             }
             return activeIndex;
         }
@@ -235,19 +235,19 @@ namespace CalraTor
                     if (insertCmd.Connection.State == ConnectionState.Connecting)
                     {
                         Thread.Sleep(1000);
-                        Ite2EventLog.WriteWarnning(TcpHelper.WouldUKnowMyName("ConnectionIsOk") + " ExecWriteToDb<" + typeof(T).Name + ">(T obj, int activeIndex) db connection jammed.", 4001);
+                        Ite2EventLog.WriteWarning(TcpHelper.GetCallerName("ConnectionIsOk") + " ExecWriteToDb<" + typeof(T).Name + ">(T obj, int activeIndex) db connection jammed.", 4001);
                     }
                     else if (insertCmd.Connection.State == ConnectionState.Open) break;
                     else
                     {
                         Thread.Sleep(1000);
-                        Ite2EventLog.WriteError(TcpHelper.WouldUKnowMyName("ConnectionIsOk") + " ExecWriteToDb<" + typeof(T).Name + ">(T obj, int activeIndex) db connection state: " + insertCmd.Connection.State, 4001);
+                        Ite2EventLog.WriteError(TcpHelper.GetCallerName("ConnectionIsOk") + " ExecWriteToDb<" + typeof(T).Name + ">(T obj, int activeIndex) db connection state: " + insertCmd.Connection.State, 4001);
                     }
                 }
             }
             catch (Exception de)
             {
-                Ite2EventLog.WriteError(TcpHelper.WouldUKnowMyName("ConnectionIsOk") + "\r\n" + de, 4001);
+                Ite2EventLog.WriteError(TcpHelper.GetCallerName("ConnectionIsOk") + "\r\n" + de, 4001);
                 return false;
             }
             return true;
@@ -310,7 +310,7 @@ namespace CalraTor
             catch (Exception de)
             {
                 LoggingDbError(obj, de);
-                Ite2EventLog.WriteError(TcpHelper.WouldUKnowMyName("ExecUpdateToDb") + "\r\n" + de, 4001);
+                Ite2EventLog.WriteError(TcpHelper.GetCallerName("ExecUpdateToDb") + "\r\n" + de, 4001);
             }
             return activeIndex;
         }

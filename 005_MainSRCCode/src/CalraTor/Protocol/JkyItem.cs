@@ -4,7 +4,7 @@ namespace CalraTor
 {
     /// <summary>
     /// Field descriptor of a payload: its name and its byte length (fixed, or between MinLength and MaxLength; 0 = free).
-    /// Base of cstring; AbstactFlexString calls it TalvitiaItem.
+    /// Base of cstring; AbstractFlexString calls it TalvitiaItem.
     /// </summary>
     public class JkyItem
     {

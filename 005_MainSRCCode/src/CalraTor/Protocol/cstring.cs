@@ -128,7 +128,7 @@ namespace CalraTor
             {
 
                 System.Diagnostics.EventLog.WriteEntry("iTe2SMS",
-                    TcpHelper.WouldUKnowMyName(nameof(SaveArray)) + " input value is null, name: " + this.Name + " ArrayLength: " + (this.array == null ? 0 : this.array.Length), System.Diagnostics.EventLogEntryType.Warning, 4101);
+                    TcpHelper.GetCallerName(nameof(SaveArray)) + " input value is null, name: " + this.Name + " ArrayLength: " + (this.array == null ? 0 : this.array.Length), System.Diagnostics.EventLogEntryType.Warning, 4101);
 
                 if (this.MaxLength == 0)
                 {

@@ -33,7 +33,7 @@ namespace CalraTor
 
     private static SafeTokenHandle safeTokenHndl;
 
-    public static string WouldUKnowMyName([CallerMemberName] string urname = null) { return urname; }
+    public static string GetCallerName([CallerMemberName] string urname = null) { return urname; }
 
 
     #endregion
@@ -99,12 +99,12 @@ namespace CalraTor
           newsto.ResetSocket(NewSocket);
 
           if (newsto.JProtocol.AsyncRead() == null)
-            leSto.logWarnning("AsyncRead is failed. This socket takes no more further operations.", "AcceptCallback");
+            leSto.logWarning("AsyncRead is failed. This socket takes no more further operations.", "AcceptCallback");
         }
         catch(Exception Error)
         {
           if (leSto.JProtocol.AsyncRead() == null)
-            leSto.logWarnning("Listener handler has a malfunction.\r\n"+ Error, "AcceptCallback");
+            leSto.logWarning("Listener handler has a malfunction.\r\n"+ Error, "AcceptCallback");
         }
       }
     }
@@ -113,7 +113,7 @@ namespace CalraTor
     {
       if (sto == null)
       {
-        EventLog.WriteEntry("iTe2SMS", WouldUKnowMyName() + " can not read data for stateobject is null.", EventLogEntryType.Warning, 4401);
+        EventLog.WriteEntry("iTe2SMS", GetCallerName() + " can not read data for stateobject is null.", EventLogEntryType.Warning, 4401);
         return null;
       }
 
@@ -135,7 +135,7 @@ namespace CalraTor
     {
       if (sto == null)
       {
-        EventLog.WriteEntry("iTe2SMS", WouldUKnowMyName() + " can not shutdown for sto is null.", EventLogEntryType.Warning, 4801);
+        EventLog.WriteEntry("iTe2SMS", GetCallerName() + " can not shutdown for sto is null.", EventLogEntryType.Warning, 4801);
         return false;
       }
 
@@ -153,7 +153,7 @@ namespace CalraTor
           return false;
         }
 
-        sto.logWarnning("Traffic jammed even though in shutdown?", "AsyncSend");
+        sto.logWarning("Traffic jammed even though in shutdown?", "AsyncSend");
       }
 
       sto.SendDone.Reset();
@@ -167,7 +167,7 @@ namespace CalraTor
     {
       if (sto == null)
       {
-        EventLog.WriteEntry("iTe2SMS", WouldUKnowMyName() + " can not send data for stateobject is null.", EventLogEntryType.Warning, 4801);
+        EventLog.WriteEntry("iTe2SMS", GetCallerName() + " can not send data for stateobject is null.", EventLogEntryType.Warning, 4801);
         return null;
       }
 
@@ -181,7 +181,7 @@ namespace CalraTor
 
         if (sto.IsBtnStopPressed() || waitingSteps > 20) { sto.SendDone.Set(); sto.logError("Snding path is blocked.", "AsyncSend"); return null; }
 
-        sto.logWarnning("Traffic jammed?", "AsyncSend");
+        sto.logWarning("Traffic jammed?", "AsyncSend");
       }
 
       sto.SendDone.Reset();
@@ -217,7 +217,7 @@ namespace CalraTor
       catch (ObjectDisposedException ODeX)
       {
         sto.ConnectDone.Set();
-        sto.logWarnning("Connect to " + sto.ipInfoExt + " is failed for object had been disposed.\r\n" + ODeX.Message, "ConnectCallback");
+        sto.logWarning("Connect to " + sto.ipInfoExt + " is failed for object had been disposed.\r\n" + ODeX.Message, "ConnectCallback");
       }
       catch (Exception Error)
       {
@@ -269,7 +269,7 @@ namespace CalraTor
       SmscAccount smscAc = jPrtcl.ConnectedSmscAcc;
       if (smscAc == null)
       {
-        jPrtcl.JSto.logError("Can not find a valid account.", WouldUKnowMyName());
+        jPrtcl.JSto.logError("Can not find a valid account.", GetCallerName());
         return false;
       }
       AbstractStateObject JSto = jPrtcl.JSto;
@@ -338,7 +338,7 @@ namespace CalraTor
                 return false;
               }
 
-              JSto.logWarnning("Connect to " + url1 + " is failed. Elapsed Time: " + pendingSeconds, "JkyConnecting");
+              JSto.logWarning("Connect to " + url1 + " is failed. Elapsed Time: " + pendingSeconds, "JkyConnecting");
 
               if (pendingSeconds > 10)
               {
@@ -361,7 +361,7 @@ namespace CalraTor
           if (!JkyLogon(jPrtcl))
           {
             JSto.WorkSocket.Close();
-            JSto.logWarnning("Logon to " + url1 + " is failed.", "JkyConnecting");
+            JSto.logWarning("Logon to " + url1 + " is failed.", "JkyConnecting");
             
             return false;
           }
@@ -435,7 +435,7 @@ namespace CalraTor
 
       if (sto == null)//out of box
       {
-        Ite2EventLog.WriteError(WouldUKnowMyName()+" can not finish the data-receive task for StateObject is null.", 4201);
+        Ite2EventLog.WriteError(GetCallerName()+" can not finish the data-receive task for StateObject is null.", 4201);
         return;
       }
 
@@ -462,7 +462,7 @@ namespace CalraTor
         RecycleSocket(sktS, sto);
         try { sto.JProtocol.ReceiveResult(-1); }
         catch (Exception errror) {
-          Ite2EventLog.WriteError(WouldUKnowMyName() + " calling "+sto.JProtocol.ServerName+".ReceiveResult(-1) is failed.",4202);
+          Ite2EventLog.WriteError(GetCallerName() + " calling "+sto.JProtocol.ServerName+".ReceiveResult(-1) is failed.",4202);
           sto.logError(sto.JProtocol.ServerName+errror, "ReceiveCallback");
            
         }
@@ -527,7 +527,7 @@ namespace CalraTor
 
       if (sto == null)
       {
-        EventLog.WriteEntry("iTe2SMS", WouldUKnowMyName() +
+        EventLog.WriteEntry("iTe2SMS", GetCallerName() +
    " can not finish the job for stateobject is null.", EventLogEntryType.Warning, 4801);
         return;
       }
@@ -632,7 +632,7 @@ namespace CalraTor
 
 
 
-    public static string TansformToUnc(string p) {
+    public static string TransformToUnc(string p) {
       string driver = p.Substring(0, 2).ToUpper();
       bool no = false;
       if (!MappedDrivers.ContainsKey(driver)) no = true;
@@ -646,7 +646,7 @@ namespace CalraTor
     }
   }
 
-  public static class FormExtention {
+  public static class FormExtension {
     private static System.Windows.Forms.Button Btn;
     public static bool IsKeepRunning(this System.Windows.Forms.Form form) {
       if (Btn == null) {

@@ -119,7 +119,7 @@ namespace CalraTor
 		public static System.Windows.Forms.Button btnStop;
 		public static System.Windows.Forms.TextBox tBoxConsole;
 
-		public delegate void ShowOnCosole(string msg);
+		public delegate void ShowOnConsole(string msg);
 		#endregion Text-ware
 
 		#region CTORs
@@ -351,7 +351,7 @@ namespace CalraTor
 					this.WorkSocket.Dispose();
 
 			} catch (System.ObjectDisposedException e) {
-				logWarnning(
+				logWarning(
 					"Connect to " + this.ipInfoExt + " is failed for object had been disposed.\r\n"
 					+ e.Message);
 				
@@ -403,8 +403,8 @@ namespace CalraTor
 		}
 
 		[MethodImpl (MethodImplOptions.NoInlining)]
-		public virtual void logWarnning(string msg, [CallerMemberName] string un=null) {
-			this.logger.LogWarnningLines(this.ipInfo + " " + un + "\r\n" + msg);
+		public virtual void logWarning(string msg, [CallerMemberName] string un=null) {
+			this.logger.LogWarningLines(this.ipInfo + " " + un + "\r\n" + msg);
 		}
 
 		public bool IsBtnStopPressed() {
@@ -418,7 +418,7 @@ namespace CalraTor
 			if (tBoxConsole == null)
 				return;
 
-			tBoxConsole.BeginInvoke(new ShowOnCosole(tBoxConsole.AppendText), msg);
+			tBoxConsole.BeginInvoke(new ShowOnConsole(tBoxConsole.AppendText), msg);
 		}
 		#endregion Interface Method
 	}

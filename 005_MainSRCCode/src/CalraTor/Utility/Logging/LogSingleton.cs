@@ -73,8 +73,8 @@ namespace CalraTor
 		public void LogLines(string msg) { write("INFO", Environment.NewLine + msg); }
 		public void LogErrLines(string msg) { write("ERROR", Environment.NewLine + msg); }
 		public void LogErrLines(Exception ex) { write("ERROR", Environment.NewLine + ex); }
-		public void LogWarnning(string msg) { write("WARN", msg); }
-		public void LogWarnningLines(string msg) { write("WARN", Environment.NewLine + msg); }
+		public void LogWarning(string msg) { write("WARN", msg); }
+		public void LogWarningLines(string msg) { write("WARN", Environment.NewLine + msg); }
 
 		public void AddInfo(string format, params object[] args) { write("INFO", string.Format(format, args)); }
 		public void AddNote(string format, params object[] args) { write("NOTE", string.Format(format, args)); }
@@ -102,7 +102,7 @@ namespace CalraTor
 		}
 
 		public static void WriteMsg(string msg) { write(msg, EventLogEntryType.Information, 0); }
-		public static void WriteWarnning(string msg, int id = 0) { write(msg, EventLogEntryType.Warning, id); }
+		public static void WriteWarning(string msg, int id = 0) { write(msg, EventLogEntryType.Warning, id); }
 		public static void WriteError(string msg, int id) { write(msg, EventLogEntryType.Error, id); }
 	}
 }

@@ -494,9 +494,9 @@ to '{1}'
             _log.LogErrLines(this.ipInfo + un + "\r\n" + e);
         }
 
-        public virtual void logWarnning(string msg, [CallerMemberName]string un = null)
+        public virtual void logWarning(string msg, [CallerMemberName]string un = null)
         {
-            _log.LogWarnningLines(this.ipInfo + un + "\r\n" + msg);
+            _log.LogWarningLines(this.ipInfo + un + "\r\n" + msg);
         }
 
         public void StartFileIO(bool firstJob)

@@ -7,7 +7,7 @@ using TalvitiaItem = CalraTor.JkyItem;
 
 namespace CalraTor
 {
-    public abstract class AbstactFlexString
+    public abstract class AbstractFlexString
     {
         /// <summary>
         /// 取得此程序的編碼物件 (以防有需要在 Call Array 和 Set Array 之間指明特定編碼時使用…
@@ -26,7 +26,7 @@ namespace CalraTor
         /// <summary>
         /// 建構式
         /// </summary>
-        public AbstactFlexString()
+        public AbstractFlexString()
         {
             foreach (FieldInfo fi in this.GetType().GetFields())
             {
