@@ -31,7 +31,7 @@ namespace BralaRia
 
         public void Start()
         {
-            AbstractStateObject.ReadConfiuration();
+            AbstractStateObject.ReadConfiguration();
             AbstractStateObject.StopService = false;
             NasListenerWorker.NasListenerIp = ConfigurationManager.AppSettings["NasListenerIp"] ?? NasListenerWorker.NasListenerIp;
             NasListenerWorker.NasListenerService = Convert.ToInt32(ConfigurationManager.AppSettings["NasListenerService"] ?? NasListenerWorker.NasListenerService.ToString());

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Text;
 using System.Reflection;
-using TalvitiaItem = CalraTor.JkyItem;
 
 namespace CalraTor
 {
@@ -19,9 +18,9 @@ namespace CalraTor
         public System.Text.Encoding TmpEncoding;
 
         /// <summary>
-        /// 所有 TalvitiaItem 項目
+        /// 所有 JkyItem 項目
         /// </summary>
-        public List<TalvitiaItem> Items = new List<TalvitiaItem>();
+        public List<JkyItem> Items = new List<JkyItem>();
 
         /// <summary>
         /// 建構式
@@ -33,33 +32,33 @@ namespace CalraTor
                 switch (fi.FieldType.Name)
                 {
                     case "Byte[]":
-                        Items.Add(new TalvitiaItem(0, fi.Name));    // Byte[] 沒辦法指定長度，因為他是動態長度型態
+                        Items.Add(new JkyItem(0, fi.Name));    // Byte[] 沒辦法指定長度，因為他是動態長度型態
                         break;
                     case "String":
-                        Items.Add(new TalvitiaItem(0, fi.Name));    // String 沒辦法指定長度，因為他是動態長度型態
+                        Items.Add(new JkyItem(0, fi.Name));    // String 沒辦法指定長度，因為他是動態長度型態
                         break;
                     case "cstring":
                         cstring c = (cstring)fi.GetValue(this);
-                        Items.Add(new TalvitiaItem(c.MinLength, c.MaxLength, fi.Name));    // cstring 型態的 min/max 必須特別設定
+                        Items.Add(new JkyItem(c.MinLength, c.MaxLength, fi.Name));    // cstring 型態的 min/max 必須特別設定
                         break;
                     case "xstring":
                         xstring x = (xstring)fi.GetValue(this);
-                        Items.Add(new TalvitiaItem(x.MinLength, x.MaxLength, fi.Name));    // xstring 型態的 min/max 必須特別設定
+                        Items.Add(new JkyItem(x.MinLength, x.MaxLength, fi.Name));    // xstring 型態的 min/max 必須特別設定
                         break;
                     case "Byte":
-                        Items.Add(new TalvitiaItem(1, fi.Name));    // Byte 直接給 1 即可…
+                        Items.Add(new JkyItem(1, fi.Name));    // Byte 直接給 1 即可…
                         break;
                     case "UInt16":
                     case "Int16":
                     case "ushortReverse":
                     case "shortReverse":
-                        Items.Add(new TalvitiaItem(2, fi.Name));    // Int16/UInt16 直接給 2 即可…
+                        Items.Add(new JkyItem(2, fi.Name));    // Int16/UInt16 直接給 2 即可…
                         break;
                     case "Int32":
                     case "UInt32":
                     case "int32Reverse":
                     case "uint32Reverse":
-                        Items.Add(new TalvitiaItem(4, fi.Name));    // Int32/UInt32 直接給 4 即可…
+                        Items.Add(new JkyItem(4, fi.Name));    // Int32/UInt32 直接給 4 即可…
                         break;
                 }
             }
@@ -76,7 +75,7 @@ namespace CalraTor
                 int offset = 0;
 
                 // 一個個欄位讀出來…逐一放到 r 中 (連起來)
-                foreach (TalvitiaItem ji in Items)
+                foreach (JkyItem ji in Items)
                 {
                     FieldInfo fi = this.GetType().GetField(ji.Name);
 
@@ -108,7 +107,7 @@ namespace CalraTor
                             else
                             {
                                 if (cs.MaxLength != ji.MaxLength)
-                                    cs = new cstring(cs.ToString(), ji.MaxLength);      // Max 長度和 TalvitiaItem 不同就照原字串ㄅ
+                                    cs = new cstring(cs.ToString(), ji.MaxLength);      // Max 長度和 JkyItem 不同就照原字串ㄅ
                                 b = cs.Array;
                             }
                             break;
@@ -124,7 +123,7 @@ namespace CalraTor
                             {
                                 if (xs.MaxLength != ji.MaxLength)
                                 {
-                                    xs = new xstring(xs.ToString());                    // Max 長度和 TalvitiaItem 不同就照原字串ㄅ
+                                    xs = new xstring(xs.ToString());                    // Max 長度和 JkyItem 不同就照原字串ㄅ
                                     xs.MaxLength = ji.MaxLength;
                                 }
                             }
@@ -180,7 +179,7 @@ namespace CalraTor
                 // 解掉本身一個欄位的資料區塊
                 int kk = 0;
                 int ll = value.Length;
-                foreach (TalvitiaItem ji in Items)
+                foreach (JkyItem ji in Items)
                 {
                     // 讀到正在處理的欄位是哪一個欄位…
                     FieldInfo fi = this.GetType().GetField(ji.Name);
@@ -381,7 +380,7 @@ namespace CalraTor
             string r = string.Empty;
             string rr = string.Empty;
 
-            foreach (TalvitiaItem ji in Items)
+            foreach (JkyItem ji in Items)
             {
                 FieldInfo fi = this.GetType().GetField(ji.Name);
                 switch (fi.FieldType.Name)
@@ -406,8 +405,8 @@ namespace CalraTor
                         if (fi.FieldType.Name == "cstring" || fi.FieldType.Name == "xstring")
                         {
                             var prop = fi.GetValue(this);
-                            if (((TalvitiaItem)prop).MaxLength != ji.MaxLength) ((TalvitiaItem)prop).MaxLength = ji.MaxLength;
-                            if (((TalvitiaItem)prop).MinLength != ji.MinLength) ((TalvitiaItem)prop).MinLength = ji.MinLength;
+                            if (((JkyItem)prop).MaxLength != ji.MaxLength) ((JkyItem)prop).MaxLength = ji.MaxLength;
+                            if (((JkyItem)prop).MinLength != ji.MinLength) ((JkyItem)prop).MinLength = ji.MinLength;
                         }
                         r += rr + ji.Name + " = [" + fi.GetValue(this).ToString() + "]";
                         break;
@@ -426,7 +425,7 @@ namespace CalraTor
             {
                 int r = 0;
 
-                foreach (TalvitiaItem ji in Items)
+                foreach (JkyItem ji in Items)
                 {
                     FieldInfo fi = this.GetType().GetField(ji.Name);
                     switch (fi.FieldType.Name)

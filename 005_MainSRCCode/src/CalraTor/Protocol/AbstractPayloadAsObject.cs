@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
+using System.Text;
 using System.Web;
 
 namespace CalraTor
@@ -11,68 +13,68 @@ namespace CalraTor
     /// </summary>
     public abstract class AbstractPayloadAsObject : AbstractPayloadMorphology
     {
-        private System.Text.Encoding enc = null;
+        private Encoding enc = null;
         private List<JkyItem> Items = new List<JkyItem>();
 
         public AbstractPayloadAsObject() : base()
         {
-            foreach (System.Reflection.FieldInfo thisProperty in this.GetType().GetFields())
+            foreach (FieldInfo thisField in this.GetType().GetFields())
             {
-                string fldtype = thisProperty.FieldType.Name;
+                string fldtype = thisField.FieldType.Name;
 
                 if (fldtype == "Byte[]")
                 {
-                    byte[] ary = (byte[])thisProperty.GetValue(this);
+                    byte[] ary = (byte[])thisField.GetValue(this);
                     if (ary == null)
-                        Items.Add(new JkyItem(0, thisProperty.Name));
+                        Items.Add(new JkyItem(0, thisField.Name));
                     else
-                        Items.Add(new JkyItem(ary.Length, thisProperty.Name));
+                        Items.Add(new JkyItem(ary.Length, thisField.Name));
                 }
                 else if (fldtype == "String")
-                    Items.Add(new JkyItem(0, thisProperty.Name));
+                    Items.Add(new JkyItem(0, thisField.Name));
                 else if (fldtype == "cstring")
                 {
-                    cstring ary = (cstring)thisProperty.GetValue(this);
-                    Items.Add(new JkyItem(ary.MinLength, ary.MaxLength, thisProperty.Name));
+                    cstring ary = (cstring)thisField.GetValue(this);
+                    Items.Add(new JkyItem(ary.MinLength, ary.MaxLength, thisField.Name));
                 }
                 else if (fldtype == "xstring")
                 {
-                    xstring ary = (xstring)thisProperty.GetValue(this);
+                    xstring ary = (xstring)thisField.GetValue(this);
 
-                    JkyItem item = new JkyItem(ary.MinLength, ary.MaxLength, thisProperty.Name);
-                    item.ZeroPading = ary.ZeroPading;
+                    JkyItem item = new JkyItem(ary.MinLength, ary.MaxLength, thisField.Name);
+                    item.ZeroPadding = ary.ZeroPadding;
                     Items.Add(item);
                 }
                 else if (fldtype == "Byte")
-                    Items.Add(new JkyItem(1, thisProperty.Name));
+                    Items.Add(new JkyItem(1, thisField.Name));
                 else if (fldtype == "UInt16" || fldtype == "Int16")
-                    Items.Add(new JkyItem(2, thisProperty.Name));
+                    Items.Add(new JkyItem(2, thisField.Name));
                 else if (fldtype == "shortReverse" || fldtype == "ushortReverse")
                 {
-                    Items.Add(new JkyItem(2, thisProperty.Name));
-                    object value = thisProperty.GetValue(this);
+                    Items.Add(new JkyItem(2, thisField.Name));
+                    object value = thisField.GetValue(this);
                     if (value == null)
                     {
                         ushortReverse nu = new ushortReverse();
-                        thisProperty.SetValue(this, nu);
+                        thisField.SetValue(this, nu);
                     }
                 }
                 else if (fldtype == "int32Reverse" || fldtype == "uint32Reverse")
                 {
-                    Items.Add(new JkyItem(4, thisProperty.Name));
-                    object value = thisProperty.GetValue(this);
+                    Items.Add(new JkyItem(4, thisField.Name));
+                    object value = thisField.GetValue(this);
                     if (value == null)
                     {
                         uint32Reverse nu = new uint32Reverse();
-                        thisProperty.SetValue(this, nu);
+                        thisField.SetValue(this, nu);
                     }
                 }
                 else if (fldtype == "UInt32" || fldtype == "Int32")
-                    Items.Add(new JkyItem(4, thisProperty.Name));
+                    Items.Add(new JkyItem(4, thisField.Name));
             }
         }
 
-        public override System.Text.Encoding ZhtEncoding
+        public override Encoding ZhtEncoding
         {
             get
             {
@@ -87,45 +89,45 @@ namespace CalraTor
             }
         }
 
-        public void ChangeXLength(string fldName, int argment)
+        public void ChangeXLength(string fldName, int delta)
         {
             foreach (JkyItem item in Items)
             {
-                System.Reflection.FieldInfo thisProperty = this.GetType().GetField(item.Name);
-                string fldtype = thisProperty.FieldType.Name;
+                FieldInfo thisField = this.GetType().GetField(item.Name);
+                string fldtype = thisField.FieldType.Name;
 
                 if (fldtype == "cstring" && item.Name == fldName)
                 {
-                    cstring ary = (cstring)thisProperty.GetValue(this);
+                    cstring ary = (cstring)thisField.GetValue(this);
 
                     if (item.MaxLength != 0)
                     {
-                        int MinLength = ary.MinLength;
+                        int oldMinLength = ary.MinLength;
 
-                        ary.MaxLength += argment; item.MaxLength += argment;
-                        if (ary.MinLength == MinLength)
+                        ary.MaxLength += delta; item.MaxLength += delta;
+                        if (ary.MinLength == oldMinLength)
                         {
-                            ary.MinLength += argment; item.MinLength += argment;
+                            ary.MinLength += delta; item.MinLength += delta;
                         }
 
-                        thisProperty.SetValue(this, ary);
+                        thisField.SetValue(this, ary);
                     }
                 }
                 else if (fldtype == "xstring" && item.Name == fldName)
                 {
-                    xstring ary = (xstring)thisProperty.GetValue(this);
+                    xstring ary = (xstring)thisField.GetValue(this);
 
                     if (item.MaxLength != 0)
                     {
-                        int MinLength = ary.MinLength;
+                        int oldMinLength = ary.MinLength;
 
-                        ary.MaxLength += argment; item.MaxLength += argment;
-                        if (ary.MinLength == MinLength)
+                        ary.MaxLength += delta; item.MaxLength += delta;
+                        if (ary.MinLength == oldMinLength)
                         {
-                            ary.MinLength += argment; item.MinLength += argment;
+                            ary.MinLength += delta; item.MinLength += delta;
                         }
 
-                        thisProperty.SetValue(this, ary);
+                        thisField.SetValue(this, ary);
                     }
                 }
             }
@@ -139,38 +141,38 @@ namespace CalraTor
                 foreach (JkyItem item in Items)
                 {
                     #region Item
-                    System.Reflection.FieldInfo thisProperty = this.GetType().GetField(item.Name);
-                    byte[] SouceAry = null;
-                    string fldtype = thisProperty.FieldType.Name;
+                    FieldInfo thisField = this.GetType().GetField(item.Name);
+                    byte[] sourceAry = null;
+                    string fldtype = thisField.FieldType.Name;
 
                     if (fldtype == "Byte[]")
                     {
-                        byte[] MaxLengthAry = (byte[])thisProperty.GetValue(this);
-                        if (MaxLengthAry != null)
+                        byte[] fieldAry = (byte[])thisField.GetValue(this);
+                        if (fieldAry != null)
                         {
-                            SouceAry = new byte[MaxLengthAry.Length];
-                            MaxLengthAry.CopyTo(SouceAry, 0);
+                            sourceAry = new byte[fieldAry.Length];
+                            fieldAry.CopyTo(sourceAry, 0);
                         }
                         else
                             continue;
                     }
                     else if (fldtype == "String")
                     {
-                        string SourceStr = (string)thisProperty.GetValue(this) as string;
-                        SouceAry = System.Text.Encoding.UTF8.GetBytes(SourceStr);
+                        string sourceStr = thisField.GetValue(this) as string;
+                        sourceAry = Encoding.UTF8.GetBytes(sourceStr);
                         #region 如果Data不等於Encoding的GetByteCount ,要判斷是否有中文轉型的支援不然用ucs-2
-                        if (SouceAry.Length != SourceStr.Length)
+                        if (sourceAry.Length != sourceStr.Length)
                         {
                             if (ZhtEncoding != null)
-                                SouceAry = ZhtEncoding.GetBytes(SourceStr);
+                                sourceAry = ZhtEncoding.GetBytes(sourceStr);
                             else
-                                SouceAry = System.Text.Encoding.GetEncoding("ucs-2").GetBytes(SourceStr);
+                                sourceAry = Encoding.GetEncoding("ucs-2").GetBytes(sourceStr);
                         }
                         #endregion
                     }
                     else if (fldtype == "cstring")
                     {
-                        cstring cstr = (cstring)thisProperty.GetValue(this);
+                        cstring cstr = (cstring)thisField.GetValue(this);
                         if (cstr == null)
                             continue;
 
@@ -178,61 +180,61 @@ namespace CalraTor
                         {
                             cstring nstr = new cstring(cstr.CoreValue, item.MinLength, item.MaxLength);
                             cstr = nstr;
-                            thisProperty.SetValue(this, cstr);
+                            thisField.SetValue(this, cstr);
                         }
 
-                        SouceAry = cstr.Array;
+                        sourceAry = cstr.Array;
                     }
                     else if (fldtype == "xstring")
                     {
-                        xstring xstr = (xstring)thisProperty.GetValue(this);
+                        xstring xstr = (xstring)thisField.GetValue(this);
                         if (xstr == null)
                             continue;
 
-                        if (xstr.MinLength != item.MinLength || xstr.MaxLength != item.MaxLength || xstr.ZeroPading != item.ZeroPading)
+                        if (xstr.MinLength != item.MinLength || xstr.MaxLength != item.MaxLength || xstr.ZeroPadding != item.ZeroPadding)
                         {
                             xstring nstr = new xstring(xstr.CoreValue, item.MinLength, item.MaxLength);
-                            nstr.ZeroPading = item.ZeroPading;
+                            nstr.ZeroPadding = item.ZeroPadding;
                             xstr = nstr;
-                            thisProperty.SetValue(this, xstr);
+                            thisField.SetValue(this, xstr);
                         }
 
-                        SouceAry = xstr.Array;
+                        sourceAry = xstr.Array;
                     }
                     else if (fldtype == "Byte")
-                        SouceAry = new byte[] { (byte)thisProperty.GetValue(this) };
+                        sourceAry = new byte[] { (byte)thisField.GetValue(this) };
                     else if (fldtype == "Int16")
-                        SouceAry = BitConverter.GetBytes((short)thisProperty.GetValue(this));
+                        sourceAry = BitConverter.GetBytes((short)thisField.GetValue(this));
                     else if (fldtype == "UInt16")
-                        SouceAry = BitConverter.GetBytes((UInt16)thisProperty.GetValue(this));
+                        sourceAry = BitConverter.GetBytes((UInt16)thisField.GetValue(this));
                     else if (fldtype == "Int32")
-                        SouceAry = BitConverter.GetBytes((Int32)thisProperty.GetValue(this));
+                        sourceAry = BitConverter.GetBytes((Int32)thisField.GetValue(this));
                     else if (fldtype == "UInt32")
-                        SouceAry = BitConverter.GetBytes((UInt32)thisProperty.GetValue(this));
+                        sourceAry = BitConverter.GetBytes((UInt32)thisField.GetValue(this));
                     else if (fldtype == "uint32Reverse" || fldtype == "int32Reverse")
                     {
-                        object equ = thisProperty.GetValue(this);
+                        object equ = thisField.GetValue(this);
                         if (equ == null)
                         {
                             uint32Reverse nu = new uint32Reverse();
-                            thisProperty.SetValue(this, nu);
+                            thisField.SetValue(this, nu);
                             equ = nu;
                         }
-                        SouceAry = ((uint32Reverse)equ).Array;
+                        sourceAry = ((uint32Reverse)equ).Array;
                     }
                     else if (fldtype == "ushortReverse" || fldtype == "shortReverse")
-                        SouceAry = ((ushortReverse)thisProperty.GetValue(this)).Array;
+                        sourceAry = ((ushortReverse)thisField.GetValue(this)).Array;
                     else
                         continue;
 
-                    byte[] combAry = new byte[idx + SouceAry.Length];
+                    byte[] combAry = new byte[idx + sourceAry.Length];
                     if (idx > 0) value.CopyTo(combAry, 0);
 
                     // 位移名稱集合的索引直, 用組合陣列集合的 Offset+插入值.Len 為位移量
-                    SouceAry.CopyTo(combAry, idx);
+                    sourceAry.CopyTo(combAry, idx);
                     value = combAry;
 
-                    idx += SouceAry.Length;
+                    idx += sourceAry.Length;
                     #endregion
                 }
 
@@ -240,26 +242,26 @@ namespace CalraTor
             }
             set
             {
-                int MaxLength = value.Length, idx = 0;
+                int length = value.Length, idx = 0;
 
                 foreach (JkyItem item in Items)
                 {
-                    System.Reflection.FieldInfo thisProperty = this.GetType().GetField(item.Name);
-                    string fldtype = thisProperty.FieldType.Name;
+                    FieldInfo thisField = this.GetType().GetField(item.Name);
+                    string fldtype = thisField.FieldType.Name;
                     if (fldtype == "Byte[]")
                     {
                         byte[] newAry = null;
                         if (item.MaxLength == 0)
                         {
-                            newAry = new byte[MaxLength - idx];
-                            for (int i = idx; i < MaxLength; i++)
+                            newAry = new byte[length - idx];
+                            for (int i = idx; i < length; i++)
                                 newAry[i - idx] = value[i];
 
-                            idx = MaxLength;
+                            idx = length;
                         }
                         else
                         {
-                            int count = MaxLength - idx;
+                            int count = length - idx;
                             if (count > item.MaxLength)
                                 count = item.MaxLength;
 
@@ -269,50 +271,50 @@ namespace CalraTor
 
                             idx += count;
                         }
-                        thisProperty.SetValue(this, newAry);
+                        thisField.SetValue(this, newAry);
                     }
                     else if (fldtype == "String")
                     {
-                        string SourceString = string.Empty;
+                        string sourceString = string.Empty;
                         if (item.MaxLength == 0)
                         {
-                            SourceString = ZhtEncoding.GetString(value, idx, MaxLength - idx);
-                            thisProperty.SetValue(this, SourceString);
+                            sourceString = ZhtEncoding.GetString(value, idx, length - idx);
+                            thisField.SetValue(this, sourceString);
 
-                            idx = MaxLength;
+                            idx = length;
                         }
                         else
                         {
-                            int count = MaxLength - idx;
+                            int count = length - idx;
                             if (count > item.MaxLength)
                                 count = item.MaxLength;
 
-                            SourceString = ZhtEncoding.GetString(value, idx, count);
-                            thisProperty.SetValue(this, SourceString);
+                            sourceString = ZhtEncoding.GetString(value, idx, count);
+                            thisField.SetValue(this, sourceString);
 
                             idx += count;
                         }
                     }
                     else if (fldtype == "cstring")
                     {
-                        cstring cstr = (cstring)thisProperty.GetValue(this);
+                        cstring cstr = (cstring)thisField.GetValue(this);
                         if (cstr.MinLength != item.MinLength || cstr.MaxLength != item.MaxLength)
                         {
                             cstring nstr = new cstring(cstr.CoreValue, item.MinLength, item.MaxLength);
                             cstr = nstr;
-                            thisProperty.SetValue(this, cstr);
+                            thisField.SetValue(this, cstr);
                         }
 
                         byte[] srcAry = null;
                         if (item.MaxLength == 0)
                         {
                             int _idx = idx;
-                            for (; _idx < MaxLength; _idx++)
+                            for (; _idx < length; _idx++)
                                 if (value[_idx] == 0)
                                     break;
 
-                            if (_idx >= MaxLength)
-                                srcAry = new byte[MaxLength - idx];
+                            if (_idx >= length)
+                                srcAry = new byte[length - idx];
                             else
                                 srcAry = new byte[_idx + 1 - idx];
 
@@ -332,7 +334,7 @@ namespace CalraTor
                             }
                             else
                             {
-                                int count = MaxLength - idx;
+                                int count = length - idx;
                                 if (count > item.MaxLength)
                                     count = item.MaxLength;
 
@@ -362,29 +364,29 @@ namespace CalraTor
                     }
                     else if (fldtype == "xstring")
                     {
-                        xstring xstr = (xstring)thisProperty.GetValue(this);
-                        if (xstr.MinLength != item.MinLength || xstr.MaxLength != item.MaxLength || xstr.ZeroPading != item.ZeroPading)
+                        xstring xstr = (xstring)thisField.GetValue(this);
+                        if (xstr.MinLength != item.MinLength || xstr.MaxLength != item.MaxLength || xstr.ZeroPadding != item.ZeroPadding)
                         {
                             xstring nstr = new xstring(xstr.CoreValue, item.MinLength, item.MaxLength);
-                            nstr.ZeroPading = item.ZeroPading;
+                            nstr.ZeroPadding = item.ZeroPadding;
                             xstr = nstr;
-                            thisProperty.SetValue(this, xstr);
+                            thisField.SetValue(this, xstr);
                         }
 
                         int count;
                         byte[] srcAry = null;
                         if (item.MaxLength == 0)
                         {
-                            count = MaxLength - idx;
+                            count = length - idx;
                             srcAry = new byte[count];
-                            for (int i = idx; i < MaxLength; i++)
+                            for (int i = idx; i < length; i++)
                                 srcAry[i - idx] = value[i];
 
-                            idx = MaxLength;
+                            idx = length;
                         }
                         else
                         {
-                            count = MaxLength - idx;
+                            count = length - idx;
                             if (item.MinLength!=item.MaxLength)
                             {
                                 if (xstr.MinLength > 0 && value[idx + xstr.MinLength - 1] == 0)
@@ -410,32 +412,32 @@ namespace CalraTor
                     }
                     else if (fldtype == "Byte")
                     {
-                        thisProperty.SetValue(this, value[idx]);
+                        thisField.SetValue(this, value[idx]);
                         idx++;
                     }
                     else if (fldtype == "UInt16")
                     {
-                        thisProperty.SetValue(this, BitConverter.ToUInt16(value, idx));
+                        thisField.SetValue(this, BitConverter.ToUInt16(value, idx));
                         idx += 2;
                     }
                     else if (fldtype == "Int32")
                     {
-                        thisProperty.SetValue(this, BitConverter.ToInt32(value, idx));
+                        thisField.SetValue(this, BitConverter.ToInt32(value, idx));
                         idx += 4;
                     }
                     else if (fldtype == "UInt32")
                     {
-                        thisProperty.SetValue(this, BitConverter.ToUInt32(value, idx));
+                        thisField.SetValue(this, BitConverter.ToUInt32(value, idx));
                         idx += 4;
                     }
                     else if (fldtype == "Int16")
                     {
-                        thisProperty.SetValue(this, BitConverter.ToInt16(value, idx));
+                        thisField.SetValue(this, BitConverter.ToInt16(value, idx));
                         idx += 2;
                     }
                     else if (fldtype == "int32Reverse" || fldtype == "uint32Reverse")
                     {
-                        uint32Reverse dw = (uint32Reverse)thisProperty.GetValue(this);
+                        uint32Reverse dw = (uint32Reverse)thisField.GetValue(this);
                         byte[] ary = new byte[4];
                         ary[0] = value[idx];
                         ary[1] = value[idx + 1];
@@ -446,7 +448,7 @@ namespace CalraTor
                     }
                     else if (fldtype == "ushortReverse" || fldtype == "shortReverse")
                     {
-                        ushortReverse dw = (ushortReverse)thisProperty.GetValue(this);
+                        ushortReverse dw = (ushortReverse)thisField.GetValue(this);
                         byte[] ary = new byte[2];
                         ary[0] = value[idx];
                         ary[1] = value[idx + 1];
@@ -456,7 +458,7 @@ namespace CalraTor
                     else
                         continue;
 
-                    if (idx >= MaxLength)
+                    if (idx >= length)
                         break;
                 }
             }
@@ -465,65 +467,65 @@ namespace CalraTor
 
         public override string ToString()
         {
-            string strbuf = string.Empty, cvs = string.Empty;
+            string strbuf = string.Empty, separator = string.Empty;
 
             foreach (JkyItem item in Items)
             {
-                System.Reflection.FieldInfo thisProperty = this.GetType().GetField(item.Name);
+                FieldInfo thisField = this.GetType().GetField(item.Name);
 
                 // 解讀任何狀況不為 null 時*，其值為 byte陣列型。
-                if (thisProperty.FieldType.Name == "Byte[]")
+                if (thisField.FieldType.Name == "Byte[]")
                 {
                     string bstr = string.Empty;
-                    byte[] ary = (byte[])thisProperty.GetValue(this);
+                    byte[] ary = (byte[])thisField.GetValue(this);
                     if (ary != null)
                     {
-                        string BitConverterString = BitConverter.ToString(ary, 0);
-                        string[] BitConverterAry = BitConverterString.Split('-');
-                        for (int jdx = 0; jdx < BitConverterAry.Length; jdx += 16)
+                        string hexString = BitConverter.ToString(ary, 0);
+                        string[] hexBytes = hexString.Split('-');
+                        for (int jdx = 0; jdx < hexBytes.Length; jdx += 16)
                         {
-                            for (int i = jdx; (i < jdx + 16) && (i < BitConverterAry.Length); i++)
-                                bstr += BitConverterAry[i] + "h ";
+                            for (int i = jdx; (i < jdx + 16) && (i < hexBytes.Length); i++)
+                                bstr += hexBytes[i] + "h ";
                             bstr += "\r\n";
                         }
                         bstr += ("length: " + ary.Length);
                     }
-                    strbuf = strbuf + cvs + item.Name + " ::\r\n" + bstr;
+                    strbuf = strbuf + separator + item.Name + " ::\r\n" + bstr;
                 }
                 // 解讀任何狀況為數值型別*，其值為 Object 型。             
-                else if (thisProperty.FieldType.Name == "UInt32" ||
-                thisProperty.FieldType.Name == "Int32" ||
-                thisProperty.FieldType.Name == "UInt16" ||
-                thisProperty.FieldType.Name == "Int16" ||
-                thisProperty.FieldType.Name == "Byte")
+                else if (thisField.FieldType.Name == "UInt32" ||
+                thisField.FieldType.Name == "Int32" ||
+                thisField.FieldType.Name == "UInt16" ||
+                thisField.FieldType.Name == "Int16" ||
+                thisField.FieldType.Name == "Byte")
                 {
-                    object obj = thisProperty.GetValue(this);
+                    object obj = thisField.GetValue(this);
                     if (obj != null)
-                        strbuf += cvs + item.Name + " = " + thisProperty.GetValue(this) + " (" + thisProperty.FieldType.Name + ")";
+                        strbuf += separator + item.Name + " = " + thisField.GetValue(this) + " (" + thisField.FieldType.Name + ")";
                     else
-                        strbuf += cvs + item.Name + " is null.";
+                        strbuf += separator + item.Name + " is null.";
                 }
-                else if (thisProperty.FieldType.Name == "uint32Reverse" ||
-                thisProperty.FieldType.Name == "shortReverse")
+                else if (thisField.FieldType.Name == "uint32Reverse" ||
+                thisField.FieldType.Name == "shortReverse")
 
                 {
-                    uint32Reverse dw = (uint32Reverse)thisProperty.GetValue(this);
+                    uint32Reverse dw = (uint32Reverse)thisField.GetValue(this);
                     if (dw != null)
                     {
                         if (item.Name == "command_id")
-                            strbuf += cvs + item.Name + " >> " + uint32Reverse.CmdName(dw.Value);
+                            strbuf += separator + item.Name + " >> " + uint32Reverse.CmdName(dw.Value);
                         else
-                            strbuf += cvs + item.Name + " = " + thisProperty.GetValue(this).ToString();
+                            strbuf += separator + item.Name + " = " + thisField.GetValue(this).ToString();
 
-                        strbuf += "(" + thisProperty.FieldType.Name + ")";
+                        strbuf += "(" + thisField.FieldType.Name + ")";
                     }
                     else
-                        strbuf += cvs + item.Name + " is null.";
+                        strbuf += separator + item.Name + " is null.";
                 }
-                else if (thisProperty.FieldType.Name == "cstring" ||
-                thisProperty.FieldType.Name == "xstring")
+                else if (thisField.FieldType.Name == "cstring" ||
+                thisField.FieldType.Name == "xstring")
                 {
-                    object cstr = thisProperty.GetValue(this);
+                    object cstr = thisField.GetValue(this);
 
                     if (cstr != null)
                     {
@@ -531,23 +533,23 @@ namespace CalraTor
                             ((cstring)cstr).MaxLength = item.MaxLength;
                         if (((cstring)cstr).MinLength != item.MinLength)
                             ((cstring)cstr).MinLength = item.MinLength;
-                        thisProperty.SetValue(this, cstr);
-                        strbuf += cvs + item.Name + " = " + thisProperty.GetValue(this) + " (" + ((cstring)cstr).Array.Length + ")";
+                        thisField.SetValue(this, cstr);
+                        strbuf += separator + item.Name + " = " + thisField.GetValue(this) + " (" + ((cstring)cstr).Array.Length + ")";
                     }
                     else
-                        strbuf += cvs + "unknown, name: " + item.Name + " type: " + thisProperty.FieldType.Name + " is null.";
+                        strbuf += separator + "unknown, name: " + item.Name + " type: " + thisField.FieldType.Name + " is null.";
                 }
                 // 解讀不明型型別，其值為 Object 型。並且得知型別名稱
                 else
                 {
-                    object obj = thisProperty.GetValue(this);
+                    object obj = thisField.GetValue(this);
                     if (obj != null)
-                        strbuf += cvs + "unknown, name: " + item.Name + " type: " + thisProperty.FieldType.Name + " value: " + thisProperty.GetValue(this);
+                        strbuf += separator + "unknown, name: " + item.Name + " type: " + thisField.FieldType.Name + " value: " + thisField.GetValue(this);
                     else
-                        strbuf += cvs + "unknown, name: " + item.Name + " type: " + thisProperty.FieldType.Name + " is null.";
+                        strbuf += separator + "unknown, name: " + item.Name + " type: " + thisField.FieldType.Name + " is null.";
                 }
 
-                cvs = "\r\n";
+                separator = "\r\n";
             } // end foreach
 
             return strbuf;
@@ -561,29 +563,29 @@ namespace CalraTor
                 foreach (JkyItem item in Items)
                 {
                     #region Item
-                    System.Reflection.FieldInfo thisProperty = this.GetType().GetField(item.Name);
-                    string fldtype = thisProperty.FieldType.Name;
+                    FieldInfo thisField = this.GetType().GetField(item.Name);
+                    string fldtype = thisField.FieldType.Name;
 
                     if (fldtype == "Byte[]")
                     {
-                        byte[] MaxLengthAry = (byte[])thisProperty.GetValue(this);
-                        if (MaxLengthAry != null)
-                            idx += MaxLengthAry.Length;
+                        byte[] fieldAry = (byte[])thisField.GetValue(this);
+                        if (fieldAry != null)
+                            idx += fieldAry.Length;
                     }
                     else if (fldtype == "String")
                     {
-                        string SourceStr = thisProperty.GetValue(this).ToString();
-                        int count = System.Text.Encoding.UTF8.GetByteCount(SourceStr);
-                        idx += count == SourceStr.Length ? count : (ZhtEncoding ?? System.Text.Encoding.GetEncoding("ucs-2")).GetByteCount(SourceStr);
+                        string sourceStr = thisField.GetValue(this).ToString();
+                        int count = Encoding.UTF8.GetByteCount(sourceStr);
+                        idx += count == sourceStr.Length ? count : (ZhtEncoding ?? Encoding.GetEncoding("ucs-2")).GetByteCount(sourceStr);
                     }
                     else if (fldtype == "cstring")
                     {
-                        cstring cstr = (cstring)thisProperty.GetValue(this);
+                        cstring cstr = (cstring)thisField.GetValue(this);
                         if (cstr.MinLength != item.MinLength || cstr.MaxLength != item.MaxLength)
                         {
                             cstring nstr = new cstring(cstr.CoreValue, item.MinLength, item.MaxLength);
                             cstr = nstr;
-                            thisProperty.SetValue(this, cstr);
+                            thisField.SetValue(this, cstr);
                         }
 
                         if (cstr != null)
@@ -591,13 +593,13 @@ namespace CalraTor
                     }
                     else if (fldtype == "xstring")
                     {
-                        xstring xstr = (xstring)thisProperty.GetValue(this);
-                        if (xstr.MinLength != item.MinLength || xstr.MaxLength != item.MaxLength || xstr.ZeroPading != item.ZeroPading)
+                        xstring xstr = (xstring)thisField.GetValue(this);
+                        if (xstr.MinLength != item.MinLength || xstr.MaxLength != item.MaxLength || xstr.ZeroPadding != item.ZeroPadding)
                         {
                             xstring nstr = new xstring(xstr.CoreValue, item.MinLength, item.MaxLength);
-                            nstr.ZeroPading = item.ZeroPading;
+                            nstr.ZeroPadding = item.ZeroPadding;
                             xstr = nstr;
-                            thisProperty.SetValue(this, xstr);
+                            thisField.SetValue(this, xstr);
                         }
 
                         if (xstr != null)

@@ -4,6 +4,8 @@ using System.Linq;
 using System.Web;
 using System.IO;
 using System.Configuration;
+using System.Reflection;
+using System.Text;
 
 namespace CalraTor
 {
@@ -25,7 +27,7 @@ namespace CalraTor
     {
         private static LogSingleton log;
         private bool isHttpGet = false;
-        private System.Text.Encoding twmenc = System.Text.Encoding.GetEncoding("UCS-2");
+        private Encoding zhtEncoding = Encoding.GetEncoding("UCS-2");
         private byte[] array;
 
         private bool isContentXmlUrlEncoded = false;
@@ -53,23 +55,23 @@ namespace CalraTor
             {
                 foreach (string name in NameListInOrder)
                 {
-                    System.Reflection.FieldInfo thisProperty = this.GetType().GetField(name);
-                    object tequ = thisProperty.GetValue(this);
-                    string key = thisProperty.Name;
-                    if (tequ != null)
-                        Items.Add(key, tequ);
+                    FieldInfo thisField = this.GetType().GetField(name);
+                    object fieldValue = thisField.GetValue(this);
+                    string key = thisField.Name;
+                    if (fieldValue != null)
+                        Items.Add(key, fieldValue);
                     else
                         Items.Add(key, null);
                 }
             }
             else
             {
-                foreach (System.Reflection.FieldInfo thisProperty in this.GetType().GetFields())
+                foreach (FieldInfo thisField in this.GetType().GetFields())
                 {
-                    object tequ = thisProperty.GetValue(this);
-                    string key = thisProperty.Name;
-                    if (tequ != null)
-                        Items.Add(key, tequ);
+                    object fieldValue = thisField.GetValue(this);
+                    string key = thisField.Name;
+                    if (fieldValue != null)
+                        Items.Add(key, fieldValue);
                     else
                         Items.Add(key, null);
                 }
@@ -85,15 +87,15 @@ namespace CalraTor
             set;
         }
 
-        public override System.Text.Encoding ZhtEncoding
+        public override Encoding ZhtEncoding
         {
             get
             {
-                return twmenc;
+                return zhtEncoding;
             }
             set
             {
-                twmenc = value;
+                zhtEncoding = value;
             }
         }
 
@@ -124,7 +126,7 @@ namespace CalraTor
                     buf = FromFieldsToHttpPost();
 
 
-                return System.Text.Encoding.UTF8.GetBytes(buf);
+                return Encoding.UTF8.GetBytes(buf);
             }
 
             // 從解析 Http Datagram 過來的是 byte[] 陣列型。
@@ -142,16 +144,16 @@ namespace CalraTor
 
             foreach (KeyValuePair<string, object> item in Items)
             {
-                System.Reflection.FieldInfo thisProperty = this.GetType().GetField(item.Key);
-                object tequ = thisProperty.GetValue(this);
+                FieldInfo thisField = this.GetType().GetField(item.Key);
+                object fieldValue = thisField.GetValue(this);
                 string ans = string.Empty;
 
                 if (item.Key.ToLower().StartsWith("prefix"))
                 {
-                    if (tequ != null)
+                    if (fieldValue != null)
                     {
-                        body += tequ;
-                        ans = tequ.ToString();
+                        body += fieldValue;
+                        ans = fieldValue.ToString();
                     }
                 }
                 else
@@ -159,23 +161,23 @@ namespace CalraTor
                     if (item.Key.EndsWith("Xml", StringComparison.OrdinalIgnoreCase))
                     {
                         string xtag = item.Key.Substring(0, item.Key.Length - 3);
-                        if (tequ != null)
+                        if (fieldValue != null)
                         {
-                            if (thisProperty.FieldType.Name == "DateTime")
-                                ans = "<" + xtag + ">" + ((DateTime)tequ).ToString("R") + "</" + xtag + ">";
+                            if (thisField.FieldType.Name == "DateTime")
+                                ans = "<" + xtag + ">" + ((DateTime)fieldValue).ToString("R") + "</" + xtag + ">";
                             else
-                                ans = "<" + xtag + ">" + tequ + "</" + xtag + ">";
+                                ans = "<" + xtag + ">" + fieldValue + "</" + xtag + ">";
                             body += ans;
                         }
                     }
                     else
                     {
-                        if (tequ != null)
+                        if (fieldValue != null)
                         {
-                            if (thisProperty.FieldType.Name == "DateTime")
-                                ans = ((DateTime)tequ).ToString("R");
+                            if (thisField.FieldType.Name == "DateTime")
+                                ans = ((DateTime)fieldValue).ToString("R");
                             else
-                                ans += tequ;
+                                ans += fieldValue;
 
                             body += ans;
                         }
@@ -211,15 +213,15 @@ namespace CalraTor
                         continue;
                     }
 
-                    System.Reflection.FieldInfo thisProperty = this.GetType().GetField(item.Key);
-                    object tequ = thisProperty.GetValue(this);
+                    FieldInfo thisField = this.GetType().GetField(item.Key);
+                    object fieldValue = thisField.GetValue(this);
                     string ans = string.Empty;
 
                     if (item.Key.ToLower().StartsWith("prefix", StringComparison.OrdinalIgnoreCase))
                     {
-                        if (tequ != null)
+                        if (fieldValue != null)
                         {
-                            ans = tequ.ToString();
+                            ans = fieldValue.ToString();
                             content += ans;
                         }
                     }
@@ -228,12 +230,12 @@ namespace CalraTor
                         if (item.Key.EndsWith("Xml", StringComparison.OrdinalIgnoreCase))
                         {
                             string xtag = item.Key.Substring(0, item.Key.Length - 3);
-                            if (tequ != null)
+                            if (fieldValue != null)
                             {
-                                if (thisProperty.FieldType.Name == "DateTime")
-                                    ans = "<" + xtag + ">" + ((DateTime)tequ).ToString("R") + "</" + xtag + ">";
+                                if (thisField.FieldType.Name == "DateTime")
+                                    ans = "<" + xtag + ">" + ((DateTime)fieldValue).ToString("R") + "</" + xtag + ">";
                                 else
-                                    ans = "<" + xtag + ">" + tequ + "</" + xtag + ">";
+                                    ans = "<" + xtag + ">" + fieldValue + "</" + xtag + ">";
 
                                 if (isContentXmlUrlEncoded)
                                     ans = System.Net.WebUtility.UrlEncode(ans);
@@ -243,12 +245,12 @@ namespace CalraTor
                         }
                         else
                         {
-                            if (tequ != null)
+                            if (fieldValue != null)
                             {
-                                if (thisProperty.FieldType.Name == "DateTime")
-                                    ans = ((DateTime)tequ).ToString("R");
+                                if (thisField.FieldType.Name == "DateTime")
+                                    ans = ((DateTime)fieldValue).ToString("R");
                                 else
-                                    ans += tequ;
+                                    ans += fieldValue;
 
                                 content += ans;
                             }
@@ -256,14 +258,14 @@ namespace CalraTor
                     }
 
                     if (!string.IsNullOrEmpty(ans))
-                        ContentLength += System.Text.Encoding.UTF8.GetByteCount(ans);
+                        ContentLength += Encoding.UTF8.GetByteCount(ans);
                 }
             }
 
             if (ContentLength > 0)
             {
-                System.Reflection.FieldInfo thisProperty = this.GetType().GetField("ContentLength");
-                thisProperty.SetValue(this, ContentLength.ToString());
+                FieldInfo thisField = this.GetType().GetField("ContentLength");
+                thisField.SetValue(this, ContentLength.ToString());
             }
 
             return content;
@@ -276,22 +278,22 @@ namespace CalraTor
 
             foreach (KeyValuePair<string, object> item in Items)
             {
-                System.Reflection.FieldInfo thisProperty = this.GetType().GetField(item.Key);
-                object tequ = thisProperty.GetValue(this);
+                FieldInfo thisField = this.GetType().GetField(item.Key);
+                object fieldValue = thisField.GetValue(this);
 
                 if (item.Key.ToLower().StartsWith("prefix", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (tequ != null)
-                        buf += tequ;
+                    if (fieldValue != null)
+                        buf += fieldValue;
                 }
                 else
                 {
-                    if (tequ != null)
+                    if (fieldValue != null)
                     {
-                        if (thisProperty.FieldType.Name == "DateTime")
-                            buf = buf + key + item.Key + "=" + ((DateTime)tequ).ToString("R");
+                        if (thisField.FieldType.Name == "DateTime")
+                            buf = buf + key + item.Key + "=" + ((DateTime)fieldValue).ToString("R");
                         else
-                            buf = buf + key + item.Key + "=" + tequ;
+                            buf = buf + key + item.Key + "=" + fieldValue;
 
                         key = "&";
                     }
@@ -304,7 +306,7 @@ namespace CalraTor
         private void FromPayloadToItems(byte[] value)
         {
             array = value;
-            string web_stream = System.Text.Encoding.UTF8.GetString(value);
+            string web_stream = Encoding.UTF8.GetString(value);
             string[] web_line = web_stream.Split(new string[] { "\r\n\r\n" }, StringSplitOptions.None);
             HtmlToDatagram(web_line);
         }
@@ -315,22 +317,22 @@ namespace CalraTor
         {
             IList<KeyValuePair<string, object>> hx = Items.ToList();
 
-            System.Reflection.FieldInfo thisProperty = this.GetType().GetField(hx[0].Key);
-            System.Reflection.FieldInfo thisProperty2 = this.GetType().GetField(hx[1].Key);
+            FieldInfo thisField = this.GetType().GetField(hx[0].Key);
+            FieldInfo thisProperty2 = this.GetType().GetField(hx[1].Key);
 
             if (html.Count() == 1)
             {
                 thisProperty2.SetValue(this, html[0]);
-                thisProperty.SetValue(this, null);
+                thisField.SetValue(this, null);
             }
             else if (html.Count() == 2 && string.IsNullOrEmpty(html[1]))
             {
-                thisProperty.SetValue(this, html[0]);
+                thisField.SetValue(this, html[0]);
                 thisProperty2.SetValue(this, null);
             }
             else
             {
-                thisProperty.SetValue(this, html[0]);
+                thisField.SetValue(this, html[0]);
 
                 string strTemp = string.Empty;
                 for (int idx = 1; idx < html.Length; idx++)

@@ -4,7 +4,7 @@ namespace CalraTor
 {
     /// <summary>
     /// Field descriptor of a payload: its name and its byte length (fixed, or between MinLength and MaxLength; 0 = free).
-    /// Base of cstring; AbstractFlexString calls it TalvitiaItem.
+    /// Base of cstring; AbstractFlexString lists its fields as JkyItems.
     /// </summary>
     public class JkyItem
     {
@@ -20,11 +20,11 @@ namespace CalraTor
         {
             MinLength = minP;
             MaxLength = maxP;
-            ZeroPading = zpad;
+            ZeroPadding = zpad;
         }
 
         /// <summary>true: the value ends with a zero byte.</summary>
-        public virtual bool ZeroPading { get; set; }
+        public virtual bool ZeroPadding { get; set; }
 
         public Encoding ZhtEncoding { get; set; }
     }
@@ -38,7 +38,7 @@ namespace CalraTor
         public xstring(string value) : base(0, 0, false) { this.CoreValue = value; }
         public xstring(int minP, int maxP) : base(minP, maxP, false) { }
 
-        public override bool ZeroPading { get { return zeroPading; } set { zeroPading = value; } }
+        public override bool ZeroPadding { get { return zeroPading; } set { zeroPading = value; } }
         private bool zeroPading = false;
     }
 }

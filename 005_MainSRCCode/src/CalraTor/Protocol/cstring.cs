@@ -23,7 +23,7 @@ namespace CalraTor
         public static implicit operator cstring(string s) { return new cstring(s); }
 
         /// <summary>Accessing the  zeroPading .</summary>
-        public override bool ZeroPading { get { return this.zpad; } }
+        public override bool ZeroPadding { get { return this.zpad; } }
         public int Length { get { return this.array.Length; } }
 
         /// <summary>String value assigned by array or the other variable.</summary>
@@ -72,7 +72,7 @@ namespace CalraTor
             {
                 if (this.MaxLength == 0)
                 {
-                    if (this.ZeroPading) this.array = new byte[1];
+                    if (this.ZeroPadding) this.array = new byte[1];
                     else this.array = new byte[0];
                 }
                 else
@@ -81,7 +81,7 @@ namespace CalraTor
                     else if (this.MinLength > 0) this.array = new byte[this.MinLength];
                     else
                     {
-                        if (this.ZeroPading) this.array = new byte[1];
+                        if (this.ZeroPadding) this.array = new byte[1];
                         else this.array = new byte[0];
                     }
                 }
@@ -107,7 +107,7 @@ namespace CalraTor
                     {
                         z = y;
                         if (this.MinLength > 0 && z + 1 < this.MinLength) this.expandArrayToSize(this.MinLength);
-                        else this.expandArrayToSize(this.ZeroPading ? Math.Min(z + 2, this.MaxLength) : this.MaxLength);
+                        else this.expandArrayToSize(this.ZeroPadding ? Math.Min(z + 2, this.MaxLength) : this.MaxLength);
                     }
                 }
             }
@@ -145,7 +145,7 @@ namespace CalraTor
                 }
                 else
                 {
-                    if (this.ZeroPading) this.Array = new byte[1];
+                    if (this.ZeroPadding) this.Array = new byte[1];
                     else this.Array = new byte[0];
                 }
 
@@ -196,7 +196,7 @@ namespace CalraTor
 
             //The length of value given = valueArrayLength, integer variable fl is maxLength right now.
             int searchingPaddingPosition = -1;
-            if (ZeroPading)
+            if (ZeroPadding)
             {
                 for (int i = startX; i < maxLength + startX; i++)
                 {
@@ -242,7 +242,7 @@ namespace CalraTor
             else
             {
                 int valueLength = value.Length;
-                int x = this.ZeroPading ? 1 : 0;
+                int x = this.ZeroPadding ? 1 : 0;
                 if (valueLength > (usingAscii ? this.MaxLength : (this.MaxLength - x) / 2))
                 {
                     if (usingAscii)
@@ -267,7 +267,7 @@ namespace CalraTor
                     else if (this.MinLength > 0)
                     {
                         if (this.array.Length < this.MinLength) this.expandArrayToSize(this.MinLength);
-                        else if (!this.ZeroPading) this.expandArrayToSize(this.MaxLength);
+                        else if (!this.ZeroPadding) this.expandArrayToSize(this.MaxLength);
                     }
                 }
             }
@@ -294,7 +294,7 @@ namespace CalraTor
         private void AcceptString(string value)
         {
             this.coreValue = value;
-            int x = this.ZeroPading ? 1 : 0;
+            int x = this.ZeroPadding ? 1 : 0;
             int xLen = 0;
             if (this.array != null)
                 xLen = this.array.Length;

@@ -1,21 +1,12 @@
 using System;
-using System.CodeDom;
 using System.Linq;
-using Timer=System.Timers.Timer;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
-using System.Security.AccessControl;
-using Microsoft.Win32.SafeHandles;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using CalraTor;
-using System.Threading;
 using System.Management;
+using System.Windows.Forms;
 
 
 namespace CalraTor
@@ -33,7 +24,7 @@ namespace CalraTor
 
     private static SafeTokenHandle safeTokenHndl;
 
-    public static string GetCallerName([CallerMemberName] string urname = null) { return urname; }
+    public static string GetCallerName([CallerMemberName] string memberName = null) { return memberName; }
 
 
     #endregion
@@ -54,9 +45,9 @@ namespace CalraTor
       int mt = Convert.ToInt32(dt.Substring(8, 2));
       int ss = 0;
       if (dt.Length > 11) ss = Convert.ToInt32(dt.Substring(10, 2));
-      DateTime DT = new DateTime(yy, mm, dd, hh, mt, ss);
-      if (timeZone != 0) DT = DT.AddHours(timeZone);
-      return DT;
+      DateTime dateTime = new DateTime(yy, mm, dd, hh, mt, ss);
+      if (timeZone != 0) dateTime = dateTime.AddHours(timeZone);
+      return dateTime;
     }
 
     public static string DateTimeToSmpp(DateTime dt) {
@@ -77,34 +68,34 @@ namespace CalraTor
 
     public static void AcceptCallback(IAsyncResult ar)
     {
-      AbstractStateObject leSto = ar.AsyncState as AbstractStateObject;
+      AbstractStateObject listenerSto = ar.AsyncState as AbstractStateObject;
 
       {
-        Socket leSocket = leSto.WorkSocket;
-        Socket NewSocket = null;
+        Socket listenerSocket = listenerSto.WorkSocket;
+        Socket newSocket = null;
         try
         {
-          NewSocket = leSocket.EndAccept(ar);
+          newSocket = listenerSocket.EndAccept(ar);
         }
-        catch (Exception Error)
+        catch (Exception ex)
         {
-          leSto.logError("EndAccept is failed and new Acception is initiated.\r\n" + Error, "AcceptCallback");
+          listenerSto.logError("EndAccept is failed and new Acception is initiated.\r\n" + ex, "AcceptCallback");
         }
         try
         {
-          leSocket.BeginAccept(AcceptCallback, leSto);
-          if (leSto.IsBtnStopPressed()) { leSto.WorkSocket.Dispose(); return; }
+          listenerSocket.BeginAccept(AcceptCallback, listenerSto);
+          if (listenerSto.IsBtnStopPressed()) { listenerSto.WorkSocket.Dispose(); return; }
 
-          AbstractStateObject newsto = leSto.JProtocol.ProtocolFactory().JSto;
-          newsto.ResetSocket(NewSocket);
+          AbstractStateObject newSto = listenerSto.JProtocol.ProtocolFactory().JSto;
+          newSto.ResetSocket(newSocket);
 
-          if (newsto.JProtocol.AsyncRead() == null)
-            leSto.logWarning("AsyncRead is failed. This socket takes no more further operations.", "AcceptCallback");
+          if (newSto.JProtocol.AsyncRead() == null)
+            listenerSto.logWarning("AsyncRead is failed. This socket takes no more further operations.", "AcceptCallback");
         }
-        catch(Exception Error)
+        catch(Exception ex)
         {
-          if (leSto.JProtocol.AsyncRead() == null)
-            leSto.logWarning("Listener handler has a malfunction.\r\n"+ Error, "AcceptCallback");
+          if (listenerSto.JProtocol.AsyncRead() == null)
+            listenerSto.logWarning("Listener handler has a malfunction.\r\n"+ ex, "AcceptCallback");
         }
       }
     }
@@ -113,7 +104,7 @@ namespace CalraTor
     {
       if (sto == null)
       {
-        EventLog.WriteEntry("iTe2SMS", GetCallerName() + " can not read data for stateobject is null.", EventLogEntryType.Warning, 4401);
+        EventLog.WriteEntry(Ite2EventLog.Source, GetCallerName() + " can not read data for stateobject is null.", EventLogEntryType.Warning, 4401);
         return null;
       }
 
@@ -135,7 +126,7 @@ namespace CalraTor
     {
       if (sto == null)
       {
-        EventLog.WriteEntry("iTe2SMS", GetCallerName() + " can not shutdown for sto is null.", EventLogEntryType.Warning, 4801);
+        EventLog.WriteEntry(Ite2EventLog.Source, GetCallerName() + " can not shutdown for sto is null.", EventLogEntryType.Warning, 4801);
         return false;
       }
 
@@ -167,7 +158,7 @@ namespace CalraTor
     {
       if (sto == null)
       {
-        EventLog.WriteEntry("iTe2SMS", GetCallerName() + " can not send data for stateobject is null.", EventLogEntryType.Warning, 4801);
+        EventLog.WriteEntry(Ite2EventLog.Source, GetCallerName() + " can not send data for stateobject is null.", EventLogEntryType.Warning, 4801);
         return null;
       }
 
@@ -214,16 +205,16 @@ namespace CalraTor
         if (AbstractStateObject.VerboseLog) sto.log("Async connect call back is successful.", "ConnectCallback");
 
       }
-      catch (ObjectDisposedException ODeX)
+      catch (ObjectDisposedException ex)
       {
         sto.ConnectDone.Set();
-        sto.logWarning("Connect to " + sto.ipInfoExt + " is failed for object had been disposed.\r\n" + ODeX.Message, "ConnectCallback");
+        sto.logWarning("Connect to " + sto.ipInfoExt + " is failed for object had been disposed.\r\n" + ex.Message, "ConnectCallback");
       }
-      catch (Exception Error)
+      catch (Exception ex)
       {
         sto.ConnectDone.Set();
         sto.WorkSocket.Dispose();
-        sto.logError(Error, "ConnectCallback");
+        sto.logError(ex, "ConnectCallback");
       }
     }
 
@@ -245,10 +236,10 @@ namespace CalraTor
         byte[] theIp = addr.GetAddressBytes();
         if (addr.AddressFamily != AddressFamily.InterNetworkV6 && theIp[0] != 169) {
           int ii = 0;
-          foreach (byte tmpbt in theIp) {
-            byte lastIptmpbt = lastIp[ii++];
-            if (tmpbt > lastIptmpbt) break; 
-            if (tmpbt < lastIptmpbt) {
+          foreach (byte ipByte in theIp) {
+            byte lastIpByte = lastIp[ii++];
+            if (ipByte > lastIpByte) break; 
+            if (ipByte < lastIpByte) {
               ip = addr;
               theIp.CopyTo(lastIp, 0);
             }
@@ -264,51 +255,50 @@ namespace CalraTor
     public static Socket GetLocalSocket(IPAddress targetIp, int targetPort) {
         return new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
     }
-    public static bool JkyConnecting(AbstractProtocol jPrtcl, bool physicalLogon)
+    public static bool JkyConnecting(AbstractProtocol protocol, bool physicalLogon)
     {
-      SmscAccount smscAc = jPrtcl.ConnectedSmscAcc;
-      if (smscAc == null)
+      SmscAccount smscAccount = protocol.ConnectedSmscAcc;
+      if (smscAccount == null)
       {
-        jPrtcl.JSto.logError("Can not find a valid account.", GetCallerName());
+        protocol.JSto.logError("Can not find a valid account.", GetCallerName());
         return false;
       }
-      AbstractStateObject JSto = jPrtcl.JSto;
+      AbstractStateObject JSto = protocol.JSto;
       JSto.tcpDirection = " <- ";
 
       JSto.ConnectDone.Reset();
 
-      string url = smscAc.SmscServer.ServerUrl;
-      IPAddress ip = smscAc.SmscServer.ServerIp;
-      int port = smscAc.SmscServer.ServerPort;
+      string url = smscAccount.SmscServer.ServerUrl;
+      IPAddress ip = smscAccount.SmscServer.ServerIp;
+      int port = smscAccount.SmscServer.ServerPort;
 
-      if (smscAc.SmscServer.UseBackup)
+      if (smscAccount.SmscServer.UseBackup)
       {
-        if (DateTime.Now > smscAc.SmscServer.UseBackupEndAt)
+        if (DateTime.Now > smscAccount.SmscServer.UseBackupEndAt)
         {
-          smscAc.SmscServer.UseBackup = false;
+          smscAccount.SmscServer.UseBackup = false;
         }
         else
         {
-          url = smscAc.SmscServer.BackupUrl;
-          ip = smscAc.SmscServer.BackupIp;
-          port = smscAc.SmscServer.BackupPort;
+          url = smscAccount.SmscServer.BackupUrl;
+          ip = smscAccount.SmscServer.BackupIp;
+          port = smscAccount.SmscServer.BackupPort;
         }
       }
       if (AbstractStateObject.VerboseLog) JSto.logLines("Prepare to connect " +
-        smscAc.SmscServer.Name + " (" + (smscAc.SmscServer.UseBackup ? "backup ip" : "std. ip") 
-        + ") using accout "+smscAc.Name+"\r\n" + url + " " + ip + ":" + port, "JkyConnecting");
-      Socket sckt=
-      GetLocalSocket(ip, port);
-      JSto.ResetSocket(sckt, ip, port);
+        smscAccount.SmscServer.Name + " (" + (smscAccount.SmscServer.UseBackup ? "backup ip" : "std. ip") 
+        + ") using accout "+smscAccount.Name+"\r\n" + url + " " + ip + ":" + port, "JkyConnecting");
+      Socket socket = GetLocalSocket(ip, port);
+      JSto.ResetSocket(socket, ip, port);
 
-      bool tryAsNormalIfBkfailed = !smscAc.SmscServer.UseBackup;
+      bool tryAsNormalIfBkfailed = !smscAccount.SmscServer.UseBackup;
       int pendingSeconds = 0;
-      string url1 = ip+":"+port +" use account of "+smscAc.Name+" ";
-      if (url != ip.ToString()) url1 += "(" + url + ") ";
+      string connectInfo = ip+":"+port +" use account of "+smscAccount.Name+" ";
+      if (url != ip.ToString()) connectInfo += "(" + url + ") ";
 
       if (physicalLogon)
       {
-        if (sckt.Connected) {
+        if (socket.Connected) {
           if (JSto.UsingPool) {
             JSto.log("This is a pool item: " + JSto.PoolItem.Owner.Name +
               "[" + JSto.PoolItem.Id + "] can be reused.", "JkyConnecting");
@@ -319,7 +309,7 @@ namespace CalraTor
         else {
           try
           {
-            sckt.BeginConnect(ip, port, ConnectCallback, JSto);
+            socket.BeginConnect(ip, port, ConnectCallback, JSto);
             while (!JSto.ConnectDone.WaitOne(1000, false))
             {
               pendingSeconds++;
@@ -338,7 +328,7 @@ namespace CalraTor
                 return false;
               }
 
-              JSto.logWarning("Connect to " + url1 + " is failed. Elapsed Time: " + pendingSeconds, "JkyConnecting");
+              JSto.logWarning("Connect to " + connectInfo + " is failed. Elapsed Time: " + pendingSeconds, "JkyConnecting");
 
               if (pendingSeconds > 10)
               {
@@ -350,32 +340,32 @@ namespace CalraTor
               }
             } 
           }
-          catch (ObjectDisposedException ODeX)
+          catch (ObjectDisposedException ex)
           {
-            JSto.logError("Connect to " + url1 + " is failed for object had been disposed.\r\n" + ODeX, "JkyConnecting");
+            JSto.logError("Connect to " + connectInfo + " is failed for object had been disposed.\r\n" + ex, "JkyConnecting");
           }
-          catch (Exception aError) { JSto.logError("Connection Failure.\r\n" + aError, "JkyConnecting"); }
+          catch (Exception ex) { JSto.logError("Connection Failure.\r\n" + ex, "JkyConnecting"); }
         }
 
         if (JSto.WorkSocket.Connected) {
-          if (!JkyLogon(jPrtcl))
+          if (!JkyLogon(protocol))
           {
             JSto.WorkSocket.Close();
-            JSto.logWarning("Logon to " + url1 + " is failed.", "JkyConnecting");
+            JSto.logWarning("Logon to " + connectInfo + " is failed.", "JkyConnecting");
             
             return false;
           }
           if (AbstractStateObject.VerboseLog) JSto.log("Logon...Done!!", "JkyConnecting");
         }
         else {
-          JSto.logError("can not Logon to " + url1 + " for connection is failed.", "JkyConnecting");
+          JSto.logError("can not Logon to " + connectInfo + " for connection is failed.", "JkyConnecting");
           return false;
         }
       }
       else
       {
 
-        if (AbstractStateObject.VerboseLog) JSto.log("Logon to " + url1 + "is successful in test mode.", "JkyConnecting");
+        if (AbstractStateObject.VerboseLog) JSto.log("Logon to " + connectInfo + "is successful in test mode.", "JkyConnecting");
       }
       return true;
     }
@@ -383,23 +373,23 @@ namespace CalraTor
     /// <summary>
     /// Logon to an instance of a Smscean service.
     /// </summary>
-    /// <param name="jPrtl"></param>
+    /// <param name="protocol"></param>
     /// <returns></returns>
-    public static bool JkyLogon(AbstractProtocol jPrtl) {
+    public static bool JkyLogon(AbstractProtocol protocol) {
       if (AbstractStateObject.DoLogon) {
         byte[] rcvbuffer = null;
-        if (jPrtl.BuildLogonDatagram != null) {
-          int ii = jPrtl.JSto.WorkSocket.Send(jPrtl.BuildLogonDatagram.Array);
+        if (protocol.BuildLogonDatagram != null) {
+          int ii = protocol.JSto.WorkSocket.Send(protocol.BuildLogonDatagram.Array);
           byte[] buff = new byte[AbstractStateObject.DefaultBufferSize];
-          ii = jPrtl.JSto.WorkSocket.Receive(buff);
+          ii = protocol.JSto.WorkSocket.Receive(buff);
           if (ii > 0) {
             rcvbuffer = new byte[ii];
             for (int i = 0; i < ii; i++) rcvbuffer[i] = buff[i];
           }
         }
-        if (AbstractStateObject.VerboseLog) jPrtl.JSto.log("Prepare to logon.", "JkyLogon");
-        if (jPrtl.Logon(rcvbuffer)) {
-          if (AsyncRead(jPrtl.JSto) == null) return false;
+        if (AbstractStateObject.VerboseLog) protocol.JSto.log("Prepare to logon.", "JkyLogon");
+        if (protocol.Logon(rcvbuffer)) {
+          if (AsyncRead(protocol.JSto) == null) return false;
         } else return false;
       }
       return true;
@@ -420,8 +410,8 @@ namespace CalraTor
         sto.WorkSocket.Listen(20000);
         return sto.WorkSocket.BeginAccept(AcceptCallback, sto);
       }
-      }catch(Exception Excep){
-        sto.logError(Excep,"Listening");
+      }catch(Exception ex){
+        sto.logError(ex,"Listening");
       }
       return null;
     }
@@ -439,62 +429,62 @@ namespace CalraTor
         return;
       }
 
-      Socket sktS = sto.WorkSocket;
+      Socket socket = sto.WorkSocket;
       sto.tcpDirection = " -> ";
       int bytesRead = -1;
 
       try
       {
         sto.SocketError = 0;
-        bytesRead = sktS.EndReceive(ar);
+        bytesRead = socket.EndReceive(ar);
         
         if (AbstractStateObject.VerboseLog||true) sto.log("BytesRead: " + bytesRead + " bytes.", "ReceiveCallback");
 
         if (bytesRead == 0) {
-          RecycleSocket(sktS, sto);
+          RecycleSocket(socket, sto);
           sto.JProtocol.ReceiveNone(bytesRead);
         }
         else sto.JProtocol.ReceiveResult(bytesRead);
       }
-      catch (SocketException aSE) {
-        sto.SocketError = aSE.ErrorCode;
-        if (AbstractStateObject.VerboseLog || aSE.ErrorCode != 10054) sto.logError("SocketErrorCode: " + aSE.ErrorCode + "\r\n" + aSE, "ReceiveCallback");
-        RecycleSocket(sktS, sto);
+      catch (SocketException se) {
+        sto.SocketError = se.ErrorCode;
+        if (AbstractStateObject.VerboseLog || se.ErrorCode != 10054) sto.logError("SocketErrorCode: " + se.ErrorCode + "\r\n" + se, "ReceiveCallback");
+        RecycleSocket(socket, sto);
         try { sto.JProtocol.ReceiveResult(-1); }
-        catch (Exception errror) {
+        catch (Exception ex) {
           Ite2EventLog.WriteError(GetCallerName() + " calling "+sto.JProtocol.ServerName+".ReceiveResult(-1) is failed.",4202);
-          sto.logError(sto.JProtocol.ServerName+errror, "ReceiveCallback");
+          sto.logError(sto.JProtocol.ServerName+ex, "ReceiveCallback");
            
         }
       }
-      catch (Exception Error) {
-          if (Error.GetType().Name == "ObjectDisposedException")
+      catch (Exception ex) {
+          if (ex.GetType().Name == "ObjectDisposedException")
           {
-            if (sto == null) Ite2EventLog.WriteError("ReceiveCallbackError\r\n" + Error, 4210);
-            else sto.logError("Remote machine disconnects or \r\n" + Error, "ReceiveCallback");
+            if (sto == null) Ite2EventLog.WriteError("ReceiveCallbackError\r\n" + ex, 4210);
+            else sto.logError("Remote machine disconnects or \r\n" + ex, "ReceiveCallback");
           }
           else
           {
             {
-              if (sto == null) Ite2EventLog.WriteError("ReceiveCallbackError\r\n" + Error, 4220);
-              else sto.logError("!!!\r\n" + Error, "ReceiveCallback");
+              if (sto == null) Ite2EventLog.WriteError("ReceiveCallbackError\r\n" + ex, 4220);
+              else sto.logError("!!!\r\n" + ex, "ReceiveCallback");
             }
-            RecycleSocket(sktS, sto);
+            RecycleSocket(socket, sto);
           }
       }
     }
 
-    private static void RecycleSocket(Socket sck, AbstractStateObject sto)
+    private static void RecycleSocket(Socket socket, AbstractStateObject sto)
     {
       try
       {
-        if (sck != null) {
-          if (sck.Connected) {
+        if (socket != null) {
+          if (socket.Connected) {
             if (AbstractStateObject.VerboseLog) {
               if (sto == null) Ite2EventLog.WriteError("ReceiveCallbackError.RecycleSocket : connection will shutdown.", 4230);//need to find out which service side have been fired so,for now no email by this error 
               else sto.log(sto.JProtocol.ServerName + " connection will shutdown.", "RecycleSocket");
             }
-            sck.Shutdown(SocketShutdown.Both);
+            socket.Shutdown(SocketShutdown.Both);
           }
           else {
             if (AbstractStateObject.VerboseLog) {
@@ -502,13 +492,13 @@ namespace CalraTor
               else sto.log(sto.JProtocol.ServerName + " connection has closed already.", "RecycleSocket");
             }
           }
-          sck.Close();
-          sck.Dispose();
+          socket.Close();
+          socket.Dispose();
         }
-      }catch(Exception Excp)
+      }catch(Exception ex)
       {
         Ite2EventLog.WriteError("ReceiveCallbackError.RecycleSocket : Tcp Crashed.", 4250);
-        sto.logError(sto.JProtocol.ServerName + Excp, "RecycleSocket");
+        sto.logError(sto.JProtocol.ServerName + ex, "RecycleSocket");
       } 
     }
 
@@ -522,40 +512,39 @@ namespace CalraTor
 
     public static void SendCallback(IAsyncResult ar)
     {
-      AbstractStateObject sto;
-      sto = (AbstractStateObject)ar.AsyncState;
+      AbstractStateObject sto = (AbstractStateObject)ar.AsyncState;
 
       if (sto == null)
       {
-        EventLog.WriteEntry("iTe2SMS", GetCallerName() +
+        EventLog.WriteEntry(Ite2EventLog.Source, GetCallerName() +
    " can not finish the job for stateobject is null.", EventLogEntryType.Warning, 4801);
         return;
       }
 
-      Socket sktS = sto.WorkSocket;
+      Socket socket = sto.WorkSocket;
       sto.tcpDirection = " <- ";
       int bytes = -1;
 
       try
       {
-        bytes = sktS.EndSend(ar);
+        bytes = socket.EndSend(ar);
         if (AbstractStateObject.VerboseLog||true) 
           sto.log("BytesSend: "+ bytes+" bytes.","SendCallback");
         
         sto.JProtocol.SendResult(bytes);
         
       }
-      catch (SocketException SpcEx)
+      catch (SocketException ex)
       {
         StopSending(sto, "--103-- ");
-        sto.ShowMsg("\r\n" + SpcEx + "\r\n");
-        sto.logError(SpcEx, "SendCallback");
+        sto.ShowMsg("\r\n" + ex + "\r\n");
+        sto.logError(ex, "SendCallback");
       }
-      catch (Exception Error)
+      catch (Exception ex)
       {
         StopSending(sto, "--104-- ");
-        sto.ShowMsg("\r\n" + Error + "\r\n");
-        sto.logError(Error, "SendCallback");
+        sto.ShowMsg("\r\n" + ex + "\r\n");
+        sto.logError(ex, "SendCallback");
       }
     }
 
@@ -576,10 +565,10 @@ namespace CalraTor
           }
         }
       }
-      catch (Exception Error)
+      catch (Exception ex)
       {
-        sto.ShowMsg("\r\n" + Error + "\r\n");
-        sto.logError(Error, "StopSending");
+        sto.ShowMsg("\r\n" + ex + "\r\n");
+        sto.logError(ex, "StopSending");
       }
     }
     #endregion
@@ -622,22 +611,22 @@ namespace CalraTor
     }
 
 
-    public static string Wmi(string drvN) {
-      drvN = drvN.ToUpper();
+    public static string Wmi(string driveName) {
+      driveName = driveName.ToUpper();
       foreach (string key in mappedDrivers.Keys) {
-        if (key == drvN) { drvN = mappedDrivers[key]; break; }
+        if (key == driveName) { driveName = mappedDrivers[key]; break; }
       }
-      return drvN;
+      return driveName;
     }
 
 
 
-    public static string TransformToUnc(string p) {
-      string driver = p.Substring(0, 2).ToUpper();
-      bool no = false;
-      if (!MappedDrivers.ContainsKey(driver)) no = true;
-      if (!no) p = Wmi(driver) + (p.Length > 2 ? p.Substring(2) : string.Empty);
-      return p;
+    public static string TransformToUnc(string path) {
+      string driver = path.Substring(0, 2).ToUpper();
+      bool notMapped = false;
+      if (!MappedDrivers.ContainsKey(driver)) notMapped = true;
+      if (!notMapped) path = Wmi(driver) + (path.Length > 2 ? path.Substring(2) : string.Empty);
+      return path;
     }
 
     #endregion
@@ -647,12 +636,12 @@ namespace CalraTor
   }
 
   public static class FormExtension {
-    private static System.Windows.Forms.Button Btn;
-    public static bool IsKeepRunning(this System.Windows.Forms.Form form) {
+    private static Button Btn;
+    public static bool IsKeepRunning(this Form form) {
       if (Btn == null) {
-        System.Windows.Forms.Control[] findControl = form.Controls.Find("btnStartStop", true);
+        Control[] findControl = form.Controls.Find("btnStartStop", true);
         if (findControl.Count() > 0) {
-          Btn = findControl[0] as System.Windows.Forms.Button;
+          Btn = findControl[0] as Button;
         }
       }
       if (Btn.Text == "Stop") return true;

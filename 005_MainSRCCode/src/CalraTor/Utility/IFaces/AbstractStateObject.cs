@@ -57,7 +57,7 @@ namespace CalraTor
 
 		public static int BypassListenPort = 0;
 		public static string BypassTarget = string.Empty;
-		public static System.Net.IPAddress PhyIp;
+		public static IPAddress PhyIp;
 		public static int PhyPort;
 
 		public static bool StopService = false;
@@ -115,9 +115,9 @@ namespace CalraTor
 		#region Text-ware
 		public static int ListenPortMpush = 8081;
 		public static int ListenPortTwm = 8005;
-		public static System.Net.IPAddress ListenIpMpush;
-		public static System.Windows.Forms.Button btnStop;
-		public static System.Windows.Forms.TextBox tBoxConsole;
+		public static IPAddress ListenIpMpush;
+		public static Button btnStop;
+		public static TextBox tBoxConsole;
 
 		public delegate void ShowOnConsole(string msg);
 		#endregion Text-ware
@@ -125,14 +125,14 @@ namespace CalraTor
 		#region CTORs
 		public AbstractStateObject(AbstractProtocol ptrl, bool pUsePool=false)
 		{
-			System.IO.Directory.SetCurrentDirectory(ConfigurationManager.AppSettings["FmsWorkPath"] ?? AppDomain.CurrentDomain.BaseDirectory);
+			Directory.SetCurrentDirectory(ConfigurationManager.AppSettings["FmsWorkPath"] ?? AppDomain.CurrentDomain.BaseDirectory);
 			this.jProtocol = ptrl;
 			logger = LogSingleton.InitLog("log\\BackupLogMsg", ".ctor");
 			usingPool = pUsePool;
 		}
 
 		public AbstractStateObject(AbstractProtocol ptrl, string logfileName, bool pUsePool=false) {
-			System.IO.Directory.SetCurrentDirectory(ConfigurationManager.AppSettings["FmsWorkPath"] ?? AppDomain.CurrentDomain.BaseDirectory);
+			Directory.SetCurrentDirectory(ConfigurationManager.AppSettings["FmsWorkPath"] ?? AppDomain.CurrentDomain.BaseDirectory);
 			this.jProtocol = ptrl;
 			logger = LogSingleton.InitLog(logfileName, ".ctor");
 			usingPool = pUsePool;
@@ -143,39 +143,39 @@ namespace CalraTor
 			get { return usingPool; }
 		}
 
-		public static void ReadConfiuration() {
+		public static void ReadConfiguration() {
 			string obj = ConfigurationManager.AppSettings["VerboseLog"] ?? "false";
-			VerboseLog = obj.ToLower() == "true" ? true : false;
+			VerboseLog = obj.ToLower() == "true";
 
 			obj = ConfigurationManager.AppSettings["TestLoopback"] ?? "false";
-			TestLoopback = obj.ToLower() == "true" ? true : false;
+			TestLoopback = obj.ToLower() == "true";
 
 			obj = ConfigurationManager.AppSettings["DoLogon"] ?? "true";
-			DoLogon = obj.ToLower() == "true" ? true : false;
+			DoLogon = obj.ToLower() == "true";
 
 			obj = ConfigurationManager.AppSettings["UseStdError"] ?? "true";
-			UseStdError = obj.ToLower() == "true" ? true : false;
+			UseStdError = obj.ToLower() == "true";
 
 			obj = ConfigurationManager.AppSettings["DebugSignal"] ?? string.Empty;
 			DebugSignal = obj.ToLower();
 
 			obj = ConfigurationManager.AppSettings["QueryChtDr"] ?? "false";
-			QueryChtDr = obj.ToLower() == "true" ? true : false;
+			QueryChtDr = obj.ToLower() == "true";
 
 			obj = ConfigurationManager.AppSettings["EnableBypass"] ?? "false";
-			EnableBypass = obj.ToLower() == "true" ? true : false;
+			EnableBypass = obj.ToLower() == "true";
 
 			obj = ConfigurationManager.AppSettings["HttpsPort"] ?? "0";
-			HttpsPort = System.Convert.ToInt32(obj);
+			HttpsPort = Convert.ToInt32(obj);
 
 			obj = ConfigurationManager.AppSettings["BypassTarget"] ?? string.Empty;
 			BypassTarget = obj;
 
 			obj = ConfigurationManager.AppSettings["BypassListenPort"] ?? "0";
-			BypassListenPort = System.Convert.ToInt32(obj);
+			BypassListenPort = Convert.ToInt32(obj);
 
 			obj = ConfigurationManager.AppSettings["ChtHeartBeating"] ?? "false";
-			ChtHeartBeating = obj.ToLower() == "true" ? true : false;
+			ChtHeartBeating = obj.ToLower() == "true";
 		}
 
 		public static bool ChtHeartBeating = false;
@@ -252,7 +252,7 @@ namespace CalraTor
 		/// </summary>
 		public string parentIpInfo {
 			get {
-				string rslt = string.Empty;
+				string result = string.Empty;
 				if (JProtocol != null && JProtocol.ParentProtocol != null) {
 					AbstractStateObject pSto = JProtocol.ParentProtocol.JSto;
 
@@ -262,11 +262,11 @@ namespace CalraTor
 							pri = pSto.RemoteIp.ToString();
 
 						string rs = reverseTStr(pSto.tcpDirection);
-						rslt = " { " + pSto.LocalPort.ToString() + rs + pri + ":"
+						result = " { " + pSto.LocalPort.ToString() + rs + pri + ":"
 							+ pSto.RemotePort.ToString() + " } ";
 					}
 				}
-				return rslt;
+				return result;
 			}
 		}
 
@@ -306,13 +306,13 @@ namespace CalraTor
 		/// BeginReceive().
 		/// </summary>
 		public void ConfigIp() {
-			IPEndPoint pt = (IPEndPoint)WorkSocket.RemoteEndPoint;
-			rIp = pt.Address;
-			rPort = pt.Port;
+			IPEndPoint remoteEp = (IPEndPoint)WorkSocket.RemoteEndPoint;
+			rIp = remoteEp.Address;
+			rPort = remoteEp.Port;
 
-			IPEndPoint lep = (IPEndPoint)WorkSocket.LocalEndPoint;
-			lIp = lep.Address;
-			lPort = lep.Port;
+			IPEndPoint localEp = (IPEndPoint)WorkSocket.LocalEndPoint;
+			lIp = localEp.Address;
+			lPort = localEp.Port;
 		}
 
 		/// <summary>
@@ -350,12 +350,12 @@ namespace CalraTor
 				if (this.WorkSocket != null)
 					this.WorkSocket.Dispose();
 
-			} catch (System.ObjectDisposedException e) {
+			} catch (ObjectDisposedException e) {
 				logWarning(
 					"Connect to " + this.ipInfoExt + " is failed for object had been disposed.\r\n"
 					+ e.Message);
 				
-			} catch (System.Exception e) {
+			} catch (Exception e) {
 				logError(e);
 			}
 
@@ -383,28 +383,28 @@ namespace CalraTor
 		}
 
 		[MethodImpl (MethodImplOptions.NoInlining)]
-		public virtual void log(string msg, [CallerMemberName] string un=null) {
-			this.logger.Log(this.ipInfo + " " + un + " " + msg);
+		public virtual void log(string msg, [CallerMemberName] string callerName=null) {
+			this.logger.Log(this.ipInfo + " " + callerName + " " + msg);
 		}
 
 		[MethodImpl (MethodImplOptions.NoInlining)]
-		public virtual void logLines(string msg, [CallerMemberName] string un=null) {
-			this.logger.LogLines(this.ipInfo + " " + un + "\r\n" + msg);
+		public virtual void logLines(string msg, [CallerMemberName] string callerName=null) {
+			this.logger.LogLines(this.ipInfo + " " + callerName + "\r\n" + msg);
 		}
 
 		[MethodImpl (MethodImplOptions.NoInlining)]
-		public virtual void logError(string msg, [CallerMemberName] string un=null) {
-			this.logger.LogErrLines(this.ipInfo + " " + un + "\r\n" + msg);
+		public virtual void logError(string msg, [CallerMemberName] string callerName=null) {
+			this.logger.LogErrLines(this.ipInfo + " " + callerName + "\r\n" + msg);
 		}
 
 		[MethodImpl (MethodImplOptions.NoInlining)]
-		public virtual void logError(System.Exception e, [CallerMemberName] string un=null) {
-			this.logger.LogErrLines(this.ipInfo + " " + un + "\r\n" + e);
+		public virtual void logError(Exception e, [CallerMemberName] string callerName=null) {
+			this.logger.LogErrLines(this.ipInfo + " " + callerName + "\r\n" + e);
 		}
 
 		[MethodImpl (MethodImplOptions.NoInlining)]
-		public virtual void logWarning(string msg, [CallerMemberName] string un=null) {
-			this.logger.LogWarningLines(this.ipInfo + " " + un + "\r\n" + msg);
+		public virtual void logWarning(string msg, [CallerMemberName] string callerName=null) {
+			this.logger.LogWarningLines(this.ipInfo + " " + callerName + "\r\n" + msg);
 		}
 
 		public bool IsBtnStopPressed() {
