@@ -296,7 +296,7 @@ namespace NasBackup.Tests
         [Fact]
         public void DbTableFacadeKeepsRowsByKey()
         {
-            var facade = DbTableFacade.Instace;
+            var facade = DbTableFacade.Instance;
             object added = null;
             facade.UrlAdded += (s, e) => added = ((DbTableLorsatia.RowAddEventArgs)e).objectAdded;
             int? key = facade.AddUrl("http://a");

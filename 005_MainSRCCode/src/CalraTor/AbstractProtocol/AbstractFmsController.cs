@@ -15,7 +15,7 @@ namespace CalraTor
 
         public static bool NeedReset(ref DateTime refTime)
         {
-            bool blRet = false;
+            bool needReset = false;
             DateTime now = DateTime.Now;
             if (now > refTime)
             {
@@ -24,17 +24,17 @@ namespace CalraTor
                     if (now > refTime)
                     {
                         readAppSetting(now);
-                        blRet = true;
+                        needReset = true;
                         refTime = now.AddMinutes(10);
                     }
                 }
             }
-            return blRet;
+            return needReset;
         }
 
-        private static void readAppSetting(DateTime dn)
+        private static void readAppSetting(DateTime now)
         {
-            if (dn > prevAppTime)
+            if (now > prevAppTime)
             {
                 ConfigurationManager.RefreshSection("appSettings");
                 string configValue = ConfigurationManager.AppSettings["VerboseLog"];
@@ -46,7 +46,7 @@ namespace CalraTor
                 configValue = ConfigurationManager.AppSettings["DebugSignal"];
                 if (!string.IsNullOrEmpty(configValue)) AbstractStateObject.DebugSignal = configValue;
                 else AbstractStateObject.DebugSignal = string.Empty;
-                prevAppTime = dn.AddMinutes(10);
+                prevAppTime = now.AddMinutes(10);
             }
         }
     }

@@ -53,11 +53,11 @@ namespace CalraTor
 
             try
             {
-                WriteToDb.BeginInvoke(obj, (int)activeHandle, EndAsyncWriteToDb, sto);
+                WriteToDb.BeginInvoke(obj, activeHandle, EndAsyncWriteToDb, sto);
             }
-            catch (Exception de)
+            catch (Exception ex)
             {
-                LoggingDbError(obj, de);
+                LoggingDbError(obj, ex);
             }
         }
 
@@ -90,11 +90,11 @@ namespace CalraTor
 
             try
             {
-                UpdateToDb.BeginInvoke(obj, (int)activeHandle, valueFlds, keyFlds, EndAsyncUpdateToDb, sto);
+                UpdateToDb.BeginInvoke(obj, activeHandle, valueFlds, keyFlds, EndAsyncUpdateToDb, sto);
             }
-            catch (Exception de)
+            catch (Exception ex)
             {
-                LoggingDbError(obj, de);
+                LoggingDbError(obj, ex);
             }
         }
 
@@ -138,7 +138,7 @@ namespace CalraTor
         public void LoggingDbError(T obj, Exception err)
         {
             Type trgType = typeof(T);
-            string constructor = "<" + trgType.Name + ">";
+            string xmlText = "<" + trgType.Name + ">";
             foreach (PropertyInfo pi in trgType.GetProperties())
             {
                 Type ptype = pi.PropertyType;
@@ -147,19 +147,18 @@ namespace CalraTor
                 {
                     typeName = ptype.GetGenericArguments()[0].Name;
                 }
-                object pv = new object();
-                pv = pi.GetValue(obj);
+                object pv = pi.GetValue(obj);
                 string pvStr = string.Empty;
                 if (pv != null)
                 {
                     pvStr = pv.ToString();
-                    constructor += "<" + pi.Name + ">" + pvStr + "</" + pi.Name + ">";
+                    xmlText += "<" + pi.Name + ">" + pvStr + "</" + pi.Name + ">";
                 }
             }
-            constructor += "</" + trgType.Name + ">";
-            Ite2EventLog.WriteError(TcpHelper.GetCallerName("LoggingDbError") + constructor + "\r\n" + err, 4001);
+            xmlText += "</" + trgType.Name + ">";
+            Ite2EventLog.WriteError(TcpHelper.GetCallerName("LoggingDbError") + xmlText + "\r\n" + err, 4001);
 
-            dbLog.LogErrLines(constructor);
+            dbLog.LogErrLines(xmlText);
         }
 
         public int ExecWriteToDb(T obj, int activeIndex)
@@ -212,10 +211,10 @@ namespace CalraTor
                 insertCmd.ExecuteNonQuery();
                 insertCmd.Connection.Close();
             }
-            catch (Exception de)
+            catch (Exception ex)
             {
-                LoggingDbError(obj, de);
-                Ite2EventLog.WriteError(TcpHelper.GetCallerName("ExecWriteToDb") + "\r\n" + de, 4001);
+                LoggingDbError(obj, ex);
+                Ite2EventLog.WriteError(TcpHelper.GetCallerName("ExecWriteToDb") + "\r\n" + ex, 4001);
             }
             return activeIndex;
         }
@@ -245,9 +244,9 @@ namespace CalraTor
                     }
                 }
             }
-            catch (Exception de)
+            catch (Exception ex)
             {
-                Ite2EventLog.WriteError(TcpHelper.GetCallerName("ConnectionIsOk") + "\r\n" + de, 4001);
+                Ite2EventLog.WriteError(TcpHelper.GetCallerName("ConnectionIsOk") + "\r\n" + ex, 4001);
                 return false;
             }
             return true;
@@ -307,10 +306,10 @@ namespace CalraTor
                 updCmd.ExecuteNonQuery();
                 updCmd.Connection.Close();
             }
-            catch (Exception de)
+            catch (Exception ex)
             {
-                LoggingDbError(obj, de);
-                Ite2EventLog.WriteError(TcpHelper.GetCallerName("ExecUpdateToDb") + "\r\n" + de, 4001);
+                LoggingDbError(obj, ex);
+                Ite2EventLog.WriteError(TcpHelper.GetCallerName("ExecUpdateToDb") + "\r\n" + ex, 4001);
             }
             return activeIndex;
         }

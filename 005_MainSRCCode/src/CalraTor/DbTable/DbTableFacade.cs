@@ -13,7 +13,7 @@ namespace CalraTor
         private DbTableLorsatia bipRespUrl;
         private AbstractDbTablePersistMode persistMode;
 
-        public static DbTableFacade Instace
+        public static DbTableFacade Instance
         {
             get 
             {
@@ -26,8 +26,8 @@ namespace CalraTor
         private DbTableFacade()
         { 
             bipRespUrl = new DbTableLorsatia(XmlKeyControl.Instance);
-            bipRespUrl.RowsRestoredEvent += new System.EventHandler(this.HandleUrlRowsRestored);
-            bipRespUrl.RowAddedEvent += new System.EventHandler(this.HandleUrlAdded);
+            bipRespUrl.RowsRestoredEvent += new EventHandler(this.HandleUrlRowsRestored);
+            bipRespUrl.RowAddedEvent += new EventHandler(this.HandleUrlAdded);
             persistMode = new XmlPersistMode();
         }
 
@@ -49,6 +49,6 @@ namespace CalraTor
         public virtual int? AddUrl(object url) { return bipRespUrl.AddRow(url); }
 
         public virtual void SaveEngines(DbTableLorsatia urls) { persistMode.Save(urls); }
-        public virtual void ResoreUrls() { var restoreTable = persistMode.Restore(bipRespUrl); bipRespUrl.Restore(restoreTable); }
+        public virtual void RestoreUrls() { var restoreTable = persistMode.Restore(bipRespUrl); bipRespUrl.Restore(restoreTable); }
     }
 }

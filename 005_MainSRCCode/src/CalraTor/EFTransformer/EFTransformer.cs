@@ -13,22 +13,22 @@ namespace CalraTor
         {
         }
 
-       private static List<BipRespUrl> bipUrlIlst = new List<BipRespUrl>(1000);
+       private static List<BipRespUrl> bipUrlList = new List<BipRespUrl>(1000);
         private static DateTime bipJobTime = DateTime.Now.AddHours(-2);
         private static DateTime respUrlFileTime = new DateTime();
         private static string respUrlFileName = string.Empty;
         private static bool firstChkBip = false;
         private static readonly object locker = new object();
 
-        private static IList<BipRespUrl> BipUrlILst
+        private static IList<BipRespUrl> BipUrlList
         {
             get
             {
                 if (string.IsNullOrEmpty(respUrlFileName))
                 {
                     respUrlFileName = ConfigurationManager.AppSettings["TeleProviders"];
-                    FileInfo fife = new FileInfo(respUrlFileName);
-                    respUrlFileTime = fife.LastWriteTime;
+                    FileInfo fileInfo = new FileInfo(respUrlFileName);
+                    respUrlFileTime = fileInfo.LastWriteTime;
                     bipJobTime = respUrlFileTime.AddHours(-2);
                     firstChkBip = true;
                 }
@@ -37,8 +37,8 @@ namespace CalraTor
                 {
                     lock (locker)
                     {            
-                        FileInfo fife = new FileInfo(respUrlFileName);
-                        if (fife.LastWriteTime != respUrlFileTime || firstChkBip)
+                        FileInfo fileInfo = new FileInfo(respUrlFileName);
+                        if (fileInfo.LastWriteTime != respUrlFileTime || firstChkBip)
                         {
                             firstChkBip = false;
                             try
@@ -47,19 +47,19 @@ namespace CalraTor
                                 XmlDocument urlconfig = new XmlDocument();
                                 urlconfig.XmlResolver = null;
                                 urlconfig.LoadXml(urlfile);
-                                bipUrlIlst.Clear();
+                                bipUrlList.Clear();
 
                                 XmlNode urlRoot = urlconfig.FirstChild.NextSibling;
-                                XmlNodeList telepFlowNL = urlRoot.SelectNodes("./TProvider[@TPName=\"BIP\"]");
-                                foreach (XmlNode beginNode in telepFlowNL)
+                                XmlNodeList tpNodes = urlRoot.SelectNodes("./TProvider[@TPName=\"BIP\"]");
+                                foreach (XmlNode beginNode in tpNodes)
                                 {
                                     foreach (XmlNode settingNode in beginNode.SelectNodes("Setting"))
                                     {
-                                        bipUrlIlst.Add(new BipRespUrl() { RespUrl = settingNode.Attributes["PushDr"].Value, SrcAddress = settingNode.Attributes["SrcAddress"].Value });
+                                        bipUrlList.Add(new BipRespUrl() { RespUrl = settingNode.Attributes["PushDr"].Value, SrcAddress = settingNode.Attributes["SrcAddress"].Value });
                                     }
                                 }
 
-                                respUrlFileTime = fife.LastWriteTime;
+                                respUrlFileTime = fileInfo.LastWriteTime;
                             }
                             catch(Exception ex){}
                         }
@@ -71,7 +71,7 @@ namespace CalraTor
                     {
                     }
                 }
-                return bipUrlIlst;
+                return bipUrlList;
             }
         }
 
@@ -80,9 +80,9 @@ namespace CalraTor
             string urlret = string.Empty;
             try
             {
-                object objret = BipUrlILst.Where(p => p.SrcAddress == srcAddr).FirstOrDefault();
-                if (objret != null)
-                    urlret = ((BipRespUrl)objret).RespUrl;
+                BipRespUrl found = BipUrlList.Where(p => p.SrcAddress == srcAddr).FirstOrDefault();
+                if (found != null)
+                    urlret = found.RespUrl;
             }
             catch (Exception ex)
             {
@@ -93,7 +93,7 @@ namespace CalraTor
 
         static public int testTP = 0;
         
-        public static Dictionary<string, string> GetTPFromEF(AbstractStateObject sto, string dst_adr, string srcAddr, int queryCnt)
+        public static Dictionary<string, string> GetTPFromEF(AbstractStateObject sto, string dstAddress, string srcAddr, int queryCnt)
         {
             return new Dictionary<string, string>() { { "TpName", "Simulation" }, { "Account", "User" }, { "AParty", "0900000000" }, { "DrUrl", "CalneRex" }, { "SrcAddress", "1F, No.1, Example Rd." }, { "IsForwarding", "N" } };
         }

@@ -2,7 +2,7 @@ using System.Reflection;
 
 namespace CalraTor {
   /// <summary>
-  /// Defines a list based container class which stores all T type fields of a derived class in itself.
+  /// Defines a list based container class which stores all T type field of a derived class in itself.
   /// And then all items can be access by the index of the field's name
   /// </summary>
   /// <typeparam name="T"></typeparam>
@@ -16,17 +16,17 @@ namespace CalraTor {
     public Ite2List<T> Items { get { return items; } }
 
     /// <summary>
-    /// Gets or sets all T type fields.
+    /// Gets or sets all T type field.
     /// </summary>
-    /// <returns>All T type fields.</returns>
+    /// <returns>All T type field.</returns>
     public virtual Ite2List<T> GetAllFields() {
       if (items == null || items.Count != 0) items = new Ite2List<T>();
-      foreach (FieldInfo fields in this.GetType().GetFields()) {
-        if (fields.FieldType.Name == typeof(T).Name) {
-          T ite2Type = (T)fields.GetValue(this);
+      foreach (FieldInfo field in this.GetType().GetFields()) {
+        if (field.FieldType.Name == typeof(T).Name) {
+          T ite2Type = (T)field.GetValue(this);
           items.Add(ite2Type);
           //regardless the Name must be one of the members of T
-          NameOfItem(ite2Type, fields.Name);
+          NameOfItem(ite2Type, field.Name);
         }
       }
       return items;

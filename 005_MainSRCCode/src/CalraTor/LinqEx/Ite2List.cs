@@ -35,14 +35,13 @@ namespace CalraTor {
         MemberInfo[] members = typeof(t).GetMember("Name");// "Name has been check in the FieldsInAList class
         bool isProp = false;
         if (members[0].MemberType == MemberTypes.Property) isProp = true;
-        List<t> lorsatia21 = this;
         for (int ii = 0; ii < this.Count(); ii++) {
           t item = base[ii];
-          string s=   isProp ? item.GetType().GetProperty("Name").GetValue(item).ToString()
+          string name = isProp ? item.GetType().GetProperty("Name").GetValue(item).ToString()
                               : typeof(t).GetField("Name").GetValue(item).ToString();
                               
-          if (s == index) {            
-            base[ii]= (t)value;
+          if (name == index) {            
+            base[ii]= value;
             return;
           }
         }

@@ -26,14 +26,14 @@ namespace CalraTor {
         MemberInfo[] members = typeof(t).GetMember(name);// "Name has been check in the FieldsInAList class
         bool isProp = false;
         if (members[0].MemberType == MemberTypes.Property) isProp = true;
-        System.Collections.Generic.IList<t> lorsatia21 = this;
+        IList<t> list = this;
         for (int ii = 0; ii < this.Count(); ii++) {
-          t item= lorsatia21[ii];
+          t item= list[ii];
           string s = null;
           if (isProp ) s = getNameProperty(item, name); 
           else s = getNameField(item,name);
           if (s == index) {
-            lorsatia21[ii] = value;
+            list[ii] = value;
             break;
           }
         }

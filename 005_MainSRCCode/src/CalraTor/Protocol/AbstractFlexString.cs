@@ -15,7 +15,7 @@ namespace CalraTor
         /// 以防有需要在 Call Array 和 Set Array 之間指明特定編碼時使用。
         /// 若此編碼有被 Call 過，則使用 cstring 的 set Array 時會因為有設定 TmpEncoding 而使用此 TmpEncoding 來做轉換…
         /// </remarks>
-        public System.Text.Encoding TmpEncoding;
+        public Encoding TmpEncoding;
 
         /// <summary>
         /// 所有 JkyItem 項目

@@ -6,7 +6,7 @@ namespace CalraTor
     public abstract class AbstractPayloadMorphology
     {
         public abstract Byte[] Array { get;set; }
-        public abstract System.Text.Encoding ZhtEncoding { get;set; }
+        public abstract Encoding ZhtEncoding { get;set; }
         public abstract int Length { get; }
     }
 

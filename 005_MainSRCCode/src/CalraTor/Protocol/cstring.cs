@@ -11,7 +11,7 @@ namespace CalraTor
     {
         private byte[] array = null;
         private string coreValue = null;
-        public System.Text.Encoding EncodingZht = System.Text.Encoding.GetEncoding("ucs-2");
+        public Encoding EncodingZht = Encoding.GetEncoding("ucs-2");
         private bool zpad = true;
 
         public cstring(string value, int minP, int maxP) : base(minP, maxP) { this.CoreValue = value; }
@@ -171,7 +171,7 @@ namespace CalraTor
 
             if (len > value.Length) len = value.Length;
 
-            var tmp = System.Text.Encoding.UTF8.GetString(value, startX, len);
+            var tmp = Encoding.UTF8.GetString(value, startX, len);
 
             array = new byte[len];
             for (int i = startX; i < startX + len && i < value.Length; i++) array[i - startX] = value[i];
@@ -310,7 +310,7 @@ namespace CalraTor
         {
             if (value == null) return;
             usingascii = true;
-            this.array = System.Text.Encoding.UTF8.GetBytes(value);
+            this.array = Encoding.UTF8.GetBytes(value);
             if (this.array.Length != value.Length)
             {
                 this.array = this.EncodingZht.GetBytes(value);
