@@ -112,38 +112,26 @@ namespace ExecNXCopy
                 string hostName = ComputerName;
                 if (tgtFolderRoot == null)
                 {
-                    var _ = this.tgtFolderRoot;
-                    StorageFolder fi = await TargetFolderRoot(tgtPath);
-                    StorageFolder fld = fi;
-                    this.tgtFolderRoot = fld;
+                    this.tgtFolderRoot = await TargetFolderRoot(tgtPath);
                 }
 
                 if (tgtFolderRootHost == null)
                 {
-                    var _ = this.tgtFolderRootHost;
-                    StorageFolder fi = await TargetFolderRootHost(tgtPath);
-                    StorageFolder fld = fi;
-                    this.tgtFolderRootHost = fld;
+                    this.tgtFolderRootHost = await TargetFolderRootHost(tgtPath);
                 }
 
                 /// Backup destination directory
                 ///         Root/Host/JobName/DRV_x/...
                 if (tgtFolderRootHostJob == null)
                 {
-                    var _ = this.tgtFolderRootHostJob;
-                    StorageFolder fi8 = await TargetFolderRootHostJob(tgtPath, jobName);
-                    StorageFolder fld8 = fi8;
-                    this.tgtFolderRootHostJob = fld8;
+                    this.tgtFolderRootHostJob = await TargetFolderRootHostJob(tgtPath, jobName);
                 }
 
                 /// Backup destination driver directory
                 ///         Root/Host/JobName/DRV_x/...
                 if (tgtFolderRootHostJobDriver == null)
                 {
-                    var _ = this.tgtFolderRootHostJobDriver;
-                    StorageFolder fi8 = await TargetFolderRootHostJobDriver(srcPath, tgtFolderRootHostJob, tgtPath);
-                    StorageFolder fld8 = fi8;
-                    this.tgtFolderRootHostJobDriver = fld8;
+                    this.tgtFolderRootHostJobDriver = await TargetFolderRootHostJobDriver(srcPath, tgtFolderRootHostJob, tgtPath);
                 }
             }
 
@@ -190,8 +178,7 @@ namespace ExecNXCopy
         #region DestDirectory
         public async Task<StorageFolder> TargetFolderRoot(string tgtName)
         {
-            StorageFolder fld = await StorageFolder.GetFolderFromPathAsync(tgtName);
-            return fld;
+            return await StorageFolder.GetFolderFromPathAsync(tgtName);
         }
         #endregion DestDirectory
 
@@ -207,23 +194,19 @@ namespace ExecNXCopy
         public async Task<StorageFolder> TargetFolderRootHost(string tgtName)
         {
             StorageFolder fld = await TargetFolderRoot(tgtName);
-            IStorageItem tsk1 = await fld.TryGetItemAsync(ComputerName);
-            if (tsk1 != null) return tsk1 as StorageFolder;
+            IStorageItem existing = await fld.TryGetItemAsync(ComputerName);
+            if (existing != null) return existing as StorageFolder;
 
-            StorageFolder tsk2 = await fld.CreateFolderAsync(ComputerName);
-            StorageFolder fldTsk = tsk2;
-            return fldTsk;
+            return await fld.CreateFolderAsync(ComputerName);
         }
 
         public async Task<StorageFolder> TargetFolderRootHostJob(string rootHostName, string jobname)
         {
             StorageFolder fld = await TargetFolderRootHost(rootHostName);
-            IStorageItem tsk1 = await fld.TryGetItemAsync(jobname);
-            if (tsk1 != null) return tsk1 as StorageFolder;
+            IStorageItem existing = await fld.TryGetItemAsync(jobname);
+            if (existing != null) return existing as StorageFolder;
 
-            StorageFolder tsk2 = await fld.CreateFolderAsync(jobname);
-            StorageFolder tsk3 = tsk2;
-            return tsk3;
+            return await fld.CreateFolderAsync(jobname);
         }
 
         public async Task<StorageFolder> TargetFolderRootHostJobDriver(string srcname, StorageFolder rootHostPathJob, string tgtName)
@@ -232,12 +215,10 @@ namespace ExecNXCopy
             string pFilePath = srcname.Remove(0, pathRoot.Length);//Remove the "E:\" , then start with "Users\xxx....." before the driver name.
             string pathRootType = "DRV_";//Root Type Disk is E-Driver
             string targetDriverName = pathRootType + _invalidCharsRegex.Replace(pathRoot, "");
-            IStorageItem tsk4 = await rootHostPathJob.TryGetItemAsync(targetDriverName);//"DRV_E"
-            if (tsk4 != null) return tsk4 as StorageFolder;
+            IStorageItem existing = await rootHostPathJob.TryGetItemAsync(targetDriverName);//"DRV_E"
+            if (existing != null) return existing as StorageFolder;
 
-            StorageFolder tsk5 = await rootHostPathJob.CreateFolderAsync(targetDriverName);//"DRV_E"
-            StorageFolder tsk6 = tsk5;
-            return tsk6;
+            return await rootHostPathJob.CreateFolderAsync(targetDriverName);//"DRV_E"
         }
 
         #endregion OneLevelHigher(Destination Directory)
@@ -245,8 +226,7 @@ namespace ExecNXCopy
         #region BackupDirectory
         private async Task BackupFile(StorageFile srcStore, string destFile, bool firstRound, int loopCnt)
         {
-            bool needNot = await NeedNoBackup(srcStore, destFile);
-            if (needNot) return;
+            if (await NeedNoBackup(srcStore, destFile)) return;
 
             try
             {
@@ -298,10 +278,10 @@ namespace ExecNXCopy
             IStorageItem tgt = await tgtFolderRootHostJobDriver.TryGetItemAsync(getSrcFolderNoRoot(srcfile.Path));
             if (tgt == null) return false;
 
-            var tsk9=await ((StorageFile)tgt).GetBasicPropertiesAsync();
-            var tsk10=await srcfile.GetBasicPropertiesAsync();
+            var targetProps = await ((StorageFile)tgt).GetBasicPropertiesAsync();
+            var sourceProps = await srcfile.GetBasicPropertiesAsync();
 
-            if (tsk9.DateModified < tsk10.DateModified) return false;
+            if (targetProps.DateModified < sourceProps.DateModified) return false;
 
             return true;
         }
@@ -315,8 +295,8 @@ namespace ExecNXCopy
             {
                 if (fi.Name.EndsWith(".delete") || fi.Name.EndsWith(".update")) len = 7;
             }
-            var vfileName = fi.Name.Substring(0, fi.Name.Length - len);
-            await fi.CopyAsync(srcFolder, vfileName);
+            var fileName = fi.Name.Substring(0, fi.Name.Length - len);
+            await fi.CopyAsync(srcFolder, fileName);
             return true;
         }
 
@@ -374,15 +354,15 @@ namespace ExecNXCopy
                             pathDeli = DirectoryDelimiterStr.ToString();
                         }
                         StorageFolder sec = await StorageFolder.GetFolderFromPathAsync(tmpFullPath);
-                        string th = pathOnHost.Substring(tmpFullPath.Length + 1);
-                        hostFolder = await sec.CreateFolderAsync(th);
+                        string subPath = pathOnHost.Substring(tmpFullPath.Length + 1);
+                        hostFolder = await sec.CreateFolderAsync(subPath);
                     }
                     else
                     {
                         tmpFullPath = kStr[0] + DirectoryDelimiterStr;
                         StorageFolder sec = await StorageFolder.GetFolderFromPathAsync(tmpFullPath);
-                        string th = pathOnHost.Substring(tmpFullPath.Length);
-                        hostFolder = await sec.CreateFolderAsync(th);
+                        string subPath = pathOnHost.Substring(tmpFullPath.Length);
+                        hostFolder = await sec.CreateFolderAsync(subPath);
                     }
                 }
                 catch (Exception)
@@ -764,9 +744,9 @@ namespace ExecNXCopy
                 IntPtr safeTokenHandlePtr = IntPtr.Zero;
 
                 var pp = SecureStr.DecryptString(laccPassword);
-                string deStr = SecureStr.ToInsecureString(pp);
+                string password = SecureStr.ToInsecureString(pp);
                 Log2.Log("03. Logon local user called for: " + laccDomain + "\\" + laccName + " || " + "....");
-                bool returnValue = LogonUser(laccName, laccDomain, deStr,
+                bool returnValue = LogonUser(laccName, laccDomain, password,
                                   (int)LogonUserType.LOGON32_LOGON_INTERACTIVE, (int)LogonUserProvider.LOGON32_PROVIDER_DEFAULT,
                                   out safeTokenHandle);
                 
@@ -774,16 +754,16 @@ namespace ExecNXCopy
                 {
                     int ret = Marshal.GetLastWin32Error();
                     Log2.Log(string.Format("04. LogonUser failed with error code : {0}", ret));
-                    deStr = SecureStr.ToInsecureString(SecureStr.DecryptString(laccPassword));
+                    password = SecureStr.ToInsecureString(SecureStr.DecryptString(laccPassword));
                     returnValue =
-                       LogonUser(laccName, laccDomain, deStr,
+                       LogonUser(laccName, laccDomain, password,
                                   (int)LogonUserType.LOGON32_LOGON_NEW_CREDENTIALS,
                                   (int)LogonUserProvider.LOGON32_PROVIDER_WINNT50, out safeTokenHandle);
                     if (!returnValue)
                     {
-                        int ret2 = Marshal.GetLastWin32Error();
-                        Log2.Log(string.Format("05. LogonUser failed with error code : {0}", ret2));
-                        throw new Win32Exception(ret2);
+                        int errorCode = Marshal.GetLastWin32Error();
+                        Log2.Log(string.Format("05. LogonUser failed with error code : {0}", errorCode));
+                        throw new Win32Exception(errorCode);
 
                     }
                 }
@@ -831,25 +811,25 @@ namespace ExecNXCopy
                 else accDomain = string.Empty;
 
                 var pp = SecureStr.DecryptString(accPassword);
-                string deStr = SecureStr.ToInsecureString(pp);
+                string password = SecureStr.ToInsecureString(pp);
                 Log2.Log("LogonUser called for: " + accDomain + "\\" + accName + " || " + "......");
-                bool returnValue = LogonUser(accName, accDomain, deStr,
+                bool returnValue = LogonUser(accName, accDomain, password,
                     (int)LogonUserType.LOGON32_LOGON_NEW_CREDENTIALS, (int)LogonUserProvider.LOGON32_PROVIDER_WINNT50, out safeTokenHandle);
 
                 if (!returnValue)
                 {
                     int ret = Marshal.GetLastWin32Error();
                     Log2.Log(string.Format("08. LogonUser failed with error code : {0}", ret));
-                    deStr = SecureStr.ToInsecureString(SecureStr.DecryptString(accPassword));
+                    password = SecureStr.ToInsecureString(SecureStr.DecryptString(accPassword));
                     returnValue =
-                       LogonUser(accName, accDomain, deStr,
+                       LogonUser(accName, accDomain, password,
                                   (int)LogonUserType.LOGON32_LOGON_INTERACTIVE,
                                   (int)LogonUserProvider.LOGON32_PROVIDER_DEFAULT, out safeTokenHandle);
                     if (!returnValue)
                     {
-                        int ret2 = Marshal.GetLastWin32Error();
-                        Log2.Log(string.Format("09. LogonUser failed with error code : {0}", ret2));
-                        throw new Win32Exception(ret2);
+                        int errorCode = Marshal.GetLastWin32Error();
+                        Log2.Log(string.Format("09. LogonUser failed with error code : {0}", errorCode));
+                        throw new Win32Exception(errorCode);
 
                     }
                 }
@@ -956,9 +936,9 @@ namespace ExecNXCopy
                     ResetConfigTagetFolderOnNas();
                     await ConfigTagetFolderOnNas();
 
-                    bool isf = await ThisIsAFile(srcPath);
+                    bool srcIsFile = await ThisIsAFile(srcPath);
                     IStorageItem src;
-                    if (isf)
+                    if (srcIsFile)
                     {
                         isFile = true;
                         src = await StorageFile.GetFileFromPathAsync(srcPath);
@@ -1039,9 +1019,9 @@ namespace ExecNXCopy
             try
             {
                 await ConfigTagetFolderOnNas();
-                bool isf = await ThisIsAFile(srcPath);
+                bool srcIsFile = await ThisIsAFile(srcPath);
                 IStorageItem src;
-                if (isf)
+                if (srcIsFile)
                 {
                     isFile = true;
                     src = await StorageFile.GetFileFromPathAsync(srcPath);
@@ -1167,8 +1147,8 @@ namespace ExecNXCopy
         public async Task<string> ReadTextFile(string jfile)
         {
             StorageFile fi = await StorageFile.GetFileFromPathAsync(jfile);
-            string jstr = await  FileIO.ReadTextAsync(fi.Path);
-            return jstr;
+            string text = await  FileIO.ReadTextAsync(fi.Path);
+            return text;
         }
 
         public static async Task<SchxRecord> searchHistory(SchxData schx)
@@ -1184,19 +1164,13 @@ namespace ExecNXCopy
 
                     var sc = await fc.TargetFolderRootHostJob(tgtPath, fc.jobName);
 
-                var _ = fc.tgtFolderRootHostJobDriver;
-                    var i = await fc.TargetFolderRootHostJobDriver(srcPath, sc, tgtPath);
-                var fld = i;
-                fc.tgtFolderRootHostJobDriver = fld;
+                    fc.tgtFolderRootHostJobDriver = await fc.TargetFolderRootHostJobDriver(srcPath, sc, tgtPath);
 
                 SchxRecord record = new SchxRecord(schx.TaskItem.Id);
                 tgtRecord.Add(record);
-                string foo = fc.tgtFolderRootHostJobDriver.Path;
                 if(firstRound)
                 {
-                    var tmpli = await GetHistoryFolders(fc.tgtFolderRootHostJobDriver, srcitem.Id, firstRound);
-                    var tmp = tmpli;
-                    record.RecordList = tmp;
+                    record.RecordList = await GetHistoryFolders(fc.tgtFolderRootHostJobDriver, srcitem.Id, firstRound);
                     firstRound = false;
                 }
                 
@@ -1219,16 +1193,16 @@ namespace ExecNXCopy
                 var parent = await prvTgtFolderRootHostJobDriver.GetParentAsync();
                 for (int i = 0; i < NumberOfCopies; i++)
                 {
-                    string lstr = Path.Combine(parent.Path, historyPrefix + getHistoryRootName(i));
+                    string histPath = Path.Combine(parent.Path, historyPrefix + getHistoryRootName(i));
                     try
                     {
-                        var fld = await StorageFolder.GetFolderFromPathAsync(lstr);
+                        var fld = await StorageFolder.GetFolderFromPathAsync(histPath);
                         result.Add(new BackupJobInfo(gid)
                         {
                             CreateAt = fld.DateCreated.DateTime,
                             DestPath = fld.Path,
                             SeqId=i+1
-                        }); ;
+                        });
                     }
                     catch (Exception err)
                     {
@@ -1263,21 +1237,14 @@ namespace ExecNXCopy
                     try
                     {
                         var sc = await fc.TargetFolderRootHostJob(tgtPath, fc.jobName);
-                        var _ = fc.tgtFolderRootHostJobDriver;
-                        var i = await fc.TargetFolderRootHostJobDriver(srcPath, sc, tgtPath);
-                        var fld = i;
-                        fc.tgtFolderRootHostJobDriver = fld;
+                        fc.tgtFolderRootHostJobDriver = await fc.TargetFolderRootHostJobDriver(srcPath, sc, tgtPath);
 
                         SchxRecord record = new SchxRecord(schx.TaskItem.Id);
                         tgtRecord.Add(record);
-                        string foo = fc.tgtFolderRootHostJobDriver.Path;
-                        var tmpli = await GetHistoryFolders(fc.tgtFolderRootHostJobDriver, srcitem.Id,firstRound);
-                        var tmp = tmpli;
-                        record.RecordList = tmp;
+                        record.RecordList = await GetHistoryFolders(fc.tgtFolderRootHostJobDriver, srcitem.Id,firstRound);
                     }
                     catch (Exception err)
                     {
-                        var er = fc.jobName;
                     }
 
                     if (firstRound) firstRound = false;

@@ -34,14 +34,14 @@ namespace NXCopy
                 string from = (string)type.GetProperty("From").GetValue(execData);
                 string to = (string)type.GetProperty("To").GetValue(execData);
                 bool recursive = (bool)type.GetProperty("Recursive").GetValue(execData);
-                string useName = (string)type.GetProperty("UserName").GetValue(execData);
-                string pswrd = (string)type.GetProperty("Password").GetValue(execData);
-                pswrd = SecureStr.ToInsecureString(SecureStr.DecryptString(pswrd));
+                string userName = (string)type.GetProperty("UserName").GetValue(execData);
+                string password = (string)type.GetProperty("Password").GetValue(execData);
+                password = SecureStr.ToInsecureString(SecureStr.DecryptString(password));
 
-                if (string.IsNullOrEmpty(useName) || string.IsNullOrEmpty(pswrd))
+                if (string.IsNullOrEmpty(userName) || string.IsNullOrEmpty(password))
                     ret = string.Format(execCmdFormat, from, to, recursive);
                 else
-                    ret = string.Format(execLoginCmdFormat, from, to, recursive, useName, pswrd);
+                    ret = string.Format(execLoginCmdFormat, from, to, recursive, userName, password);
             }
             catch (Exception e)
             {

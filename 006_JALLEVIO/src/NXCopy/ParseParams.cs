@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using CalraTor;
 using System.Web;
-using NXCopy;
 using Newtonsoft.Json;
 using System.Threading.Tasks;
 
@@ -33,24 +32,21 @@ namespace NXCopy
         public static async Task doParseParams(string[] args)
         {
             if (Ite2CopyProc == null) Ite2CopyProc = new NXCopyProc (Ite2CopyNamespace);
-            string basedir = AppDomain.CurrentDomain.BaseDirectory;
-            string jsonString = System.IO.File.ReadAllText(args[0]);
+            string jsonString = File.ReadAllText(args[0]);
             
             SchxData data = JsonConvert.DeserializeObject<SchxData>(jsonString);
-            var retF = await StorageFile.GetFileFromPathAsync(args[0]);
-            var retStorage = retF;
-            SchxData ret = await ExecNXCopy.FileCopyJob.findSchxData(args[0]);
+            var taskFile = await StorageFile.GetFileFromPathAsync(args[0]);
+            SchxData taskData = await ExecNXCopy.FileCopyJob.findSchxData(args[0]);
 
-            SchxData taskData = ret;
-            ExecNXCopy.FileCopyJob fj = new ExecNXCopy.FileCopyJob();
-            await fj.FileCopyJobStarts(taskData);
+            ExecNXCopy.FileCopyJob copyJob = new ExecNXCopy.FileCopyJob();
+            await copyJob.FileCopyJobStarts(taskData);
         }
         static List<string[]> Ite2CopyArgs(string p)
         {
             List<string[]> ret = new List<string[]>();
             try
             {
-                string jsonString = System.IO.File.ReadAllText(p);
+                string jsonString = File.ReadAllText(p);
                 SchxData data = JsonConvert.DeserializeObject<SchxData>(jsonString);
                 if (data != null)
                 {
@@ -60,14 +56,14 @@ namespace NXCopy
                         List<string> args = new List<string>();
                         foreach (PropertyInfo pi in t.GetType().GetProperties())
                         {
-                            string sub_str = "/" + pi.Name;
-                            if (((_user.IsMatch(sub_str) || _pswd.IsMatch(sub_str) || _cuser.IsMatch(sub_str) || _lpswd.IsMatch(sub_str))
+                            string argName = "/" + pi.Name;
+                            if (((_user.IsMatch(argName) || _pswd.IsMatch(argName) || _cuser.IsMatch(argName) || _lpswd.IsMatch(argName))
                                     && !string.IsNullOrEmpty(t.UserName) && !string.IsNullOrEmpty(t.Password))
-                                || _recursive.IsMatch(sub_str) || _from.IsMatch(sub_str) || _to.IsMatch(sub_str))
+                                || _recursive.IsMatch(argName) || _from.IsMatch(argName) || _to.IsMatch(argName))
                             {
                                 args.Add("/" + pi.Name);
                                 object value = pi.GetValue(t);
-                                if ((_pswd.IsMatch(sub_str) || _localpwd.IsMatch(sub_str)) && value != null)
+                                if ((_pswd.IsMatch(argName) || _localpwd.IsMatch(argName)) && value != null)
                                     args.Add(SecureStr.ToInsecureString(SecureStr.DecryptString(value.ToString())));
                                 else
                                     args.Add(value == null ? "" : value.ToString());

@@ -20,12 +20,12 @@ namespace NXCopy
 
                 log.Log(@"NXCopy starts.");
 
-                string path = System.AppDomain.CurrentDomain.BaseDirectory;
-                System.IO.Directory.SetCurrentDirectory(path);
+                string path = AppDomain.CurrentDomain.BaseDirectory;
+                Directory.SetCurrentDirectory(path);
 
                 ParseParams.doParseParams(args).Wait();
                     
-                System.Console.WriteLine("NXCopy Finished.");
+                Console.WriteLine("NXCopy Finished.");
 
             }
             catch (Exception ex)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Threading;
-using System.IO.Pipes;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -12,7 +11,7 @@ namespace NXCopy
 {
     public static class TcpUtil
     {
-        static int dCount = 0;
+        static int doneCount = 0;
         static List<IPAddress> nasList = new List<IPAddress>(100);
         private static object locker = new object();
         private static Func<IPAddress, bool> SeekNasFunctor;
@@ -22,14 +21,12 @@ namespace NXCopy
             nasList.Clear();
 
             IPAddress[] ipAddrs = Dns.GetHostAddresses(Dns.GetHostName());
-            IPAddress ipNasAddr = null;
-            Byte[] bt = new Byte[] { 255, 255, 255, 255 };
             List<IPAddress> subipList = new List<IPAddress>(256);
 
             foreach (IPAddress ip in ipAddrs)
             {
 
-                var bs = ip.GetAddressBytes();
+                var ipBytes = ip.GetAddressBytes();
 
                 lock (locker)
                 {
@@ -38,31 +35,31 @@ namespace NXCopy
                 }
 
                 //If it's not local ip
-                if (ip.AddressFamily != AddressFamily.InterNetworkV6 && bs[0] != 169)
+                if (ip.AddressFamily != AddressFamily.InterNetworkV6 && ipBytes[0] != 169)
                 {
                     IPAddress subnetip = new IPAddress(new byte[] { 
-                            bs[0], bs[1], bs[2], 0 });
+                            ipBytes[0], ipBytes[1], ipBytes[2], 0 });
                     if (subipList.Contains(subnetip))
                     {
                         continue;
                     }
                     subipList.Add(subnetip);
 
-                    Interlocked.Exchange(ref dCount, 0);
-                    for (int ipa = 1; ipa < 255; ipa++)
+                    Interlocked.Exchange(ref doneCount, 0);
+                    for (int host = 1; host < 255; host++)
                     {
-                        IPAddress n = new IPAddress(new byte[] { 
-                                bs[0], bs[1], bs[2], (byte)ipa });
+                        IPAddress candidate = new IPAddress(new byte[] { 
+                                ipBytes[0], ipBytes[1], ipBytes[2], (byte)host });
 
-                        SeekNasFunctor.BeginInvoke(n, 
-                            new AsyncCallback( testNasResult ), n );
+                        SeekNasFunctor.BeginInvoke(candidate, 
+                            new AsyncCallback( testNasResult ), candidate );
   
                     }
                     Console.WriteLine("*********255**********");
 
-                    int tlimit = 900;
-                    while (dCount < 254
-                        && tlimit-- > 0)
+                    int waitSteps = 900;
+                    while (doneCount < 254
+                        && waitSteps-- > 0)
                     {
                         Thread.Sleep(200);
                     }
@@ -77,18 +74,18 @@ namespace NXCopy
             return null;
         }
 
-        private static void testNasResult(IAsyncResult ipobj)
+        private static void testNasResult(IAsyncResult ar)
         {
-            var n = (IPAddress)ipobj.AsyncState;
-            Interlocked.Increment(ref dCount);
+            var candidate = (IPAddress)ar.AsyncState;
+            Interlocked.Increment(ref doneCount);
             try
             {
-                bool lastedTest = SeekNasFunctor.EndInvoke(ipobj);
-                if (lastedTest)
+                bool isNas = SeekNasFunctor.EndInvoke(ar);
+                if (isNas)
                 {
                     lock (locker)
                     {
-                        nasList.Add(n);
+                        nasList.Add(candidate);
                     }
                 }
           
@@ -133,32 +130,32 @@ namespace NXCopy
 
         private static IPAddress GetIpV4Address()
         {
-            System.Net.IPHostEntry Host = System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName());
-            return GetIpV4Address(Host.HostName);
+            IPHostEntry hostEntry = Dns.GetHostEntry(Dns.GetHostName());
+            return GetIpV4Address(hostEntry.HostName);
         }
 
         private static IPAddress GetIpV4Address(string hostName)
         {
             IPAddress[] ipaddrs = Dns.GetHostAddresses(hostName);
             IPAddress retAddr = null;
-            Byte[] prevBtr = new Byte[] { 255, 255, 255, 255 };
+            Byte[] lowestIp = new Byte[] { 255, 255, 255, 255 };
 
             foreach (IPAddress ip in ipaddrs)
             {
-                var bs = ip.GetAddressBytes();
-                if (ip.AddressFamily != System.Net.Sockets.AddressFamily.InterNetworkV6
-                    && bs[0] != 169)
+                var ipBytes = ip.GetAddressBytes();
+                if (ip.AddressFamily != AddressFamily.InterNetworkV6
+                    && ipBytes[0] != 169)
                 {
                     int i = 0;
-                    foreach (Byte b in bs)
+                    foreach (Byte b in ipBytes)
                     {
-                        Byte pb = prevBtr[i++];
-                        if (b > pb)
+                        Byte lowestByte = lowestIp[i++];
+                        if (b > lowestByte)
                             break;
-                        else if (b < pb)
+                        else if (b < lowestByte)
                         {
                             retAddr = ip;
-                            bs.CopyTo(prevBtr, 0);
+                            ipBytes.CopyTo(lowestIp, 0);
                         }
                         else
                         {

@@ -20,28 +20,28 @@ namespace NXCopy
         [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         public static extern bool LogonUser(string lpszUsername, string lpszDomain, string lpszPassword, int dwLogonType, int dwLogonProvider, out SafeTokenHandle phToken);
 
-        [DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-        public static extern bool CloseHandle(System.IntPtr handle);
+        [DllImport("kernel32.dll", CharSet = CharSet.Auto)]
+        public static extern bool CloseHandle(IntPtr handle);
         #endregion
 
-        private static CalraTor.LogSingleton log = Program.log;
-        public static void Copy(CopyTaskParam fileinfo = null)
+        private static LogSingleton log = Program.log;
+        public static void Copy(CopyTaskParam taskParam = null)
         {
             string domain = string.Empty, acc = "corp\\backupuser", pswd = string.Empty, sDir = @"E:\0213-2\IntelChipset-asus.log", tDir = @"\\nas.example\Public", lAcc = string.Empty, lDomain = string.Empty, lPswd = string.Empty;
-            bool rec = false;
-            if (fileinfo != null)
+            bool recursive = false;
+            if (taskParam != null)
             {
-                acc = fileinfo.accName;
-                pswd = fileinfo.accPassword;
+                acc = taskParam.accName;
+                pswd = taskParam.accPassword;
 
-                sDir = fileinfo.sDir;
-                tDir = fileinfo.tDir;
+                sDir = taskParam.sDir;
+                tDir = taskParam.tDir;
 
-                lAcc = fileinfo.lAccName;
-                lPswd = fileinfo.lPassword;
+                lAcc = taskParam.lAccName;
+                lPswd = taskParam.lPassword;
 
-                rec = fileinfo.recursive;
-                log.Log(fileinfo.ToString());
+                recursive = taskParam.recursive;
+                log.Log(taskParam.ToString());
                 log.Log("...........................");
             }
             else
@@ -59,21 +59,21 @@ namespace NXCopy
 
                 if (string.IsNullOrEmpty(lAcc))
                 {
-                    bool dbit = false;
+                    bool notMapped = false;
 
                     log.Log("03.:" + tDir);
                     if (tDir[1] == ':')
                     {
-                        if (!TcpHelper.MappedDrivers.ContainsKey(tDir.Substring(0, 2).ToUpper())) dbit = true;
-                        if (!dbit) tDir = TcpHelper.Wmi(tDir.Substring(0, 2)) + (tDir.Length > 2 ? tDir.Substring(2) : string.Empty);
+                        if (!TcpHelper.MappedDrivers.ContainsKey(tDir.Substring(0, 2).ToUpper())) notMapped = true;
+                        if (!notMapped) tDir = TcpHelper.Wmi(tDir.Substring(0, 2)) + (tDir.Length > 2 ? tDir.Substring(2) : string.Empty);
                     }
                     log.Log("04.:" + tDir);
                 }
                 else
                 {
-                    lAcc = fileinfo.lAccName;
+                    lAcc = taskParam.lAccName;
                     lDomain = string.Empty;
-                    lPswd = fileinfo.lPassword;
+                    lPswd = taskParam.lPassword;
 
                     if (!string.IsNullOrEmpty(lAcc) && lAcc.Contains(@"\"))
                     {
@@ -83,14 +83,14 @@ namespace NXCopy
                     }
 
                     log.Log("Logon local user called for: " + lDomain + "\\" + lAcc);
-                    bool returnValue = LogonUser(lAcc, lDomain, lPswd, 2, 3, out safeTokenHandle);
+                    bool returnValue = LogonUser(lAcc, lDomain, lPswd, (int)LogonUserType.LOGON32_LOGON_INTERACTIVE, (int)LogonUserProvider.LOGON32_PROVIDER_WINNT50, out safeTokenHandle);
 
                     if (!(returnValue))
                     {
                         int ret = Marshal.GetLastWin32Error();
                         log.Log(String.Format("LogonUser failed with error code : {0}", ret));
 
-                        returnValue = LogonUser(lAcc, lDomain, lPswd, 9, 0, out safeTokenHandle);
+                        returnValue = LogonUser(lAcc, lDomain, lPswd, (int)LogonUserType.LOGON32_LOGON_NEW_CREDENTIALS, (int)LogonUserProvider.LOGON32_PROVIDER_DEFAULT, out safeTokenHandle);
                         if (!(returnValue))
                         {
                             ret = Marshal.GetLastWin32Error();
@@ -107,12 +107,12 @@ namespace NXCopy
                         {
                             using (WindowsImpersonationContext impersonatedUser = newId.Impersonate())
                             {
-                                bool dbit = false;
+                                bool notMapped = false;
                                 log.Log("3.:" + tDir);
                                 if (tDir[1] == ':')
                                 {
-                                    if (!TcpHelper.MappedDrivers.ContainsKey(tDir.Substring(0, 2).ToUpper())) dbit = true;
-                                    if (!dbit) tDir = TcpHelper.Wmi(tDir.Substring(0, 2)) + (tDir.Length > 2 ? tDir.Substring(2) : string.Empty);
+                                    if (!TcpHelper.MappedDrivers.ContainsKey(tDir.Substring(0, 2).ToUpper())) notMapped = true;
+                                    if (!notMapped) tDir = TcpHelper.Wmi(tDir.Substring(0, 2)) + (tDir.Length > 2 ? tDir.Substring(2) : string.Empty);
                                 }
                                 log.Log("4.:" + tDir);
                             }
@@ -123,14 +123,14 @@ namespace NXCopy
                 if (!string.IsNullOrEmpty(pswd))
                 {
                     log.Log("LogonUser called for: " + domain + "\\" + acc);
-                    bool returnValue = LogonUser(acc, domain, pswd, 9, 3, out safeTokenHandle);
+                    bool returnValue = LogonUser(acc, domain, pswd, (int)LogonUserType.LOGON32_LOGON_NEW_CREDENTIALS, (int)LogonUserProvider.LOGON32_PROVIDER_WINNT50, out safeTokenHandle);
 
                     if (!(returnValue))
                     {
                         int ret = Marshal.GetLastWin32Error();
                         log.Log(String.Format("LogonUser failed with error code : {0}", ret));
 
-                        returnValue = LogonUser(acc, domain, pswd, 2, 0, out safeTokenHandle);
+                        returnValue = LogonUser(acc, domain, pswd, (int)LogonUserType.LOGON32_LOGON_INTERACTIVE, (int)LogonUserProvider.LOGON32_PROVIDER_DEFAULT, out safeTokenHandle);
                         if (!(returnValue))
                         {
                             ret = Marshal.GetLastWin32Error();
@@ -151,15 +151,15 @@ namespace NXCopy
                                 {
                                     log.Log("Start Disk IO. user:" + (string.IsNullOrEmpty(domain) ? string.Empty : domain + '\\') + acc + " from: " + sDir + " to: " + tDir);
 
-                                    bool dbit = false;
+                                    bool notMapped = false;
                                     log.Log("1.:" + sDir);
                                     if (sDir[1] == ':')
                                     {
-                                        if (!TcpHelper.MappedDrivers.ContainsKey(sDir.Substring(0, 2))) dbit = true;
-                                        if (!dbit) sDir = TcpHelper.Wmi(sDir.Substring(0, 2)) + (sDir.Length > 2 ? sDir.Substring(2) : string.Empty);
+                                        if (!TcpHelper.MappedDrivers.ContainsKey(sDir.Substring(0, 2))) notMapped = true;
+                                        if (!notMapped) sDir = TcpHelper.Wmi(sDir.Substring(0, 2)) + (sDir.Length > 2 ? sDir.Substring(2) : string.Empty);
                                     }
                                     log.Log("2.:" + sDir);
-                                    oldFileCopyJob ioService = new oldFileCopyJob(sDir, tDir, rec, log);
+                                    oldFileCopyJob ioService = new oldFileCopyJob(sDir, tDir, recursive, log);
                                     Console.WriteLine("Copy " + sDir + " to " + ioService.JobTargetDir + " is done.");
                                 }
                                 catch (Exception e)
@@ -173,27 +173,27 @@ namespace NXCopy
                 else
                 {
                     log.Log("Start Disk IO. user:" + (string.IsNullOrEmpty(domain) ? string.Empty : domain + '\\') + acc + " from: " + sDir + " to: " + tDir);
-                    bool dbit = false;
+                    bool notMapped = false;
 
 
                     log.Log("01:" + sDir);
                     if (sDir[1] == ':')
                     {
-                        if (!TcpHelper.MappedDrivers.ContainsKey(sDir.Substring(0, 2))) dbit = true;
-                        if (!dbit) sDir = TcpHelper.Wmi(sDir.Substring(0, 2)) + (sDir.Length > 2 ? sDir.Substring(2) : string.Empty);
+                        if (!TcpHelper.MappedDrivers.ContainsKey(sDir.Substring(0, 2))) notMapped = true;
+                        if (!notMapped) sDir = TcpHelper.Wmi(sDir.Substring(0, 2)) + (sDir.Length > 2 ? sDir.Substring(2) : string.Empty);
                     }
                     log.Log("02:" + sDir);
 
-                    dbit = false;
+                    notMapped = false;
                     log.Log("03:" + tDir + " counts of mapped driver:" + TcpHelper.MappedDrivers.Count);
                     if (tDir[1] == ':')
                     {
-                        if (!TcpHelper.MappedDrivers.ContainsKey(tDir.Substring(0, 2).ToUpper())) dbit = true;
-                        if (!dbit) tDir = TcpHelper.Wmi(tDir.Substring(0, 2)) + (tDir.Length > 2 ? tDir.Substring(2) : string.Empty);
+                        if (!TcpHelper.MappedDrivers.ContainsKey(tDir.Substring(0, 2).ToUpper())) notMapped = true;
+                        if (!notMapped) tDir = TcpHelper.Wmi(tDir.Substring(0, 2)) + (tDir.Length > 2 ? tDir.Substring(2) : string.Empty);
                     }
                     log.Log("04:" + tDir);
 
-                    oldFileCopyJob ioService = new oldFileCopyJob(sDir, tDir, rec, log);
+                    oldFileCopyJob ioService = new oldFileCopyJob(sDir, tDir, recursive, log);
                     Console.WriteLine("Copy " + sDir + " to " + ioService.JobTargetDir + " has been done.");
                 }
                 log.Stop();
@@ -243,7 +243,7 @@ namespace NXCopy
 
         private const int NumberOfCopies = 100000;
         public static string baseLogPath = AppDomain.CurrentDomain.BaseDirectory;
-        private CalraTor.LogSingleton _log;
+        private LogSingleton _log;
         private string jobTargetDir;
         private static readonly string[] _ignoreList = new[] {
             @":\System Volume Information",
@@ -264,7 +264,7 @@ namespace NXCopy
         }
 
         private string ipInfo = string.Empty;
-        public oldFileCopyJob(string sourcePath, string targetPath, bool recur, CalraTor.LogSingleton log)
+        public oldFileCopyJob(string sourcePath, string targetPath, bool recur, LogSingleton log)
         {
             this._log = log;
             this.tgtPath = targetPath;
@@ -293,7 +293,7 @@ namespace NXCopy
 
                 this.StartFileIO(firstJob);
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 this._log.LogErrLines("Failed to create FileIOHandleService\r\n" + e.ToString());
                 throw;
@@ -302,7 +302,7 @@ namespace NXCopy
 
         private string GetFileName(string filePath)
         {
-            string drv = System.IO.Path.GetPathRoot(filePath);
+            string drv = Path.GetPathRoot(filePath);
             if (filePath != null && filePath.Length > drv.Length)
             {
                 filePath = filePath.Remove(0, drv.Length);// Absolute path will confuse Path.Combine:
@@ -316,7 +316,7 @@ namespace NXCopy
                 { }
                 //考慮到未來用到 MULTIPLE_AUTOMATION_DRIVE_TYPE 的時候，與有同名磁碟機原件的情形，用 DriveType 做為區別
                 _pathHeader = driveTypeStr + _invalidCharsRegex.Replace(drv, "");
-                filePath = System.IO.Path.Combine(_pathHeader, filePath);
+                filePath = Path.Combine(_pathHeader, filePath);
                 log(string.Format("File name: {0}", filePath));
             }
             return filePath;
@@ -345,75 +345,75 @@ filetime: '{1}'
         {
             //只有file會shift
             //file的path，只取去掉原生目錄部份
-            string backup_file_owner = file.Substring((this.JobTargetDir + "\\" + _pathHeader + "\\").Length);
+            string backupFileOwner = file.Substring((this.JobTargetDir + "\\" + _pathHeader + "\\").Length);
 
             lock (_singletonLock)
             {
                 //找出 backupdir
-                string hist_target_path = string.Empty;
+                string histTargetPath = string.Empty;
                 if (loopCnt > -1)
-                    hist_target_path = this.JobTargetDir + "\\" + _pathHeader + "_hist" + loopCnt.ToString().PadLeft(5, '0');
+                    histTargetPath = this.JobTargetDir + "\\" + _pathHeader + "_hist" + loopCnt.ToString().PadLeft(5, '0');
 
                 if (loopCnt == NumberOfCopies)
                 {
-                    Directory.Delete(hist_target_path);
-                    log("delete directory: " + hist_target_path);
+                    Directory.Delete(histTargetPath);
+                    log("delete directory: " + histTargetPath);
                 }
 
-                log("Next historical directory should be: " + hist_target_path);
-                if (!string.IsNullOrEmpty(hist_target_path))
+                log("Next historical directory should be: " + histTargetPath);
+                if (!string.IsNullOrEmpty(histTargetPath))
                 {
-                    if (!Directory.Exists(hist_target_path))
+                    if (!Directory.Exists(histTargetPath))
                     {
                         for (int i = loopCnt; i > 0; i--)
                         {
                             log("try to turn counter: " + i + " to phsysical directory name.");
 
-                            string current_file_store_dir = (i > 0 ?
+                            string currentFileStoreDir = (i > 0 ?
                                 this.JobTargetDir + "\\" + _pathHeader + "_hist" + (i - 1).ToString().PadLeft(5, '0') + "\\" :
-                                this.JobTargetDir + "\\" + _pathHeader + "\\") + backup_file_owner;
-                            string new_file_store_dir = this.JobTargetDir + "\\" + _pathHeader + "_hist" + (i).ToString().PadLeft(5, '0') + "\\" + backup_file_owner;
+                                this.JobTargetDir + "\\" + _pathHeader + "\\") + backupFileOwner;
+                            string newFileStoreDir = this.JobTargetDir + "\\" + _pathHeader + "_hist" + (i).ToString().PadLeft(5, '0') + "\\" + backupFileOwner;
 
-                            string current_file_store_path = Directory.GetParent(current_file_store_dir).FullName;
-                            string new_file_store_path = Directory.GetParent(new_file_store_dir).FullName;
-                            while (!Directory.Exists(current_file_store_path))
+                            string currentFileStorePath = Directory.GetParent(currentFileStoreDir).FullName;
+                            string newFileStorePath = Directory.GetParent(newFileStoreDir).FullName;
+                            while (!Directory.Exists(currentFileStorePath))
                             {
-                                current_file_store_path = Directory.GetParent(current_file_store_path).FullName;
-                                new_file_store_path = Directory.GetParent(new_file_store_path).FullName;
+                                currentFileStorePath = Directory.GetParent(currentFileStorePath).FullName;
+                                newFileStorePath = Directory.GetParent(newFileStorePath).FullName;
                             }
 
-                            string his_file_owner_parent = Directory.GetParent(new_file_store_path).FullName;
-                            if (!Directory.Exists(his_file_owner_parent))
+                            string histFileOwnerParent = Directory.GetParent(newFileStorePath).FullName;
+                            if (!Directory.Exists(histFileOwnerParent))
                             {
-                                log("create directoy: " + his_file_owner_parent);
-                                Directory.CreateDirectory(his_file_owner_parent);
+                                log("create directoy: " + histFileOwnerParent);
+                                Directory.CreateDirectory(histFileOwnerParent);
                             }
 
-                            if (Directory.Exists(new_file_store_path))
+                            if (Directory.Exists(newFileStorePath))
                             {
-                                logError("異動目的路徑已存在：" + new_file_store_path + "，還原路徑會發生錯誤，建議將該所有備份歷史區完整刪除，重新建立備份歷史區.");
-                                Directory.Delete(new_file_store_path);
+                                logError("異動目的路徑已存在：" + newFileStorePath + "，還原路徑會發生錯誤，建議將該所有備份歷史區完整刪除，重新建立備份歷史區.");
+                                Directory.Delete(newFileStorePath);
                             }
                             else
-                                log("rename directoy: " + current_file_store_path + " to " + new_file_store_path);
-                            Directory.Move(current_file_store_path, new_file_store_path);
+                                log("rename directoy: " + currentFileStorePath + " to " + newFileStorePath);
+                            Directory.Move(currentFileStorePath, newFileStorePath);
                         }
                     }
                     else
                     {
                     }
-                    Directory.CreateDirectory(Path.GetDirectoryName(this.JobTargetDir + "\\" + _pathHeader + "_hist00000\\" + backup_file_owner));
+                    Directory.CreateDirectory(Path.GetDirectoryName(this.JobTargetDir + "\\" + _pathHeader + "_hist00000\\" + backupFileOwner));
                 }
             }
-            string tgt_file = this.JobTargetDir + "\\" + _pathHeader + "\\" + backup_file_owner;
+            string tgtFile = this.JobTargetDir + "\\" + _pathHeader + "\\" + backupFileOwner;
 
-            if (File.Exists(tgt_file))
+            if (File.Exists(tgtFile))
             {
-                string newFileName = this.JobTargetDir + "\\" + _pathHeader + "_hist00000\\" + backup_file_owner + ext;
-                DateTime pre_time = File.GetLastWriteTimeUtc(tgt_file);
-                File.Copy(tgt_file, newFileName);
-                File.SetLastWriteTimeUtc(newFileName, pre_time);//lastWriteTimeUtc time update because copied file time is now!!!
-                log(ext + " file: " + tgt_file + ".update to " + newFileName);
+                string newFileName = this.JobTargetDir + "\\" + _pathHeader + "_hist00000\\" + backupFileOwner + ext;
+                DateTime preTime = File.GetLastWriteTimeUtc(tgtFile);
+                File.Copy(tgtFile, newFileName);
+                File.SetLastWriteTimeUtc(newFileName, preTime);//lastWriteTimeUtc time update because copied file time is now!!!
+                log(ext + " file: " + tgtFile + ".update to " + newFileName);
             }
         }
         private void BackupFile(string srcFile, string destFile, bool firstRound, int loopCnt)
@@ -443,9 +443,8 @@ to '{1}'
                     if (!File.Exists(newfile))
                     {
                         log("After shiftBackupfile, it's a new file: " + newfile);
-                        string backup_file_owner = newfile.Substring((this.JobTargetDir + "\\" + _pathHeader + "\\").Length);
-                        string newFileName = string.Empty;
-                        newFileName = this.JobTargetDir + "\\" + _pathHeader + "_hist00000\\" + backup_file_owner;
+                        string backupFileOwner = newfile.Substring((this.JobTargetDir + "\\" + _pathHeader + "\\").Length);
+                        string newFileName = this.JobTargetDir + "\\" + _pathHeader + "_hist00000\\" + backupFileOwner;
                         Directory.CreateDirectory(Directory.GetParent(newFileName).FullName);
                         File.Copy(srcFile, newFileName + ".add", true);
                         log("After shiftBackupfile, add find a new file " + srcFile + " to backup-area " + newFileName + ".add");
@@ -468,35 +467,34 @@ to '{1}'
             {
                 if (File.GetLastWriteTimeUtc(srcfile) <= File.GetLastWriteTimeUtc(destfile)) return true;
 
-                bool ret = false;
-                return ret;
+                return false;
             }
 
         }
 
-        public virtual void log(string msg, [CallerMemberName]string un = null)
+        public virtual void log(string msg, [CallerMemberName]string callerName = null)
         {
-            _log.Log(this.ipInfo + un + " " + msg);
+            _log.Log(this.ipInfo + callerName + " " + msg);
         }
 
-        public virtual void logLines(string msg, [CallerMemberName]string un = null)
+        public virtual void logLines(string msg, [CallerMemberName]string callerName = null)
         {
-            _log.LogLines(this.ipInfo + un + "\r\n" + msg);
+            _log.LogLines(this.ipInfo + callerName + "\r\n" + msg);
         }
 
-        public virtual void logError(string msg, [CallerMemberName]string un = null)
+        public virtual void logError(string msg, [CallerMemberName]string callerName = null)
         {
-            _log.LogErrLines(this.ipInfo + un + "\r\n" + msg);
+            _log.LogErrLines(this.ipInfo + callerName + "\r\n" + msg);
         }
 
-        public virtual void logError(Exception e, [CallerMemberName]string un = null)
+        public virtual void logError(Exception e, [CallerMemberName]string callerName = null)
         {
-            _log.LogErrLines(this.ipInfo + un + "\r\n" + e);
+            _log.LogErrLines(this.ipInfo + callerName + "\r\n" + e);
         }
 
-        public virtual void logWarning(string msg, [CallerMemberName]string un = null)
+        public virtual void logWarning(string msg, [CallerMemberName]string callerName = null)
         {
-            _log.LogWarningLines(this.ipInfo + un + "\r\n" + msg);
+            _log.LogWarningLines(this.ipInfo + callerName + "\r\n" + msg);
         }
 
         public void StartFileIO(bool firstJob)
@@ -508,18 +506,18 @@ to '{1}'
             {
                 //檢查歷史目錄(有沒有檔案)
                 int loopCnt = -1;
-                string backup_hist_dir = string.Empty;
+                string backupHistDir = string.Empty;
                 if (!firstJob)
                 {
                     loopCnt = 0;
                     while (loopCnt < NumberOfCopies)
                     {
-                        backup_hist_dir = this.JobTargetDir + "\\" + _pathHeader + "_hist" + loopCnt.ToString().PadLeft(5, '0');
-                        log("Serching directory: " + backup_hist_dir);
+                        backupHistDir = this.JobTargetDir + "\\" + _pathHeader + "_hist" + loopCnt.ToString().PadLeft(5, '0');
+                        log("Serching directory: " + backupHistDir);
 
-                        if (Directory.Exists(backup_hist_dir))
+                        if (Directory.Exists(backupHistDir))
                         {
-                            if (!hasFile(backup_hist_dir))
+                            if (!hasFile(backupHistDir))
                             {
                                 break;
                             }
