@@ -255,18 +255,17 @@ namespace ExecNXCopy
                     }
                 }
 
-                string tgtPathN = System.IO.Path.GetDirectoryName(destFile);
+                string destDir = System.IO.Path.GetDirectoryName(destFile);
 
-                string tgtroot = tgtPathN.Substring(tgtFolderRootHostJobDriver.Path.Length+1);
-                IStorageItem tskfirst = await tgtFolderRootHostJobDriver.TryGetItemAsync(tgtroot);
-                if (tskfirst == null)
+                string destDirNoRoot = destDir.Substring(tgtFolderRootHostJobDriver.Path.Length+1);
+                IStorageItem existing = await tgtFolderRootHostJobDriver.TryGetItemAsync(destDirNoRoot);
+                if (existing == null)
                 {
-                    await tgtFolderRootHostJobDriver.CreateFolderAsync(tgtroot);
+                    await tgtFolderRootHostJobDriver.CreateFolderAsync(destDirNoRoot);
                 }
 
-                StorageFolder tgtTmp = await StorageFolder.GetFolderFromPathAsync(tgtPathN);
-                StorageFile uuu = await srcStore.CopyAsync(tgtTmp, srcStore.Name);
-                StorageFile tmpResult = uuu;
+                StorageFolder tgtFolder = await StorageFolder.GetFolderFromPathAsync(destDir);
+                await srcStore.CopyAsync(tgtFolder, srcStore.Name);
             }
             catch (IOException err)
             {
@@ -314,8 +313,8 @@ namespace ExecNXCopy
             }
             catch (Exception)
             {
-                StorageFolder sec = await StorageFolder.GetFolderFromPathAsync(SrcFullPath);
-                hostFolder = await sec.CreateFolderAsync(hostDir.Substring(SrcFullPath.Length).TrimStart(DirectoryDelimiterStr));
+                StorageFolder baseFolder = await StorageFolder.GetFolderFromPathAsync(SrcFullPath);
+                hostFolder = await baseFolder.CreateFolderAsync(hostDir.Substring(SrcFullPath.Length).TrimStart(DirectoryDelimiterStr));
             }
             return hostFolder;
         }
@@ -343,26 +342,26 @@ namespace ExecNXCopy
             {
                 try
                 {
-                    string[] kStr = this.SrcFullPath.Split(DirectoryDelimiterStr);
+                    string[] pathParts = this.SrcFullPath.Split(DirectoryDelimiterStr);
                     string tmpFullPath = string.Empty;
                     string pathDeli = string.Empty;
-                    if (kStr.Length > 2)
+                    if (pathParts.Length > 2)
                     {
-                        for (int i = 0; i < kStr.Length - 1; i++)
+                        for (int i = 0; i < pathParts.Length - 1; i++)
                         {
-                            tmpFullPath = tmpFullPath + pathDeli + kStr[i];
+                            tmpFullPath = tmpFullPath + pathDeli + pathParts[i];
                             pathDeli = DirectoryDelimiterStr.ToString();
                         }
-                        StorageFolder sec = await StorageFolder.GetFolderFromPathAsync(tmpFullPath);
+                        StorageFolder baseFolder = await StorageFolder.GetFolderFromPathAsync(tmpFullPath);
                         string subPath = pathOnHost.Substring(tmpFullPath.Length + 1);
-                        hostFolder = await sec.CreateFolderAsync(subPath);
+                        hostFolder = await baseFolder.CreateFolderAsync(subPath);
                     }
                     else
                     {
-                        tmpFullPath = kStr[0] + DirectoryDelimiterStr;
-                        StorageFolder sec = await StorageFolder.GetFolderFromPathAsync(tmpFullPath);
+                        tmpFullPath = pathParts[0] + DirectoryDelimiterStr;
+                        StorageFolder baseFolder = await StorageFolder.GetFolderFromPathAsync(tmpFullPath);
                         string subPath = pathOnHost.Substring(tmpFullPath.Length);
-                        hostFolder = await sec.CreateFolderAsync(subPath);
+                        hostFolder = await baseFolder.CreateFolderAsync(subPath);
                     }
                 }
                 catch (Exception)
@@ -427,8 +426,8 @@ namespace ExecNXCopy
                     while (loopCnt < NumberOfCopies)
                     {
                         string tgtDirName = historyPrefix + getHistoryRootName(loopCnt);
-                        var tsk = await tgtFolderRootHostJob.TryGetItemAsync(tgtDirName);
-                        if (tsk == null)
+                        var existing = await tgtFolderRootHostJob.TryGetItemAsync(tgtDirName);
+                        if (existing == null)
                         {
                             break;
                         }
@@ -476,8 +475,8 @@ namespace ExecNXCopy
             }
             if (!result)
             {
-                IReadOnlyList<StorageFolder> ppp = await tmp.GetFoldersAsync();
-                foreach (StorageFolder path in ppp)
+                IReadOnlyList<StorageFolder> subFolders = await tmp.GetFoldersAsync();
+                foreach (StorageFolder path in subFolders)
                 {
                     bool doesit = await hasFile(path.Path);
                     if(doesit)
@@ -553,8 +552,7 @@ namespace ExecNXCopy
             IReadOnlyList<StorageFile> destFiles = null;
             try
             {
-                var tsk = await tgtFolderRootHostJobDriver.TryGetItemAsync(noRootName2);
-                IStorageItem destFolder = tsk;
+                IStorageItem destFolder = await tgtFolderRootHostJobDriver.TryGetItemAsync(noRootName2);
 
                 string dest = Path.Combine(tgtFolderRootHostJobDriver.Path, noRootName2);
                 if (destFolder.IsOfType(StorageItemTypes.Folder))
@@ -565,8 +563,8 @@ namespace ExecNXCopy
                 else
                 {
                     /// Retrive all of files in parent directory.
-                    string kPath = getParentName(((StorageFile)destFolder).Path);
-                    StorageFolder parentFolder = await StorageFolder.GetFolderFromPathAsync(kPath);
+                    string parentPath = getParentName(((StorageFile)destFolder).Path);
+                    StorageFolder parentFolder = await StorageFolder.GetFolderFromPathAsync(parentPath);
                     destFiles = await parentFolder.GetFilesAsync();
                 }
             }
@@ -590,19 +588,19 @@ namespace ExecNXCopy
             {
                 foreach (StorageFile file in destFiles)
                 {
-                    string orgFn = file.Path.Substring(tgtFolderRootHostJobDriver.Path.Length+1);
+                    string orgName = file.Path.Substring(tgtFolderRootHostJobDriver.Path.Length+1);
                     if (isFile)
                     {
-                        if (orgFn != noRootName2)
+                        if (orgName != noRootName2)
                         {
                             continue;
                         }
                     }
 
-                    orgFn = srcDriverRoot + orgFn;
+                    orgName = srcDriverRoot + orgName;
                     try
                     {
-                            await StorageFile.GetFileFromPathAsync(orgFn);
+                            await StorageFile.GetFileFromPathAsync(orgName);
                     }
                     catch
                     {
@@ -736,15 +734,15 @@ namespace ExecNXCopy
                 {
                     if (laccName.Contains("\\"))
                     {
-                        string[] sdandn = laccName.Split('\\');
-                        laccDomain = sdandn[0];
-                        laccName = sdandn[1];
+                        string[] domainAndName = laccName.Split('\\');
+                        laccDomain = domainAndName[0];
+                        laccName = domainAndName[1];
                     }
                 }
                 IntPtr safeTokenHandlePtr = IntPtr.Zero;
 
-                var pp = SecureStr.DecryptString(laccPassword);
-                string password = SecureStr.ToInsecureString(pp);
+                var securePassword = SecureStr.DecryptString(laccPassword);
+                string password = SecureStr.ToInsecureString(securePassword);
                 Log2.Log("03. Logon local user called for: " + laccDomain + "\\" + laccName + " || " + "....");
                 bool returnValue = LogonUser(laccName, laccDomain, password,
                                   (int)LogonUserType.LOGON32_LOGON_INTERACTIVE, (int)LogonUserProvider.LOGON32_PROVIDER_DEFAULT,
@@ -810,8 +808,8 @@ namespace ExecNXCopy
                 }
                 else accDomain = string.Empty;
 
-                var pp = SecureStr.DecryptString(accPassword);
-                string password = SecureStr.ToInsecureString(pp);
+                var securePassword = SecureStr.DecryptString(accPassword);
+                string password = SecureStr.ToInsecureString(securePassword);
                 Log2.Log("LogonUser called for: " + accDomain + "\\" + accName + " || " + "......");
                 bool returnValue = LogonUser(accName, accDomain, password,
                     (int)LogonUserType.LOGON32_LOGON_NEW_CREDENTIALS, (int)LogonUserProvider.LOGON32_PROVIDER_WINNT50, out safeTokenHandle);
@@ -1347,18 +1345,18 @@ namespace ExecNXCopy
                     if (loopCnt > -1) histDecadeName = historyPrefix + getHistoryRootName(loopCnt);
                     if (loopCnt == NumberOfCopies)
                     {
-                        var tvar = StorageFolder.GetFolderFromPathAsync(Path.Combine(tgtFolderRootHostJob.Path,
+                        var getFolder = StorageFolder.GetFolderFromPathAsync(Path.Combine(tgtFolderRootHostJob.Path,
                             histDecadeName));
-                        tvar.Wait();
-                        StorageFolder tttt = tvar.Result;
-                        var dfld = tttt.DeleteAsync();
-                        dfld.Wait();
+                        getFolder.Wait();
+                        StorageFolder histFolder = getFolder.Result;
+                        var deleteTask = histFolder.DeleteAsync();
+                        deleteTask.Wait();
                     }
                     if (!string.IsNullOrEmpty(histDecadeName))
                     {
-                        var tskShift = tgtFolderRootHostJob.TryGetItemAsync(histDecadeName);
-                        tskShift.Wait();
-                        IStorageItem shiftDir = tskShift.Result;
+                        var getShiftDir = tgtFolderRootHostJob.TryGetItemAsync(histDecadeName);
+                        getShiftDir.Wait();
+                        IStorageItem shiftDir = getShiftDir.Result;
                         if (shiftDir == null)
                         {
                             for (int i = loopCnt; i > 0; i--)
@@ -1374,17 +1372,16 @@ namespace ExecNXCopy
                                     .Substring(tgtFolderRootHostJob.Path.Length + 1,
                                         historyPrefix.Length + historySize);
 
-                                var tkoldfld = StorageFolder.GetFolderFromPathAsync(sdir);
-                                tkoldfld.Wait();
-                                StorageFolder oldFld = tkoldfld.Result;
-                                var tskRen = oldFld.RenameAsync(Path.Combine(tgtFolderRootHostJob.Path, tdir));
-                                tskRen.Wait();
+                                var getOldFolder = StorageFolder.GetFolderFromPathAsync(sdir);
+                                getOldFolder.Wait();
+                                StorageFolder oldFld = getOldFolder.Result;
+                                var renameTask = oldFld.RenameAsync(Path.Combine(tgtFolderRootHostJob.Path, tdir));
+                                renameTask.Wait();
                             }
 
                             string newName = Path.Combine(historyPrefix + getHistoryRootName(0), tgtFolderRootHostJobDriver.Name, Path.GetDirectoryName(src));
-                            var tskccc=tgtFolderRootHostJob.CreateFolderAsync(newName);
-                            tskccc.Wait();
-                            StorageFolder tmpResult = tskccc.Result;
+                            var createTask = tgtFolderRootHostJob.CreateFolderAsync(newName);
+                            createTask.Wait();
                         }                       
                     }
 
@@ -1403,8 +1400,7 @@ namespace ExecNXCopy
                 StorageFolder deleteFromFolder;
                 if (getItem == null)
                 {
-                    StorageFolder tsknnn = await tgtFolderRootHostJob.CreateFolderAsync(Path.Combine(hist0Name, deleteFilePathName));
-                    deleteFromFolder = tsknnn;
+                    deleteFromFolder = await tgtFolderRootHostJob.CreateFolderAsync(Path.Combine(hist0Name, deleteFilePathName));
                 }
                 else deleteFromFolder = getItem as StorageFolder;
                 if (orgSFile != null)
