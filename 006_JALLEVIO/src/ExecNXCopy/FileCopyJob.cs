@@ -246,10 +246,8 @@ namespace ExecNXCopy
                     }
 
                     IStorageItem updateFile = await ((StorageFolder)destStore).TryGetItemAsync(srcStore.Name + ".update");
-                    IStorageItem tsk3 = updateFile;
                     IStorageItem deleteFile = await ((StorageFolder)destStore).TryGetItemAsync(srcStore.Name + ".delete");
-                    IStorageItem tsk4 = deleteFile;
-                    if (tsk3 == null && tsk4 == null)
+                    if (updateFile == null && deleteFile == null)
                     {
                         await srcStore.CopyAsync((StorageFolder)destStore, srcStore.Name + ".add");
                     }
@@ -1420,10 +1418,10 @@ namespace ExecNXCopy
                 string orgFolderName = fileParent.Substring(tgtFolderRootHostJobDriver.Path.Length+1);
                 string hist0Name = Path.Combine(historyPrefix + getHistoryRootName(0), driverName, orgFolderName);
 
-                IStorageItem tsknnn = await tgtFolderRootHostJob.TryGetItemAsync(hist0Name);
-                if (tsknnn == null)
+                IStorageItem hist0Folder = await tgtFolderRootHostJob.TryGetItemAsync(hist0Name);
+                if (hist0Folder == null)
                 {
-                    tsknnn = await tgtFolderRootHostJob.CreateFolderAsync(hist0Name);
+                    hist0Folder = await tgtFolderRootHostJob.CreateFolderAsync(hist0Name);
                 }
 
                 string orgFileName = file.Substring(fileParent.Length + 1);
@@ -1432,7 +1430,7 @@ namespace ExecNXCopy
                 {
                     string dest = Path.Combine(tgtFolderRootHostJob.Path, hist0Name);
                     StorageFile oldFile = (StorageFile)oldItem;
-                    await oldFile.CopyAsync((StorageFolder)tsknnn, orgFileName + ext);
+                    await oldFile.CopyAsync((StorageFolder)hist0Folder, orgFileName + ext);
                 }
             }
         }
