@@ -3,7 +3,6 @@ using CalraTor;
 using Newtonsoft.Json;
 using PridaTix.Models;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -51,7 +50,7 @@ namespace PridaTix
                 }
                 else
                 {
-                    txtTaskName.Text = System.DateTime.Now.ToString("yyyyMMddHHmmss");
+                    txtTaskName.Text = DateTime.Now.ToString("yyyyMMddHHmmss");
                     txtInterval.Text = "1";
                     dpStartDate.SelectedDate = DateTime.Now;
                     dpEndDate.SelectedDate = DateTime.Now;
@@ -68,15 +67,15 @@ namespace PridaTix
         {
             try
             {
-                TaskItem Item = (from o in JobLists.SchxClnt.TaskList where o.TaskItem.Id == Id select o.TaskItem).FirstOrDefault();
-                if (Item == null)
+                TaskItem taskItem = (from o in JobLists.SchxClnt.TaskList where o.TaskItem.Id == Id select o.TaskItem).FirstOrDefault();
+                if (taskItem == null)
                 {
                     MessageBox.Show("無法載入任務!", "訊息");
                     return;
                 }
-                txtTaskName.Text = HttpUtility.HtmlDecode(Item.TaskName);
+                txtTaskName.Text = HttpUtility.HtmlDecode(taskItem.TaskName);
                 cbSchMode.IsEnabled = false;
-                if (Item.ScheduleMode == ScheduleMode.Now)
+                if (taskItem.ScheduleMode == ScheduleMode.Now)
                 {
                     cbSchMode.SelectedIndex = 0;
                     txtTaskName.IsEnabled = false;
@@ -96,20 +95,20 @@ namespace PridaTix
                 else
                 {
                     cbSchMode.SelectedIndex = 1;
-                    dpStartDate.SelectedDate = Item.StartDate;
-                    dpEndDate.SelectedDate = Item.EndDate;
-                    dpBackupAt.Value = Item.RunAt;
+                    dpStartDate.SelectedDate = taskItem.StartDate;
+                    dpEndDate.SelectedDate = taskItem.EndDate;
+                    dpBackupAt.Value = taskItem.RunAt;
                     tabSchMode.SelectedIndex = 2;
-                    switch (Item.ScheduleMode)
+                    switch (taskItem.ScheduleMode)
                     {
                         case ScheduleMode.Month:
                             tabSchMode.SelectedIndex = 0;
-                            List<string> monthdays = Item.SchParam.SplitByLength(2).ToList();
+                            List<string> monthdays = taskItem.SchParam.SplitByLength(2).ToList();
                             txtMonthParam.Text = string.Join(",", monthdays);
                             break;
                         case ScheduleMode.Week:
                             tabSchMode.SelectedIndex = 1;
-                            List<int> days = Item.SchParam.ToCharArray().Select(p => int.Parse(p.ToString())).ToList();
+                            List<int> days = taskItem.SchParam.ToCharArray().Select(p => int.Parse(p.ToString())).ToList();
                             foreach (SelectionItem<Week> wk in pvWeeklist)
                             {
                                 if (days.Contains(wk.Element.Id))
@@ -119,15 +118,15 @@ namespace PridaTix
                     }
                 }
 
-                txtInterval.Text = Item.SchInterval.ToString();
-                lsbSrcDirs.ItemsSource = Item.TargetList.Select(o => o.From);
-                txtToDir.Text = Item.TargetList.FirstOrDefault().To;
-                chkRecursive.IsChecked = Item.TargetList.FirstOrDefault().Recursive;
+                txtInterval.Text = taskItem.SchInterval.ToString();
+                lsbSrcDirs.ItemsSource = taskItem.TargetList.Select(o => o.From);
+                txtToDir.Text = taskItem.TargetList.FirstOrDefault().To;
+                chkRecursive.IsChecked = taskItem.TargetList.FirstOrDefault().Recursive;
 
-                txtLocalAcc.Text = Item.TargetList.FirstOrDefault().LocalAcc;
-                txtLocalPwd.Password = SecureStr.ToInsecureString(SecureStr.DecryptString(Item.TargetList.FirstOrDefault().LocalPwd));
-                txtDestAcc.Text = Item.TargetList.FirstOrDefault().UserName;
-                txtDestPwd.Password = SecureStr.ToInsecureString(SecureStr.DecryptString(Item.TargetList.FirstOrDefault().Password));
+                txtLocalAcc.Text = taskItem.TargetList.FirstOrDefault().LocalAcc;
+                txtLocalPwd.Password = SecureStr.ToInsecureString(SecureStr.DecryptString(taskItem.TargetList.FirstOrDefault().LocalPwd));
+                txtDestAcc.Text = taskItem.TargetList.FirstOrDefault().UserName;
+                txtDestPwd.Password = SecureStr.ToInsecureString(SecureStr.DecryptString(taskItem.TargetList.FirstOrDefault().Password));
             }
             catch (Exception ex)
             {
@@ -210,17 +209,17 @@ namespace PridaTix
 
         private string GetCheckedWeek()
         {
-            string j = "";
+            string checkedDays = "";
             try
             {
-                IEnumerable<int> l = pvWeeklist.GetSelection(elt => elt.Element.Id);
-                j = string.Join("", l);
+                IEnumerable<int> selectedIds = pvWeeklist.GetSelection(elt => elt.Element.Id);
+                checkedDays = string.Join("", selectedIds);
             }
             catch (Exception ex)
             {
                 AppUtil.Log.LogErrLines($"GetCheckedWeek Exception:{ex.ToString()}\r\nSource:{ex.Source}\r\nStackTrace:{ex.StackTrace}");
             }
-            return j;
+            return checkedDays;
         }
 
         private void btnSaveJob_Click(object sender, RoutedEventArgs e)
@@ -258,8 +257,8 @@ namespace PridaTix
 
                         if (bRet) MessageBox.Show($"{(mode == ScheduleMode.Now ? "備份任務已儲存並完成備份!" : "備份任務已儲存!")}請至任務列表查看!");
                         else MessageBox.Show("任務儲存失敗!");
-                        Frame f = ((MainWindow)Application.Current.MainWindow).FramePG;
-                        f.NavigationService.Navigate(new Uri("/Pages/BackupList.xaml", UriKind.Relative));
+                        Frame frame = ((MainWindow)Application.Current.MainWindow).FramePG;
+                        frame.NavigationService.Navigate(new Uri("/Pages/BackupList.xaml", UriKind.Relative));
                     }
                     else MessageBox.Show((IsModified ? "儲存備份失敗" : "新增備份失敗") + "，請重新操作!", "訊息");
                 }
@@ -273,11 +272,11 @@ namespace PridaTix
         // 去除路徑尾部重複的反斜線。
         private string PathFormat(string path)
         {
-            string psrcPath = "";
+            string trimmedPath = "";
             if (path.LastIndexOf("\\\\") == (path.Length - 2))
             {
-                psrcPath = path.Substring(0, path.Length - 1);
-                return PathFormat(psrcPath);
+                trimmedPath = path.Substring(0, path.Length - 1);
+                return PathFormat(trimmedPath);
             }
             else
             {
@@ -292,22 +291,22 @@ namespace PridaTix
             {
                 AppUtil.Log.LogLines($"{(IsModified ? "Modify" : "Add")} task Init!");
 
-                BackupClnt.SchxClient client = new BackupClnt.SchxClient(AppUtil.NXCopyProc);
+                SchxClient client = new SchxClient(AppUtil.NXCopyProc);
                 SchxData schxData = new SchxData();
                 if (IsModified) schxData.TaskItem.Id = Id;
                 schxData.TaskItem.TaskName = HttpUtility.HtmlEncode(txtTaskName.Text.Trim());
 
                 // 上游路徑、下游路徑：一律轉換成UNC格式。
                 string strTo = txtToDir.Text.Trim();
-                List<CalraTor.TargetItem> TargetList = new List<CalraTor.TargetItem>();
-                foreach (object lst in this.lsbSrcDirs.Items)
+                List<TargetItem> targetList = new List<TargetItem>();
+                foreach (object srcItem in this.lsbSrcDirs.Items)
                 {
-                    string tStr = lst.ToString();
-                    TargetItem tItem = new TargetItem()
+                    string source = srcItem.ToString();
+                    TargetItem targetItem = new TargetItem()
                     {
                         Id = Guid.NewGuid(),
-                        From = tStr,
-                        UncFrom = GetUnc(tStr),
+                        From = source,
+                        UncFrom = GetUnc(source),
                         To = strTo,
                         UncTo = GetUnc(strTo),
                         Recursive = chkRecursive.IsChecked.Value,
@@ -316,9 +315,9 @@ namespace PridaTix
                         UserName = txtDestAcc.Text,
                         Password = SecureStr.EncryptString(SecureStr.ToSecureString(txtDestPwd.Password))
                     };
-                    TargetList.Add(tItem);
+                    targetList.Add(targetItem);
                 }
-                schxData.TaskItem.TargetList = TargetList;
+                schxData.TaskItem.TargetList = targetList;
                 schxData.TaskItem.ScheduleMode = mode;
                 if (mode == ScheduleMode.Now)
                 {
@@ -368,15 +367,15 @@ namespace PridaTix
         // 上游路徑、下游路徑：已對應的網路磁碟機路徑轉換成UNC格式。
         private string GetUnc(string tDir)
         {
-            bool bMap = false;
-            CalraTor.Utility.Log2.Log("UI::BeforeMapped :" + tDir);
+            bool notMapped = false;
+            Utility.Log2.Log("UI::BeforeMapped :" + tDir);
             if (tDir[1] == ':')
             {
-                Dictionary<string, string> strDd = CalraTor.TcpHelper.MappedDrivers;
-                if (!strDd.ContainsKey(tDir.Substring(0, 2).ToUpper())) bMap = true;
-                if (!bMap) tDir = CalraTor.TcpHelper.Wmi(tDir.Substring(0, 2)) + (tDir.Length > 2 ? tDir.Substring(2) : string.Empty);
+                Dictionary<string, string> mappedDrivers = TcpHelper.MappedDrivers;
+                if (!mappedDrivers.ContainsKey(tDir.Substring(0, 2).ToUpper())) notMapped = true;
+                if (!notMapped) tDir = TcpHelper.Wmi(tDir.Substring(0, 2)) + (tDir.Length > 2 ? tDir.Substring(2) : string.Empty);
             }
-            CalraTor.Utility.Log2.Log("UI::AfterMapped. :" + tDir);
+            Utility.Log2.Log("UI::AfterMapped. :" + tDir);
             return tDir;
         }
 
@@ -386,7 +385,7 @@ namespace PridaTix
             {
                 System.Windows.Forms.FolderBrowserDialog folderPicker = new System.Windows.Forms.FolderBrowserDialog();
                 folderPicker.ShowDialog();
-                List<string> arrList1 = new List<string>();
+                List<string> srcList = new List<string>();
                 // 已經存在相同路徑的不可再加入。
                 if (folderPicker.SelectedPath != "")
                 {
@@ -394,19 +393,19 @@ namespace PridaTix
                     {
                         foreach (object name in lsbSrcDirs.Items)
                         {
-                            arrList1.Add(name.ToString());
+                            srcList.Add(name.ToString());
                         }
                         bool bExist = false;
-                        foreach (string path in arrList1)
+                        foreach (string path in srcList)
                         {
-                            System.IO.FileAttributes attr = System.IO.File.GetAttributes(@path);
-                            if ((attr & System.IO.FileAttributes.Directory) == System.IO.FileAttributes.Directory)
+                            FileAttributes attr = File.GetAttributes(path);
+                            if ((attr & FileAttributes.Directory) == FileAttributes.Directory)
                             {
                                 // 新選取的路徑包含現有來源路徑
-                                string[] subDirs = System.IO.Directory.GetDirectories(folderPicker.SelectedPath, "*", System.IO.SearchOption.AllDirectories);
+                                string[] subDirs = Directory.GetDirectories(folderPicker.SelectedPath, "*", SearchOption.AllDirectories);
                                 if (subDirs != null && subDirs.Count(o => o.ToUpper() == path.ToUpper()) > 0) bExist = true;
                                 // 新選取的路徑為現有來源路徑之子目錄
-                                string[] innerDirs = System.IO.Directory.GetDirectories(path, "*", System.IO.SearchOption.AllDirectories);
+                                string[] innerDirs = Directory.GetDirectories(path, "*", SearchOption.AllDirectories);
                                 if (innerDirs != null && innerDirs.Count(o => o.ToUpper() == folderPicker.SelectedPath.ToUpper()) > 0) bExist = true;
                             }
                         }
@@ -415,12 +414,12 @@ namespace PridaTix
                             MessageBox.Show("選擇的來源路徑已包含目前來源資料!", "訊息");
                             return;
                         }
-                        arrList1.Add(folderPicker.SelectedPath);
-                        lsbSrcDirs.ItemsSource = ((IEnumerable)arrList1);
+                        srcList.Add(folderPicker.SelectedPath);
+                        lsbSrcDirs.ItemsSource = srcList;
                     }
                     else
                     {
-                        System.Windows.MessageBox.Show("來源路徑已存在!", "訊息");
+                        MessageBox.Show("來源路徑已存在!", "訊息");
                     }
                 }
             }
@@ -452,10 +451,10 @@ namespace PridaTix
                         bool ifExist = false;
                         foreach (string path in arrList)
                         {
-                            System.IO.FileAttributes attr = System.IO.File.GetAttributes(@path);
-                            if ((attr & System.IO.FileAttributes.Directory) == System.IO.FileAttributes.Directory)
+                            FileAttributes attr = File.GetAttributes(path);
+                            if ((attr & FileAttributes.Directory) == FileAttributes.Directory)
                             {
-                                string[] files = System.IO.Directory.GetFiles(@path, "*", System.IO.SearchOption.AllDirectories);
+                                string[] files = Directory.GetFiles(path, "*", SearchOption.AllDirectories);
                                 if (files.Length > 0)
                                 {
                                     if (files.Count(o => o.ToUpper() == fpath.ToUpper()) > 0)
@@ -477,7 +476,7 @@ namespace PridaTix
                         if (!ifExist)
                             arrList.Add(fpath);
                     }
-                    lsbSrcDirs.ItemsSource = ((IEnumerable)arrList);
+                    lsbSrcDirs.ItemsSource = arrList;
                     if (fileR.Count > 0)
                         MessageBox.Show(string.Join(", ", fileR) + " 已包含目前來源資料!", "訊息");
                 }
@@ -504,12 +503,12 @@ namespace PridaTix
                             arrList.Add(name.ToString());
                         }
                         arrList.Remove(lsbSrcDirs.SelectedItem.ToString());
-                        lsbSrcDirs.ItemsSource = ((IEnumerable)arrList);
+                        lsbSrcDirs.ItemsSource = arrList;
                     }
                 }
                 else
                 {
-                    System.Windows.MessageBox.Show("請先選擇來源路徑再進行刪除!", "訊息");
+                    MessageBox.Show("請先選擇來源路徑再進行刪除!", "訊息");
                 }
             }
             catch (Exception ex)
@@ -519,7 +518,7 @@ namespace PridaTix
             }
         }
 
-        private void lsbSrcDirs_Drop(object sender, System.Windows.DragEventArgs e)
+        private void lsbSrcDirs_Drop(object sender, DragEventArgs e)
         {
             try
             {
@@ -528,14 +527,14 @@ namespace PridaTix
                 {
                     arrList.Add(name.ToString());
                 }
-                string[] datas = (string[])e.Data.GetData(System.Windows.DataFormats.FileDrop);
+                string[] datas = (string[])e.Data.GetData(DataFormats.FileDrop);
                 if (datas.Length > 0)
                 {
                     foreach (string path in datas)
                     {
-                        arrList.Add(path.ToString());
+                        arrList.Add(path);
                     }
-                    lsbSrcDirs.ItemsSource = ((IEnumerable)arrList);
+                    lsbSrcDirs.ItemsSource = arrList;
                 }
             }
             catch (Exception)
@@ -572,14 +571,14 @@ namespace PridaTix
                 string taskName = txtTaskName.Text.Trim();
                 if (string.IsNullOrEmpty(taskName)) return "請選輸入備份任務名稱!";
 
-                BackupClnt.SchxClient j = new BackupClnt.SchxClient(AppUtil.NXCopyProc);
-                if (j.ListAll().Count(o => (!IsModified || IsModified && o.Id != Id) && o.TaskName == taskName) > 0)
+                SchxClient client = new SchxClient(AppUtil.NXCopyProc);
+                if (client.ListAll().Count(o => (!IsModified || IsModified && o.Id != Id) && o.TaskName == taskName) > 0)
                     return "已存在相同的備份任務名稱，請重新輸入!";
 
                 if (!dpBackupAt.Value.HasValue && cbSchMode.SelectedIndex == 1) rmsg = "請輸入備份時間!";
                 else if (lsbSrcDirs.Items.Count < 1) rmsg = "請選擇至少一個來源資料夾!";
                 else if (string.IsNullOrEmpty(txtToDir.Text.Trim())) rmsg = "請選擇備份路徑!";
-                else if (txtToDir.Text.Length > 3 && System.Text.RegularExpressions.Regex.IsMatch(txtToDir.Text, "([/]|[:]|[*]|[?]|[\"]|[<]|[>]|[|])$")) rmsg = @"目的位置不可包含 \ / : * ? "" < > |";
+                else if (txtToDir.Text.Length > 3 && Regex.IsMatch(txtToDir.Text, "([/]|[:]|[*]|[?]|[\"]|[<]|[>]|[|])$")) rmsg = @"目的位置不可包含 \ / : * ? "" < > |";
                 else
                 {
                     foreach (object name in lsbSrcDirs.Items)
@@ -590,7 +589,7 @@ namespace PridaTix
                         if (txtToDir.Text.Trim().IndexOf(name.ToString()) != -1)
                         {
                             string dirName = txtToDir.Text.Trim().Substring(txtToDir.Text.Trim().LastIndexOf(@"\") + 1);
-                            string[] innerDir = System.IO.Directory.GetDirectories(name.ToString(), dirName, System.IO.SearchOption.AllDirectories);
+                            string[] innerDir = Directory.GetDirectories(name.ToString(), dirName, SearchOption.AllDirectories);
                             if (innerDir.Count() > 0) return "備份路徑不可為來源路徑下之子目錄!";
                         }
                     }

@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 
 namespace PridaTix {
   public partial class BackupList : Page {
@@ -16,14 +17,14 @@ namespace PridaTix {
 
     private async void btnRunNow_Click(object sender, RoutedEventArgs e) {
       try {
-        MessageBoxResult resMsg = MessageBox.Show("是否立即執行備份?", "訊息", System.Windows.MessageBoxButton.YesNo);
-        if (resMsg == System.Windows.MessageBoxResult.Yes) {
-          CalraTor.TaskItem taskItem = (sender as System.Windows.FrameworkElement).DataContext as CalraTor.TaskItem;
-          bool IsRunCopy = false;
+        MessageBoxResult resMsg = MessageBox.Show("是否立即執行備份?", "訊息", MessageBoxButton.YesNo);
+        if (resMsg == MessageBoxResult.Yes) {
+          CalraTor.TaskItem taskItem = (sender as FrameworkElement).DataContext as CalraTor.TaskItem;
+          bool isRunCopy = false;
           string cfgPath = System.IO.Path.Combine(CalraTor.SchxConfig.SchdDir, taskItem.Id + ".json");
           await NXCopy.ParseParams.doParseParams(new string[] { cfgPath });
-          IsRunCopy = true;
-          if (IsRunCopy) {
+          isRunCopy = true;
+          if (isRunCopy) {
             SchxUtil.Log.LogLines(string.Format("Execute {0} task success! Id:{1}", AppUtil.NXCopyProc.ExecFname, taskItem.Id));
             MessageBox.Show("立即備份已完成!", "訊息");
           } else {
@@ -39,10 +40,10 @@ namespace PridaTix {
 
     private void btnUpdJob_Click(object sender, RoutedEventArgs e) {
       try {
-        CalraTor.TaskItem i = (sender as System.Windows.FrameworkElement).DataContext as CalraTor.TaskItem;
-        Application.Current.Properties["Id"] = i.Id;
-        System.Windows.Controls.Frame frame = ((MainWindow)(Application.Current.MainWindow)).FramePG;
-        frame.NavigationService.Navigate(new Uri("Pages/BackupSet.xaml", UriKind.Relative), i);
+        CalraTor.TaskItem taskItem = (sender as FrameworkElement).DataContext as CalraTor.TaskItem;
+        Application.Current.Properties["Id"] = taskItem.Id;
+        Frame frame = ((MainWindow)Application.Current.MainWindow).FramePG;
+        frame.NavigationService.Navigate(new Uri("Pages/BackupSet.xaml", UriKind.Relative), taskItem);
       } catch (Exception ex) {
         AppUtil.Log.LogErrLines(string.Format("btnUpdJob_Click Exception:{0}\r\nSource:{1}\r\nStackTrace:{2}", ex.ToString(), ex.Source, ex.StackTrace));
         MessageBox.Show("備份任務資料時發生錯誤，請重新操作!", "訊息");
@@ -51,17 +52,17 @@ namespace PridaTix {
 
     private void btnDelJob_Click(object sender, RoutedEventArgs e) {
       try {
-        MessageBoxResult resMsg = MessageBox.Show("確認刪除任務？", "訊息", System.Windows.MessageBoxButton.YesNo);
-        if (resMsg == System.Windows.MessageBoxResult.Yes) {
-          CalraTor.TaskItem i = (sender as System.Windows.FrameworkElement).DataContext as CalraTor.TaskItem;
-          bool isRemoveTask = JobLists.SchxClnt.Remove(i.Id);
+        MessageBoxResult resMsg = MessageBox.Show("確認刪除任務？", "訊息", MessageBoxButton.YesNo);
+        if (resMsg == MessageBoxResult.Yes) {
+          CalraTor.TaskItem taskItem = (sender as FrameworkElement).DataContext as CalraTor.TaskItem;
+          bool isRemoveTask = JobLists.SchxClnt.Remove(taskItem.Id);
           if (isRemoveTask) {
-            SchxUtil.Log.Log(string.Format("Delete task success! Id:{0}", i.Id));
-            System.Windows.Data.ObjectDataProvider p_ObjectDataProvider = this.FindResource("dsBackupList") as System.Windows.Data.ObjectDataProvider;
-            p_ObjectDataProvider.Refresh();
+            SchxUtil.Log.Log(string.Format("Delete task success! Id:{0}", taskItem.Id));
+            ObjectDataProvider dataProvider = this.FindResource("dsBackupList") as ObjectDataProvider;
+            dataProvider.Refresh();
             MessageBox.Show("刪除備份任務成功!", "訊息");
           } else {
-            SchxUtil.Log.Log(string.Format("Delete task Err! Id:{0}", i.Id));
+            SchxUtil.Log.Log(string.Format("Delete task Err! Id:{0}", taskItem.Id));
             MessageBox.Show("刪除備份任務失敗!", "訊息");
           }
         }
@@ -74,26 +75,23 @@ namespace PridaTix {
     private async void btnRestore_Click(object sender, RoutedEventArgs e) {
       try {
         MessageBoxResult resMsg = MessageBox.Show("是否執行還原?", "訊息", MessageBoxButton.YesNo);
-        if (resMsg == System.Windows.MessageBoxResult.Yes) {
+        if (resMsg == MessageBoxResult.Yes) {
           CalraTor.TaskItem taskItem = (sender as FrameworkElement).DataContext as CalraTor.TaskItem;
           Guid id = taskItem.Id;
           try {
             CalraTor.SchxData data = JobLists.SchxClnt.ListTask(id);
             bool ok = true;
             if (data != null) {
-              int r = data.TaskItem.TargetList.Count;
-              int seqId = 0;
-              int bottomId = seqId + 1;
-              for (int firstOne = 0; firstOne < r; ++firstOne) {
-                Guid kinId = data.TaskItem.TargetList[firstOne].Id;
-                ExecNXCopy.FileCopyJob retFc = await ExecNXCopy.FileCopyJob.RebuildBackupProject(data, kinId);
-                ExecNXCopy.FileCopyJob fc0 = retFc;
-                if (fc0 != null) {
+              int targetCount = data.TaskItem.TargetList.Count;
+              for (int i = 0; i < targetCount; ++i) {
+                Guid targetId = data.TaskItem.TargetList[i].Id;
+                ExecNXCopy.FileCopyJob fc = await ExecNXCopy.FileCopyJob.RebuildBackupProject(data, targetId);
+                if (fc != null) {
                   // restore one backup project path on the nas.
-                  bool deleEnd = false;
-                  await restoreFrom(fc0, fc0.TargetRootHostJobDriverFolder.Path, deleEnd);
+                  bool deleteEnd = false;
+                  await restoreFrom(fc, fc.TargetRootHostJobDriverFolder.Path, deleteEnd);
                 }
-                if ((!fc0.backUpOk))
+                if ((!fc.backUpOk))
                   ok = false;
               } // for
             } // data != null
@@ -105,26 +103,26 @@ namespace PridaTix {
             SchxUtil.Log.LogErrLines(string.Format("Execute {0} task Err! Id:{1}", AppUtil.NXCopyProc.ExecFname, taskItem.Id));
             MessageBox.Show("還原失敗，請重新操作!", "訊息");
           }
-        } // resMsg == System.Windows.MessageBoxResult.Yes
+        } // resMsg == MessageBoxResult.Yes
       } catch (Exception ex) {
         AppUtil.Log.LogErrLines(string.Format("btnRestore_Click Exception:{0}\r\nSource:{1}\r\nStackTrace:{2}", ex.ToString(), ex.Source, ex.StackTrace));
         MessageBox.Show("還原時發生錯誤，請重新操作!", "訊息");
       }
     }
 
-    private async Task restoreFrom(ExecNXCopy.FileCopyJob fc, string tgtPathStr, bool deleEnd) {
+    private async Task restoreFrom(ExecNXCopy.FileCopyJob fc, string tgtPathStr, bool deleteEnd) {
       string srcNoRoot = fc.getSrcFolderNoRoot(fc.SrcFullPath);
-      if (deleEnd) {
+      if (deleteEnd) {
         string diskDriver = "DRV_" + fc.SrcFullPath.Substring(0, 1);
-        await RestoreAll(fc, srcNoRoot, (tgtPathStr + "\\" + diskDriver), deleEnd);
+        await RestoreAll(fc, srcNoRoot, (tgtPathStr + "\\" + diskDriver), deleteEnd);
       } else {
-        await RestoreAll(fc, srcNoRoot, tgtPathStr, deleEnd);
+        await RestoreAll(fc, srcNoRoot, tgtPathStr, deleteEnd);
       }
     }
 
-    private async Task RestoreAll(ExecNXCopy.FileCopyJob fc, string srcNoRoot, string tgtPathStr, bool deleEnd) {
+    private async Task RestoreAll(ExecNXCopy.FileCopyJob fc, string srcNoRoot, string tgtPathStr, bool deleteEnd) {
       try {
-        await fc.RestoreFromNas((tgtPathStr + "\\" + srcNoRoot), deleEnd);
+        await fc.RestoreFromNas((tgtPathStr + "\\" + srcNoRoot), deleteEnd);
       } catch (Exception) {
         fc.backUpOk = false;
       }
