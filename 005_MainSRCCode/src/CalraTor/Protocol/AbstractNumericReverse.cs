@@ -108,33 +108,33 @@ namespace CalraTor
         {
             get
             {
-                Byte[] Value = new byte[arrayLen];
-                dataArray.CopyTo(Value, 0);
-                System.Array.Reverse(Value);
-                return Value;
+                Byte[] reversed = new byte[arrayLen];
+                dataArray.CopyTo(reversed, 0);
+                System.Array.Reverse(reversed);
+                return reversed;
             }
             set
             {
-                Byte[] Value = new byte[arrayLen];
-                value.CopyTo(Value, 0);
-                System.Array.Reverse(Value);
-                dataArray = Value;
+                Byte[] reversed = new byte[arrayLen];
+                value.CopyTo(reversed, 0);
+                System.Array.Reverse(reversed);
+                dataArray = reversed;
             }
         }
 
         public static string CmdName(UInt32 id)
         {
-            bool is_resp = false;
+            bool isResp = false;
             string name = "Unknown";
 
             if (id > 0x80000000)
             {
-                is_resp = true;
+                isResp = true;
                 id &= 0x0fffffff;
             }
 
 
-            if (is_resp)
+            if (isResp)
             {
                 id |= 0x80000000;
                 name += "_resp";

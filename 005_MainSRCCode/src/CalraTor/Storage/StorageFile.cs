@@ -6,17 +6,17 @@ using System.Threading.Tasks;
 namespace CalraTor {
   public class StorageFile :  IStorageItem {
     public StorageFile(string tgtName) {      
-      filer = new FileInfo(tgtName);
+      fileInfo = new FileInfo(tgtName);
     }
-    System.IO.FileInfo filer;
+    FileInfo fileInfo;
     BasicProperties basicProperties;
     public static Task<StorageFile> GetFileFromPathAsync(string tgtName) {
       Task<StorageFile> task = Task.Run(() => {
-        FileInfo F0 = new FileInfo(tgtName);
-        if (F0.Exists == false) {
-          string tym = "File not exist: "+ tgtName;
-          TcpHelper.LogSTO.Log(tym);
-          throw new Exception(tym);
+        FileInfo file = new FileInfo(tgtName);
+        if (file.Exists == false) {
+          string message = "File not exist: "+ tgtName;
+          TcpHelper.LogSTO.Log(message);
+          throw new Exception(message);
         }
         return new StorageFile(tgtName);
       });
@@ -24,13 +24,13 @@ namespace CalraTor {
     }
 
     public Task<IStorageItem> TryGetItemAsync(string path) {
-      FileInfo F0 = new FileInfo(path);
-      if (F0.Exists == false) return Task.FromResult(Directory.Exists(path) ? (IStorageItem)new StorageFolder(path) : null);
-      Task<IStorageItem> task = Task.Run(() => { return (IStorageItem )new StorageFile (F0.FullName); });
+      FileInfo file = new FileInfo(path);
+      if (file.Exists == false) return Task.FromResult(Directory.Exists(path) ? (IStorageItem)new StorageFolder(path) : null);
+      Task<IStorageItem> task = Task.Run(() => { return (IStorageItem )new StorageFile (file.FullName); });
       return task;
     }
     public Task DeleteAsync() {
-      Task task = Task.Run(() => { System.IO.File.Delete(filer.FullName); });
+      Task task = Task.Run(() => { System.IO.File.Delete(fileInfo.FullName); });
       return task;
     }
     /// <summary>
@@ -39,12 +39,12 @@ namespace CalraTor {
     /// <returns></returns>
     public Task<IReadOnlyList<StorageFolder>> GetFoldersAsync() {
       Task<IReadOnlyList<StorageFolder>> task = Task.Run<IReadOnlyList<StorageFolder>>( () => {
-        string[] strs = System.IO.Directory.GetDirectories(filer.Directory.FullName);
-        List<StorageFolder> stfs = new List<StorageFolder>(strs.Length);
-        foreach (string s in strs) {
-          stfs.Add( new StorageFolder(s));
+        string[] dirs = System.IO.Directory.GetDirectories(fileInfo.Directory.FullName);
+        List<StorageFolder> folders = new List<StorageFolder>(dirs.Length);
+        foreach (string s in dirs) {
+          folders.Add( new StorageFolder(s));
         }
-          return stfs;
+          return folders;
       });
       return task;    
     }
@@ -58,7 +58,7 @@ namespace CalraTor {
     /// <returns></returns>
     public Task<StorageFile> CopyAsync(StorageFolder fld, string filename,NameCollisionOption op= NameCollisionOption.ReplaceExisting) {
       Task<StorageFile> task = Task.Run(() => {
-        System.IO.File.Copy(filer.FullName, System.IO.Path.Combine(fld.Path, filename), op == NameCollisionOption.ReplaceExisting);
+        System.IO.File.Copy(fileInfo.FullName, System.IO.Path.Combine(fld.Path, filename), op == NameCollisionOption.ReplaceExisting);
         return new StorageFile(System.IO.Path.Combine(fld.Path, filename));
       });
       return task;
@@ -66,7 +66,7 @@ namespace CalraTor {
 
     public Task<BasicProperties> GetBasicPropertiesAsync() {
       Task<BasicProperties> task = Task.Run(()=> {
-        DateTime dt = filer.LastWriteTime;
+        DateTime dt = fileInfo.LastWriteTime;
         if (basicProperties == null) basicProperties = new BasicProperties();
         basicProperties. DateModified =dt;
         return basicProperties;
@@ -79,10 +79,10 @@ namespace CalraTor {
       else return false;
     }
     public string Name {
-      get { if (filer == null) return string.Empty; else return filer.Name; }
+      get { if (fileInfo == null) return string.Empty; else return fileInfo.Name; }
     }
     public string Path {
-      get { if (filer == null) return string.Empty; else return filer.FullName; }
+      get { if (fileInfo == null) return string.Empty; else return fileInfo.FullName; }
     }
   }
   public class BasicProperties {
