@@ -7,11 +7,11 @@ namespace Arc2015
     public class ArcJobRecord
     {
         static readonly int RecordRoom = 400;
-        static List<RecordItem> pvList = new List<RecordItem>(RecordRoom);
+        static List<RecordItem> deletedList = new List<RecordItem>(RecordRoom);
         public static List<RecordItem> DeletedList
         {
-            get { return pvList; }
-            private set { pvList = value; }
+            get { return deletedList; }
+            private set { deletedList = value; }
         }
         static object LockerRecord = new object();
 

@@ -20,15 +20,15 @@ namespace Arc2015
         /// <summary>
         /// recordList of tasklist
         /// </summary>
-        static List<TaskItem> pvList = new List<TaskItem>(TaskRoom);
+        static List<TaskItem> todolist = new List<TaskItem>(TaskRoom);
 
         /// <summary>
         /// Todo任務紀錄
         /// </summary>
         public static List<TaskItem> Todolist
         {
-            get { return pvList; }
-            private set { pvList = value; }
+            get { return todolist; }
+            private set { todolist = value; }
         }
 
         /// <summary>
