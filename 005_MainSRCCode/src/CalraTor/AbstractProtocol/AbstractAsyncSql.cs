@@ -93,7 +93,7 @@ namespace CalraTor
 
         public static string LogProperty(IQueryable<T> st)
         {
-            string CrLf = string.Empty;
+            string text = string.Empty;
             bool first = true;
             string delimiter = " ";
             Type targetType = typeof(T);
@@ -110,13 +110,13 @@ namespace CalraTor
                         typeCate = typeName + "=>";
                         typeName = ptype.GetGenericArguments()[0].Name;
                     }
-                    CrLf += first ? string.Empty : delimiter + pi.Name + " (" + typeCate + typeName + "): " + (pi.GetValue(obj) ?? "Null");
+                    text += first ? string.Empty : delimiter + pi.Name + " (" + typeCate + typeName + "): " + (pi.GetValue(obj) ?? "Null");
                     first = false;
                 }
-                CrLf += "\r\n";
+                text += "\r\n";
             }
-            CrLf += "\r\n";
-            return CrLf;
+            text += "\r\n";
+            return text;
         }
     }
 }

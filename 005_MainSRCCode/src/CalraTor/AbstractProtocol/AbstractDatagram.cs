@@ -70,7 +70,6 @@ namespace CalraTor
                 if (oldBytesCount > 0) Payload.CopyTo(newBuff, 0);
                 for (int i = 0; i < length; i++)
                     newBuff[oldBytesCount + i] = buff[startIndex + i];
-                payload = null;
                 payload = newBuff;
                 return true;
             }
@@ -80,17 +79,17 @@ namespace CalraTor
         public virtual int FindIndexOf(byte[] delimiter, int buffLen)
         {
             if (buffLen < 0) throw new Exception("Datagram.BytesRead is less than 0.");
-            int dimitLen = delimiter.Length;
-            byte[] stickingOut = new byte[dimitLen];
+            int delimiterLen = delimiter.Length;
+            byte[] stickingOut = new byte[delimiterLen];
             int stickingOutLen = 0;
             int lookAt = 0;
             int match = 0;
             if (Payload != null)
             {
                 stickingOutLen = payload.Length;
-                lookAt = stickingOutLen - dimitLen + 1;
+                lookAt = stickingOutLen - delimiterLen + 1;
                 if (lookAt < 0 || buffLen==0) lookAt = 0;
-                for (int i = lookAt; i < stickingOutLen && match < dimitLen - 1; i++, match++)
+                for (int i = lookAt; i < stickingOutLen && match < delimiterLen - 1; i++, match++)
                     stickingOut[i - lookAt] = payload[i];
             }
 
@@ -100,28 +99,28 @@ namespace CalraTor
                 top = 3;   // at least jump over first protocol status code 2bytes and delimiter 1byte
                 for (; top < stickingOutLen; top++)
                 {
-                    stickingOut[dimitLen - 1] = payload[top];
+                    stickingOut[delimiterLen - 1] = payload[top];
                     match = top;
-                    for (int i = 0; i < dimitLen; i++)
+                    for (int i = 0; i < delimiterLen; i++)
                     {
                         if (stickingOut[i] != delimiter[i]) match = -1;
-                        if (i < dimitLen - 1) stickingOut[i] = stickingOut[i + 1];
+                        if (i < delimiterLen - 1) stickingOut[i] = stickingOut[i + 1];
                     }
                     if (match > -1) return match;
                 }
             }
             else
             {
-                for (; match < dimitLen - 1; match++) stickingOut[match] = buffer[top++];
+                for (; match < delimiterLen - 1; match++) stickingOut[match] = buffer[top++];
                 for (; top < buffLen; top++)
                 {
                     #region start main body
-                    stickingOut[dimitLen - 1] = buffer[top];
+                    stickingOut[delimiterLen - 1] = buffer[top];
                     match = top;
-                    for (int i = 0; i < dimitLen; i++)
+                    for (int i = 0; i < delimiterLen; i++)
                     {
                         if (stickingOut[i] != delimiter[i]) match = -1;
-                        if (i < dimitLen - 1) stickingOut[i] = stickingOut[i + 1];
+                        if (i < delimiterLen - 1) stickingOut[i] = stickingOut[i + 1];
                     }
                     if (match > -1) return match;
                     #endregion start main body
