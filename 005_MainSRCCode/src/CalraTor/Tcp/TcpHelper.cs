@@ -448,7 +448,7 @@ namespace CalraTor
       }
       catch (SocketException se) {
         sto.SocketError = se.ErrorCode;
-        if (AbstractStateObject.VerboseLog || se.ErrorCode != 10054) sto.logError("SocketErrorCode: " + se.ErrorCode + "\r\n" + se, "ReceiveCallback");
+        if (AbstractStateObject.VerboseLog || se.ErrorCode != (int)SocketError.ConnectionReset) sto.logError("SocketErrorCode: " + se.ErrorCode + "\r\n" + se, "ReceiveCallback");
         RecycleSocket(socket, sto);
         try { sto.JProtocol.ReceiveResult(-1); }
         catch (Exception ex) {
