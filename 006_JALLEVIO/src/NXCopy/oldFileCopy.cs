@@ -212,7 +212,7 @@ namespace NXCopy
         };
     }
 
-    public class NXSqLHelper
+    public class NXSqlHelper
     {
         private static string DbConnStr = ConfigurationManager.ConnectionStrings["DbConn"].ConnectionString;
 
