@@ -38,7 +38,7 @@ namespace CalraTor
         public xstring(string value) : base(0, 0, false) { this.CoreValue = value; }
         public xstring(int minP, int maxP) : base(minP, maxP, false) { }
 
-        public override bool ZeroPadding { get { return zeroPading; } set { zeroPading = value; } }
-        private bool zeroPading = false;
+        public override bool ZeroPadding { get { return zeroPadding; } set { zeroPadding = value; } }
+        private bool zeroPadding = false;
     }
 }

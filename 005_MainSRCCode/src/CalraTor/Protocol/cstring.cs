@@ -22,7 +22,7 @@ namespace CalraTor
         public cstring(int minP, int maxP, bool zpad) : base(minP, maxP, zpad) { this.zpad = zpad; }
         public static implicit operator cstring(string s) { return new cstring(s); }
 
-        /// <summary>Accessing the  zeroPading .</summary>
+        /// <summary>Accessing the  zeroPadding .</summary>
         public override bool ZeroPadding { get { return this.zpad; } }
         public int Length { get { return this.array.Length; } }
 
