@@ -67,12 +67,31 @@ namespace NasBackup.Tests
             var due = Schedule(ScheduleMode.Day, ThisMinute());
             var later = Schedule(ScheduleMode.Day, DateTime.Now.AddMinutes(2).ToString("HH:mm"));
             var otherDay = Schedule(ScheduleMode.Week, "23:59", t => t.SchParam = ((int)DateTime.Today.AddDays(1).DayOfWeek).ToString());
+            var halfWritten = Schedule(ScheduleMode.Day, "23:59");
+            string whole = File.ReadAllText(SchdFile(halfWritten));
+            File.WriteAllText(SchdFile(halfWritten), whole.Substring(0, whole.Length / 2));
             SchxTaskMain.DailyTask.RunCheck(DateTime.Now);
             WaitFor(() => BackedUp(due));
             Assert.True(Enrolled(later));
             Assert.False(BackedUp(later));
             Assert.False(Enrolled(otherDay));
+            Assert.False(Enrolled(halfWritten));
+
+            File.WriteAllText(SchdFile(halfWritten), whole);
+            SchxTaskMain.DailyTask.RunCheck(DateTime.Now);
+            Assert.True(Enrolled(halfWritten));
+            archiveJob<string> job;
+            lock (TaskArc.Locker) job = TaskArc.TaskArcList.Where(j => j.Id == later.TaskItem.Id || j.Id == halfWritten.TaskItem.Id).OrderBy(j => j.SeqId).Last();
+            Assert.Equal(job.SeqId.ToString(), TaskArc.AddTask(job.ExecFname, job.ProcCommand, job.RunAt, job.Id, job.Name));
+
+            halfWritten.TaskItem.TargetList.Add(new TargetItem { Id = Guid.NewGuid(), From = "/src", To = "/nas" });
+            File.WriteAllText(SchdFile(halfWritten), JsonConvert.SerializeObject(halfWritten));
+            new DailyTask().RunCheck(DateTime.Now);
+            lock (TodoJobRecord.Locker) Assert.Equal(2, TodoJobRecord.Todolist.Single(t => t.Id == halfWritten.TaskItem.Id).TargetList.Count);
+            Assert.True(Enrolled(halfWritten));
             TaskArc.DeleteTask(later.TaskItem.Id);
+            TaskArc.DeleteTask(halfWritten.TaskItem.Id);
+            File.Delete(SchdFile(halfWritten));
         }
 
         [Fact]

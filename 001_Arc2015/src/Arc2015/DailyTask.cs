@@ -109,7 +109,7 @@ namespace Arc2015
         void SystemEvents_TimeChanged(object sender, EventArgs e)
         {
             Log.AddInfo("Time changed! It is now:" + DateTime.Now);
-            checkedJobs.Clear();
+            checkedJobs = new List<string>();
             DeleteAllTodos(); //由於秒數會歸0，所以直接刪除，交由下個檢查週期，由驅動檔重新建立.
         }
 
@@ -121,7 +121,11 @@ namespace Arc2015
             if (Todolist.Count > 0)
             {
                 //刪除TaskArcList過期資料.
-                var delList = TaskArc.TaskArcList.ToList();
+                List<archiveJob<string>> delList = null;
+                lock (TaskArc.Locker)
+                {
+                    delList = TaskArc.TaskArcList.ToList();
+                }
                 foreach (var item in delList)
                 {
                     TaskArc.DeleteTask(item.Id, false);
@@ -186,6 +190,7 @@ namespace Arc2015
                     {
                         Ite2EventLog.WriteError(String.Format("DailyTask RunCheck foreach config Exception:{0}\r\nSource:{1}\r\nStackTrace:{2}\r\ncfgPath:{3}", ex.ToString(), ex.Source, ex.StackTrace, cfgPath), 4000);
                         Log.AddError(ex, "DailyTask RunCheck foreach config Exception, cfgPath:{0}", cfgPath);
+                        schdCfgs = schdCfgs.Where(o => o != cfgPath).ToArray();
                     }
                 }
                 exeChkJobs = null;
@@ -422,7 +427,7 @@ namespace Arc2015
                     var todoTgtList = todoItem.TargetList.Select(t => t.Id);
                     var schTgtList = schxItem.TargetList.Select(d => d.Id);
                     var modTargetList = todoTgtList.Union(schTgtList).ToList();
-                    modTargetList.RemoveAll(o => schTgtList.Count(d => d == o) > 0);
+                    modTargetList.RemoveAll(o => schTgtList.Count(d => d == o) > 0 && todoTgtList.Count(t => t == o) > 0);
                     if (modTargetList.Count > 0) isModified = true;
 
                     //todolist工作有修改， 則刪除待辦工作

@@ -165,7 +165,7 @@ namespace Arc2015
                 {
                     Task.Factory.StartNew(ChkSweptFunc, initDay, TaskCreationOptions.LongRunning | TaskCreationOptions.AttachedToParent);
                     Utility.Log.AddInfo("MidnightInitSwept init next swept!initDay.Date != now.Date");
-                    HoursFunctor.BeginInvoke(initRun.AddHours(hrsCycle), hrsCycle, null, null);
+                    HoursFunctor.BeginInvoke(initRun, hrsCycle, null, null);
                 }
                 else
                 {

@@ -79,10 +79,13 @@ namespace Arc2015
                     Utility.Log.AddInfo("待辦工作已刪除，工作已取消! Task was cancelled before it got started.Id:{0}", this.Id);
                     return false;
                 }
-                if (this.parent.Count(o => o.Id == this.Id) == 0)
+                lock (TaskArc.Locker)
                 {
-                    Utility.Log.AddInfo("Task not found! Id: " + this.Id);
-                    return false;
+                    if (this.parent.Count(o => o.Id == this.Id) == 0)
+                    {
+                        Utility.Log.AddInfo("Task not found! Id: " + this.Id);
+                        return false;
+                    }
                 }
                 isExecOk = this.ExecuteNow();
             }
@@ -137,6 +140,7 @@ namespace Arc2015
                 if (idIndex>0)
                 {
                     Utility.Log.AddNote("TaskArc has been enrolled!! Id:{0}, RunAt:{1}, command:{2}", this.Id, this.pvRunAt, this.pvCommand);
+                    this.seqId = TaskArc.TaskArcList.First(o => o.Id == this.Id).SeqId;
                     return true;
                 }
                 prnt.Add(this);
