@@ -91,6 +91,9 @@ namespace NasBackup.Tests
             Assert.False(File.Exists(dst));
 
             Assert.Equal("hi", ProcessUtil.Execute("echo", "hi").Trim());
+            var flooding = System.Threading.Tasks.Task.Run(() => ProcessUtil.Execute("sh", "-c \"head -c 200000 /dev/zero >&2; echo ok\""));
+            Assert.True(flooding.Wait(60000));
+            Assert.Equal("", flooding.Result);
             Assert.Equal(new[] { "abc", "de" }, "abcde".SplitByLength(3).ToArray());
         }
 
@@ -116,6 +119,10 @@ namespace NasBackup.Tests
             Assert.ThrowsAny<Exception>(() => file.CopyAsync(sub, "g.txt", NameCollisionOption.FailIfExists).Wait());
             Assert.Equal("kept", File.ReadAllText(Path.Combine(sub.Path, "g.txt")));
             Assert.Equal(dir, sub.GetParentAsync().Result.GetParentAsync().Result.Path);
+            var copied = StorageFile.GetFileFromPathAsync(Path.Combine(sub.Path, "g.txt")).Result;
+            Assert.NotEqual(new DateTime(2020, 1, 2), copied.GetBasicPropertiesAsync().Result.DateModified);
+            File.SetLastWriteTime(copied.Path, new DateTime(2020, 1, 2));
+            Assert.Equal(new DateTime(2020, 1, 2), copied.GetBasicPropertiesAsync().Result.DateModified);
             sub.RenameAsync("c").Wait();
             Assert.True(Directory.Exists(Path.Combine(dir, "a", "c")));
             folder.DeleteAsync().Wait();
@@ -252,6 +259,13 @@ namespace NasBackup.Tests
         public void VariableCstringKeepsItsValueBeforeTheNextField()
         {
             Assert.Equal(8, new cstring(4, 8, false) { CoreValue = "abcde" }.Array.Length);
+            var unset = new cstring(4, 4);
+            unset.Array = null;
+            Assert.Equal(4, unset.Array.Length);
+            var tail = new cstring(4, 4);
+            tail.SaveArray(Encoding.ASCII.GetBytes("xyzab"), 3);
+            Assert.Equal("ab", tail.CoreValue.TrimEnd('\0'));
+            Assert.Equal(4, tail.Array.Length);
             var wide = new cstring("\u4E2D\u6587\u5B57", 4, 6);
             Assert.Equal("\u4E2D\u6587", wide.CoreValue);
             Assert.InRange(wide.Array.Length, 4, 6);
@@ -303,6 +317,7 @@ namespace NasBackup.Tests
             Assert.Equal("http://a", facade.GetBipRspUrl(key));
             Assert.Equal("http://a", added);
             Assert.Contains("http://a", facade.AllUrls);
+            Assert.Null(facade.GetBipRspUrl(key + 1000));
         }
 
         [Fact]

@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace CalraTor
 {
 	public abstract class ExecProcBase
@@ -18,6 +20,12 @@ namespace CalraTor
 
 
 		public abstract string GetExecCommand<T>(T execData);
+
+		/// <summary>One argument in quotes, read back as it is by the program's argument parser.</summary>
+		protected static string QuoteArgument(string value)
+		{
+			return "\"" + Regex.Replace(Regex.Replace(value, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
+		}
 
 		public virtual string GetExecCommandFormat()
 		{

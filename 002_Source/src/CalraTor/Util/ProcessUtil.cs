@@ -19,7 +19,7 @@ namespace CalraTor
 		{
 			string ret = string.Empty;
 			int retry = 0;
-			Process proc;
+			Process proc = null;
 			
 			while(true)
 			{
@@ -35,8 +35,9 @@ namespace CalraTor
 					proc.StartInfo.RedirectStandardError = true;
 
 					proc.Start();												//アプリケーションの実行開始
+					var errorReading = proc.StandardError.ReadToEndAsync();
 					string processOutput = proc.StandardOutput.ReadToEnd();
-					string processError = proc.StandardError.ReadToEnd();
+					string processError = errorReading.Result;
 
 					if( string.IsNullOrEmpty(processOutput) == false && string.IsNullOrEmpty(processError) == true )
 					{
@@ -45,7 +46,7 @@ namespace CalraTor
 					}
 					else
 					{
-						Utility.Log.AddError("Execute process Err:{0}\r\ncommand:{1}\r\noutput:{2}", processError, tnFname, command);
+						Utility.Log.AddError("Execute process Err:{0}\r\ncommand:{1} {2}\r\noutput:{3}", processError, tnFname, command, processOutput);
 
 						Thread.Sleep(1000);
 						++retry;
@@ -59,6 +60,10 @@ namespace CalraTor
 				catch(Exception ex)
 				{
 					Utility.Log.AddError(ex, "Execute process Exception, command:{0}, result:{1}", command, ret);
+				}
+				finally
+				{
+					if (proc != null) proc.Dispose();
 				}
 				break;
 			}
