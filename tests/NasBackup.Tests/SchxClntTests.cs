@@ -29,6 +29,10 @@ namespace NasBackup.Tests
             Assert.NotEqual(oldTarget, client.ListTask(data.TaskItem.Id).TaskItem.TargetList[0].Id);
             Assert.Contains(client.ListAll(), t => t.Id == data.TaskItem.Id);
             Assert.Null(client.ListTask(Guid.NewGuid()));
+            var noTargets = client.ListTask(data.TaskItem.Id);
+            noTargets.TaskItem.TargetList = null;
+            Assert.Equal("", client.Update(noTargets));
+            Assert.False(File.Exists(Trigger(id)));
 
             string newId = client.Update(data);
             Assert.NotEqual(id, newId);
@@ -41,6 +45,11 @@ namespace NasBackup.Tests
             var now = Task("/nas", "/src");
             string runId = client.RunNow(now);
             Assert.Equal(ScheduleMode.Now, JsonConvert.DeserializeObject<SchxData>(File.ReadAllText(Schd(runId))).TaskItem.ScheduleMode);
+            File.Delete(Schd(runId));
+            var rerun = JsonConvert.DeserializeObject<SchxData>(JsonConvert.SerializeObject(now));
+            rerun.TaskItem.TaskName = "rerun";
+            Assert.Equal(runId, client.RunNow(rerun));
+            Assert.Equal("rerun", client.ListAll().Single(t => t.Id.ToString() == runId).TaskName);
             Assert.True(client.RunExecNow(Task("/nas", "/src")));
             File.Delete(Schd(runId));
         }

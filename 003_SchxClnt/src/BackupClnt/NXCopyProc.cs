@@ -37,7 +37,7 @@ namespace BackupClnt
                 if (string.IsNullOrEmpty(pUserName) || string.IsNullOrEmpty(pPassword))
                     execCommand = string.Format(execCmdFormat, pFrom, pTo, pRecursive);
                 else
-                    execCommand = string.Format(execLoginCmdFormat, pFrom, pTo, pRecursive, pUserName, pPassword);
+                    execCommand = string.Format(execLoginCmdFormat, pFrom, pTo, pRecursive, QuoteArgument(pUserName), QuoteArgument(pPassword));
             }
             catch (Exception ex)
             {

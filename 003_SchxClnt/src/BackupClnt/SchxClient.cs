@@ -190,7 +190,7 @@ namespace BackupClnt
                     isSuccess = true;
                     var tk = TaskList.SingleOrDefault(o => o.TaskItem.Id == schtk.TaskItem.Id);
                     if (tk == null) TaskList.Add(schtk);
-                    else tk = schtk;
+                    else TaskList[TaskList.IndexOf(tk)] = schtk;
                 }
             }
             catch (Exception ex)
@@ -216,7 +216,7 @@ namespace BackupClnt
                 {
                     var tk = TaskList.SingleOrDefault(o => o.TaskItem.Id == schtk.TaskItem.Id);
                     if (tk == null) TaskList.Add(schtk);
-                    else tk = schtk;
+                    else TaskList[TaskList.IndexOf(tk)] = schtk;
                 }
             }
             catch (Exception ex)
@@ -260,8 +260,7 @@ namespace BackupClnt
                 isSuccess = _schxXmlClnt.UpdateForClient(schtk);
                 if (isSuccess)
                 {
-                    var tk = TaskList.Single(o => o.TaskItem.Id == id);
-                    tk = schtk;
+                    TaskList[TaskList.FindIndex(o => o.TaskItem.Id == id)] = schtk;
 
                     Log.AddInfo("{0} IsUpdate Id:{1}", ExecProc.ExecFname, id);
                 }
@@ -284,12 +283,17 @@ namespace BackupClnt
             {
                 if (beforeId == default(Guid)) return id;
 
-                var isDelSucc = Remove(beforeId);
-                if (isDelSucc)
+                schtk.TaskItem.Id = Guid.NewGuid();
+                id = Create(schtk);
+                if (!string.IsNullOrEmpty(id))
                 {
-                    schtk.TaskItem.Id = Guid.NewGuid();
-                    id = Create(schtk);
-                    if (!string.IsNullOrEmpty(id)) Log.AddInfo("{0} Update success! New Id:{1}", ExecProc.ExecFname, id);
+                    var isDelSucc = Remove(beforeId);
+                    if (isDelSucc) Log.AddInfo("{0} Update success! New Id:{1}", ExecProc.ExecFname, id);
+                    else
+                    {
+                        Remove(Guid.Parse(id));
+                        id = string.Empty;
+                    }
                 }
             }
             catch (Exception ex)
@@ -328,11 +332,12 @@ namespace BackupClnt
         {
             string ret = string.Empty;
             int count = 0;
+            Process p = null;
             while (true)
             {
                 try
                 {
-                    Process p = new Process();
+                    p = new Process();
                     p.StartInfo = new ProcessStartInfo(tnFname, command);
                     p.StartInfo.UseShellExecute = false;
                     p.StartInfo.RedirectStandardInput = true;
@@ -343,8 +348,9 @@ namespace BackupClnt
                     p.Start();
 
                     StreamReader reader = p.StandardOutput;
+                    var errorReading = p.StandardError.ReadToEndAsync();
                     var output = reader.ReadToEnd();
-                    var error = p.StandardError.ReadToEnd();
+                    var error = errorReading.Result;
 
                     if (!string.IsNullOrEmpty(output) && string.IsNullOrEmpty(error))
                     {
@@ -353,7 +359,7 @@ namespace BackupClnt
                     }
                     else //只要newxcopy沒收到參數，或參數有誤
                     {
-                        Log.AddError("Execute process Err:{0}\r\ncommand:{1}\r\noutput:{2}", error, tnFname, command);
+                        Log.AddError("Execute process Err:{0}\r\ncommand:{1} {2}\r\noutput:{3}", error, tnFname, command, output);
                         Thread.Sleep(1000);
                         count++;
                         if (count > 3)
@@ -372,6 +378,10 @@ namespace BackupClnt
                 catch (Exception ex)
                 {
                     Log.AddError(ex, "Execute process Exception, command:{0}, result:{1}", command, ret);
+                }
+                finally
+                {
+                    if (p != null) p.Dispose();
                 }
                 break;
             }
