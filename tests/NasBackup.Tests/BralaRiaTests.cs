@@ -106,6 +106,12 @@ namespace NasBackup.Tests
             typeof(Ite2XmlConfig).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             Assert.Equal("WORKGROUP", Ite2XmlConfig.Instance.DomainName);
             Assert.Equal(written, File.ReadAllText(solterFile));
+
+            File.WriteAllText(solterFile, written.Substring(0, written.Length / 2));
+            typeof(Ite2XmlConfig).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            Assert.ThrowsAny<Exception>(() => Ite2XmlConfig.Instance);
+            Assert.Equal(written.Substring(0, written.Length / 2), File.ReadAllText(solterFile));
+            File.WriteAllText(solterFile, written);
         }
 
         [Fact]
@@ -165,6 +171,7 @@ namespace NasBackup.Tests
             Assert.True(GsmBuildData.CellNoNormalize("886912345678"));
             Assert.False(GsmBuildData.CellNoNormalize("8869x"));
             Assert.False(GsmBuildData.CellNoNormalize("0212345678"));
+            Assert.False(GsmBuildData.CellNoNormalize(""));
         }
     }
 }

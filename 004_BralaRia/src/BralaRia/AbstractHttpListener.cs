@@ -120,7 +120,7 @@ namespace BralaRia
             {
                 lock (locker)
                 {
-                    if (pendingJobs > 0) pendingJobs--;
+                    if (FromServer && pendingJobs > 0) pendingJobs--;
                 }
                 if (JSto.SocketError == 0 || JSto.SocketError == (int)SocketError.ConnectionReset)
                 {
@@ -194,6 +194,7 @@ namespace BralaRia
             catch (Exception ex)
             {
                 JSto.logError(ex);
+                if (ActiveSendToSmscSet == null) throw;
                 ActiveSendToSmscSet.SmscCode = 20053;
                 ActiveSendToSmscSet.DRStatus = "Can not get next process.";
             }
@@ -245,7 +246,7 @@ namespace BralaRia
                     }
                 }
             }
-            else if (dstAddress[0] == '+')
+            else if (dstAddress.StartsWith("+"))
             {
                 for (int i = 1; i < dstAddress.Length; i++)
                 {

@@ -67,6 +67,7 @@ namespace BralaRia.Config
                         }
                         catch (Exception e)
                         {
+                            if (File.Exists(Solter.XMLCONFIGFILENAME)) { _instance = null; throw; }
                             _instance = new Ite2XmlConfig();
                             _instance.NumberOfCopies = 1;
                             Ite2EventLog.WriteMsg("Directories was created: " + AppDomain.CurrentDomain.BaseDirectory + Solter.XMLCONFIGFILENAME);

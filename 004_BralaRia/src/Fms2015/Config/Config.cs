@@ -28,7 +28,7 @@ namespace Fms2015.Config
                                 typeof(Config).Assembly.Location;
 
                             Directory.SetCurrentDirectory(ConfigurationManager.AppSettings["FmsWorkPath"] ?? AppDomain.CurrentDomain.BaseDirectory);
-                            string logpath = ConfigurationManager.AppSettings["LogFileBasePath"] ?? "FmsService";
+                            string logpath = ConfigurationManager.AppSettings["LogFileName"] ?? "FmsService";
                             _log = LogSingleton.InitLog(
                                     (ConfigurationManager.AppSettings["LogFileBasePath"] ?? "log") + "\\" + (string.IsNullOrEmpty(logpath) ? "FmsService" : logpath), "Instance");
                             _log.Log("Assembly.Location: " + assemblyLocation + ", AppDomain.CurrentDomain.BaseDirectory: " + Directory.GetCurrentDirectory());
@@ -36,19 +36,21 @@ namespace Fms2015.Config
                             var config = ConfigurationManager.OpenExeConfiguration(assemblyLocation);
                             try
                             {
-                                _instance = (Config)config.Sections[EXENAME];
-                                _instance._configuration = config;
+                                var section = (Config)config.Sections[EXENAME];
+                                section._configuration = config;
+                                _instance = section;
 
                                 Ite2EventLog.WriteWarning("cofiguration done!");
 
                             }
                             catch
                             {
-                                _instance = new Config();
-                                config.Sections.Add(EXENAME, _instance);
+                                var section = new Config();
+                                config.Sections.Add(EXENAME, section);
                                
                                 config.Save(ConfigurationSaveMode.Full);
-                                _instance._configuration = config;
+                                section._configuration = config;
+                                _instance = section;
                                 Ite2EventLog.WriteWarning("configuartion created");
                             }
                         }
