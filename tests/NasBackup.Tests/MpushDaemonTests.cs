@@ -59,6 +59,7 @@ namespace NasBackup.Tests
 
             new MpushDaemonAsyncSql<WaitLog>().BeginAsyncWriteToDb(sto, new WaitLog { Waited = TimeSpan.FromSeconds(1) });
             Assert.Contains("Insert into WaitLog (Waited) values (@Waited) | @Waited=0x", Received("Insert into WaitLog"));
+            Assert.StartsWith("Id (Int32): 9 SmscMsgId", MpushDaemonAsyncSql<SmsLog>.LogProperty(new[] { new SmsLog { Id = 9 } }.AsQueryable()));
         }
 
         [Fact]

@@ -110,7 +110,7 @@ namespace CalraTor
                         typeCate = typeName + "=>";
                         typeName = ptype.GetGenericArguments()[0].Name;
                     }
-                    text += first ? string.Empty : delimiter + pi.Name + " (" + typeCate + typeName + "): " + (pi.GetValue(obj) ?? "Null");
+                    text += (first ? string.Empty : delimiter) + pi.Name + " (" + typeCate + typeName + "): " + (pi.GetValue(obj) ?? "Null");
                     first = false;
                 }
                 text += "\r\n";

@@ -26,19 +26,21 @@ namespace CalraTor
         
         internal override void Save(DbTableLorsatia table)
         {
-            Stream stream = File.Open(GetFileName(table)+FileExtensionName, FileMode.Create);
-            BinaryFormatter bFormatter = new BinaryFormatter();
-            bFormatter.Serialize(stream, table);
-            stream.Close();
+            using (Stream stream = File.Open(GetFileName(table)+FileExtensionName, FileMode.Create))
+            {
+                BinaryFormatter bFormatter = new BinaryFormatter();
+                bFormatter.Serialize(stream, table);
+            }
         }
 
         internal override DbTableLorsatia Restore(DbTableLorsatia table)
         {
-            Stream stream = File.Open(GetFileName(table) + FileExtensionName, FileMode.Open);
-            BinaryFormatter bFormatter = new BinaryFormatter();
-            DbTableLorsatia restoreTable = ((DbTableLorsatia)bFormatter.Deserialize(stream));
-            stream.Close();
-            return restoreTable;
+            using (Stream stream = File.Open(GetFileName(table) + FileExtensionName, FileMode.Open))
+            {
+                BinaryFormatter bFormatter = new BinaryFormatter();
+                DbTableLorsatia restoreTable = ((DbTableLorsatia)bFormatter.Deserialize(stream));
+                return restoreTable;
+            }
         }
     }
 
@@ -49,18 +51,20 @@ namespace CalraTor
         internal override void Save(DbTableLorsatia table)
         {
             XmlSerializer xmlSerial = new XmlSerializer(table.GetType());
-            StreamWriter writer = new StreamWriter(GetFileName(table) + FileExtensionName);
-            xmlSerial.Serialize(writer, table);
-            writer.Close();
+            using (StreamWriter writer = new StreamWriter(GetFileName(table) + FileExtensionName))
+            {
+                xmlSerial.Serialize(writer, table);
+            }
         }
 
         internal override DbTableLorsatia Restore(DbTableLorsatia table)
         {
             XmlSerializer xmlSerial = new XmlSerializer(table.GetType());
-            StreamReader reader = new StreamReader(GetFileName(table) + FileExtensionName);
-            DbTableLorsatia restoreTable = (DbTableLorsatia)xmlSerial.Deserialize(reader);
-            reader.Close();
-            return restoreTable;
+            using (StreamReader reader = new StreamReader(GetFileName(table) + FileExtensionName))
+            {
+                DbTableLorsatia restoreTable = (DbTableLorsatia)xmlSerial.Deserialize(reader);
+                return restoreTable;
+            }
         }
     }
 }

@@ -27,7 +27,7 @@ namespace CalraTor
         {
             if (rows != null && rows.Count > 0)
             {
-                return rows[key];				
+                return rows.ContainsKey(key) ? rows[key] : null;				
             }
             return null;
         }

@@ -7,6 +7,7 @@ namespace CalraTor
     internal class XmlKeyControl
     {   
         private static volatile XmlKeyControl instance;            
+        private static readonly object locker = new object();
         private int keyCount;
 
         public static XmlKeyControl Instance
@@ -14,7 +15,9 @@ namespace CalraTor
             get 
             {
                 if (instance == null)
-                    instance = new XmlKeyControl();
+                    lock (locker)
+                        if (instance == null)
+                            instance = new XmlKeyControl();
                 return instance;
             }
         }

@@ -61,7 +61,7 @@ namespace CalraTor
 
                                 respUrlFileTime = fileInfo.LastWriteTime;
                             }
-                            catch(Exception ex){}
+                            catch(Exception ex){ Ite2EventLog.WriteError("EFTransformer " + respUrlFileName + "\r\n" + ex, 4701); }
                         }
                     }
                 }
@@ -80,7 +80,8 @@ namespace CalraTor
             string urlret = string.Empty;
             try
             {
-                BipRespUrl found = BipUrlList.Where(p => p.SrcAddress == srcAddr).FirstOrDefault();
+                BipRespUrl found;
+                lock (locker) found = BipUrlList.Where(p => p.SrcAddress == srcAddr).FirstOrDefault();
                 if (found != null)
                     urlret = found.RespUrl;
             }

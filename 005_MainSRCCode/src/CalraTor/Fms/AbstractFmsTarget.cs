@@ -138,16 +138,22 @@ namespace CalraTor
         {
             get
             {
-                if (targets.Count > 0)
-                    return targets[0];
-                else
-                    return null;
+                lock (locker)
+                {
+                    if (targets.Count > 0)
+                        return targets[0];
+                    else
+                        return null;
+                }
             }
         }
 
         public void ClearTargets()
         {
-            targets.Clear();
+            lock (locker)
+            {
+                targets.Clear();
+            }
         }
 
         public bool TargetContains(string dstAddr)

@@ -136,7 +136,7 @@ namespace CalraTor
                 }
                 else if (this.MinLength == this.MaxLength)
                 {
-                    if (this.array.Length != this.MinLength) throw new Exception("Array length resovles wrong.");
+                    if (this.array != null && this.array.Length != this.MinLength) throw new Exception("Array length resovles wrong.");
                     this.Array = new byte[this.MaxLength];
                 }
                 else if (this.MinLength > 0)
@@ -162,14 +162,14 @@ namespace CalraTor
 
         private void AcceptArray(byte[] value, int startX, int len)
         {
-            if (this.MaxLength == this.MinLength && value.Length < this.MaxLength)
+            if (this.MaxLength == this.MinLength && value.Length - startX < this.MaxLength)
             {
-                byte[] ary = new byte[this.MaxLength];
+                byte[] ary = new byte[startX + this.MaxLength];
                 value.CopyTo(ary, 0);
                 value = ary;
             }
 
-            if (len > value.Length) len = value.Length;
+            if (len > value.Length - startX) len = value.Length - startX;
 
             var tmp = Encoding.UTF8.GetString(value, startX, len);
 

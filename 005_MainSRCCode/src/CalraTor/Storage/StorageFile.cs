@@ -66,6 +66,7 @@ namespace CalraTor {
 
     public Task<BasicProperties> GetBasicPropertiesAsync() {
       Task<BasicProperties> task = Task.Run(()=> {
+        fileInfo.Refresh();
         DateTime dt = fileInfo.LastWriteTime;
         if (basicProperties == null) basicProperties = new BasicProperties();
         basicProperties. DateModified =dt;

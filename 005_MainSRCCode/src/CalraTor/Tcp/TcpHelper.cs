@@ -85,6 +85,7 @@ namespace CalraTor
         {
           listenerSocket.BeginAccept(AcceptCallback, listenerSto);
           if (listenerSto.IsBtnStopPressed()) { listenerSto.WorkSocket.Dispose(); return; }
+          if (newSocket == null) return;
 
           AbstractStateObject newSto = listenerSto.JProtocol.ProtocolFactory().JSto;
           newSto.ResetSocket(newSocket);
@@ -94,8 +95,7 @@ namespace CalraTor
         }
         catch(Exception ex)
         {
-          if (listenerSto.JProtocol.AsyncRead() == null)
-            listenerSto.logWarning("Listener handler has a malfunction.\r\n"+ ex, "AcceptCallback");
+          listenerSto.logWarning("Listener handler has a malfunction.\r\n"+ ex, "AcceptCallback");
         }
       }
     }
@@ -198,8 +198,8 @@ namespace CalraTor
       {
         Socket s = sto.WorkSocket;
         sto.ConfigIp();
-        sto.ConnectDone.Set();
         s.EndConnect(ar);
+        sto.ConnectDone.Set();
 
 
         if (AbstractStateObject.VerboseLog) sto.log("Async connect call back is successful.", "ConnectCallback");
@@ -317,7 +317,7 @@ namespace CalraTor
               //btn stoped or 10 tries have been done(quits loop)
               if (JSto.IsBtnStopPressed() || pendingSeconds > 10)
               {
-                if (JSto.WorkSocket.Connected) JSto.WorkSocket.Dispose();
+                JSto.WorkSocket.Dispose();
                 if (JSto.IsBtnStopPressed())
                 {
                   JSto.JProtocol.JDatagram.Dispose();
@@ -586,7 +586,7 @@ namespace CalraTor
             conn.Authentication =  AuthenticationLevel.Packet;
             conn.Impersonation =  ImpersonationLevel.Impersonate;
             conn.EnablePrivileges = true;
-            mappedDrivers = new Dictionary<string, string>(20); //no return before this mean mapping impersonnated
+            var drivers = new Dictionary<string, string>(20); //no return before this mean mapping impersonnated
             Ite2EventLog.WriteMsg("Dic.... created.");
             ManagementScope scope = new ManagementScope("\\root\\cimv2", conn);
             scope.Connect();
@@ -595,11 +595,13 @@ namespace CalraTor
             
             foreach (ManagementObject queryObj in searcher.Get())
             {
+              if (queryObj["ProviderName"] == null) continue;
               string drvName = queryObj["DeviceID"].ToString();
               string unc = queryObj["ProviderName"].ToString();
-              mappedDrivers.Add(drvName, unc);
+              drivers.Add(drvName, unc);
               Ite2EventLog.WriteMsg("Drive: " + drvName + " => " + unc);
             }
+            mappedDrivers = drivers;
 
             Ite2EventLog.WriteMsg("*********************************************************************");
           }
