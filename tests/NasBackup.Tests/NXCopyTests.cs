@@ -158,6 +158,13 @@ namespace NasBackup.Tests
             File.Delete(Path.Combine(src, "sub", "b.txt"));
             oldFileCopy.Copy(param);
             Assert.Empty(Directory.GetFiles(nas, "b.txt", SearchOption.AllDirectories));
+
+            var output = new StringWriter();
+            var stdout = Console.Out;
+            Console.SetOut(output);
+            try { oldFileCopy.Copy(new CopyTaskParam(new[] { "/From \"" + Path.Combine(dir, "none") + "\"", "/To " + Path.Combine(dir, "nas2") }.ToList())); }
+            finally { Console.SetOut(stdout); }
+            Assert.DoesNotContain("has been done", output.ToString());
         }
 
         [Fact]
@@ -178,7 +185,10 @@ namespace NasBackup.Tests
             Assert.Equal("/From \"/a\" /To \"/b\" /Recursive True", proc.GetExecCommand(target));
             target.UserName = "u";
             target.Password = SecureStr.EncryptString(SecureStr.ToSecureString("pw"));
-            Assert.EndsWith("/User u /Password pw", proc.GetExecCommand(target));
+            Assert.EndsWith("/User \"u\" /Password \"pw\"", proc.GetExecCommand(target));
+            target.UserName = "corp\\back up";
+            target.Password = SecureStr.EncryptString(SecureStr.ToSecureString("p \"w\\"));
+            Assert.EndsWith("/User \"corp\\back up\" /Password \"p \\\"w\\\\\"", proc.GetExecCommand(target));
             Assert.ThrowsAny<Exception>(() => proc.GetExecCommand<TargetItem>(null));
             Assert.Equal(proc.GetExecCommand(target), new BackupClnt.NXCopyProc("NXCopy").GetExecCommand(target));
         }

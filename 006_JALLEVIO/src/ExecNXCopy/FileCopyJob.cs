@@ -267,6 +267,7 @@ namespace ExecNXCopy
             }
             catch (IOException err)
             {
+                Log2.LogErrLines(string.Format("BackupFile {0} failed: {1}", srcStore.Path, err));
             }
         }
 

@@ -41,7 +41,7 @@ namespace NXCopy
                 if (string.IsNullOrEmpty(userName) || string.IsNullOrEmpty(password))
                     ret = string.Format(execCmdFormat, from, to, recursive);
                 else
-                    ret = string.Format(execLoginCmdFormat, from, to, recursive, userName, password);
+                    ret = string.Format(execLoginCmdFormat, from, to, recursive, QuoteArgument(userName), QuoteArgument(password));
             }
             catch (Exception e)
             {

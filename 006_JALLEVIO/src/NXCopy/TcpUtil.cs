@@ -18,7 +18,7 @@ namespace NXCopy
 
         public static IPAddress[] FindNas()
         {
-            nasList.Clear();
+            lock (locker) nasList.Clear();
 
             IPAddress[] ipAddrs = Dns.GetHostAddresses(Dns.GetHostName());
             List<IPAddress> subipList = new List<IPAddress>(256);
@@ -68,8 +68,9 @@ namespace NXCopy
                 }//.end of not local
             }
 
-            if (nasList.Count > 0)
-                return nasList.ToArray();
+            lock (locker)
+                if (nasList.Count > 0)
+                    return nasList.ToArray();
 
             return null;
         }

@@ -539,6 +539,7 @@ to '{1}'
             {
                 action = "Initial backup failed";
                 logError(action + "\r\n" + e);
+                throw;
             }
         }
         private bool hasFile(string tgtDirName)
