@@ -91,7 +91,7 @@ namespace PridaTix {
                   bool deleteEnd = false;
                   await restoreFrom(fc, fc.TargetRootHostJobDriverFolder.Path, deleteEnd);
                 }
-                if ((!fc.backUpOk))
+                if (fc == null || !fc.backUpOk)
                   ok = false;
               } // for
             } // data != null

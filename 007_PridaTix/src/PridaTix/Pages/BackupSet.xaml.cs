@@ -334,7 +334,7 @@ namespace PridaTix
                     string param = string.Empty;
                     if (mode == ScheduleMode.Month)
                     {
-                        List<string> monthdays = txtMonthParam.Text.Trim().Split(',').Select(o => o.PadLeft(2, '0')).ToList();
+                        List<string> monthdays = txtMonthParam.Text.Trim().Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(o => o.Trim().PadLeft(2, '0')).ToList();
                         param = string.Join("", monthdays);
                     }
                     else if (mode == ScheduleMode.Week) param = GetCheckedWeek();
@@ -530,11 +530,18 @@ namespace PridaTix
                 string[] datas = (string[])e.Data.GetData(DataFormats.FileDrop);
                 if (datas.Length > 0)
                 {
+                    List<string> fileR = new List<string>();
                     foreach (string path in datas)
                     {
-                        arrList.Add(path);
+                        // 已經存在相同路徑，或與現有來源路徑互相包含的不可再加入。
+                        if (arrList.Any(o => path.ToUpper() == o.ToUpper() || path.ToUpper().StartsWith(o.TrimEnd('\\').ToUpper() + @"\") || o.ToUpper().StartsWith(path.TrimEnd('\\').ToUpper() + @"\")))
+                            fileR.Add(path);
+                        else
+                            arrList.Add(path);
                     }
                     lsbSrcDirs.ItemsSource = arrList;
+                    if (fileR.Count > 0)
+                        MessageBox.Show(string.Join(", ", fileR) + " 已包含目前來源資料!", "訊息");
                 }
             }
             catch (Exception)
@@ -572,7 +579,7 @@ namespace PridaTix
                 if (string.IsNullOrEmpty(taskName)) return "請選輸入備份任務名稱!";
 
                 SchxClient client = new SchxClient(AppUtil.NXCopyProc);
-                if (client.ListAll().Count(o => (!IsModified || IsModified && o.Id != Id) && o.TaskName == taskName) > 0)
+                if (client.ListAll().Count(o => (!IsModified || IsModified && o.Id != Id) && o.TaskName == HttpUtility.HtmlEncode(taskName)) > 0)
                     return "已存在相同的備份任務名稱，請重新輸入!";
 
                 if (!dpBackupAt.Value.HasValue && cbSchMode.SelectedIndex == 1) rmsg = "請輸入備份時間!";
@@ -586,7 +593,7 @@ namespace PridaTix
                         if (txtToDir.Text.Trim() == name.ToString() || txtToDir.Text.Trim().ToUpper() == name.ToString().ToUpper())
                             return "備份路徑不可與來源路徑相同!";
 
-                        if (txtToDir.Text.Trim().IndexOf(name.ToString()) != -1)
+                        if (txtToDir.Text.Trim().ToUpper().StartsWith(name.ToString().TrimEnd('\\').ToUpper() + @"\"))
                         {
                             string dirName = txtToDir.Text.Trim().Substring(txtToDir.Text.Trim().LastIndexOf(@"\") + 1);
                             string[] innerDir = Directory.GetDirectories(name.ToString(), dirName, SearchOption.AllDirectories);
@@ -620,6 +627,8 @@ namespace PridaTix
                 {
                     case ScheduleMode.Month:
                         if (string.IsNullOrEmpty(txtMonthParam.Text)) rmsg = "每月日期不可為空!";
+                        else if (txtMonthParam.Text.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Any(o => { int day; return !int.TryParse(o.Trim(), out day) || day < 1 || day > 31; }))
+                            rmsg = "每月日期須為1至31，以逗號分隔!";
                         break;
 
                     case ScheduleMode.Week:
