@@ -183,6 +183,7 @@ namespace NasBackup.Tests
             Assert.Equal("PowerNasBackupService", proc.ServiceName);
             var target = new TargetItem { From = "/a", To = "/b", Recursive = true };
             Assert.Equal("/From \"/a\" /To \"/b\" /Recursive True", proc.GetExecCommand(target));
+            Assert.Equal("/From \"D:\\\\\" /To \"/b\" /Recursive True", proc.GetExecCommand(new TargetItem { From = "D:\\", To = "/b", Recursive = true }));
             target.UserName = "u";
             target.Password = SecureStr.EncryptString(SecureStr.ToSecureString("pw"));
             Assert.EndsWith("/User \"u\" /Password \"pw\"", proc.GetExecCommand(target));

@@ -6,8 +6,8 @@ namespace BackupClnt
 { 
     public class NXCopyProc : ExecProcBase
     {
-        private const string execCmdFormat = @"/From ""{0}"" /To ""{1}"" /Recursive {2}";
-        private const string execLoginCmdFormat = @"/From ""{0}"" /To ""{1}"" /Recursive {2} /User {3} /Password {4}";
+        private const string execCmdFormat = @"/From {0} /To {1} /Recursive {2}";
+        private const string execLoginCmdFormat = @"/From {0} /To {1} /Recursive {2} /User {3} /Password {4}";
 
         public NXCopyProc(string fname) : base(fname) { }
 
@@ -35,9 +35,9 @@ namespace BackupClnt
                 pPassword = SecureStr.ToInsecureString(SecureStr.DecryptString(pPassword));
 
                 if (string.IsNullOrEmpty(pUserName) || string.IsNullOrEmpty(pPassword))
-                    execCommand = string.Format(execCmdFormat, pFrom, pTo, pRecursive);
+                    execCommand = string.Format(execCmdFormat, QuoteArgument(pFrom), QuoteArgument(pTo), pRecursive);
                 else
-                    execCommand = string.Format(execLoginCmdFormat, pFrom, pTo, pRecursive, QuoteArgument(pUserName), QuoteArgument(pPassword));
+                    execCommand = string.Format(execLoginCmdFormat, QuoteArgument(pFrom), QuoteArgument(pTo), pRecursive, QuoteArgument(pUserName), QuoteArgument(pPassword));
             }
             catch (Exception ex)
             {

@@ -7,8 +7,8 @@ namespace NXCopy
 {
     public class NXCopyProc : ExecProcBase
     {
-        const string execCmdFormat = "/From \"{0}\" /To \"{1}\" /Recursive {2}";
-        const string execLoginCmdFormat = "/From \"{0}\" /To \"{1}\" /Recursive {2} /User {3} /Password {4}";
+        const string execCmdFormat = "/From {0} /To {1} /Recursive {2}";
+        const string execLoginCmdFormat = "/From {0} /To {1} /Recursive {2} /User {3} /Password {4}";
         
         public NXCopyProc(string fname) : base(fname)
         { }
@@ -39,9 +39,9 @@ namespace NXCopy
                 password = SecureStr.ToInsecureString(SecureStr.DecryptString(password));
 
                 if (string.IsNullOrEmpty(userName) || string.IsNullOrEmpty(password))
-                    ret = string.Format(execCmdFormat, from, to, recursive);
+                    ret = string.Format(execCmdFormat, QuoteArgument(from), QuoteArgument(to), recursive);
                 else
-                    ret = string.Format(execLoginCmdFormat, from, to, recursive, QuoteArgument(userName), QuoteArgument(password));
+                    ret = string.Format(execLoginCmdFormat, QuoteArgument(from), QuoteArgument(to), recursive, QuoteArgument(userName), QuoteArgument(password));
             }
             catch (Exception e)
             {
